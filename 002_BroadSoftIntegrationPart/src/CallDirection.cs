@@ -1,0 +1,8 @@
+namespace BroadSoftIntegration_Part
+{
+    public enum CallDirection
+    {
+        IncomingCall,
+        OutgoingCall
+    }
+}

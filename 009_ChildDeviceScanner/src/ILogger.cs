@@ -1,0 +1,7 @@
+namespace ChildDeviceScanner
+{
+  public interface ILogger
+  {
+    void Write(string message);
+  }
+}

@@ -1,0 +1,42 @@
+/*
+ * Action setting shown as a "Clear" button. Pressing it sends a GN protocol command that resets
+ * the speakerphone's Bluetooth pairing list.
+ */
+using System;
+using DevicePluginInterface.Settings;
+using GnProtocol;
+using SPEAK810.GnProtocolCommands;
+using SPEAK810.Settings.PluginSettingFramework;
+
+namespace SPEAK810.Settings.GnpSettings.ClearPairingList
+{
+    internal class ClearPairingListSetting : GnpSetting, IClearPairingListSetting
+    {
+        public ClearPairingListSetting(IGnProtocol gnProtocol, byte gnpDestinationAddress) : base(gnProtocol, gnpDestinationAddress)
+        {
+            ParameterId = 0x965;
+            DevicePluginSetting = new Setting(
+                new Guid("73088C26-499A-409D-B2CE-BCE9E3A971C8"),
+                "Clear pairing list",
+                "Push to clear the list of all devices that have been paired with the speakerphone.",
+                true,
+                false,
+                false,
+                false,
+                new ButtonSettingValue("Clear"));
+        }
+
+        public override IBaseSettingValue Read()
+        {
+            // Read returns the button descriptor without contacting the device.
+            return DevicePluginSetting.Value;
+        }
+
+        public override void Invoke()
+        {
+            // Invoke changes no local state and raises no event; a failure from the command
+            // propagates to the caller.
+            GnpBtProdTestPairingListResetCmd.Write(GnProtocol, GnpDestinationAddress);
+        }
+    }
+}

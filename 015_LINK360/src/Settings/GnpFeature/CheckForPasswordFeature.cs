@@ -1,0 +1,28 @@
+using System;
+using GnProtocol;
+using System.Linq;
+using LINK360.GnProtocolCommands;
+using LINK360.Helpers;
+
+namespace LINK360.Settings.GnpFeature
+{
+    static class CheckForPasswordFeature
+    {
+        public static bool CheckForPassword(IGnProtocol gnProtocol, byte gnpDestinationAddress, ILogger logger)
+        {
+            try
+            {
+                byte[] res = GnpConfigLoginPassword.Read(gnProtocol, gnpDestinationAddress);
+                if (res.Any(t => t != 0))
+                {
+                    return true;
+                }
+            }
+            catch (Exception ex)
+            {
+                logger.Write("LINK 360: CheckforPassword exception:" + ex.Message);
+            }
+            return false;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using GalaSoft.MvvmLight;
+
+namespace Shell.Application.ViewModel.Navigation
+{
+    public interface INavigationAware
+    {
+        void OnNavigatedTo();
+        void OnNavigatedFrom();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Shell.Domain.DataTransferObjects
+{
+    public class DeleteDeviceDataModelMessageBag
+    {
+        public int Id { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Shell.Domain.DataTransferObjects
+{
+    public class RequestBluetoothDisconnectMessageBag
+    {
+        public int Id { get; set; }
+    }
+}

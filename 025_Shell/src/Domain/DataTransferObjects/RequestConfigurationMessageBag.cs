@@ -1,0 +1,9 @@
+namespace Shell.Domain.DataTransferObjects
+{
+	public class RequestConfigurationMessageBag
+	{
+		public RequestConfigurationMessageBag()
+		{
+		}
+	}
+}

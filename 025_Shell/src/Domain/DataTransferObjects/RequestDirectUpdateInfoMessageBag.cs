@@ -1,0 +1,6 @@
+namespace Shell.Domain.DataTransferObjects
+{
+    public class RequestDirectUpdateInfoMessageBag
+    {
+    }
+}

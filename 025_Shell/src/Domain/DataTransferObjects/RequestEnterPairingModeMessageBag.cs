@@ -1,0 +1,7 @@
+namespace Shell.Domain.DataTransferObjects
+{
+    public class RequestEnterPairingModeMessageBag
+    {
+        public int Id { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Shell.Domain.DataTransferObjects
+{
+    public class RequestErrorsMessageBag
+    {
+
+    }
+}

@@ -1,0 +1,8 @@
+namespace Shell.Domain.DataTransferObjects
+{
+    public class RequestSaveSettingsConfigurationMessageBag
+    {
+        public int Id { get; set; }
+        public string FileName { get; set; }
+    }
+}

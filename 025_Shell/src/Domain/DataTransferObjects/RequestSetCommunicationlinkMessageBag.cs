@@ -1,0 +1,8 @@
+namespace Shell.Domain.DataTransferObjects
+{
+    public class RequestSetCommunicationlinkMessageBag
+    {
+        public int Id { get; set; }
+        public bool Communicationlink { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Shell.Domain.DataTransferObjects
+{
+    public class RequestSettingsResetMessageBag
+    {
+        public int Id { get; set; }
+    }
+}

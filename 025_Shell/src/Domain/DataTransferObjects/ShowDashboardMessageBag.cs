@@ -1,0 +1,7 @@
+namespace Shell.Domain.DataTransferObjects
+{
+    public class ShowDashboardMessageBag
+    {
+        public bool ShowDashboard { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+
+namespace Shell.Domain.DataTransferObjects
+{
+    public class UpdateConfigurationMessageBag
+    {
+        public bool ShowDashboard { get; set; }
+        public bool AutoCheckForUpdates { get; set; }
+        public bool EnablePresence { get; set; }
+        public Version IntroShownForVersion { get; set; }
+        public bool XpressDeployed { get; set; }
+    }
+}

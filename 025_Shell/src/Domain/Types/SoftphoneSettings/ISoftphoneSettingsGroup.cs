@@ -1,0 +1,9 @@
+using SoftphoneSettingsInterface;
+
+namespace Shell.Domain.Types.SoftphoneSettings
+{
+    public interface ISoftphoneSettingsGroup
+    {
+        ISoftphoneSetting[] Settings { get; set; }
+    }
+}
