@@ -46,4 +46,14 @@ namespace UsbHidDeviceInterface
         public UsageInfo UsageInfo { get; private set; }
         public bool Value { get; private set; }
     }
+
+    public class HidInputReportEventArgs : EventArgs
+    {
+        public HidInputReportEventArgs(byte[] report)
+        {
+            Report = report;
+        }
+
+        public byte[] Report { get; private set; }
+    }
 }

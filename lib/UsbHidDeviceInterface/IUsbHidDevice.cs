@@ -27,7 +27,14 @@ namespace UsbHidDeviceInterface
         /// <summary>Raised for each button usage whose value changes in an input report, once the collection is open.</summary>
         event EventHandler<HidButtonInputEventArgs> ButtonInputReceived;
 
+        /// <summary>Raised for each vendor-defined input report (the GN protocol), once the collection is open.</summary>
+        event EventHandler<HidInputReportEventArgs> InputReportReceived;
+
+        /// <summary>Raised once when the device is removed while the collection is open.</summary>
+        event EventHandler DeviceRemoved;
+
         void Open();
+        void WriteOutputReport(byte[] report);
         bool HasUsage(int usagePage, int usage);
         bool HasUsage(int usagePage, int usage, UsageType usageType, ReportType reportType);
         bool GetHidButtonFeature(int usagePage, int usage);

@@ -1,0 +1,284 @@
+// STAND-IN: one simulated USB HID device (see UsbBus.cs). It answers GN protocol reads and writes
+// from a table of values, keyed by unit address, command and value id, that writes change; a value
+// it does not hold gets no answer. A dongle's child (a headset behind it) adds its values while it
+// is connected and is announced with the GN device attach/detach event.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+using GnProtocol;
+
+namespace SimulatedUsbBus
+{
+    public enum HidReportKind
+    {
+        Input,
+        Output,
+        Feature
+    }
+
+    public class SimulatedDevice
+    {
+        /// <summary>The collection that carries the GN protocol.</summary>
+        public const int GnProtocolUsagePage = 0xFF00;
+
+        private const byte GNP_DEVICE = 0x0D;
+        private const byte DongleAddress = 1;
+        private const byte ChildAddress = 4;
+
+        private readonly object sync = new object();
+        private readonly Dictionary<Tuple<int, int, int>, byte[]> values = new Dictionary<Tuple<int, int, int>, byte[]>();
+        private readonly List<HidHandle> handles = new List<HidHandle>();
+        private Task delivery = Task.FromResult(0);
+
+        public SimulatedDevice(int vendorId, int productId, string name, string serialNumber, Version firmwareVersion, string instanceId = null)
+        {
+            VendorId = vendorId;
+            ProductId = productId;
+            Name = name;
+            SerialNumber = serialNumber;
+            FirmwareVersion = firmwareVersion;
+            InstanceId = instanceId ?? string.Format(@"USB\VID_{0:X4}&PID_{1:X4}\{2}", vendorId, productId, serialNumber);
+            Collections = new List<SimulatedCollection>();
+            ChildValues = new Dictionary<Tuple<int, int, int>, byte[]>();
+        }
+
+        public int VendorId { get; private set; }
+        public int ProductId { get; private set; }
+        public string Name { get; private set; }
+        public string SerialNumber { get; private set; }
+        public Version FirmwareVersion { get; private set; }
+        public string InstanceId { get; private set; }
+        public List<SimulatedCollection> Collections { get; private set; }
+
+        /// <summary>The values of the child device, present in the table while it is connected.</summary>
+        public Dictionary<Tuple<int, int, int>, byte[]> ChildValues { get; private set; }
+        public bool IsChildConnected { get; private set; }
+
+        public SimulatedCollection AddCollection(int usagePage, params HidButton[] buttons)
+        {
+            var collection = new SimulatedCollection(this, usagePage, Collections.Count + 1, buttons);
+            Collections.Add(collection);
+            return collection;
+        }
+
+        public byte[] GetValue(int address, int command, int id)
+        {
+            lock (sync)
+            {
+                byte[] value;
+                return values.TryGetValue(Key(address, command, id), out value) ? value : null;
+            }
+        }
+
+        public void SetValue(int address, int command, int id, byte[] value)
+        {
+            lock (sync) values[Key(address, command, id)] = value;
+        }
+
+        /// <summary>A text value as the device holds it: a length byte, then the text.</summary>
+        public static byte[] Text(string text)
+        {
+            var bytes = Encoding.UTF8.GetBytes(text);
+            return new[] { (byte)bytes.Length }.Concat(bytes).ToArray();
+        }
+
+        public void ConnectChild()
+        {
+            lock (sync)
+            {
+                foreach (var value in ChildValues) values[value.Key] = value.Value;
+                IsChildConnected = true;
+            }
+            SendEvent(DongleAddress, GNP_DEVICE, new byte[] { 1, DongleAddress, ChildAddress });
+        }
+
+        public void DisconnectChild()
+        {
+            lock (sync)
+            {
+                foreach (var key in ChildValues.Keys) values.Remove(key);
+                IsChildConnected = false;
+            }
+            SendEvent(DongleAddress, GNP_DEVICE, new byte[] { 2, DongleAddress, ChildAddress });
+        }
+
+        public void SendEvent(byte address, byte command, byte[] data)
+        {
+            Deliver(new GnpPacket { DestinationAddress = address, Type = GnpPacket.PacketType.Event, Command = command, Data = data });
+        }
+
+        /// <summary>Presses or releases a button of the input report that has it.</summary>
+        public void SetButton(int usagePage, int usage, bool pressed)
+        {
+            var button = new HidButton(usagePage, usage, HidReportKind.Input);
+            var collection = Collections.First(c => c.Buttons.Contains(button));
+            IList<HidButton> state;
+            lock (sync)
+            {
+                if (pressed) collection.Pressed.Add(button); else collection.Pressed.Remove(button);
+                state = collection.Pressed.ToList();
+            }
+            foreach (var handle in Handles(collection))
+            {
+                var h = handle;
+                Queue(() => h.RaiseInputButtons(state));
+            }
+        }
+
+        internal HidHandle Open(SimulatedCollection collection)
+        {
+            var handle = new HidHandle(this, collection);
+            lock (sync) handles.Add(handle);
+            return handle;
+        }
+
+        internal void Close(HidHandle handle)
+        {
+            lock (sync) handles.Remove(handle);
+        }
+
+        internal void Remove()
+        {
+            foreach (var handle in Handles(null))
+            {
+                handle.RaiseRemoved();
+            }
+        }
+
+        internal IList<HidButton> GetButtons(SimulatedCollection collection, HidReportKind kind)
+        {
+            lock (sync) return collection.Pressed.Where(b => b.Kind == kind).ToList();
+        }
+
+        internal void SetButtons(SimulatedCollection collection, HidReportKind kind, IEnumerable<HidButton> pressed)
+        {
+            lock (sync)
+            {
+                collection.Pressed.RemoveWhere(b => b.Kind == kind);
+                foreach (var button in pressed.Where(collection.Buttons.Contains)) collection.Pressed.Add(button);
+            }
+        }
+
+        /// <summary>The device firmware: answers a GN protocol packet written to it.</summary>
+        internal void Receive(byte[] report)
+        {
+            var request = GnpPacket.Deserialize(report);
+            if (request.Type == GnpPacket.PacketType.Event || request.Type == GnpPacket.PacketType.Response)
+            {
+                return;
+            }
+            byte id = request.Data.Length > 0 ? request.Data[0] : (byte)0;
+            var key = Key(request.DestinationAddress, request.Command, id);
+            byte[] answer;
+            lock (sync)
+            {
+                byte[] value;
+                if (!values.TryGetValue(key, out value))
+                {
+                    return;
+                }
+                if (request.Type == GnpPacket.PacketType.Write)
+                {
+                    values[key] = request.Data.Skip(1).ToArray();
+                    answer = new[] { id };
+                }
+                else
+                {
+                    answer = new[] { id }.Concat(value).ToArray();
+                }
+            }
+            Deliver(new GnpPacket
+            {
+                DestinationAddress = request.DestinationAddress,
+                Type = GnpPacket.PacketType.Response,
+                Command = request.Command,
+                SequenceNumber = request.SequenceNumber,
+                Data = answer
+            });
+        }
+
+        private void Deliver(GnpPacket packet)
+        {
+            var report = packet.Serialize();
+            foreach (var handle in Handles(null).Where(h => h.UsagePage == GnProtocolUsagePage))
+            {
+                var h = handle;
+                Queue(() => h.RaiseInputReport(report));
+            }
+        }
+
+        /// <summary>Reports reach the host in order, on another thread, as from a real device.</summary>
+        private void Queue(Action action)
+        {
+            lock (sync) delivery = delivery.ContinueWith(t => action());
+        }
+
+        private List<HidHandle> Handles(SimulatedCollection collection)
+        {
+            lock (sync) return handles.Where(h => collection == null || h.Collection == collection).ToList();
+        }
+
+        private static Tuple<int, int, int> Key(int address, int command, int id)
+        {
+            return Tuple.Create(address, command, id);
+        }
+
+        internal static SimulatedDevice FromXml(XElement element)
+        {
+            var device = new SimulatedDevice(
+                UsbBus.Number(element.Attribute("vendorId")),
+                UsbBus.Number(element.Attribute("productId")),
+                (string)element.Attribute("name"),
+                (string)element.Attribute("serialNumber"),
+                new Version((string)element.Attribute("firmwareVersion") ?? "1.0"),
+                (string)element.Attribute("instanceId"));
+            foreach (var collection in element.Elements("collection"))
+            {
+                device.AddCollection(UsbBus.Number(collection.Attribute("usagePage")), collection.Elements("button").Select(b => new HidButton(
+                    UsbBus.Number(b.Attribute("usagePage")),
+                    UsbBus.Number(b.Attribute("usage")),
+                    (HidReportKind)Enum.Parse(typeof(HidReportKind), (string)b.Attribute("report")))).ToArray());
+            }
+            foreach (var value in element.Elements("value"))
+            {
+                device.values[ValueKey(value)] = ValueBytes(value);
+            }
+            var child = element.Element("child");
+            if (child != null)
+            {
+                foreach (var value in child.Elements("value"))
+                {
+                    device.ChildValues[ValueKey(value)] = ValueBytes(value);
+                }
+                if ((bool?)child.Attribute("connected") == true)
+                {
+                    foreach (var value in device.ChildValues) device.values[value.Key] = value.Value;
+                    device.IsChildConnected = true;
+                }
+            }
+            return device;
+        }
+
+        private static Tuple<int, int, int> ValueKey(XElement value)
+        {
+            return Key(UsbBus.Number(value.Attribute("address")), UsbBus.Number(value.Attribute("command")), UsbBus.Number(value.Attribute("id")));
+        }
+
+        private static byte[] ValueBytes(XElement value)
+        {
+            var text = (string)value.Attribute("text");
+            if (text != null)
+            {
+                return Text(text);
+            }
+            return ((string)value.Attribute("hex") ?? string.Empty)
+                .Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(b => byte.Parse(b, NumberStyles.HexNumber, CultureInfo.InvariantCulture))
+                .ToArray();
+        }
+    }
+}

@@ -1,0 +1,96 @@
+// STAND-IN: the USB hardware and the OS HID stack (device enumeration, arrival and removal
+// notifications, opening a HID interface). No USB device exists on this machine, so this bus holds
+// simulated devices, read from the XML device file that the environment variable
+// SIMULATED_USB_DEVICES names (see devices.xml beside this file), or attached by code.
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+
+namespace SimulatedUsbBus
+{
+    public static class UsbBus
+    {
+        public const string DeviceFileVariable = "SIMULATED_USB_DEVICES";
+
+        private static readonly object Sync = new object();
+        private static readonly List<SimulatedDevice> Attached = new List<SimulatedDevice>();
+
+        static UsbBus()
+        {
+            var file = Environment.GetEnvironmentVariable(DeviceFileVariable);
+            if (!string.IsNullOrEmpty(file))
+            {
+                foreach (var device in Read(file))
+                {
+                    Attached.Add(device);
+                }
+            }
+        }
+
+        /// <summary>Raised after a device arrives or is removed (the OS device-change notification).</summary>
+        public static event EventHandler DevicesChanged;
+
+        public static ReadOnlyCollection<SimulatedDevice> Devices
+        {
+            get { lock (Sync) return Attached.ToList().AsReadOnly(); }
+        }
+
+        /// <summary>Reads a device file and attaches every device in it.</summary>
+        public static IList<SimulatedDevice> Load(string deviceFile)
+        {
+            var devices = Read(deviceFile);
+            foreach (var device in devices)
+            {
+                Attach(device);
+            }
+            return devices;
+        }
+
+        public static void Attach(SimulatedDevice device)
+        {
+            lock (Sync) Attached.Add(device);
+            DevicesChanged?.Invoke(null, EventArgs.Empty);
+        }
+
+        public static void Detach(SimulatedDevice device)
+        {
+            lock (Sync) Attached.Remove(device);
+            device.Remove();
+            DevicesChanged?.Invoke(null, EventArgs.Empty);
+        }
+
+        /// <summary>The HID interfaces present, one per top-level collection.</summary>
+        public static IList<SimulatedCollection> EnumerateHidInterfaces()
+        {
+            lock (Sync) return Attached.SelectMany(d => d.Collections).ToList();
+        }
+
+        public static HidHandle Open(string devicePath)
+        {
+            var collection = EnumerateHidInterfaces().FirstOrDefault(
+                c => string.Equals(c.DevicePath, devicePath, StringComparison.OrdinalIgnoreCase));
+            if (collection == null)
+            {
+                throw new IOException("The device is not connected: " + devicePath);
+            }
+            return collection.Device.Open(collection);
+        }
+
+        private static List<SimulatedDevice> Read(string deviceFile)
+        {
+            return XDocument.Load(deviceFile).Root.Elements("device").Select(SimulatedDevice.FromXml).ToList();
+        }
+
+        internal static int Number(XAttribute attribute)
+        {
+            var text = attribute.Value.Trim();
+            return text.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
+                ? int.Parse(text.Substring(2), NumberStyles.HexNumber, CultureInfo.InvariantCulture)
+                : int.Parse(text, CultureInfo.InvariantCulture);
+        }
+    }
+}
