@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using UsbDeviceInfo;
 
 namespace ChildDeviceScannerInterface
@@ -17,6 +18,20 @@ namespace ChildDeviceScannerInterface
         public int? ChildDeviceSubType { get; private set; }
         public string ChildDeviceSerialNumber { get; private set; }
         public UsbHidDeviceInfo ParentDeviceInfo { get; private set; }
+
+        public string ParentDeviceName { get { return ParentDeviceInfo.Name; } }
+        public int ParentDeviceProductId { get { return ParentDeviceInfo.ProductId; } }
+        public string ParentDeviceSerialNumber { get { return ParentDeviceInfo.SerialNumber; } }
+
+        /// <summary>The path of the parent's GN protocol collection, which tells one parent from another.</summary>
+        public string ParentDeviceUsbDevicePath
+        {
+            get
+            {
+                var collection = ParentDeviceInfo.TopLevelCollections.FirstOrDefault(c => c.MainUsagePage == UsbHidDeviceInfo.GnProtocolUsagePage);
+                return collection != null ? collection.DevicePath : ParentDeviceInfo.DeviceInstanceId;
+            }
+        }
 
         public int ParentDeviceSerialNumberFixedPartLength
         {

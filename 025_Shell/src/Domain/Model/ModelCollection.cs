@@ -54,7 +54,9 @@ namespace Shell.Domain.Model
 			errorReportingService = new ErrorReportingService.ErrorReportingService(configuration, mediatorFacade);
 			environment = new Environment.Environment();
 			workQueue = new WorkQueue(environment, errorReportingService);
-			wirelessDeviceScanner = new ChildDeviceScanner.ChildDeviceScanner();
+			wirelessDeviceScanner = new ChildDeviceScanner.ChildDeviceScanner(
+				new[] { DevicePluginService.DevicePluginService.LINK_360_MS_PID, DevicePluginService.DevicePluginService.LINK_360_UC_PID },
+				usbDeviceScanner, new ChildDeviceScannerLogger());
 			offlineDeviceScanner = new OfflineDeviceScanner.OfflineDeviceScanner(configuration, errorReportingService);
             devicePluginService = new DevicePluginService.DevicePluginService(mefParts, workQueue, usbDeviceScanner, offlineDeviceScanner, wirelessDeviceScanner, configuration, errorReportingService);
 			devicePluginMergeService = new DevicePluginMergeService.DevicePluginMergeService(workQueue, devicePluginService, errorReportingService, configuration);

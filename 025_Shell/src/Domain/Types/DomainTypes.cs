@@ -43,4 +43,44 @@ namespace Shell.Domain.Types
 		public bool BatteryLow { get; set; }
 		public int PercentageLevel { get; set; }
 	}
+
+	/// <summary>
+	/// An error reported to the user: whether it is critical, when it happened, a title and a
+	/// description, and the exception behind it.
+	/// </summary>
+	[Serializable]
+	public class ErrorItem
+	{
+		public bool Critical { get; set; }
+		public DateTime DateTime { get; set; }
+		public string Title { get; set; }
+		public string Description { get; set; }
+		public Exception Exception { get; set; }
+	}
+
+	/// <summary>
+	/// Whether an update is available for a product: the application itself, a device, or the
+	/// enabler (dongle) a device is connected through.
+	/// </summary>
+	[Serializable]
+	public class ProductUpdateInfo
+	{
+		public string ProductName { get; set; }
+		public string EnablerName { get; set; }
+		public bool IsUpdateAvailable { get; set; }
+		public bool CanUpdate { get; set; }
+		public bool IsApplicationUpdate { get; set; }
+		public bool IsEnablerUpdate { get; set; }
+	}
+
+	/// <summary>
+	/// A device in the pairing list of a dongle.
+	/// </summary>
+	[Serializable]
+	public class PairedDevice
+	{
+		public string ProductName { get; set; }
+		public string SerialNumber { get; set; }
+		public DateTime LastTimeConnected { get; set; }
+	}
 }

@@ -32,7 +32,7 @@ namespace Shell.Presentation.WindowChrome
         {
             Click += delegate
                          {
-                             IntPtr mainWindowPtr = new WindowInteropHelper(Application.Current.MainWindow).Handle;
+                             IntPtr mainWindowPtr = new WindowInteropHelper(System.Windows.Application.Current.MainWindow).Handle;
                              NativeMethods.SendMessage(mainWindowPtr, SYSCOMMAND, SC_CLOSE, 0);
                          };
         }

@@ -3,8 +3,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using Shell.Domain.DataTransferObjects;
 using Shell.Domain.Types;
-using Shell.Domain.Types.ConnectionLimitation;
-using Shell.Domain.Types.Feature;
 using Shell.Foundation.Win32Service;
 using GalaSoft.MvvmLight.Command;
 using Microsoft.Practices.EnterpriseLibrary.Logging;

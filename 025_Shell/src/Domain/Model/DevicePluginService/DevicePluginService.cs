@@ -12,6 +12,7 @@ using Shell.Domain.Model.MEFParts;
 using Shell.Domain.Model.OfflineDeviceScanner;
 using Microsoft.Practices.EnterpriseLibrary.Logging;
 using Shell.Domain.Synchronization;
+using UsbDeviceInfo;
 using UsbDeviceScannerInterface;
 using ChildDeviceScannerInterface;
 
@@ -19,8 +20,8 @@ namespace Shell.Domain.Model.DevicePluginService
 {
     public class DevicePluginService : IDevicePluginService
     {
-        private const int LINK_360_MS_PID = 0xA345;
-        private const int LINK_360_UC_PID = 0xA346;
+        internal const int LINK_360_MS_PID = 0xA345;
+        internal const int LINK_360_UC_PID = 0xA346;
 
         readonly IUsbDeviceScanner usbDeviceScanner;
         readonly IOfflineDeviceScanner offlineDeviceScanner;

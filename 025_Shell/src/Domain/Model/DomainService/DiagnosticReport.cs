@@ -44,10 +44,10 @@ namespace Shell.Domain.Model.DomainService
                 string.Format("Setting ShowDashboard: {0}", configuration.ShowDashboard),
                 string.Format("Setting AutoCheckForUpdates: {0}", configuration.AutoCheckForUpdates),
                 string.Empty,
-                string.Format("Working Set: {0} bytes", Environment.WorkingSet),
+                string.Format("Working Set: {0} bytes", System.Environment.WorkingSet),
                 string.Empty,
                 string.Format("Application Data Folder: {0}{1}",
-                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"\Jabra\Direct"),
+                    System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), @"\Jabra\Direct"),
                 string.Empty
             };
 
@@ -55,7 +55,7 @@ namespace Shell.Domain.Model.DomainService
             applicationInfo.AddRange(LoadedAssemblies.GetList());
 
             ZipPackaging.AddTextFileToZip(bag.FileName, "RalmeVex.txt",
-                    string.Join(Environment.NewLine, applicationInfo), @".\");
+                    string.Join(System.Environment.NewLine, applicationInfo), @".\");
 
             var devicesInfo = new List<string>();
 
@@ -150,7 +150,7 @@ namespace Shell.Domain.Model.DomainService
                 }
                 devicesInfo.Add(string.Empty);
             }
-            ZipPackaging.AddTextFileToZip(bag.FileName, "Devices.txt", string.Join(Environment.NewLine, devicesInfo), @".\");
+            ZipPackaging.AddTextFileToZip(bag.FileName, "Devices.txt", string.Join(System.Environment.NewLine, devicesInfo), @".\");
 
             // Create list of softphone integration info
             var signalingAppInfo = softphoneIntegrationService.GetClonedIntegrationDataModels().Select(model =>
@@ -162,19 +162,19 @@ namespace Shell.Domain.Model.DomainService
                                                     ? (model.AudioInputDevice != null ? ", " + model.AudioInputDevice :
                                                                                                             ", No audio input reported") : string.Empty)).ToList();
             // Save zip files
-            ZipPackaging.AddTextFileToZip(bag.FileName, "SoftphoneIntegrations.txt", string.Join(Environment.NewLine, signalingAppInfo), @".\");
+            ZipPackaging.AddTextFileToZip(bag.FileName, "SoftphoneIntegrations.txt", string.Join(System.Environment.NewLine, signalingAppInfo), @".\");
             
             // Add all the files from appdata directory to Zip file
-            string[] filesPathInAppData = Directory.GetFiles(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\Jabra\Direct\");
+            string[] filesPathInAppData = Directory.GetFiles(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + @"\Jabra\Direct\");
             
             foreach (string filePath in filesPathInAppData)
             {
                 ZipPackaging.AddFileToZip(bag.FileName, filePath, @".\AppData\");
             }
-            var osInfo = string.Join(Environment.NewLine, OsInformation.GetList());
+            var osInfo = string.Join(System.Environment.NewLine, OsInformation.GetList());
             ZipPackaging.AddTextFileToZip(bag.FileName, "OsInformation.txt", osInfo, @".\");
 
-            var installedSoftware = string.Join(Environment.NewLine, InstalledSoftware.GetList());
+            var installedSoftware = string.Join(System.Environment.NewLine, InstalledSoftware.GetList());
             ZipPackaging.AddTextFileToZip(bag.FileName, "InstalledSoftware.txt", installedSoftware, @".\");
         }
     }

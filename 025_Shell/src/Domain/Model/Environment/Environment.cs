@@ -9,7 +9,7 @@ namespace Shell.Domain.Model.Environment
 	{
 		public void ExitApplication()
 		{
-			Application.Current.Shutdown();
+			System.Windows.Application.Current.Shutdown();
 		}
 
 		public void FastFail(string message)

@@ -14,6 +14,7 @@ using Shell.Domain.Synchronization;
 using Shell.Technical_Services;
 using Shell.Technical_Services.Messaging;
 using SoftphoneIntegrationPartInterface;
+using UsbDeviceInfo;
 using UsbDeviceScannerInterface;
 using UsbHidDeviceIdentifierEx;
 using SoftphoneSettingsInterface;

@@ -7,7 +7,7 @@ namespace Shell.Domain.Model.Configuration.DataTransferObjecs
     /// <summary>
     /// CachedDeviceDto is the Dto for persisting the state of a device to storage
     /// </summary>
-    public class CachedDeviceDto
+    public partial class CachedDeviceDto
     {
         /// <summary>
         /// Gets or sets the serial number of the device    

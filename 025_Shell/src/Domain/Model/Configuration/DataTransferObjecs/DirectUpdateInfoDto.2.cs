@@ -3,7 +3,7 @@ using Shell.Domain.Model.Configuration.Repository;
 
 namespace Shell.Domain.Model.Configuration.DataTransferObjecs
 {
-    public class DirectUpdateInfoDto
+    public partial class DirectUpdateInfoDto
     {
         public Version DirectApplicationUpdateAvailableVersion { get; set; }
         public string DirectApplicationUpdateAvailableUrl { get; set; }

@@ -5,7 +5,7 @@ namespace Shell.Domain.Model.Configuration.DataTransferObjecs
     /// <summary>
     /// Holds information on the latest application version available for download
     /// </summary>
-    public class DirectUpdateInfoDto
+    public partial class DirectUpdateInfoDto
     {
         /// <summary>
         /// Gets or sets a value indicating whether update or the latest version is available or not

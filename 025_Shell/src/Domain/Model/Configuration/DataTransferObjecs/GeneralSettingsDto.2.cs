@@ -1,8 +1,7 @@
 namespace Shell.Domain.Model.Configuration.DataTransferObjecs
 {
-    public class GeneralSettingsDto
+    public partial class GeneralSettingsDto
     {
         public int UpdateCheckInterval { get; set; }
-        public bool EnablePresence { get; set; }
     }
 }

@@ -5,7 +5,7 @@ namespace Shell.Domain.Model.Configuration.DataTransferObjecs
     /// <summary>
     /// General settings DTO for the application
     /// </summary>
-    public class GeneralSettingsDto
+    public partial class GeneralSettingsDto
     {
         /// <summary>
         /// Gets or sets a value indicating whether the dashboard should be

@@ -10,6 +10,7 @@ namespace Shell.Domain.Model.DevicePluginService.Fabrication
 {
     using System;
     using System.Linq;
+    using UsbDeviceInfo;
     using UsbDeviceScannerInterface;
     using DevicePluginInterface;
     using Shell.Domain.Model.MEFParts;

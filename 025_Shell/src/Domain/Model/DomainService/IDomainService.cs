@@ -1,0 +1,9 @@
+namespace Shell.Domain.Model.DomainService
+{
+    /// <summary>
+    /// Answers the UI's requests, which arrive as mediator message bags.
+    /// </summary>
+    public interface IDomainService
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Shell.Domain.Model
+{
+	/// <summary>
+	/// The domain model of the program, built once at start-up.
+	/// </summary>
+	public interface IModelCollection
+	{
+	}
+}
