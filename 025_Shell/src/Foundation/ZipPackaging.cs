@@ -40,7 +40,7 @@ namespace Shell.Foundation
 
         private static void AddEntry(string zipFile, string entryPath, byte[] content)
         {
-            using (var archive = ZipFile.Open(zipFile, File.Exists(zipFile) ? ZipArchiveMode.Update : ZipArchiveMode.Create))
+            using (var archive = ZipFile.Open(zipFile, ZipArchiveMode.Update))
             {
                 var existing = archive.GetEntry(entryPath);
                 if (existing != null)

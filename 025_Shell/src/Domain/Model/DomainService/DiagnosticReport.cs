@@ -47,7 +47,7 @@ namespace Shell.Domain.Model.DomainService
                 string.Format("Working Set: {0} bytes", System.Environment.WorkingSet),
                 string.Empty,
                 string.Format("Application Data Folder: {0}{1}",
-                    System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), @"\Jabra\Direct"),
+                    System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), @"\Fenlario\Direct"),
                 string.Empty
             };
 
@@ -165,7 +165,7 @@ namespace Shell.Domain.Model.DomainService
             ZipPackaging.AddTextFileToZip(bag.FileName, "SoftphoneIntegrations.txt", string.Join(System.Environment.NewLine, signalingAppInfo), @".\");
             
             // Add all the files from appdata directory to Zip file
-            string[] filesPathInAppData = Directory.GetFiles(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + @"\Jabra\Direct\");
+            string[] filesPathInAppData = Directory.GetFiles(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + @"\Fenlario\Direct\");
             
             foreach (string filePath in filesPathInAppData)
             {

@@ -1,8 +1,8 @@
 /*
  * Turns a child device from the child device scanner into a device plugin; the scanner reports the
  * child together with its parent's name, product id, serial number and USB path. Child and parent
- * fields go into a ChildDeviceIdentifier. The first accepting MEF device-family factory builds the
- * plugin, and NonFactoryDevicePlugin stands in otherwise. The serial-number check and the RI
+ * fields go into a ChildDeviceIdentifierEx, with the parent's collections. The first accepting MEF
+ * device-family factory builds the plugin, and NonFactoryDevicePlugin stands in otherwise. The serial-number check and the RI
  * tracking lines for product name and firmware version follow.
  */
 namespace Shell.Domain.Model.DevicePluginService.Fabrication
@@ -29,7 +29,7 @@ namespace Shell.Domain.Model.DevicePluginService.Fabrication
             Logger.Write(string.Format("WirelessDevicePluginFabrication.Create for a {0}", deviceInfo.ChildDeviceName));
 
             //// Create a DeviceIdentifier based on 'deviceInfo'
-            var deviceIdentifier = new ChildDeviceIdentifier
+            var deviceIdentifier = new ChildDeviceIdentifierEx.ChildDeviceIdentifierEx
             {
                 ChildDeviceName = deviceInfo.ChildDeviceName,
                 ChildDeviceSerialNumber = deviceInfo.ChildDeviceSerialNumber,
@@ -40,7 +40,24 @@ namespace Shell.Domain.Model.DevicePluginService.Fabrication
                 ParentDeviceProductId = deviceInfo.ParentDeviceProductId,
                 ParentDeviceSerialNumber = deviceInfo.ParentDeviceSerialNumber,
                 ParentDeviceUsbDevicePath = deviceInfo.ParentDeviceUsbDevicePath,
+                ParentDeviceVendorId = deviceInfo.ParentDeviceInfo.VendorId,
+                ParentDeviceFirmwareVersion = deviceInfo.ParentDeviceInfo.FirmwareVersion,
+                ParentDeviceInstanceId = deviceInfo.ParentDeviceInfo.DeviceInstanceId,
             };
+            // The plug-ins open the parent device themselves, through every one of its collections.
+            deviceIdentifier.ParentDeviceTopLevelCollections.AddRange(deviceInfo.ParentDeviceInfo.TopLevelCollections.Select(c => new UsbHidDeviceIdentifierEx.TopLevelCollection
+            {
+                VendorId = c.VendorId,
+                ProductId = c.ProductId,
+                Name = c.Name,
+                FirmwareVersion = c.FirmwareVersion,
+                SerialNumber = c.SerialNumber,
+                DevicePath = c.DevicePath,
+                ParentDeviceInstanceId = c.ParentDeviceInstanceId,
+                ParentParentDeviceInstanceId = c.ParentParentDeviceInstanceId,
+                MainUsagePage = c.MainUsagePage,
+                MainUsagePageName = c.MainUsagePageName
+            }));
 
             // As in the other fabrications, the first factory in MEF order whose CanCreateInstance
             // accepts the identifier is used.

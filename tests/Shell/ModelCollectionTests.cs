@@ -1,0 +1,190 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using Microsoft.Win32;
+using Shell.Domain.DataTransferObjects;
+using SimulatedUsbBus;
+using Xunit;
+
+namespace Tests.Shell
+{
+    /// <summary>The Shell's jobs, through ModelCollection as the program builds it, over the simulated bus and the database.</summary>
+    public class ModelCollectionTests
+    {
+        private const string VersionFolder = "/tmp/ralmevex-tests";
+
+        public ModelCollectionTests()
+        {
+            RunningProgram.DeleteDatabase();
+        }
+
+        private static SimulatedDevice UnknownHeadset(string serialNumber)
+        {
+            var device = new SimulatedDevice(0x0B0E, 0x0A01, "Headset " + serialNumber, serialNumber, new Version(3, 1));
+            device.AddCollection(0x000B);
+            return device;
+        }
+
+        private static SimulatedDevice Dongle(byte[] childType)
+        {
+            var dongle = new SimulatedDevice(0x0B0E, 0xA345, "LINK 360", "L360000000009", new Version(1, 5));
+            dongle.AddCollection(0xFF00, new HidButton(0xFF30, 0xFFFC, HidReportKind.Input));
+            dongle.ChildValues[Tuple.Create(1, 2, 4)] = SimulatedDevice.Text("Desk headset");
+            dongle.ChildValues[Tuple.Create(4, 2, 1)] = childType;
+            dongle.ChildValues[Tuple.Create(4, 2, 2)] = SimulatedDevice.Text("HS000000000009");
+            return dongle;
+        }
+
+        [Fact]
+        public void AnAttachedDeviceStaysAsAnOfflineDeviceUntilItIsDeleted()
+        {
+            RunningProgram.Run(() =>
+            {
+                var program = RunningProgram.Start();
+                var first = UnknownHeadset("A1");
+                var second = UnknownHeadset("B2");
+                UsbBus.Attach(first);
+                UsbBus.Attach(second);
+                var attached = program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => b.DeviceDataModel.Name == "Headset A1" && b.DeviceDataModel.IsUsbConnected).DeviceDataModel;
+                Assert.False(attached.IsOffline);
+                var id = attached.Id;
+                var other = program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => b.DeviceDataModel.Name == "Headset B2").DeviceDataModel.Id;
+
+                UsbBus.Detach(first);
+                UsbBus.Detach(second);
+                program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => b.DeviceDataModel.Id == id && b.DeviceDataModel.IsOffline);
+
+                program.Send(new RequestDeviceDataModelDeleteMessageBag { Id = id });
+                program.Next<DeleteDeviceDataModelMessageBag>(b => b.Id == id);
+                program.Send(new RequestRemoveAllOfflineDevicesMessageBag());
+                program.Next<DeleteDeviceDataModelMessageBag>(b => b.Id == other);
+            });
+        }
+
+        [Fact]
+        public void AHeadsetBehindADongleAppearsAsAWirelessDeviceOfItsOwn_AndABadOneIsReported()
+        {
+            RunningProgram.Run(() =>
+            {
+                var program = RunningProgram.Start();
+                var dongle = Dongle(new byte[] { 0, 0x08, 0x04 });
+                UsbBus.Attach(dongle);
+                program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => b.DeviceDataModel.Name == "LINK 360" && b.DeviceDataModel.IsUsbConnected);
+
+                dongle.ConnectChild();
+                var headset = program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => b.DeviceDataModel.Name == "Desk headset").DeviceDataModel;
+                Assert.True(headset.IsBluetoothConnected);
+                Assert.False(headset.IsUsbConnected);
+
+                // A child that tells no type cannot be a device.
+                dongle.DisconnectChild();
+                program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => b.DeviceDataModel.Id == headset.Id && !b.DeviceDataModel.IsBluetoothConnected);
+                dongle.ChildValues[Tuple.Create(4, 2, 1)] = new byte[] { 0, 0, 0 };
+                dongle.ConnectChild();
+                program.Next<ReportErrorsMessageBag>(b => b.Errors.Any(e => e.Description.Contains("ChildDeviceMajorType and ChildDeviceSubType are zero")));
+                program.Send(new RequestErrorsMessageBag());
+                Assert.Contains(program.Next<ReportErrorsMessageBag>().Errors, e => e.Title == "Exception in DevicePluginService.OnChildDeviceConnected");
+            });
+        }
+
+        [Fact]
+        public void TheGeneralSettingsAreKeptInTheDatabase()
+        {
+            RunningProgram.Run(() =>
+            {
+                var program = RunningProgram.Start();
+                program.Send(new RequestConfigurationMessageBag());
+                var defaults = program.Next<UpdateConfigurationMessageBag>();
+                Assert.True(defaults.ShowDashboard);
+                Assert.True(defaults.AutoCheckForUpdates);
+                Assert.False(defaults.EnablePresence);
+
+                program.Send(new RequestConfigurationSaveMessageBag { ShowDashboard = false, AutoCheckForUpdates = false, EnablePresence = true, IntroShownForVersion = new Version(2, 1, 0, 3) });
+                program.Next<UpdateConfigurationMessageBag>(b => b.EnablePresence);
+            });
+            RunningProgram.Run(() =>
+            {
+                var program = RunningProgram.Start();
+                program.Send(new RequestConfigurationMessageBag());
+                var saved = program.Next<UpdateConfigurationMessageBag>();
+                Assert.False(saved.ShowDashboard);
+                Assert.False(saved.AutoCheckForUpdates);
+                Assert.True(saved.EnablePresence);
+                Assert.Equal(new Version(2, 1, 0, 3), saved.IntroShownForVersion);
+            });
+        }
+
+        [Fact]
+        public void ACheckForUpdatesReportsANewerApplicationVersion_AndAMissingRecordAsAnError()
+        {
+            Directory.CreateDirectory(VersionFolder);
+            File.WriteAllText(Path.Combine(VersionFolder, "versionInfo.xml"), @"<versionInfo>
+  <productName>RalmeVex</productName><version>9.0.0.0</version><releaseDate>2026-12-01</releaseDate>
+  <installerUrl>https://downloads.fenlario.example/RalmeVex_9.msi</installerUrl>
+  <releaseNotesUrl>https://downloads.fenlario.example/notes</releaseNotesUrl>
+</versionInfo>");
+            RunningProgram.Run(() =>
+            {
+                var program = RunningProgram.Start();
+                program.Send(new RequestCheckForUpdatesMessageBag());
+                var application = program.Next<UpdateProductUpdateInfosMessageBag>().ProductInfos.Single(p => p.IsApplicationUpdate);
+                Assert.True(application.IsUpdateAvailable);
+                program.Send(new RequestDirectUpdateInfoMessageBag());
+                Assert.True(program.Next<UpdateDirectUpdateInfoMessageBag>().ProductInfo.IsUpdateAvailable);
+
+                File.Delete(Path.Combine(VersionFolder, "versionInfo.xml"));
+                program.Send(new RequestCheckForUpdatesMessageBag());
+                Assert.Equal("Unable to check for application update", program.Next<ReportCheckForUpdatesErrorMessageBag>().Error.Title);
+            });
+        }
+
+        [Fact]
+        public void TheDiagnosticReportIsSavedAsAZipOfItsParts()
+        {
+            var zip = Path.Combine(VersionFolder, "Diagnostics.zip");
+            Directory.CreateDirectory(VersionFolder);
+            // Windows has this key; the report lists the programs under it.
+            Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall").Close();
+            try
+            {
+                RunningProgram.Run(() =>
+                {
+                    var program = RunningProgram.Start();
+                    UsbBus.Attach(UnknownHeadset("C3"));
+                    program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => b.DeviceDataModel.Name == "Headset C3");
+                    program.Send(new RequestSaveDiagnosticReportMessageBag { FileName = Path.Combine(VersionFolder, "Diagnostics.zip") });
+                    program.Send(new RequestConfigurationMessageBag());
+                    program.Next<UpdateConfigurationMessageBag>();
+                });
+
+                using (var archive = ZipFile.OpenRead(zip))
+                {
+                    var names = archive.Entries.Select(e => e.FullName).ToList();
+                    Assert.Subset(new[] { "RalmeVex.txt", "Devices.txt", "SoftphoneIntegrations.txt", "OsInformation.txt", "InstalledSoftware.txt", "AppData/RalmeVex.log" }.ToHashSet(), names.ToHashSet());
+                    using (var devices = new StreamReader(archive.GetEntry("Devices.txt").Open()))
+                    {
+                        Assert.Contains("Headset C3", devices.ReadToEnd());
+                    }
+                }
+            }
+            finally
+            {
+                File.Delete(zip);
+            }
+        }
+
+        [Fact]
+        public void TheProductNameIsTheApplicationName()
+        {
+            RunningProgram.Run(() =>
+            {
+                var program = RunningProgram.Start();
+                program.Send(new RequestProductNameMessageBag());
+                var name = program.Next<UpdateProductNameMessageBag>();
+                Assert.Equal("RalmeVex", name.Productname);
+                Assert.Equal(typeof(global::Shell.Domain.Model.ModelCollection).Assembly.GetName().Version, name.Version);
+            });
+        }
+    }
+}
