@@ -16,7 +16,7 @@ using DevicePluginInterface.Settings;
 using FirmwareUpdateFeatureInterface;
 using FirmwareUpdateOtaFeatureInterface;
 using GnProtocol;
-using SPEAK810.Helpers;
+using PluginHelpers;
 using SPEAK810.Settings;
 using System;
 using System.Collections.Generic;

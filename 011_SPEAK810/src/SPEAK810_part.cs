@@ -14,7 +14,7 @@ using DevicePluginInterface;
 using GnProtocol;
 using GnProtocolOverUsbHid;
 using SettingsPersister;
-using SPEAK810.Helpers;
+using PluginHelpers;
 using SPEAK810.Settings;
 using SPEAK810.Settings.AggregateSettings.PreferredSoftphone;
 using SPEAK810.Settings.GnpSettings.AudioName;

@@ -40,3 +40,12 @@ namespace GnProtocol
         }
     }
 }
+
+namespace GnProtocol
+{
+    /// <summary>The phone a headset ringer setting applies to.</summary>
+    public enum GnpEhookTarget : byte
+    {
+        GNP_PHONE_TARGET_SOFT = 0
+    }
+}

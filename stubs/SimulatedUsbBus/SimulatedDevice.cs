@@ -1,7 +1,10 @@
 // STAND-IN: one simulated USB HID device (see UsbBus.cs). It answers GN protocol reads and writes
 // from a table of values, keyed by unit address, command and value id, that writes change; a value
 // it does not hold gets no answer. A dongle's child (a headset behind it) adds its values while it
-// is connected and is announced with the GN device attach/detach event.
+// is connected and is announced with the GN device attach/detach event. Values marked configMode
+// take writes only in configuration mode, which a granted permission read starts and the
+// end-configuration-mode write ends; a write of the factory reset value restores the values the
+// device file gave.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -10,6 +13,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using GnProtocol;
+using GnProtocolCommands;
 
 namespace SimulatedUsbBus
 {
@@ -31,6 +35,8 @@ namespace SimulatedUsbBus
 
         private readonly object sync = new object();
         private readonly Dictionary<Tuple<int, int, int>, byte[]> values = new Dictionary<Tuple<int, int, int>, byte[]>();
+        private readonly Dictionary<Tuple<int, int, int>, byte[]> defaults = new Dictionary<Tuple<int, int, int>, byte[]>();
+        private readonly HashSet<Tuple<int, int, int>> configModeValues = new HashSet<Tuple<int, int, int>>();
         private readonly List<HidHandle> handles = new List<HidHandle>();
         private Task delivery = Task.FromResult(0);
 
@@ -57,6 +63,7 @@ namespace SimulatedUsbBus
         /// <summary>The values of the child device, present in the table while it is connected.</summary>
         public Dictionary<Tuple<int, int, int>, byte[]> ChildValues { get; private set; }
         public bool IsChildConnected { get; private set; }
+        public bool IsInConfigMode { get; private set; }
 
         public SimulatedCollection AddCollection(int usagePage, params HidButton[] buttons)
         {
@@ -177,18 +184,26 @@ namespace SimulatedUsbBus
             lock (sync)
             {
                 byte[] value;
-                if (!values.TryGetValue(key, out value))
+                if (!values.TryGetValue(key, out value) ||
+                    (request.Type == GnpPacket.PacketType.Write && configModeValues.Contains(key) && !IsInConfigMode))
                 {
                     return;
                 }
-                if (request.Type == GnpPacket.PacketType.Write)
+                if (request.Type != GnpPacket.PacketType.Write)
                 {
-                    values[key] = request.Data.Skip(1).ToArray();
+                    IsInConfigMode |= IsConfigModeCommand(request, GnpValue.GNP_DEVICE_GET_CONFIG_MODE_PERMISSION) && value.Length > 0 && value[0] != 0;
+                    answer = new[] { id }.Concat(value).ToArray();
+                }
+                else if (request.Command == GnpValue.GNP_CONFIG && id == GnpValue.GNP_CONFIG_SETDEFAULT)
+                {
+                    foreach (var saved in defaults) values[saved.Key] = saved.Value;
                     answer = new[] { id };
                 }
                 else
                 {
-                    answer = new[] { id }.Concat(value).ToArray();
+                    IsInConfigMode &= !IsConfigModeCommand(request, GnpValue.GNP_DEVICE_END_CONFIG_MODE);
+                    values[key] = request.Data.Skip(1).ToArray();
+                    answer = new[] { id };
                 }
             }
             Deliver(new GnpPacket
@@ -199,6 +214,11 @@ namespace SimulatedUsbBus
                 SequenceNumber = request.SequenceNumber,
                 Data = answer
             });
+        }
+
+        private static bool IsConfigModeCommand(GnpPacket request, byte id)
+        {
+            return request.Command == GnpValue.GNP_DEVICE && request.Data.Length > 0 && request.Data[0] == id;
         }
 
         private void Deliver(GnpPacket packet)
@@ -245,7 +265,11 @@ namespace SimulatedUsbBus
             }
             foreach (var value in element.Elements("value"))
             {
-                device.values[ValueKey(value)] = ValueBytes(value);
+                device.values[ValueKey(value)] = device.defaults[ValueKey(value)] = ValueBytes(value);
+                if ((bool?)value.Attribute("configMode") == true)
+                {
+                    device.configModeValues.Add(ValueKey(value));
+                }
             }
             var child = element.Element("child");
             if (child != null)

@@ -80,7 +80,8 @@ namespace SimulatedUsbBus
             return collection.Device.Open(collection);
         }
 
-        private static List<SimulatedDevice> Read(string deviceFile)
+        /// <summary>The devices of a device file, not attached.</summary>
+        public static List<SimulatedDevice> Read(string deviceFile)
         {
             return XDocument.Load(deviceFile).Root.Elements("device").Select(SimulatedDevice.FromXml).ToList();
         }

@@ -68,7 +68,7 @@ namespace Tests.Shell
             RunningProgram.Run(() =>
             {
                 var program = RunningProgram.Start();
-                var dongle = Dongle(new byte[] { 0, 0x08, 0x04 });
+                var dongle = Dongle(new byte[] { 0, 0x05, 0x01 });
                 UsbBus.Attach(dongle);
                 program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => b.DeviceDataModel.Name == "LINK 360" && b.DeviceDataModel.IsUsbConnected);
 
@@ -154,23 +154,32 @@ namespace Tests.Shell
                     UsbBus.Attach(UnknownHeadset("C3"));
                     program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => b.DeviceDataModel.Name == "Headset C3");
                     program.Send(new RequestSaveDiagnosticReportMessageBag { FileName = Path.Combine(VersionFolder, "Diagnostics.zip") });
-                    program.Send(new RequestConfigurationMessageBag());
-                    program.Next<UpdateConfigurationMessageBag>();
+                    RunningProgram.WaitUntil(() => ZipEntry(Path.Combine(VersionFolder, "Diagnostics.zip"), "InstalledSoftware.txt") != null);
                 });
 
-                using (var archive = ZipFile.OpenRead(zip))
-                {
-                    var names = archive.Entries.Select(e => e.FullName).ToList();
-                    Assert.Subset(new[] { "RalmeVex.txt", "Devices.txt", "SoftphoneIntegrations.txt", "OsInformation.txt", "InstalledSoftware.txt", "AppData/RalmeVex.log" }.ToHashSet(), names.ToHashSet());
-                    using (var devices = new StreamReader(archive.GetEntry("Devices.txt").Open()))
-                    {
-                        Assert.Contains("Headset C3", devices.ReadToEnd());
-                    }
-                }
+                Assert.Contains("Headset C3", ZipEntry(zip, "Devices.txt"));
+                Assert.All(new[] { "RalmeVex.txt", "SoftphoneIntegrations.txt", "OsInformation.txt", "AppData/RalmeVex.log" }, name => Assert.NotNull(ZipEntry(zip, name)));
             }
             finally
             {
                 File.Delete(zip);
+            }
+        }
+
+        /// <summary>The text of an entry of a zip file, or null.</summary>
+        internal static string ZipEntry(string zip, string name)
+        {
+            using (var archive = ZipFile.OpenRead(zip))
+            {
+                var entry = archive.GetEntry(name);
+                if (entry == null)
+                {
+                    return null;
+                }
+                using (var reader = new StreamReader(entry.Open()))
+                {
+                    return reader.ReadToEnd();
+                }
             }
         }
 

@@ -1,6 +1,9 @@
 using System;
-using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 using System.Data.Entity;
+using System.IO;
 using Shell.Domain.DataTransferObjects;
 using Shell.Domain.Model;
 using Shell.Technical_Services.Messaging;
@@ -17,7 +20,8 @@ namespace Tests.Shell
     internal class RunningProgram
     {
         private readonly MediatorFacade mediator = new MediatorFacade();
-        private readonly BlockingCollection<object> bags = new BlockingCollection<object>();
+        private readonly List<object> bags = new List<object>();
+        private readonly Dictionary<Type, int> cursors = new Dictionary<Type, int>();
 
         private RunningProgram()
         {
@@ -34,11 +38,35 @@ namespace Tests.Shell
             var domain = AppDomain.CreateDomain("RalmeVex", null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
-                domain.DoCallBack(scenario);
+                domain.DoCallBack(new Scenario(scenario).Run);
             }
             finally
             {
                 AppDomain.Unload(domain);
+            }
+        }
+
+        /// <summary>Brings a failure back from the program's domain, with what it said.</summary>
+        [Serializable]
+        private class Scenario
+        {
+            private readonly CrossAppDomainDelegate scenario;
+
+            public Scenario(CrossAppDomainDelegate scenario)
+            {
+                this.scenario = scenario;
+            }
+
+            public void Run()
+            {
+                try
+                {
+                    scenario();
+                }
+                catch (Exception e)
+                {
+                    throw new Exception(e.ToString());
+                }
             }
         }
 
@@ -57,46 +85,102 @@ namespace Tests.Shell
             mediator.NotifyColleagues(typeof(T).Name, bag);
         }
 
-        /// <summary>The next bag of type T that matches, among those sent since the last one taken.</summary>
-        public T Next<T>(Func<T, bool> match = null)
+        /// <summary>The next bag of type T that matches, after the last one of its type taken.</summary>
+        public T Next<T>(Func<T, bool> match = null) where T : class
         {
             var until = DateTime.Now.AddSeconds(20);
-            object bag;
-            while (bags.TryTake(out bag, until - DateTime.Now > TimeSpan.Zero ? until - DateTime.Now : TimeSpan.Zero))
+            lock (bags)
             {
-                if (bag is T && (match == null || match((T)bag)))
+                while (true)
                 {
-                    return (T)bag;
+                    for (int i = Cursor<T>(); i < bags.Count; i++)
+                    {
+                        var bag = bags[i] as T;
+                        if (bag != null && (match == null || match(bag)))
+                        {
+                            cursors[typeof(T)] = i + 1;
+                            return bag;
+                        }
+                    }
+                    cursors[typeof(T)] = bags.Count;
+                    if (DateTime.Now > until || !Monitor.Wait(bags, until - DateTime.Now))
+                    {
+                        throw new Xunit.Sdk.XunitException("No " + typeof(T).Name + " came");
+                    }
                 }
             }
-            throw new Xunit.Sdk.XunitException("No " + typeof(T).Name + " came");
+        }
+
+        private int Cursor<T>()
+        {
+            int cursor;
+            return cursors.TryGetValue(typeof(T), out cursor) ? cursor : 0;
+        }
+
+        private void Collect(object bag)
+        {
+            lock (bags)
+            {
+                bags.Add(bag);
+                Monitor.PulseAll(bags);
+            }
+        }
+
+        /// <summary>Waits until the condition holds, as the program works on threads of its own.</summary>
+        public static void WaitUntil(Func<bool> condition)
+        {
+            var until = DateTime.Now.AddSeconds(20);
+            while (!Holds(condition))
+            {
+                if (DateTime.Now > until)
+                {
+                    throw new Xunit.Sdk.XunitException("The condition did not come true");
+                }
+                System.Threading.Thread.Sleep(50);
+            }
+        }
+
+        private static bool Holds(Func<bool> condition)
+        {
+            try
+            {
+                return condition();
+            }
+            catch (IOException)
+            {
+                // A file that is still being written.
+                return false;
+            }
         }
 
         [MediatorMessageSink("CreateOrUpdateDeviceDataModelMessageBag")]
-        private void Collect(CreateOrUpdateDeviceDataModelMessageBag bag) { bags.Add(bag); }
+        private void Collect(CreateOrUpdateDeviceDataModelMessageBag bag) { Collect((object)bag); }
 
         [MediatorMessageSink("DeleteDeviceDataModelMessageBag")]
-        private void Collect(DeleteDeviceDataModelMessageBag bag) { bags.Add(bag); }
+        private void Collect(DeleteDeviceDataModelMessageBag bag) { Collect((object)bag); }
 
         [MediatorMessageSink("UpdateConfigurationMessageBag")]
-        private void Collect(UpdateConfigurationMessageBag bag) { bags.Add(bag); }
+        private void Collect(UpdateConfigurationMessageBag bag) { Collect((object)bag); }
 
         [MediatorMessageSink("UpdateDirectUpdateInfoMessageBag")]
-        private void Collect(UpdateDirectUpdateInfoMessageBag bag) { bags.Add(bag); }
+        private void Collect(UpdateDirectUpdateInfoMessageBag bag) { Collect((object)bag); }
 
         [MediatorMessageSink("UpdateProductUpdateInfosMessageBag")]
-        private void Collect(UpdateProductUpdateInfosMessageBag bag) { bags.Add(bag); }
+        private void Collect(UpdateProductUpdateInfosMessageBag bag) { Collect((object)bag); }
 
         [MediatorMessageSink("ReportCheckForUpdatesErrorMessageBag")]
-        private void Collect(ReportCheckForUpdatesErrorMessageBag bag) { bags.Add(bag); }
+        private void Collect(ReportCheckForUpdatesErrorMessageBag bag) { Collect((object)bag); }
 
         [MediatorMessageSink("ReportDiagnosticReportErrorMessageBag")]
-        private void Collect(ReportDiagnosticReportErrorMessageBag bag) { bags.Add(bag); }
+        private void Collect(ReportDiagnosticReportErrorMessageBag bag) { Collect((object)bag); }
 
         [MediatorMessageSink("UpdateProductNameMessageBag")]
-        private void Collect(UpdateProductNameMessageBag bag) { bags.Add(bag); }
+        private void Collect(UpdateProductNameMessageBag bag) { Collect((object)bag); }
+
+        [MediatorMessageSink("ReportEndUserErrorMessageBag")]
+        private void Collect(ReportEndUserErrorMessageBag bag) { Collect((object)bag); }
 
         [MediatorMessageSink("ReportErrorsMessageBag")]
-        private void Collect(ReportErrorsMessageBag bag) { bags.Add(bag); }
+        private void Collect(ReportErrorsMessageBag bag) { Collect((object)bag); }
     }
 }

@@ -5,8 +5,8 @@
 using System;
 using System.Linq;
 using GnProtocol;
-using SPEAK810.GnProtocolCommands;
-using SPEAK810.Helpers;
+using GnProtocolCommands;
+using PluginHelpers;
 
 namespace SPEAK810.Settings.GnpFeature
 {

@@ -8,8 +8,8 @@
 using System;
 using System.Threading;
 using GnProtocol;
-using SPEAK810.GnProtocolCommands;
-using SPEAK810.Helpers;
+using GnProtocolCommands;
+using PluginHelpers;
 
 namespace SPEAK810.Settings.GnpFeature
 {

@@ -7,8 +7,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using GnProtocol;
-using SPEAK810.GnProtocolCommands;
-using SPEAK810.Helpers;
+using GnProtocolCommands;
+using PluginHelpers;
 using SPEAK810.Settings.PluginSettingFramework;
 
 namespace SPEAK810.Settings.SettingsProtection

@@ -5,7 +5,7 @@
 using System;
 using DevicePluginInterface.Settings;
 using GnProtocol;
-using SPEAK810.GnProtocolCommands;
+using GnProtocolCommands;
 using SPEAK810.Settings.PluginSettingFramework;
 
 namespace SPEAK810.Settings.GnpSettings.SkuId

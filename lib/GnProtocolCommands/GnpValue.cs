@@ -1,0 +1,86 @@
+using System;
+using System.Linq;
+using System.Text;
+using GnProtocol;
+
+namespace GnProtocolCommands
+{
+    /// <summary>
+    /// The command numbers and value ids of the GN protocol, and the reads and writes of one value:
+    /// a read sends the value id and gets it back before the value; a write sends the id and the
+    /// value. Flags are one byte (not 0 is on), texts a length byte and the text.
+    /// </summary>
+    public static class GnpValue
+    {
+        public const byte GNP_IDENT = GnpCommands.GNP_IDENT;
+        public const byte GNP_CONFIG = 0x03;
+        public const byte GNP_DEVICE = GnpCommands.GNP_DEVICE;
+        public const byte GNP_BT_PROD_TEST = 0x0E;
+
+        public const byte GNP_IDENT_AUDIO_NAME = 0x05;
+
+        public const byte GNP_CONFIG_HS_VOICE_PROMPTS = 0x01;
+        public const byte GNP_CONFIG_HS_RINGER = 0x02;
+        public const byte GNP_CONFIG_BLUETOOTH_NAME = 0x03;
+        public const byte GNP_CONFIG_RADIO = 0x04;
+        public const byte GNP_CONFIG_LOGIN_PASSWORD = 0x05;
+        public const byte GNP_CONFIG_SETDEFAULT = 0x06;
+        public const byte GNP_CONFIG_SKU_ID = 0x07;
+
+        public const byte GNP_DEVICE_GET_CONFIG_MODE_PERMISSION = 0x10;
+        public const byte GNP_DEVICE_END_CONFIG_MODE = 0x11;
+
+        public const byte GNP_BT_PROD_TEST_PAIRING_LIST_RESET = 0x01;
+
+        /// <summary>The value as the device answers it, after the value id.</summary>
+        public static byte[] Read(IGnProtocol gnp, byte destinationAddress, byte command, byte id, params byte[] arguments)
+        {
+            var response = gnp.SendGnProtocolPacketAndWaitForResponse(new GnpPacket
+            {
+                DestinationAddress = destinationAddress,
+                Type = GnpPacket.PacketType.Read,
+                Command = command,
+                Data = new[] { id }.Concat(arguments).ToArray()
+            });
+            return response.Data.Skip(1).ToArray();
+        }
+
+        public static bool ReadFlag(IGnProtocol gnp, byte destinationAddress, byte command, byte id)
+        {
+            return Read(gnp, destinationAddress, command, id)[0] != 0;
+        }
+
+        public static string ReadText(IGnProtocol gnp, byte destinationAddress, byte command, byte id)
+        {
+            var value = Read(gnp, destinationAddress, command, id);
+            return GnpDataSerializer.DeserializeUtf8String(value, 0, true);
+        }
+
+        public static void Write(IGnProtocol gnp, byte destinationAddress, byte command, byte id, params byte[] value)
+        {
+            gnp.SendGnProtocolPacketAndWaitForResponse(new GnpPacket
+            {
+                DestinationAddress = destinationAddress,
+                Type = GnpPacket.PacketType.Write,
+                Command = command,
+                Data = new[] { id }.Concat(value).ToArray()
+            });
+        }
+
+        public static void WriteFlag(IGnProtocol gnp, byte destinationAddress, byte command, byte id, bool value)
+        {
+            Write(gnp, destinationAddress, command, id, value ? (byte)1 : (byte)0);
+        }
+
+        /// <summary>Writes a text of at most maxLength bytes; a longer one is refused.</summary>
+        public static void WriteText(IGnProtocol gnp, byte destinationAddress, byte command, byte id, string text, int maxLength)
+        {
+            var bytes = Encoding.UTF8.GetBytes(text);
+            if (bytes.Length > maxLength)
+            {
+                throw new ArgumentException(string.Format("The text is longer than the {0} bytes the device takes", maxLength));
+            }
+            Write(gnp, destinationAddress, command, id, new[] { (byte)bytes.Length }.Concat(bytes).ToArray());
+        }
+    }
+}
