@@ -154,7 +154,7 @@ namespace Tests.Shell
                     UsbBus.Attach(UnknownHeadset("C3"));
                     program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => b.DeviceDataModel.Name == "Headset C3");
                     program.Send(new RequestSaveDiagnosticReportMessageBag { FileName = Path.Combine(VersionFolder, "Diagnostics.zip") });
-                    RunningProgram.WaitUntil(() => ZipEntry(Path.Combine(VersionFolder, "Diagnostics.zip"), "InstalledSoftware.txt") != null);
+                    program.Drain();
                 });
 
                 Assert.Contains("Headset C3", ZipEntry(zip, "Devices.txt"));

@@ -126,6 +126,17 @@ namespace Tests.Shell
             }
         }
 
+        /// <summary>
+        /// Waits until the work queued before is done. The work queue runs in order, and a
+        /// diagnostic report into a folder that does not exist fails with its own error bag.
+        /// </summary>
+        public void Drain()
+        {
+            var marker = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "none.zip");
+            Send(new RequestSaveDiagnosticReportMessageBag { FileName = marker });
+            Next<ReportDiagnosticReportErrorMessageBag>(b => b.Error.Exception.Message.Contains(Path.GetDirectoryName(marker)));
+        }
+
         /// <summary>Waits until the condition holds, as the program works on threads of its own.</summary>
         public static void WaitUntil(Func<bool> condition)
         {

@@ -66,7 +66,7 @@ namespace Tests.Shell
                 var zip = Path.Combine("/tmp/ralmevex-tests", "Speak810Diagnostics.zip");
                 Directory.CreateDirectory(Path.GetDirectoryName(zip));
                 program.Send(new RequestSaveDiagnosticReportMessageBag { FileName = zip });
-                RunningProgram.WaitUntil(() => ModelCollectionTests.ZipEntry(zip, "InstalledSoftware.txt") != null);
+                program.Drain();
                 var devices = ModelCollectionTests.ZipEntry(zip, "Devices.txt");
                 Assert.Contains("Serial number: S81000000000", devices);
                 Assert.Contains("Firmware version: 2.1.0", devices);
