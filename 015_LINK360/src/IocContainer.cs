@@ -1,7 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using Autofac;
 
-using LINK360.Helpers;
+using PluginHelpers;
 using LINK360.Settings;
 using LINK360.Settings.AggregateSettings.PreferredSoftphone;
 using LINK360.Settings.GnpSettings.AudioName;

@@ -16,6 +16,7 @@ namespace GnProtocolCommands
         public const byte GNP_CONFIG = 0x03;
         public const byte GNP_DEVICE = GnpCommands.GNP_DEVICE;
         public const byte GNP_BT_PROD_TEST = 0x0E;
+        public const byte GNP_BT = 0x0F;
 
         public const byte GNP_IDENT_AUDIO_NAME = 0x05;
 
@@ -26,9 +27,19 @@ namespace GnProtocolCommands
         public const byte GNP_CONFIG_LOGIN_PASSWORD = 0x05;
         public const byte GNP_CONFIG_SETDEFAULT = 0x06;
         public const byte GNP_CONFIG_SKU_ID = 0x07;
+        public const byte GNP_CONFIG_PREFERRED_SOFTPHONE = 0x08;
+        public const byte GNP_CONFIG_RF_POWER = 0x09;
+        public const byte GNP_CONFIG_POWERSAVE = 0x0A;
+        public const byte GNP_CONFIG_AUTO_PAIRING = 0x0B;
 
         public const byte GNP_DEVICE_GET_CONFIG_MODE_PERMISSION = 0x10;
         public const byte GNP_DEVICE_END_CONFIG_MODE = 0x11;
+        public const byte GNP_DEVICE_AUTO_AUDIO_DETECTION = 0x12;
+        public const byte GNP_DEVICE_COMMUNICATION_LINK = 0x13;
+
+        public const byte GNP_BT_ENTER_PAIRING_MODE = 0x01;
+        public const byte GNP_BT_CONNECT = 0x03;
+        public const byte GNP_BT_DISCONNECT = 0x04;
 
         public const byte GNP_BT_PROD_TEST_PAIRING_LIST_RESET = 0x01;
 

@@ -48,7 +48,7 @@ namespace GnProtocolOverUsbHid
 
         public GnpPacket SendGnProtocolPacketAndWaitForResponse(GnpPacket packet)
         {
-            var pending = new PendingRequest(packet.Command);
+            var pending = new PendingRequest(packet);
             byte sequenceNumber;
             lock (sync)
             {
@@ -140,7 +140,7 @@ namespace GnProtocolOverUsbHid
             PendingRequest pending;
             lock (sync)
             {
-                if (!pendingRequests.TryGetValue(packet.SequenceNumber, out pending) || pending.Command != packet.Command)
+                if (!pendingRequests.TryGetValue(packet.SequenceNumber, out pending) || !pending.IsAnsweredBy(packet))
                 {
                     return;
                 }
@@ -166,17 +166,29 @@ namespace GnProtocolOverUsbHid
             }
         }
 
+        /// <summary>
+        /// A request waiting for its response: the response of the same sequence number, unit,
+        /// command and value id (other users of the same device have sequence numbers of their own).
+        /// </summary>
         private class PendingRequest
         {
-            public PendingRequest(byte command)
+            private readonly GnpPacket request;
+
+            public PendingRequest(GnpPacket request)
             {
-                Command = command;
+                this.request = request;
                 Answered = new ManualResetEventSlim();
             }
 
-            public byte Command { get; private set; }
             public ManualResetEventSlim Answered { get; private set; }
             public GnpPacket Response { get; set; }
+
+            public bool IsAnsweredBy(GnpPacket response)
+            {
+                return response.Command == request.Command
+                    && response.DestinationAddress == request.DestinationAddress
+                    && (request.Data == null || request.Data.Length == 0 || (response.Data.Length > 0 && response.Data[0] == request.Data[0]));
+            }
         }
     }
 }

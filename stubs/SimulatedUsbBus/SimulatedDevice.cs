@@ -4,7 +4,7 @@
 // is connected and is announced with the GN device attach/detach event. Values marked configMode
 // take writes only in configuration mode, which a granted permission read starts and the
 // end-configuration-mode write ends; a write of the factory reset value restores the values the
-// device file gave.
+// device file gave; the Bluetooth connect and disconnect writes connect and disconnect the child.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -37,6 +37,7 @@ namespace SimulatedUsbBus
         private readonly Dictionary<Tuple<int, int, int>, byte[]> values = new Dictionary<Tuple<int, int, int>, byte[]>();
         private readonly Dictionary<Tuple<int, int, int>, byte[]> defaults = new Dictionary<Tuple<int, int, int>, byte[]>();
         private readonly HashSet<Tuple<int, int, int>> configModeValues = new HashSet<Tuple<int, int, int>>();
+        private readonly HashSet<Tuple<int, int, int>> written = new HashSet<Tuple<int, int, int>>();
         private readonly List<HidHandle> handles = new List<HidHandle>();
         private Task delivery = Task.FromResult(0);
 
@@ -79,6 +80,12 @@ namespace SimulatedUsbBus
                 byte[] value;
                 return values.TryGetValue(Key(address, command, id), out value) ? value : null;
             }
+        }
+
+        /// <summary>Whether the device took a write of the value, commands with no value included.</summary>
+        public bool HasWritten(int address, int command, int id)
+        {
+            lock (sync) return written.Contains(Key(address, command, id));
         }
 
         public void SetValue(int address, int command, int id, byte[] value)
@@ -189,6 +196,10 @@ namespace SimulatedUsbBus
                 {
                     return;
                 }
+                if (request.Type == GnpPacket.PacketType.Write)
+                {
+                    written.Add(key);
+                }
                 if (request.Type != GnpPacket.PacketType.Write)
                 {
                     IsInConfigMode |= IsConfigModeCommand(request, GnpValue.GNP_DEVICE_GET_CONFIG_MODE_PERMISSION) && value.Length > 0 && value[0] != 0;
@@ -205,6 +216,14 @@ namespace SimulatedUsbBus
                     values[key] = request.Data.Skip(1).ToArray();
                     answer = new[] { id };
                 }
+            }
+            if (request.Type == GnpPacket.PacketType.Write && request.Command == GnpValue.GNP_BT && id == GnpValue.GNP_BT_CONNECT)
+            {
+                ConnectChild();
+            }
+            else if (request.Type == GnpPacket.PacketType.Write && request.Command == GnpValue.GNP_BT && id == GnpValue.GNP_BT_DISCONNECT)
+            {
+                DisconnectChild();
             }
             Deliver(new GnpPacket
             {

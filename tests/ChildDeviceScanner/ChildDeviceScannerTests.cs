@@ -33,7 +33,7 @@ namespace Tests.ChildDeviceScanner
                 scanner.Start();
                 usbScanner.Start();
 
-                Assert.Equal("connected SPEAK 810 [Type: 0x0804, SN: S810000000002] via LINK 360 [SN: L36000000000]", Next(events));
+                Assert.Equal("connected SPEAK 810 [Type: 0x0804, SN: S81000000001] via LINK 360 [SN: L36000000001]", Next(events));
                 var child = scanner.ConnectedChildDevices.Single();
                 Assert.Equal(dongle.SerialNumber, child.ParentDeviceInfo.SerialNumber);
                 Assert.True(child.ChildDeviceSupportsGnProtocol);

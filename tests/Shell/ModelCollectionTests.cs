@@ -26,13 +26,13 @@ namespace Tests.Shell
             return device;
         }
 
+        /// <summary>The dongle of the device file, with a headset of the given type behind it, not yet connected.</summary>
         private static SimulatedDevice Dongle(byte[] childType)
         {
-            var dongle = new SimulatedDevice(0x0B0E, 0xA345, "LINK 360", "L360000000009", new Version(1, 5));
-            dongle.AddCollection(0xFF00, new HidButton(0xFF30, 0xFFFC, HidReportKind.Input));
+            var dongle = UsbBus.Read(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "devices.xml")).Single(d => d.ProductId == 0xA345);
+            dongle.DisconnectChild();
             dongle.ChildValues[Tuple.Create(1, 2, 4)] = SimulatedDevice.Text("Desk headset");
             dongle.ChildValues[Tuple.Create(4, 2, 1)] = childType;
-            dongle.ChildValues[Tuple.Create(4, 2, 2)] = SimulatedDevice.Text("HS000000000009");
             return dongle;
         }
 
@@ -70,7 +70,7 @@ namespace Tests.Shell
                 var program = RunningProgram.Start();
                 var dongle = Dongle(new byte[] { 0, 0x05, 0x01 });
                 UsbBus.Attach(dongle);
-                program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => b.DeviceDataModel.Name == "LINK 360" && b.DeviceDataModel.IsUsbConnected);
+                program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => b.DeviceDataModel.Name == "Fenlario LINK 360" && b.DeviceDataModel.IsUsbConnected);
 
                 dongle.ConnectChild();
                 var headset = program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => b.DeviceDataModel.Name == "Desk headset").DeviceDataModel;

@@ -68,7 +68,7 @@ namespace Tests.Shell
                 program.Send(new RequestSaveDiagnosticReportMessageBag { FileName = zip });
                 program.Drain();
                 var devices = ModelCollectionTests.ZipEntry(zip, "Devices.txt");
-                Assert.Contains("Serial number: S81000000000", devices);
+                Assert.Contains("Serial number: S81000000001", devices);
                 Assert.Contains("Firmware version: 2.1.0", devices);
                 File.Delete(zip);
             });

@@ -1,8 +1,8 @@
 using System;
 using GnProtocol;
 using System.Linq;
-using LINK360.GnProtocolCommands;
-using LINK360.Helpers;
+using GnProtocolCommands;
+using PluginHelpers;
 
 namespace LINK360.Settings.GnpFeature
 {

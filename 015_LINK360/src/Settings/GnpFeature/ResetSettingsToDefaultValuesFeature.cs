@@ -1,6 +1,6 @@
 using System;
-using LINK360.GnProtocolCommands;
-using LINK360.Helpers;
+using GnProtocolCommands;
+using PluginHelpers;
 using GnProtocol;
 
 namespace LINK360.Settings.GnpFeature

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using GnProtocol;
-using LINK360.GnProtocolCommands;
-using LINK360.Helpers;
+using GnProtocolCommands;
+using PluginHelpers;
 using LINK360.Settings.PluginSettingFramework;
 
 namespace LINK360.Settings.SettingsProtection

@@ -15,8 +15,8 @@ using Autofac;
 using DevicePluginInterface;
 using DevicePluginInterface.Settings;
 using GnProtocol;
-using LINK360.GnProtocolCommands;
-using LINK360.Helpers;
+using GnProtocolCommands;
+using PluginHelpers;
 using LINK360.Settings.PluginSettingFramework;
 using SettingsPersister;
 

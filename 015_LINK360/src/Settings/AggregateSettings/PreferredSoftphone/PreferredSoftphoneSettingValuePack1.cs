@@ -13,7 +13,7 @@ using System.Linq;
 using Autofac;
 using DevicePluginInterface;
 using DevicePluginInterface.Settings;
-using LINK360.Helpers;
+using PluginHelpers;
 using LINK360.Settings.HidSettings.ProprietaryTelephony;
 using LINK360.Settings.PluginSettingFramework;
 using SettingsPersister;

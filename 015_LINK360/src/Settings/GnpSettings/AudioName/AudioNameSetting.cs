@@ -1,6 +1,6 @@
 using DevicePluginInterface.Settings;
 using GnProtocol;
-using LINK360.GnProtocolCommands;
+using GnProtocolCommands;
 
 namespace LINK360.Settings.GnpSettings.AudioName
 {

@@ -1,7 +1,7 @@
 using System;
 using DevicePluginInterface.Settings;
 using GnProtocol;
-using LINK360.GnProtocolCommands;
+using GnProtocolCommands;
 
 namespace LINK360.Settings.GnpSettings.FirmwareVersion
 {

@@ -1,7 +1,7 @@
 using System.Linq;
 using DevicePluginInterface.Settings;
 using GnProtocol;
-using LINK360.GnProtocolCommands;
+using GnProtocolCommands;
 
 namespace LINK360.Settings.GnpSettings.RingtoneInHeadset
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DevicePluginInterface.Settings;
 using GnProtocol;
-using LINK360.GnProtocolCommands;
+using GnProtocolCommands;
 
 namespace LINK360.Settings.GnpSettings.WirelessRange
 {

@@ -1,0 +1,111 @@
+using System;
+using System.IO;
+using System.Linq;
+using Shell.Domain.DataTransferObjects;
+using Shell.Domain.Model.DomainService;
+using Shell.Domain.Types.DeviceSettings;
+using SimulatedUsbBus;
+using Xunit;
+
+namespace Tests.Shell
+{
+    /// <summary>A LINK 360 dongle and the SPEAK 810 behind it, through the Shell with both plug-ins loaded by MEF.</summary>
+    public class Link360Tests
+    {
+        private static readonly Guid WirelessRange = new Guid("41F969B6-2C7A-43C4-AB51-D85F71D378D0");
+
+        public Link360Tests()
+        {
+            RunningProgram.DeleteDatabase();
+        }
+
+        private static SimulatedDevice Device(int productId)
+        {
+            return UsbBus.Read(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "devices.xml")).Single(d => d.ProductId == productId);
+        }
+
+        /// <summary>Attaches the dongle, with no headset behind it, and asks for its settings.</summary>
+        private static int AttachDongle(RunningProgram program, SimulatedDevice dongle)
+        {
+            dongle.DisconnectChild();
+            UsbBus.Attach(dongle);
+            var id = program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => b.DeviceDataModel.Name == "Fenlario LINK 360" && b.DeviceDataModel.IsUsbConnected).DeviceDataModel.Id;
+            program.Send(new RequestSettingReadMessageBag { Id = id, ReportEndUserError = true });
+            return id;
+        }
+
+        private static DeviceDataModel Model(RunningProgram program, int id, Func<DeviceDataModel, bool> expected)
+        {
+            return program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => b.DeviceDataModel.Id == id && expected(b.DeviceDataModel)).DeviceDataModel;
+        }
+
+        [Fact]
+        public void TheDongleShowsItsSettingsAndTakesItsBluetoothCommands()
+        {
+            RunningProgram.Run(() =>
+            {
+                var program = RunningProgram.Start();
+                var dongle = Device(0xA345);
+                var id = AttachDongle(program, dongle);
+                var model = Model(program, id, m => m.SettingsGroup.Count == 3 && m.SettingsGroup.SelectMany(g => g.Settings).All(s => s.Enabled || s is StaticTextSetting));
+                Assert.Equal(new[] { "Headset", "Softphone (PC)", "Product Information" }, model.SettingsGroup.Select(g => g.Name));
+                Assert.True(model.SupportsChildDevices && model.CanEnterPairingMode && model.CanClearPairingList && model.CanBluetoothConnect);
+                Assert.False(model.IsChildConnected);
+                Assert.True(model.AutoPairing);
+
+                program.Send(new RequestEnterPairingModeMessageBag { Id = id });
+                program.Send(new RequestClearParingListMessageBag { Id = id });
+                program.Send(new RequestSetAutoPairingMessageBag { Id = id });
+                Model(program, id, m => !m.AutoPairing);
+                Assert.True(dongle.HasWritten(1, 15, 1));
+                Assert.Empty(dongle.GetValue(1, 14, 1));
+                Assert.Equal(new byte[] { 0 }, dongle.GetValue(1, 3, 11));
+
+                program.Send(new RequestBluetoothConnectMessageBag { Id = id });
+                Assert.True(Model(program, id, m => m.IsChildConnected).CanBluetoothDisconnect);
+                program.Send(new RequestSetCommunicationlinkMessageBag { Id = id });
+                Model(program, id, m => m.CommunicationLink);
+                Assert.Equal(new byte[] { 1 }, dongle.GetValue(1, 13, 19));
+
+                program.Send(new RequestBluetoothDisconnectMessageBag { Id = id });
+                Model(program, id, m => !m.IsChildConnected);
+                Assert.False(dongle.IsChildConnected);
+            });
+        }
+
+        [Fact]
+        public void TheWirelessRangeIsWrittenInConfigurationMode()
+        {
+            RunningProgram.Run(() =>
+            {
+                var program = RunningProgram.Start();
+                var dongle = Device(0xA345);
+                var id = AttachDongle(program, dongle);
+                var range = Model(program, id, m => m.SettingsGroup.SelectMany(g => g.Settings).Any(s => s.Id == WirelessRange && s.Enabled));
+                Assert.Equal("Normal", range.SettingsGroup.SelectMany(g => g.Settings).OfType<ListSetting>().Single(s => s.Id == WirelessRange).Value);
+
+                program.Send(new RequestSettingChangeMessageBag { Id = id, SettingId = WirelessRange, Value = new ListSetting { Values = new[] { "Very low", "Low", "Normal" }.ToList(), Value = "Low" } });
+                program.Send(new RequestSettingWriteMessageBag { Id = id });
+                RunningProgram.WaitUntil(() => dongle.GetValue(1, 3, 9)[0] == 2);
+                // 1 is the normal range, 3 the lowest: power save is on below the normal range.
+                Assert.Equal(new byte[] { 1 }, dongle.GetValue(1, 3, 10));
+                RunningProgram.WaitUntil(() => !dongle.IsInConfigMode);
+            });
+        }
+
+        [Fact]
+        public void ASpeak810BehindTheDongleIsAWirelessDevice_OneWithTheSameSpeak810OnUsb()
+        {
+            RunningProgram.Run(() =>
+            {
+                var program = RunningProgram.Start();
+                UsbBus.Attach(Device(0xA345));
+                var wireless = program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => b.DeviceDataModel.Name == "Fenlario SPEAK 810" && b.DeviceDataModel.IsBluetoothConnected && b.DeviceDataModel.EnablerName == "Fenlario LINK 360").DeviceDataModel;
+                Assert.False(wireless.IsUsbConnected);
+
+                UsbBus.Attach(Device(0x2544));
+                program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => b.DeviceDataModel.Id == wireless.Id && b.DeviceDataModel.IsUsbConnected && b.DeviceDataModel.IsBluetoothConnected);
+            });
+        }
+    }
+}
