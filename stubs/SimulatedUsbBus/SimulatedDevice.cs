@@ -246,7 +246,16 @@ namespace SimulatedUsbBus
             foreach (var handle in Handles(null).Where(h => h.UsagePage == GnProtocolUsagePage))
             {
                 var h = handle;
-                Queue(() => h.RaiseInputReport(report));
+                if (packet.Type == GnpPacket.PacketType.Response)
+                {
+                    // A response goes at once: it must not wait behind a host that is still
+                    // handling an event packet.
+                    Task.Run(() => h.RaiseInputReport(report));
+                }
+                else
+                {
+                    Queue(() => h.RaiseInputReport(report));
+                }
             }
         }
 

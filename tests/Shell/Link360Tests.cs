@@ -13,6 +13,7 @@ namespace Tests.Shell
     public class Link360Tests
     {
         private static readonly Guid WirelessRange = new Guid("41F969B6-2C7A-43C4-AB51-D85F71D378D0");
+        private static readonly Guid PreferredSoftphone = new Guid("956F90A5-9719-4552-B60A-460ECEAC1834");
 
         public Link360Tests()
         {
@@ -90,6 +91,28 @@ namespace Tests.Shell
                 // 1 is the normal range, 3 the lowest: power save is on below the normal range.
                 Assert.Equal(new byte[] { 1 }, dongle.GetValue(1, 3, 10));
                 RunningProgram.WaitUntil(() => !dongle.IsInConfigMode);
+            });
+        }
+
+        [Fact]
+        public void ThePreferredSoftphoneIsOneOfTheSoftphonesTheShellRuns()
+        {
+            RunningProgram.Run(() =>
+            {
+                var program = RunningProgram.Start();
+                var dongle = Device(0xA345);
+                var id = AttachDongle(program, dongle);
+                Func<DeviceDataModel, ListSetting> preferred = m => m.SettingsGroup.SelectMany(g => g.Settings).OfType<ListSetting>().SingleOrDefault(s => s.Id == PreferredSoftphone);
+                var model = Model(program, id, m => preferred(m) != null && preferred(m).Values.Contains("Test softphone"));
+                Assert.Contains("Standard softphone", preferred(model).Values);
+
+                // The dongle learns the choice by the softphone's GN protocol id.
+                program.Send(new RequestSettingChangeMessageBag { Id = id, SettingId = PreferredSoftphone, Value = new ListSetting { Values = preferred(model).Values, Value = "Test softphone" } });
+                program.Send(new RequestSettingWriteMessageBag { Id = id });
+                RunningProgram.WaitUntil(() => dongle.GetValue(1, 3, 8)[0] == 7);
+                program.Send(new RequestSettingChangeMessageBag { Id = id, SettingId = PreferredSoftphone, Value = new ListSetting { Values = preferred(model).Values, Value = "Standard softphone" } });
+                program.Send(new RequestSettingWriteMessageBag { Id = id });
+                RunningProgram.WaitUntil(() => dongle.GetValue(1, 3, 8)[0] == 0xFF);
             });
         }
 

@@ -35,6 +35,20 @@ namespace Tests.Shell
 
         public static void Run(CrossAppDomainDelegate scenario)
         {
+            try
+            {
+                RunInNewDomain(scenario);
+            }
+            catch (Exception e) when (e.Message.StartsWith(typeof(TypeLoadException).FullName))
+            {
+                // Mono's loader now and then fails to load a type into a new application domain
+                // (never on a second try): the scenario starts again in another one.
+                RunInNewDomain(scenario);
+            }
+        }
+
+        private static void RunInNewDomain(CrossAppDomainDelegate scenario)
+        {
             var domain = AppDomain.CreateDomain("RalmeVex", null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
