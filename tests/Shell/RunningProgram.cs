@@ -42,7 +42,7 @@ namespace Tests.Shell
             catch (Exception e) when (e.Message.StartsWith(typeof(TypeLoadException).FullName))
             {
                 // Mono's loader now and then fails to load a type into a new application domain
-                // (never on a second try): the scenario starts again in another one.
+                // (seen about once in eight runs here): the scenario starts again in another one.
                 RunInNewDomain(scenario);
             }
         }
