@@ -74,11 +74,7 @@ namespace LINK360.Settings
                 new TypedParameter(typeof(byte), gnpDestinationAddress));
             deviceSettings[wirelessRangeSetting.DevicePluginSetting.Id] = wirelessRangeSetting;
 
-            IProprietaryTelephonySetting proprietaryTelephonySetting = IocContainer.Container.Resolve<IProprietaryTelephonySetting>(new TypedParameter(typeof(IUsbHidDevice), usbHidDevice));
-            IPluginSetting preferredSoftphoneSetting = IocContainer.Container.Resolve<IPreferredSoftphoneSettingValuePack1>(
-                new TypedParameter(typeof(ISettingsPersister), settingsPersister),
-                new TypedParameter(typeof(IProprietaryTelephonySetting), proprietaryTelephonySetting),
-                new TypedParameter(typeof(int), (int)usbHidDeviceId.ProductId));
+            IPluginSetting preferredSoftphoneSetting = CreatePreferredSoftphoneSetting(settingsPersister, usbHidDevice, gnProtocol, gnpDestinationAddress);
             preferredSoftphoneSetting.SettingValueChanged += OnPreferredSoftphoneChanged;
             deviceSettings[preferredSoftphoneSetting.DevicePluginSetting.Id] = preferredSoftphoneSetting;
 
@@ -111,6 +107,19 @@ namespace LINK360.Settings
         }
         
         
+        /// <summary>
+        /// The preferred softphone setting of this firmware: one the dongle learns through its
+        /// proprietary-telephony flag.
+        /// </summary>
+        protected virtual IPreferredSoftphoneSettingValuePack1 CreatePreferredSoftphoneSetting(ISettingsPersister settingsPersister, IUsbHidDevice usbHidDevice, IGnProtocol gnProtocol, byte gnpDestinationAddress)
+        {
+            IProprietaryTelephonySetting proprietaryTelephonySetting = IocContainer.Container.Resolve<IProprietaryTelephonySetting>(new TypedParameter(typeof(IUsbHidDevice), usbHidDevice));
+            return IocContainer.Container.Resolve<IPreferredSoftphoneSettingValuePack1>(
+                new TypedParameter(typeof(ISettingsPersister), settingsPersister),
+                new TypedParameter(typeof(IProprietaryTelephonySetting), proprietaryTelephonySetting),
+                new TypedParameter(typeof(int), (int)usbHidDeviceId.ProductId));
+        }
+
         /// <summary>
         /// All available softphones in a list organized on the UI as a drop-down list for the "Preferred Softphone" setting.
         /// </summary>

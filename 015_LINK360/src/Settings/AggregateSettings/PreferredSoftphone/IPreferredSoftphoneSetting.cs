@@ -5,11 +5,9 @@ using LINK360.Settings.PluginSettingFramework;
 
 namespace LINK360.Settings.AggregateSettings.PreferredSoftphone
 {
-    public interface IPreferredSoftphoneSetting : IPluginSetting
+    /// <summary>The preferred softphone kept by the dongle itself; the operations are those of the value pack 1 setting.</summary>
+    public interface IPreferredSoftphoneSetting : IPreferredSoftphoneSettingValuePack1
     {
-        void SetAvailableSoftphones(List<SoftphoneInfo> softphones);
-
-        Guid ConvertNameToGuid(string name);
     }
 
     public interface IPreferredSoftphoneSettingValuePack1 : IPluginSetting
