@@ -20,11 +20,6 @@ namespace Tests.Shell
             RunningProgram.DeleteDatabase();
         }
 
-        private static SimulatedDevice Device(int productId)
-        {
-            return UsbBus.Read(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "devices.xml")).Single(d => d.ProductId == productId);
-        }
-
         /// <summary>Attaches the dongle, with no headset behind it, and asks for its settings.</summary>
         private static int AttachDongle(RunningProgram program, SimulatedDevice dongle)
         {
@@ -35,20 +30,15 @@ namespace Tests.Shell
             return id;
         }
 
-        private static DeviceDataModel Model(RunningProgram program, int id, Func<DeviceDataModel, bool> expected)
-        {
-            return program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => b.DeviceDataModel.Id == id && expected(b.DeviceDataModel)).DeviceDataModel;
-        }
-
         [Fact]
         public void TheDongleShowsItsSettingsAndTakesItsBluetoothCommands()
         {
             RunningProgram.Run(() =>
             {
                 var program = RunningProgram.Start();
-                var dongle = Device(0xA345);
+                var dongle = RunningProgram.DeviceFromFile(0xA345);
                 var id = AttachDongle(program, dongle);
-                var model = Model(program, id, m => m.SettingsGroup.Count == 3 && m.SettingsGroup.SelectMany(g => g.Settings).All(s => s.Enabled || s is StaticTextSetting));
+                var model = program.DeviceModel(id, m => m.SettingsGroup.Count == 3 && m.SettingsGroup.SelectMany(g => g.Settings).All(s => s.Enabled || s is StaticTextSetting));
                 Assert.Equal(new[] { "Headset", "Softphone (PC)", "Product Information" }, model.SettingsGroup.Select(g => g.Name));
                 Assert.True(model.SupportsChildDevices && model.CanEnterPairingMode && model.CanClearPairingList && model.CanBluetoothConnect);
                 Assert.False(model.IsChildConnected);
@@ -57,19 +47,19 @@ namespace Tests.Shell
                 program.Send(new RequestEnterPairingModeMessageBag { Id = id });
                 program.Send(new RequestClearParingListMessageBag { Id = id });
                 program.Send(new RequestSetAutoPairingMessageBag { Id = id });
-                Model(program, id, m => !m.AutoPairing);
+                program.DeviceModel(id, m => !m.AutoPairing);
                 Assert.True(dongle.HasWritten(1, 15, 1));
                 Assert.Empty(dongle.GetValue(1, 14, 1));
                 Assert.Equal(new byte[] { 0 }, dongle.GetValue(1, 3, 11));
 
                 program.Send(new RequestBluetoothConnectMessageBag { Id = id });
-                Assert.True(Model(program, id, m => m.IsChildConnected).CanBluetoothDisconnect);
+                Assert.True(program.DeviceModel(id, m => m.IsChildConnected).CanBluetoothDisconnect);
                 program.Send(new RequestSetCommunicationlinkMessageBag { Id = id });
-                Model(program, id, m => m.CommunicationLink);
+                program.DeviceModel(id, m => m.CommunicationLink);
                 Assert.Equal(new byte[] { 1 }, dongle.GetValue(1, 13, 19));
 
                 program.Send(new RequestBluetoothDisconnectMessageBag { Id = id });
-                Model(program, id, m => !m.IsChildConnected);
+                program.DeviceModel(id, m => !m.IsChildConnected);
                 Assert.False(dongle.IsChildConnected);
             });
         }
@@ -80,9 +70,9 @@ namespace Tests.Shell
             RunningProgram.Run(() =>
             {
                 var program = RunningProgram.Start();
-                var dongle = Device(0xA345);
+                var dongle = RunningProgram.DeviceFromFile(0xA345);
                 var id = AttachDongle(program, dongle);
-                var range = Model(program, id, m => m.SettingsGroup.SelectMany(g => g.Settings).Any(s => s.Id == WirelessRange && s.Enabled));
+                var range = program.DeviceModel(id, m => m.SettingsGroup.SelectMany(g => g.Settings).Any(s => s.Id == WirelessRange && s.Enabled));
                 Assert.Equal("Normal", range.SettingsGroup.SelectMany(g => g.Settings).OfType<ListSetting>().Single(s => s.Id == WirelessRange).Value);
 
                 program.Send(new RequestSettingChangeMessageBag { Id = id, SettingId = WirelessRange, Value = new ListSetting { Values = new[] { "Very low", "Low", "Normal" }.ToList(), Value = "Low" } });
@@ -100,10 +90,10 @@ namespace Tests.Shell
             RunningProgram.Run(() =>
             {
                 var program = RunningProgram.Start();
-                var dongle = Device(0xA345);
+                var dongle = RunningProgram.DeviceFromFile(0xA345);
                 var id = AttachDongle(program, dongle);
                 Func<DeviceDataModel, ListSetting> preferred = m => m.SettingsGroup.SelectMany(g => g.Settings).OfType<ListSetting>().SingleOrDefault(s => s.Id == PreferredSoftphone);
-                var model = Model(program, id, m => preferred(m) != null && preferred(m).Values.Contains("Test softphone"));
+                var model = program.DeviceModel(id, m => preferred(m) != null && preferred(m).Values.Contains("Test softphone"));
                 Assert.Contains("Standard softphone", preferred(model).Values);
 
                 // The dongle learns the choice by the softphone's GN protocol id.
@@ -122,11 +112,11 @@ namespace Tests.Shell
             RunningProgram.Run(() =>
             {
                 var program = RunningProgram.Start();
-                UsbBus.Attach(Device(0xA345));
+                UsbBus.Attach(RunningProgram.DeviceFromFile(0xA345));
                 var wireless = program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => b.DeviceDataModel.Name == "Fenlario SPEAK 810" && b.DeviceDataModel.IsBluetoothConnected && b.DeviceDataModel.EnablerName == "Fenlario LINK 360").DeviceDataModel;
                 Assert.False(wireless.IsUsbConnected);
 
-                UsbBus.Attach(Device(0x2544));
+                UsbBus.Attach(RunningProgram.DeviceFromFile(0x2544));
                 program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => b.DeviceDataModel.Id == wireless.Id && b.DeviceDataModel.IsUsbConnected && b.DeviceDataModel.IsBluetoothConnected);
             });
         }

@@ -29,7 +29,7 @@ namespace Tests.Shell
         /// <summary>The dongle of the device file, with a headset of the given type behind it, not yet connected.</summary>
         private static SimulatedDevice Dongle(byte[] childType)
         {
-            var dongle = UsbBus.Read(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "devices.xml")).Single(d => d.ProductId == 0xA345);
+            var dongle = RunningProgram.DeviceFromFile(0xA345);
             dongle.DisconnectChild();
             dongle.ChildValues[Tuple.Create(1, 2, 4)] = SimulatedDevice.Text("Desk headset");
             dongle.ChildValues[Tuple.Create(4, 2, 1)] = childType;

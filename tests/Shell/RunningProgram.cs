@@ -5,6 +5,7 @@ using System.Threading;
 using System.Data.Entity;
 using System.IO;
 using Shell.Domain.DataTransferObjects;
+using Shell.Domain.Model.DomainService;
 using Shell.Domain.Model;
 using Shell.Technical_Services.Messaging;
 using Xunit;
@@ -92,6 +93,18 @@ namespace Tests.Shell
         public static void DeleteDatabase()
         {
             Database.Delete("name=DefaultConnection");
+        }
+
+        /// <summary>A device of the device file that the tests ship, not attached.</summary>
+        public static SimulatedUsbBus.SimulatedDevice DeviceFromFile(int productId)
+        {
+            return SimulatedUsbBus.UsbBus.Read(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "devices.xml")).Single(d => d.ProductId == productId);
+        }
+
+        /// <summary>The model of a device once it shows what is expected.</summary>
+        public DeviceDataModel DeviceModel(int id, Func<DeviceDataModel, bool> expected)
+        {
+            return Next<CreateOrUpdateDeviceDataModelMessageBag>(b => b.DeviceDataModel.Id == id && expected(b.DeviceDataModel)).DeviceDataModel;
         }
 
         public void Send<T>(T bag)

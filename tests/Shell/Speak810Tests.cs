@@ -22,11 +22,6 @@ namespace Tests.Shell
             RunningProgram.DeleteDatabase();
         }
 
-        private static SimulatedDevice Speak810()
-        {
-            return UsbBus.Read(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "devices.xml")).Single(d => d.ProductId == 0x2544);
-        }
-
         /// <summary>Attaches the speakerphone and asks for its settings, as the UI does when it shows them.</summary>
         private static int Attach(RunningProgram program, SimulatedDevice speak)
         {
@@ -34,12 +29,6 @@ namespace Tests.Shell
             var id = program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => b.DeviceDataModel.Name == "Fenlario SPEAK 810" && b.DeviceDataModel.IsUsbConnected).DeviceDataModel.Id;
             program.Send(new RequestSettingReadMessageBag { Id = id, ReportEndUserError = true });
             return id;
-        }
-
-        /// <summary>The model of the device once its settings read back as expected.</summary>
-        private static DeviceDataModel Model(RunningProgram program, int id, Func<DeviceDataModel, bool> expected)
-        {
-            return program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => b.DeviceDataModel.Id == id && expected(b.DeviceDataModel)).DeviceDataModel;
         }
 
         private static T Setting<T>(DeviceDataModel model, Guid id) where T : class, IBaseSetting
@@ -53,8 +42,8 @@ namespace Tests.Shell
             RunningProgram.Run(() =>
             {
                 var program = RunningProgram.Start();
-                var id = Attach(program, Speak810());
-                var model = Model(program, id, m => Setting<TextSetting>(m, BluetoothName).Value == "Conference room");
+                var id = Attach(program, RunningProgram.DeviceFromFile(0x2544));
+                var model = program.DeviceModel(id, m => Setting<TextSetting>(m, BluetoothName).Value == "Conference room");
 
                 Assert.Equal("Fenlario SPEAK 810", model.AudioName);
                 Assert.Equal(new[] { "Speakerphone", "Softphone (PC)", "Bluetooth", "Product Information" }, model.SettingsGroup.Select(g => g.Name));
@@ -80,15 +69,15 @@ namespace Tests.Shell
             RunningProgram.Run(() =>
             {
                 var program = RunningProgram.Start();
-                var speak = Speak810();
+                var speak = RunningProgram.DeviceFromFile(0x2544);
                 var id = Attach(program, speak);
-                Model(program, id, m => Setting<TextSetting>(m, BluetoothName).Value == "Conference room");
+                program.DeviceModel(id, m => Setting<TextSetting>(m, BluetoothName).Value == "Conference room");
 
                 program.Send(new RequestSettingChangeMessageBag { Id = id, SettingId = VoiceGuidance, Value = new BoolSetting { Value = false } });
                 program.Send(new RequestSettingChangeMessageBag { Id = id, SettingId = BluetoothName, Value = new TextSetting { Value = "Huddle room" } });
                 program.Send(new RequestSettingChangeMessageBag { Id = id, SettingId = BluetoothSupport, Value = new BoolSetting { Value = false } });
                 program.Send(new RequestSettingWriteMessageBag { Id = id });
-                Model(program, id, m => !m.HasUnsavedChanges && Setting<TextSetting>(m, BluetoothName).Value == "Huddle room");
+                program.DeviceModel(id, m => !m.HasUnsavedChanges && Setting<TextSetting>(m, BluetoothName).Value == "Huddle room");
 
                 Assert.Equal(new byte[] { 0 }, speak.GetValue(8, 3, 1));
                 Assert.Equal(SimulatedDevice.Text("Huddle room"), speak.GetValue(8, 3, 3));
@@ -98,7 +87,7 @@ namespace Tests.Shell
 
                 speak.SetValue(8, 3, 1, new byte[] { 1 });
                 program.Send(new RequestSettingReadMessageBag { Id = id });
-                Model(program, id, m => Setting<BoolSetting>(m, VoiceGuidance).Value);
+                program.DeviceModel(id, m => Setting<BoolSetting>(m, VoiceGuidance).Value);
 
                 program.Send(new RequestSettingInvokeMessageBag { Id = id, SettingId = ClearPairingList });
                 RunningProgram.WaitUntil(() => speak.GetValue(8, 14, 1).Length == 0);
@@ -116,10 +105,10 @@ namespace Tests.Shell
             RunningProgram.Run(() =>
             {
                 var program = RunningProgram.Start();
-                var speak = Speak810();
+                var speak = RunningProgram.DeviceFromFile(0x2544);
                 speak.SetValue(8, 3, 5, new byte[] { 1, 2, 3, 4 });
                 var id = Attach(program, speak);
-                var model = Model(program, id, m => Setting<BoolSetting>(m, VoiceGuidance).IsProtected);
+                var model = program.DeviceModel(id, m => Setting<BoolSetting>(m, VoiceGuidance).IsProtected);
 
                 Assert.False(Setting<BoolSetting>(model, VoiceGuidance).Enabled);
                 Assert.False(Setting<TextSetting>(model, BluetoothName).IsProtected);
@@ -128,7 +117,7 @@ namespace Tests.Shell
                 program.Send(new RequestResetPasswordMessageBag { Id = id });
                 RunningProgram.WaitUntil(() => speak.GetValue(8, 3, 5).SequenceEqual(new byte[4]));
                 program.Send(new RequestSettingReadMessageBag { Id = id });
-                model = Model(program, id, m => !Setting<BoolSetting>(m, VoiceGuidance).IsProtected && Setting<BoolSetting>(m, VoiceGuidance).Enabled);
+                model = program.DeviceModel(id, m => !Setting<BoolSetting>(m, VoiceGuidance).IsProtected && Setting<BoolSetting>(m, VoiceGuidance).Enabled);
                 Assert.True(model.SupportsResetSettingsToDefaultValues);
             });
         }
@@ -139,9 +128,9 @@ namespace Tests.Shell
             RunningProgram.Run(() =>
             {
                 var program = RunningProgram.Start();
-                var speak = Speak810();
+                var speak = RunningProgram.DeviceFromFile(0x2544);
                 var id = Attach(program, speak);
-                Model(program, id, m => Setting<TextSetting>(m, BluetoothName).Value == "Conference room");
+                program.DeviceModel(id, m => Setting<TextSetting>(m, BluetoothName).Value == "Conference room");
                 var file = Path.Combine("/tmp/ralmevex-tests", "Speak810Settings.xml");
                 Directory.CreateDirectory(Path.GetDirectoryName(file));
                 File.Delete(file);
@@ -152,7 +141,7 @@ namespace Tests.Shell
                 speak.SetValue(8, 3, 3, SimulatedDevice.Text("Other name"));
                 speak.SetValue(8, 3, 1, new byte[] { 0 });
                 program.Send(new RequestSettingReadMessageBag { Id = id });
-                Model(program, id, m => Setting<TextSetting>(m, BluetoothName).Value == "Other name");
+                program.DeviceModel(id, m => Setting<TextSetting>(m, BluetoothName).Value == "Other name");
                 program.Send(new RequestLoadSettingsConfigurationMessageBag { Id = id, FileName = file });
                 program.Send(new RequestSettingWriteMessageBag { Id = id });
                 RunningProgram.WaitUntil(() => speak.GetValue(8, 3, 3).SequenceEqual(SimulatedDevice.Text("Conference room")));
@@ -167,9 +156,9 @@ namespace Tests.Shell
             RunningProgram.Run(() =>
             {
                 var program = RunningProgram.Start();
-                var speak = Speak810();
+                var speak = RunningProgram.DeviceFromFile(0x2544);
                 var id = Attach(program, speak);
-                Model(program, id, m => Setting<TextSetting>(m, BluetoothName).Value == "Conference room");
+                program.DeviceModel(id, m => Setting<TextSetting>(m, BluetoothName).Value == "Conference room");
 
                 program.Send(new RequestSettingChangeMessageBag { Id = id, SettingId = BluetoothName, Value = new TextSetting { Value = new string('x', 31) } });
                 program.Send(new RequestSettingWriteMessageBag { Id = id });
