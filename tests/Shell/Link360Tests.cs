@@ -24,10 +24,7 @@ namespace Tests.Shell
         private static int AttachDongle(RunningProgram program, SimulatedDevice dongle)
         {
             dongle.DisconnectChild();
-            UsbBus.Attach(dongle);
-            var id = program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => b.DeviceDataModel.Name == "Fenlario LINK 360" && b.DeviceDataModel.IsUsbConnected).DeviceDataModel.Id;
-            program.Send(new RequestSettingReadMessageBag { Id = id, ReportEndUserError = true });
-            return id;
+            return program.AttachAndReadSettings(dongle, "Fenlario LINK 360");
         }
 
         [Fact]

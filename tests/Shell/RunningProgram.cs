@@ -101,6 +101,15 @@ namespace Tests.Shell
             return SimulatedUsbBus.UsbBus.Read(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "devices.xml")).Single(d => d.ProductId == productId);
         }
 
+        /// <summary>Attaches a device and asks for its settings, as the UI does when it shows them; its model id.</summary>
+        public int AttachAndReadSettings(SimulatedUsbBus.SimulatedDevice device, string productName)
+        {
+            SimulatedUsbBus.UsbBus.Attach(device);
+            var id = Next<CreateOrUpdateDeviceDataModelMessageBag>(b => b.DeviceDataModel.Name == productName && b.DeviceDataModel.IsUsbConnected).DeviceDataModel.Id;
+            Send(new RequestSettingReadMessageBag { Id = id, ReportEndUserError = true });
+            return id;
+        }
+
         /// <summary>The model of a device once it shows what is expected.</summary>
         public DeviceDataModel DeviceModel(int id, Func<DeviceDataModel, bool> expected)
         {

@@ -22,15 +22,6 @@ namespace Tests.Shell
             RunningProgram.DeleteDatabase();
         }
 
-        /// <summary>Attaches the speakerphone and asks for its settings, as the UI does when it shows them.</summary>
-        private static int Attach(RunningProgram program, SimulatedDevice speak)
-        {
-            UsbBus.Attach(speak);
-            var id = program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => b.DeviceDataModel.Name == "Fenlario SPEAK 810" && b.DeviceDataModel.IsUsbConnected).DeviceDataModel.Id;
-            program.Send(new RequestSettingReadMessageBag { Id = id, ReportEndUserError = true });
-            return id;
-        }
-
         private static T Setting<T>(DeviceDataModel model, Guid id) where T : class, IBaseSetting
         {
             return model.SettingsGroup.SelectMany(g => g.Settings).Single(s => s.Id == id) as T;
@@ -42,7 +33,7 @@ namespace Tests.Shell
             RunningProgram.Run(() =>
             {
                 var program = RunningProgram.Start();
-                var id = Attach(program, RunningProgram.DeviceFromFile(0x2544));
+                var id = program.AttachAndReadSettings(RunningProgram.DeviceFromFile(0x2544), "Fenlario SPEAK 810");
                 var model = program.DeviceModel(id, m => Setting<TextSetting>(m, BluetoothName).Value == "Conference room");
 
                 Assert.Equal("Fenlario SPEAK 810", model.AudioName);
@@ -70,7 +61,7 @@ namespace Tests.Shell
             {
                 var program = RunningProgram.Start();
                 var speak = RunningProgram.DeviceFromFile(0x2544);
-                var id = Attach(program, speak);
+                var id = program.AttachAndReadSettings(speak, "Fenlario SPEAK 810");
                 program.DeviceModel(id, m => Setting<TextSetting>(m, BluetoothName).Value == "Conference room");
 
                 program.Send(new RequestSettingChangeMessageBag { Id = id, SettingId = VoiceGuidance, Value = new BoolSetting { Value = false } });
@@ -107,7 +98,7 @@ namespace Tests.Shell
                 var program = RunningProgram.Start();
                 var speak = RunningProgram.DeviceFromFile(0x2544);
                 speak.SetValue(8, 3, 5, new byte[] { 1, 2, 3, 4 });
-                var id = Attach(program, speak);
+                var id = program.AttachAndReadSettings(speak, "Fenlario SPEAK 810");
                 var model = program.DeviceModel(id, m => Setting<BoolSetting>(m, VoiceGuidance).IsProtected);
 
                 Assert.False(Setting<BoolSetting>(model, VoiceGuidance).Enabled);
@@ -129,7 +120,7 @@ namespace Tests.Shell
             {
                 var program = RunningProgram.Start();
                 var speak = RunningProgram.DeviceFromFile(0x2544);
-                var id = Attach(program, speak);
+                var id = program.AttachAndReadSettings(speak, "Fenlario SPEAK 810");
                 program.DeviceModel(id, m => Setting<TextSetting>(m, BluetoothName).Value == "Conference room");
                 var file = Path.Combine("/tmp/ralmevex-tests", "Speak810Settings.xml");
                 Directory.CreateDirectory(Path.GetDirectoryName(file));
@@ -157,7 +148,7 @@ namespace Tests.Shell
             {
                 var program = RunningProgram.Start();
                 var speak = RunningProgram.DeviceFromFile(0x2544);
-                var id = Attach(program, speak);
+                var id = program.AttachAndReadSettings(speak, "Fenlario SPEAK 810");
                 program.DeviceModel(id, m => Setting<TextSetting>(m, BluetoothName).Value == "Conference room");
 
                 program.Send(new RequestSettingChangeMessageBag { Id = id, SettingId = BluetoothName, Value = new TextSetting { Value = new string('x', 31) } });
