@@ -562,6 +562,17 @@ namespace LINK360
 
             FirmwareVersion = GnProtocolCommands.GnpIdentVersion.Read(_gnProtocol, _gnpDestinationAddress);
 
+            // The audio name is optional: a read failure is only logged, and HasAudioName stays false.
+            try
+            {
+                AudioName = GnProtocolCommands.GnpIdentAudioName.Read(_gnProtocol, _gnpDestinationAddress);
+            }
+            catch (Exception e)
+            {
+                _logger.Write($"LINK 360: error reading audio name: {e.Message}");
+            }
+            HasAudioName = !string.IsNullOrEmpty(AudioName);
+
             // What decides the settings is whether the dongle's firmware has the preferred softphone
             // as a GN protocol setting of its own (GnpConfigPreferredSoftphone). If the dongle
             // answers the read, SettingsLink360 keeps the preferred softphone there. If it does

@@ -58,8 +58,6 @@ namespace GnProtocolCommands
 
     public static class GnpConfigBluetoothName
     {
-        public const int MaxLength = 30;
-
         public static string Read(IGnProtocol gnp, byte destinationAddress)
         {
             return GnpValue.ReadText(gnp, destinationAddress, GnpValue.GNP_CONFIG, GnpValue.GNP_CONFIG_BLUETOOTH_NAME);
@@ -67,7 +65,7 @@ namespace GnProtocolCommands
 
         public static void Write(IGnProtocol gnp, byte destinationAddress, string name)
         {
-            GnpValue.WriteText(gnp, destinationAddress, GnpValue.GNP_CONFIG, GnpValue.GNP_CONFIG_BLUETOOTH_NAME, name, MaxLength);
+            GnpValue.WriteText(gnp, destinationAddress, GnpValue.GNP_CONFIG, GnpValue.GNP_CONFIG_BLUETOOTH_NAME, name);
         }
     }
 

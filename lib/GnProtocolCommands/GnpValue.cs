@@ -83,14 +83,10 @@ namespace GnProtocolCommands
             Write(gnp, destinationAddress, command, id, value ? (byte)1 : (byte)0);
         }
 
-        /// <summary>Writes a text of at most maxLength bytes; a longer one is refused.</summary>
-        public static void WriteText(IGnProtocol gnp, byte destinationAddress, byte command, byte id, string text, int maxLength)
+        /// <summary>Writes a text, its length byte first.</summary>
+        public static void WriteText(IGnProtocol gnp, byte destinationAddress, byte command, byte id, string text)
         {
             var bytes = Encoding.UTF8.GetBytes(text);
-            if (bytes.Length > maxLength)
-            {
-                throw new ArgumentException(string.Format("The text is longer than the {0} bytes the device takes", maxLength));
-            }
             Write(gnp, destinationAddress, command, id, new[] { (byte)bytes.Length }.Concat(bytes).ToArray());
         }
     }

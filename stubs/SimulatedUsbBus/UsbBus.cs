@@ -4,7 +4,6 @@
 // SIMULATED_USB_DEVICES names (see devices.xml beside this file), or attached by code.
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -33,11 +32,6 @@ namespace SimulatedUsbBus
 
         /// <summary>Raised after a device arrives or is removed (the OS device-change notification).</summary>
         public static event EventHandler DevicesChanged;
-
-        public static ReadOnlyCollection<SimulatedDevice> Devices
-        {
-            get { lock (Sync) return Attached.ToList().AsReadOnly(); }
-        }
 
         /// <summary>Reads a device file and attaches every device in it.</summary>
         public static IList<SimulatedDevice> Load(string deviceFile)

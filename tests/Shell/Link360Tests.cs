@@ -40,6 +40,8 @@ namespace Tests.Shell
                 Assert.True(model.SupportsChildDevices && model.CanEnterPairingMode && model.CanClearPairingList && model.CanBluetoothConnect);
                 Assert.False(model.IsChildConnected);
                 Assert.True(model.AutoPairing);
+                Assert.True(model.HasAudioName);
+                Assert.Equal("Fenlario LINK 360", model.AudioName);
 
                 program.Send(new RequestEnterPairingModeMessageBag { Id = id });
                 program.Send(new RequestClearParingListMessageBag { Id = id });

@@ -87,13 +87,14 @@ namespace Tests.Shell
             var errors = new ErrorRecorder();
             var queue = new WorkQueue(null, errors);
             var done = new List<int>();
+            var thirdRan = new ManualResetEventSlim();
             queue.AddWork(() => done.Add(1));
             queue.AddWork(() => { throw new InvalidOperationException("item 2 failed"); });
-            queue.AddWork(() => { done.Add(3); queue.AddWork(() => { Thread.Sleep(200); done.Add(5); }); });
+            queue.AddWork(() => { done.Add(3); queue.AddWork(() => { Thread.Sleep(200); done.Add(5); }); thirdRan.Set(); });
             queue.AddWork(() => done.Add(4));
 
             queue.Start();
-            Thread.Sleep(100);
+            thirdRan.Wait();
             queue.Stop();
             queue.AddWork(() => done.Add(6));
 

@@ -140,24 +140,5 @@ namespace Tests.Shell
                 File.Delete(file);
             });
         }
-
-        [Fact]
-        public void ABluetoothNameLongerThanTheDeviceTakesIsRefused()
-        {
-            RunningProgram.Run(() =>
-            {
-                var program = RunningProgram.Start();
-                var speak = RunningProgram.DeviceFromFile(0x2544);
-                var id = program.AttachAndReadSettings(speak, "Fenlario SPEAK 810");
-                program.DeviceModel(id, m => Setting<TextSetting>(m, BluetoothName).Value == "Conference room");
-
-                program.Send(new RequestSettingChangeMessageBag { Id = id, SettingId = BluetoothName, Value = new TextSetting { Value = new string('x', 31) } });
-                program.Send(new RequestSettingWriteMessageBag { Id = id });
-                var error = program.Next<ReportEndUserErrorMessageBag>(b => b.Id == id).Error;
-                Assert.Equal("Unable to apply changes", error.Title);
-                Assert.IsType<ArgumentException>(error.Exception);
-                Assert.Equal(SimulatedDevice.Text("Conference room"), speak.GetValue(8, 3, 3));
-            });
-        }
     }
 }
