@@ -14,7 +14,7 @@ using DeviceFamilyFactoryPartInterface;
 using DevicePluginInterface;
 using Autofac;
 using Autofac.Core;
-using EVOLVE30_II.Helpers;
+using PluginHelpers;
 using EVOLVE30_II.Settings;
 using DiagnosticsDataFeatureInterface;
 using FirmwareUpdateFeatureInterface;

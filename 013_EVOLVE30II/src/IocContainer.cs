@@ -12,7 +12,7 @@ using UsbHidDevice;
 using UsbHidDeviceInterface;
 using Autofac;
 using DevicePluginInterface;
-using EVOLVE30_II.Helpers;
+using PluginHelpers;
 using EVOLVE30_II.Settings;
 using SettingsPersister;
 

@@ -17,8 +17,8 @@ using Autofac;
 using DevicePluginInterface;
 using DevicePluginInterface.Settings;
 using DiagnosticsDataFeatureInterface;
-using EVOLVE30_II.GnProtocolCommands;
-using EVOLVE30_II.Helpers;
+using GnProtocolCommands;
+using PluginHelpers;
 using EVOLVE30_II.Settings;
 using FirmwareUpdateFeatureInterface;
 using GnProtocol;
@@ -582,11 +582,8 @@ namespace EVOLVE30_II
 
                     var responsePacket = gnProtocol.SendGnProtocolPacketAndWaitForResponse(requestPacket);
 
-                    // The first reply byte is skipped, and the rest is passed through ASCII text
-                    // and back to bytes before the numbers are read.
-                    string responseDataString = System.Text.Encoding.ASCII.GetString(responsePacket.Data, 1, responsePacket.Data.Length - 1);
-
-                    var panicLogDataBytes = System.Text.Encoding.ASCII.GetBytes(responseDataString);
+                    // The first reply byte is skipped.
+                    var panicLogDataBytes = responsePacket.Data.Skip(1).ToArray();
 
                     // Bytes 0 to 3 of that buffer hold the total count, in the machine's byte
                     // order.

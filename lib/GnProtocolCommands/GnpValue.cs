@@ -31,6 +31,12 @@ namespace GnProtocolCommands
         public const byte GNP_CONFIG_RF_POWER = 0x09;
         public const byte GNP_CONFIG_POWERSAVE = 0x0A;
         public const byte GNP_CONFIG_AUTO_PAIRING = 0x0B;
+        public const byte GNP_CONFIG_SOUND_MODE = 0x0C;
+        public const byte GNP_CONFIG_BUTTON_SOUNDS = 0x0D;
+        public const byte GNP_CONFIG_INTELLITONE_LEVEL = 0x0E;
+        public const byte GNP_CONFIG_MUTE_REMINDER_INTERVAL = 0x0F;
+        public const byte GNP_CONFIG_MUSIC_MODE = 0x10;
+        public const byte GNP_CONFIG_SOFTPHONE_INTEGRATION = 0x11;
 
         public const byte GNP_DEVICE_GET_CONFIG_MODE_PERMISSION = 0x10;
         public const byte GNP_DEVICE_END_CONFIG_MODE = 0x11;

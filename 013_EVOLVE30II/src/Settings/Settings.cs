@@ -10,7 +10,7 @@
  * the firmware version from SetStaticProductInformation must be set before device reads, device
  * writes or group rebuilds run.
  */
-using EVOLVE30_II.GnProtocolCommands;
+using GnProtocolCommands;
 using SettingsPersister;
 using System;
 using System.Collections.Generic;
@@ -23,7 +23,7 @@ using DevicePluginInterface;
 using DevicePluginInterface.Settings;
 using UsbHidDeviceInterface;
 using GnProtocol;
-using EVOLVE30_II.Helpers;
+using PluginHelpers;
 
 namespace EVOLVE30_II.Settings
 {
