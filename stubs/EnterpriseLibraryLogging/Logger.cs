@@ -2,13 +2,17 @@
 // overloads the program calls. Each entry goes to the listeners that the program's configuration
 // file names for its category (section loggingConfiguration: listeners, formatters with a template
 // of {timestamp}, {category} and {message}, categorySources; a category that is not listed goes to
-// the defaultCategory). Flat-file listeners append one line each. Without that section every
-// entry is appended to %APPDATA%\Fenlario\Direct\RalmeVex.log.
+// the defaultCategory). Flat-file listeners append one line each; a listener with a type is created
+// from that type (a CustomTraceListener, with its formatter) and gets each entry by TraceData.
+// Without that section every entry is appended to %APPDATA%\Fenlario\Direct\RalmeVex.log.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using Microsoft.Practices.EnterpriseLibrary.Logging.Formatters;
+using Microsoft.Practices.EnterpriseLibrary.Logging.TraceListeners;
 
 namespace Microsoft.Practices.EnterpriseLibrary.Logging
 {
@@ -22,7 +26,8 @@ namespace Microsoft.Practices.EnterpriseLibrary.Logging
         private class Listener
         {
             public string FileName;
-            public string Template;
+            public TextFormatter Formatter;
+            public TraceListener TraceListener;
         }
 
         static Logger()
@@ -31,7 +36,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Logging
             if (section == null)
             {
                 DefaultCategory = "General";
-                Categories[DefaultCategory] = new List<Listener> { new Listener { FileName = @"%APPDATA%\Fenlario\Direct\RalmeVex.log", Template = DefaultTemplate } };
+                Categories[DefaultCategory] = new List<Listener> { new Listener { FileName = @"%APPDATA%\Fenlario\Direct\RalmeVex.log", Formatter = new TextFormatter(DefaultTemplate) } };
                 return;
             }
 
@@ -43,8 +48,13 @@ namespace Microsoft.Practices.EnterpriseLibrary.Logging
                 l => new Listener
                 {
                     FileName = (string)l.Attribute("fileName"),
-                    Template = templates.ContainsKey((string)l.Attribute("formatter") ?? string.Empty) ? templates[(string)l.Attribute("formatter")] : DefaultTemplate
+                    Formatter = new TextFormatter(templates.ContainsKey((string)l.Attribute("formatter") ?? string.Empty) ? templates[(string)l.Attribute("formatter")] : DefaultTemplate),
+                    TraceListener = l.Attribute("type") == null ? null : (TraceListener)Activator.CreateInstance(Type.GetType((string)l.Attribute("type"), true))
                 });
+            foreach (var listener in listeners.Values.Where(l => l.TraceListener is CustomTraceListener))
+            {
+                ((CustomTraceListener)listener.TraceListener).Formatter = listener.Formatter;
+            }
             foreach (var category in section.Elements("categorySources").Elements("add"))
             {
                 Categories[(string)category.Attribute("name")] = category.Elements("listeners").Elements("add")
@@ -71,23 +81,27 @@ namespace Microsoft.Practices.EnterpriseLibrary.Logging
                 return;
             }
 
-            foreach (var listener in listeners.Where(l => l.FileName != null))
+            var entry = new LogEntry(Convert.ToString(message), category, properties);
+            foreach (var listener in listeners)
             {
-                var line = listener.Template
-                    .Replace("{timestamp}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"))
-                    .Replace("{category}", category)
-                    .Replace("{message}", Convert.ToString(message));
                 lock (Sync)
                 {
-                    try
+                    if (listener.TraceListener != null)
                     {
-                        var file = LocalPath(listener.FileName);
-                        Directory.CreateDirectory(Path.GetDirectoryName(file));
-                        File.AppendAllText(file, line + Environment.NewLine);
+                        listener.TraceListener.TraceData(new TraceEventCache(), category, TraceEventType.Information, 0, entry);
                     }
-                    catch (IOException)
+                    else if (listener.FileName != null)
                     {
-                        // Logging never stops the program.
+                        try
+                        {
+                            var file = LocalPath(listener.FileName);
+                            Directory.CreateDirectory(Path.GetDirectoryName(file));
+                            File.AppendAllText(file, listener.Formatter.Format(entry) + Environment.NewLine);
+                        }
+                        catch (IOException)
+                        {
+                            // Logging never stops the program.
+                        }
                     }
                 }
             }

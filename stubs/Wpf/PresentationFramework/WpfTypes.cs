@@ -1,5 +1,6 @@
 // STAND-IN for WPF (PresentationFramework), which Mono does not have: see the note in
-// ../PresentationCore/WpfTypes.cs. Types only, with no members.
+// ../PresentationCore/WpfTypes.cs. Types only, with no members, but for the one event that the
+// program's App constructor subscribes to, so that the program's start runs in the tests.
 using System;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
@@ -15,7 +16,10 @@ namespace Microsoft.Win32
 
 namespace System.Windows
 {
-    public class Application : DispatcherObject { }
+    public class Application : DispatcherObject
+    {
+        public event DispatcherUnhandledExceptionEventHandler DispatcherUnhandledException;
+    }
     public class ExitEventArgs : EventArgs { }
     public class StartupEventArgs : EventArgs { }
     public delegate void StartupEventHandler(object sender, StartupEventArgs e);
