@@ -147,6 +147,8 @@ namespace Shell
             if (dashboard != null)
             {
                 dashboard.DataContext = Shell.Application.Boot.ViewModelLocator.DashboardViewModel;
+                // A tray icon declared as a resource is never loaded into a window: create it.
+                dashboard.ForceCreate(false);
             }
 
             var main = new MainView(dashboard);
