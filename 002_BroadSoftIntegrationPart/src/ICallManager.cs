@@ -1,5 +1,5 @@
 using System;
-using JabraTelephonyApi;
+using FenlarioTelephonyApi;
 
 namespace BroadSoftIntegration_Part
 {

@@ -6,7 +6,7 @@ namespace BroadSoftIntegration_Part
     public interface IHeadsetProvider : IDisposable
     {
         ICallManager CallManager { get; }
-        JabraTelephonyApi.ITelephonyDevice CurrentDevice { get; }
+        FenlarioTelephonyApi.ITelephonyDevice CurrentDevice { get; }
         bool IsInFocus { get; set; }
 
         void DeviceAdded ( List<string> usbDevicePaths );

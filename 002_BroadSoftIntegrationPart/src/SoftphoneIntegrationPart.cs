@@ -75,7 +75,7 @@ namespace BroadSoftIntegration_Part
                 return;
 
             SetIntegrationState(integrationState);
-            NotifyPropertyChanged("IntegrationState");
+            NotifyPropertyChanged("CurrentIntegrationState");
         }
 
         internal void UpdateCallControlDevice(string name, string currentCallControlDevice)

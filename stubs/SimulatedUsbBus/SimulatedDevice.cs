@@ -143,6 +143,12 @@ namespace SimulatedUsbBus
             }
         }
 
+        /// <summary>Whether the host has set a button of an output or feature report on.</summary>
+        public bool IsSet(int usagePage, int usage, HidReportKind kind)
+        {
+            lock (sync) return Collections.Any(c => c.Pressed.Contains(new HidButton(usagePage, usage, kind)));
+        }
+
         internal HidHandle Open(SimulatedCollection collection)
         {
             var handle = new HidHandle(this, collection);
