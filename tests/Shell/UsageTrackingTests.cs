@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using EQATEC.Analytics.Monitor;
@@ -29,7 +30,7 @@ namespace Tests.Shell
         {
             RunningProgram.Run(() =>
             {
-                new global::Shell.App();
+                StartApp();
                 var program = RunningProgram.Start();
                 Logger.Write("[Track:Not usage]");
                 Logger.Write("[Track:Not usage]", "General");
@@ -49,7 +50,7 @@ namespace Tests.Shell
         {
             RunningProgram.Run(() =>
             {
-                new global::Shell.App();
+                StartApp();
                 var visibleChanged = typeof(MainView).GetMethod("OnIsVisibleChanged", BindingFlags.NonPublic | BindingFlags.Static);
                 visibleChanged.Invoke(null, new object[] { null, new DependencyPropertyChangedEventArgs(null, false, true) });
                 visibleChanged.Invoke(null, new object[] { null, new DependencyPropertyChangedEventArgs(null, true, false) });
@@ -66,6 +67,18 @@ namespace Tests.Shell
                 Assert.Contains("Nobody waits for this task", monitor.Recorded[3]);
                 Assert.EndsWith(", Unhandled Exception - TaskScheduler_UnobservedTaskException)", monitor.Recorded[3]);
             });
+        }
+
+        /// <summary>
+        /// The App as the program starts. Its constructor raises the thread pool's minimum, which is one
+        /// per process: the tests share theirs, so the minimum is set back.
+        /// </summary>
+        private static void StartApp()
+        {
+            int workers, ports;
+            ThreadPool.GetMinThreads(out workers, out ports);
+            new global::Shell.App();
+            ThreadPool.SetMinThreads(workers, ports);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
