@@ -13,10 +13,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Common.Configuration
     {
         public ConfigurationElementTypeAttribute(Type configurationType)
         {
-            ConfigurationType = configurationType;
         }
-
-        public Type ConfigurationType { get; private set; }
     }
 }
 
@@ -41,7 +38,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Logging
             ExtendedProperties = extendedProperties ?? new Dictionary<string, object>();
         }
 
-        public string Message { get; set; }
+        public string Message { get; private set; }
 
         public IDictionary<string, object> ExtendedProperties { get; private set; }
 
