@@ -6,7 +6,7 @@
  * notifications.
  */
 using System.Collections.Generic;
-using JabraTelephonyApi;
+using FenlarioTelephonyApi;
 using SoftphoneIntegrationPartInterface;
 
 internal interface ISoftphoneBridge

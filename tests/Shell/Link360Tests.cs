@@ -10,7 +10,7 @@ using Xunit;
 namespace Tests.Shell
 {
     /// <summary>A LINK 360 dongle and the SPEAK 810 behind it, through the Shell with both plug-ins loaded by MEF.</summary>
-    public class Link360Tests
+    public class Link360Tests : IDisposable
     {
         private static readonly Guid WirelessRange = new Guid("41F969B6-2C7A-43C4-AB51-D85F71D378D0");
         private static readonly Guid PreferredSoftphone = new Guid("956F90A5-9719-4552-B60A-460ECEAC1834");
@@ -18,6 +18,12 @@ namespace Tests.Shell
         public Link360Tests()
         {
             RunningProgram.DeleteDatabase();
+            SoftphoneTests.InstallUcOne();
+        }
+
+        public void Dispose()
+        {
+            SoftphoneTests.RemoveUcOne();
         }
 
         /// <summary>Attaches the dongle, with no headset behind it, and asks for its settings.</summary>
@@ -92,11 +98,11 @@ namespace Tests.Shell
                 var dongle = RunningProgram.DeviceFromFile(0xA345);
                 var id = AttachDongle(program, dongle);
                 Func<DeviceDataModel, ListSetting> preferred = m => m.SettingsGroup.SelectMany(g => g.Settings).OfType<ListSetting>().SingleOrDefault(s => s.Id == PreferredSoftphone);
-                var model = program.DeviceModel(id, m => preferred(m) != null && preferred(m).Values.Contains("Test softphone"));
+                var model = program.DeviceModel(id, m => preferred(m) != null && preferred(m).Values.Contains("BroadSoft UC One"));
                 Assert.Contains("Standard softphone", preferred(model).Values);
 
                 // The dongle learns the choice by the softphone's GN protocol id.
-                program.Send(new RequestSettingChangeMessageBag { Id = id, SettingId = PreferredSoftphone, Value = new ListSetting { Values = preferred(model).Values, Value = "Test softphone" } });
+                program.Send(new RequestSettingChangeMessageBag { Id = id, SettingId = PreferredSoftphone, Value = new ListSetting { Values = preferred(model).Values, Value = "BroadSoft UC One" } });
                 program.Send(new RequestSettingWriteMessageBag { Id = id });
                 RunningProgram.WaitUntil(() => dongle.GetValue(1, 3, 8)[0] == 7);
                 program.Send(new RequestSettingChangeMessageBag { Id = id, SettingId = PreferredSoftphone, Value = new ListSetting { Values = preferred(model).Values, Value = "Standard softphone" } });

@@ -229,5 +229,8 @@ namespace Tests.Shell
 
         [MediatorMessageSink("ReportErrorsMessageBag")]
         private void Collect(ReportErrorsMessageBag bag) { Collect((object)bag); }
+
+        [MediatorMessageSink("ReportSoftphoneSettingsMessageBag")]
+        private void Collect(ReportSoftphoneSettingsMessageBag bag) { Collect((object)bag); }
     }
 }

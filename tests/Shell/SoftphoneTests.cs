@@ -1,8 +1,12 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using Microsoft.Lync.Model;
 using Microsoft.Win32;
 using Shell.Domain.DataTransferObjects;
 using Shell.Domain.Types;
+using Shell.Domain.Types.SoftphoneSettings;
 using SimulatedUsbBus;
 using Xunit;
 
@@ -13,21 +17,58 @@ namespace Tests.Shell
     {
         private const string UcOne = "BroadSoft UC One";
         private const string UcOneUninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\UC-One";
-        private const int Telephony = 0x0B, Led = 0x08, HookSwitch = 0x20, Ringer = 0x9E, OffHook = 0x17;
+        private const int Telephony = 0x0B, Led = 0x08, HookSwitch = 0x20, PhoneMute = 0x2F, Ringer = 0x9E, OffHook = 0x17, MuteLed = 0x09;
 
-        /// <summary>The softphone is installed: Windows lists it among the installed programs.</summary>
+        private const string Skype = "Microsoft Skype for Business";
+        private const string SkypeInstallKey = @"SOFTWARE\Microsoft\Office\ClickToRun\Configuration";
+        private static readonly string SkypeSettings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "%DATA_FOLDER%");
+
+        /// <summary>
+        /// Both softphones are installed, as their parts look for them in the registry, and the UC
+        /// client's part has no settings yet. Its window needs a display: Xvfb's, where none is set.
+        /// </summary>
         public SoftphoneTests()
         {
             RunningProgram.DeleteDatabase();
+            InstallUcOne();
+            Registry.CurrentUser.CreateSubKey(SkypeInstallKey).Close();
+            if (Directory.Exists(SkypeSettings))
+            {
+                Directory.Delete(SkypeSettings, true);
+            }
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
+            {
+                var xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -nolisten tcp") { UseShellExecute = false, RedirectStandardOutput = true });
+                Environment.SetEnvironmentVariable("DISPLAY", ":" + xvfb.StandardOutput.ReadLine());
+                EventHandler stop = (sender, e) => { if (!xvfb.HasExited) xvfb.Kill(); };
+                AppDomain.CurrentDomain.DomainUnload += stop;
+                AppDomain.CurrentDomain.ProcessExit += stop;
+            }
+        }
+
+        public void Dispose()
+        {
+            RemoveUcOne();
+            Registry.CurrentUser.DeleteSubKeyTree(SkypeInstallKey, false);
+        }
+
+        /// <summary>Windows lists the softphone client among the installed programs.</summary>
+        internal static void InstallUcOne()
+        {
             using (var key = Registry.CurrentUser.CreateSubKey(UcOneUninstallKey))
             {
                 key.SetValue("DisplayName", UcOne);
             }
         }
 
-        public void Dispose()
+        internal static void RemoveUcOne()
         {
             Registry.CurrentUser.DeleteSubKeyTree(UcOneUninstallKey, false);
+        }
+
+        private static BoolSoftphoneSetting PresenceSetting(ReportSoftphoneSettingsMessageBag bag)
+        {
+            return (BoolSoftphoneSetting)bag.SoftphoneIntegrationModels.Single(m => m.SoftphoneName == Skype).SoftphoneSettingGroups.Single().Settings.Single();
         }
 
         private static SoftphoneStatus Status(CreateOrUpdateDeviceDataModelMessageBag bag, string softphone)
@@ -51,10 +92,13 @@ namespace Tests.Shell
                 headset.SetButton(Telephony, HookSwitch, true);
                 RunningProgram.WaitUntil(() => SimulatedSoftphoneClient.CallState(1) == SimulatedCallState.Active);
                 RunningProgram.WaitUntil(() => headset.IsSet(Led, OffHook, HidReportKind.Output) && !headset.IsSet(Telephony, Ringer, HidReportKind.Output));
+                headset.SetButton(Telephony, PhoneMute, true);
+                headset.SetButton(Telephony, PhoneMute, false);
+                RunningProgram.WaitUntil(() => SimulatedSoftphoneClient.IsMuted && headset.IsSet(Led, MuteLed, HidReportKind.Output));
 
                 headset.SetButton(Telephony, HookSwitch, false);
                 RunningProgram.WaitUntil(() => SimulatedSoftphoneClient.CallState(1) == SimulatedCallState.Ended);
-                RunningProgram.WaitUntil(() => !headset.IsSet(Led, OffHook, HidReportKind.Output));
+                RunningProgram.WaitUntil(() => !headset.IsSet(Led, OffHook, HidReportKind.Output) && !headset.IsSet(Led, MuteLed, HidReportKind.Output));
 
                 UsbBus.Detach(headset);
                 program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => Status(b, UcOne)?.CallControlDevice == null);
@@ -78,6 +122,45 @@ namespace Tests.Shell
                 SimulatedSoftphoneClient.SignOut();
                 program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => Status(b, UcOne)?.IntegrationState.Connected == false);
                 Assert.False(SimulatedSoftphoneClient.HasIntegration);
+            });
+        }
+
+        [Fact]
+        public void TheUcClientShowsItsUserBusyWhileTheHeadsetIsOffHook_WhenThePresenceSettingIsOn()
+        {
+            RunningProgram.Run(() =>
+            {
+                SimulatedUcClient.SignIn(ContactAvailability.Free);
+                var program = RunningProgram.Start();
+                var headset = RunningProgram.DeviceFromFile(0x2544);
+                UsbBus.Attach(headset);
+                program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => Status(b, Skype)?.IntegrationState.Connected == true);
+                program.Send(new RequestConfigurationSaveMessageBag { EnablePresence = true, ShowDashboard = true, AutoCheckForUpdates = true });
+                program.Drain();
+
+                program.Send(new RequestSoftphoneSettingsMessageBag());
+                var settings = program.Next<ReportSoftphoneSettingsMessageBag>();
+                Assert.Null(settings.SoftphoneIntegrationModels.Single(m => m.SoftphoneName == UcOne).SoftphoneSettingGroups);
+                var presence = PresenceSetting(settings);
+                Assert.True(presence.Value);
+                presence.Value = false;
+                program.Send(new UpdateSoftphoneSettingsMessageBag { SoftphoneSetting = presence });
+                program.Send(new RequestSoftphoneSettingsMessageBag());
+                Assert.False(PresenceSetting(program.Next<ReportSoftphoneSettingsMessageBag>()).Value);
+                presence.Value = true;
+                program.Send(new UpdateSoftphoneSettingsMessageBag { SoftphoneSetting = presence });
+
+                headset.SetButton(Telephony, HookSwitch, true);
+                RunningProgram.WaitUntil(() => SimulatedUcClient.Availability == ContactAvailability.Busy);
+                headset.SetButton(Telephony, HookSwitch, false);
+                RunningProgram.WaitUntil(() => SimulatedUcClient.Availability == ContactAvailability.Free);
+                headset.SetButton(Telephony, HookSwitch, true);
+                RunningProgram.WaitUntil(() => SimulatedUcClient.Availability == ContactAvailability.Busy);
+                UsbBus.Detach(headset);
+                RunningProgram.WaitUntil(() => SimulatedUcClient.Availability == ContactAvailability.Free);
+
+                SimulatedUcClient.SignOut();
+                program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => Status(b, Skype)?.IntegrationState.Connected == false);
             });
         }
     }

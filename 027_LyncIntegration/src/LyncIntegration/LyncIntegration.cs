@@ -8,8 +8,6 @@
  */
 using System;
 using System.Collections.Generic;
-using Microsoft.Lync.Controls;
-using Microsoft.Lync.Model.Extensibility;
 using System.Windows.Forms;
 using System.Drawing;
 using System.ComponentModel;
@@ -67,8 +65,8 @@ namespace LyncIntegration
         /// </summary>
         private bool _setPresenceEnabled;
         private bool _isStarted;
-        private readonly Guid _setPresenceEnabledSettingId = new Guid("%SECOND_SETTING_ID%");
-        private readonly Guid _settingsGroupId = new Guid("%SECOND_GROUP_ID%");
+        private readonly Guid _setPresenceEnabledSettingId = new Guid("EDAE2393-0EAA-49A0-880B-0F6A107C75FC");
+        private readonly Guid _settingsGroupId = new Guid("E81AE15F-9F63-4915-B0E2-E5288AE435F2");
         /// <summary>
         /// Returns to the "unable to start" state when the worker task faults;
         /// UpdateIntegrationState is the path that also raises PropertyChanged for it.
@@ -514,7 +512,7 @@ namespace LyncIntegration
 
         /// <summary>
         /// Unknown ids are ignored. For the presence id, a non-bool value is not written, yet
-        /// SettingsAreDirty is still raised in both cases.
+        /// Settings is still raised in both cases.
         /// </summary>
         public void ChangeSetting(Guid settingId, IBaseSettingValue newValue)
         {
@@ -525,7 +523,7 @@ namespace LyncIntegration
                     Logger.Write(String.Format(CultureInfo.CurrentCulture, "ChangeSetting() {0} was set to {1}.", Labels.SET_PRESENCE_ENABLED_HEADLINE, castedSetting.Value));
                     SettingsStore.GetInstance().WriteSettingValue(castedSetting.Value);
                 }
-                OnPropertyChanged("SettingsAreDirty");
+                OnPropertyChanged("Settings");
             }
         }
 
