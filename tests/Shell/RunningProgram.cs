@@ -34,23 +34,26 @@ namespace Tests.Shell
 
         public ModelCollection Model { get; private set; }
 
-        public static void Run(CrossAppDomainDelegate scenario)
+        /// <summary>Runs the scenario in a program of its own, with the tests' configuration file or the one given.</summary>
+        public static void Run(CrossAppDomainDelegate scenario, string configurationFile = null)
         {
             try
             {
-                RunInNewDomain(scenario);
+                RunInNewDomain(scenario, configurationFile);
             }
             catch (Exception e) when (e.Message.StartsWith(typeof(TypeLoadException).FullName))
             {
                 // Mono's loader now and then fails to load a type into a new application domain
                 // (seen about once in eight runs here): the scenario starts again in another one.
-                RunInNewDomain(scenario);
+                RunInNewDomain(scenario, configurationFile);
             }
         }
 
-        private static void RunInNewDomain(CrossAppDomainDelegate scenario)
+        private static void RunInNewDomain(CrossAppDomainDelegate scenario, string configurationFile)
         {
-            var domain = AppDomain.CreateDomain("RalmeVex", null, AppDomain.CurrentDomain.SetupInformation);
+            var setup = AppDomain.CurrentDomain.SetupInformation;
+            setup.ConfigurationFile = configurationFile ?? setup.ConfigurationFile;
+            var domain = AppDomain.CreateDomain("RalmeVex", null, setup);
             try
             {
                 domain.DoCallBack(new Scenario(scenario).Run);
