@@ -33,7 +33,27 @@ namespace IxriFen
         WRITING = 3,
         ERASING = 2,
         CHECKING = 1,
-        IDLE = 0
+        IDLE = 0,
+
+        // The names the updaters use.
+        STATUS_IDLE = IDLE,
+        STATUS_CHECKING = CHECKING,
+        STATUS_ERASING = ERASING,
+        STATUS_UPDATING = WRITING,
+        STATUS_VERIFYING = VERIFYING,
+        STATUS_MCU_REBOOTED = REBOOTED,
+        STATUS_INIT = NOT_READY,
+        STATUS_UPGRADE_IMAGE_CHECK_ERROR = FILE_MISMATCH,
+        STATUS_HIDDAT_MISMATCH = BAD_FILE,
+        STATUS_FLASH_WRITE_ERROR = DEVICE_ERROR,
+        STATUS_FLASH_VERIFY_ERROR = VERIFY_FAILED,
+        STATUS_MSGLOST = TIMEOUT,
+        STATUS_NULL = 0x20,
+        STATUS_FLASH_ERASE_ERROR = 0x21,
+        STATUS_FLASH_READ_ERROR = 0x22,
+        STATUS_OUT_OF_MEMORY = 0x23,
+        STATUS_FW_UPDATE_LIMITED_TO_YYYYMMDD = 0x24,
+        STATUS_FW_UPDATE_LIMITED_TO_YYMMDD = 0x25
     }
 
     public enum Target
@@ -65,7 +85,13 @@ namespace IxriFen
         DECT_BASE_BASIC = 3,
         BC_BASE = 2,
         DECT_HEADSET = 1,
-        DECT_BASE = 0
+        DECT_BASE = 0,
+
+        // The names the updaters use.
+        BASE_ARM_INTFLASH_BIN = CPH_ADV_BASE,
+        BASE_ARM_EXTFLASH_BIN = CPH_ADV_BASE_EXT,
+        BASE_GRAPHICS_BIN = CPH_ADV_BASE_GRAPHIC,
+        BASE_LANGMUIPACK_BIN = CPH_ADV_BASE_LANGUAGE
     }
 
     public partial class SysalorHidFwUpdateApi : IDisposable

@@ -100,6 +100,37 @@ namespace FirmwareUpdateApi
             gnpHandler.SendGnProtocolPacket(packet);
         }
 
+        public Version GetFirmwareVersion(int targetGnpAddress)
+        {
+            return ReadVersion(targetGnpAddress, GnpCommands.GNP_IDENT_VERSION);
+        }
+
+        public Version GetGraphicsFirmwareVersion(int targetGnpAddress)
+        {
+            return ReadVersion(targetGnpAddress, 0x09);
+        }
+
+        public Version GetLanguagePackFirmwareVersion(int targetGnpAddress)
+        {
+            return ReadVersion(targetGnpAddress, 0x06);
+        }
+
+        public int GetLanguagePackRegion(int targetGnpAddress)
+        {
+            return SendGnpReadPacket(targetGnpAddress, GnpCommands.GNP_IDENT, new byte[] { 0x07 })[1];
+        }
+
+        public int GetLanguageCode(int targetGnpAddress)
+        {
+            byte[] data = SendGnpReadPacket(targetGnpAddress, 0x13, new byte[] { 0x08 });
+            return data[1] + (data[2] << 8);
+        }
+
+        private Version ReadVersion(int targetGnpAddress, byte id)
+        {
+            return new Version(GnpDataSerializer.DeserializeAsciiString(SendGnpReadPacket(targetGnpAddress, GnpCommands.GNP_IDENT, new[] { id }), 1, true));
+        }
+
         public void Dispose()
         {
             if (gnpHandler != null)

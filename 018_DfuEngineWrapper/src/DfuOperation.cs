@@ -36,5 +36,13 @@ namespace DfuEngineWrapper
         reconfigure_connect = 1,
         
         ready = 0,
+
+        // The names the updaters use.
+        InitiateDfu = ready,
+        Download = download_progress,
+        Downloading = download_progress,
+        ReceiveData = download_progress,
+        CheckIntegrity = download_verify,
+        RunManifestationSequence = manifest_start_runtime,
     }
 }

@@ -240,5 +240,9 @@ namespace DfuEngineWrapper
         aborted = 1,
         
         success = 0,
+
+        // The names the updaters use.
+        Success = success,
+        DeviceResultSuccess = success,
     }
 }

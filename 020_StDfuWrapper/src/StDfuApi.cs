@@ -46,6 +46,15 @@ namespace StDfuWrapper
         /// The API was unable to create the threads for the requested operation. 
         /// </summary>
         LAUNCH_OPERATION_FAILED,
+        /// <summary>
+        /// No file or device was given.
+        /// </summary>
+        InvalidParameter,
+
+        // The names the updaters use.
+        Success = SUCCESS,
+        InvalidImageFormat = BAD_DFU_FILE,
+        DeviceNotFound = DFU_TARGET_MISMATCH,
     }
     public enum Status
     {
@@ -55,7 +64,15 @@ namespace StDfuWrapper
         ERASE_FAILED,
         WRITE_FAILED,
         UNKNOWN_ERROR,
-        STDFUPRT_ERROR
+        STDFUPRT_ERROR,
+
+        // The names the updaters use.
+        ErasingOldFirmware = ERASING,
+        UpdatingFirmware = WRITING,
+        WrappingDone = COMPLETED,
+        ErrorErasingOldFirmware = ERASE_FAILED,
+        ErrorUpdatingFirmware = WRITE_FAILED,
+        ErrorUnknown = UNKNOWN_ERROR
     }
 
     public partial class StDfuApi : IDisposable 

@@ -5,6 +5,10 @@
 // take writes only in configuration mode, which a granted permission read starts and the
 // end-configuration-mode write ends; a write of the factory reset value restores the values the
 // device file gave; the Bluetooth connect and disconnect writes connect and disconnect the child.
+// A device with a firmware update mode product id enters that mode on the GN protocol DFU request
+// (or when a DFU engine stand-in puts it there): it leaves the HID bus and shows as a USB device
+// with that product id, takes an image, and on leaving the mode runs the image it took (see
+// FirmwareImage) and comes back in normal mode.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -30,6 +34,7 @@ namespace SimulatedUsbBus
         public const int GnProtocolUsagePage = 0xFF00;
 
         private const byte GNP_DEVICE = 0x0D;
+        private const byte GNP_DFU_REQUEST = 0x07;
         private const byte DongleAddress = 1;
         private const byte ChildAddress = 4;
 
@@ -44,17 +49,27 @@ namespace SimulatedUsbBus
         public SimulatedDevice(int vendorId, int productId, string name, string serialNumber, Version firmwareVersion, string instanceId = null)
         {
             VendorId = vendorId;
-            ProductId = productId;
+            ProductId = NormalProductId = productId;
             Name = name;
             SerialNumber = serialNumber;
             FirmwareVersion = firmwareVersion;
             InstanceId = instanceId ?? string.Format(@"USB\VID_{0:X4}&PID_{1:X4}\{2}", vendorId, productId, serialNumber);
+            FirmwareAddress = 1;
+            Images = new List<byte[]>();
             Collections = new List<SimulatedCollection>();
             ChildValues = new Dictionary<Tuple<int, int, int>, byte[]>();
         }
 
         public int VendorId { get; private set; }
+        /// <summary>The product id the device shows now: the firmware update mode one while in that mode.</summary>
         public int ProductId { get; private set; }
+        public int NormalProductId { get; private set; }
+        public int FirmwareUpdateModeProductId { get; set; }
+        /// <summary>The GN protocol unit whose version value (identity command, version id) the firmware sets.</summary>
+        public int FirmwareAddress { get; set; }
+        public bool IsInFirmwareUpdateMode { get; private set; }
+        /// <summary>The images the device took in firmware update mode, until it runs them.</summary>
+        public List<byte[]> Images { get; private set; }
         public string Name { get; private set; }
         public string SerialNumber { get; private set; }
         public Version FirmwareVersion { get; private set; }
@@ -65,6 +80,51 @@ namespace SimulatedUsbBus
         public Dictionary<Tuple<int, int, int>, byte[]> ChildValues { get; private set; }
         public bool IsChildConnected { get; private set; }
         public bool IsInConfigMode { get; private set; }
+
+        /// <summary>The device resets into its firmware update mode.</summary>
+        public void EnterFirmwareUpdateMode()
+        {
+            lock (sync)
+            {
+                if (IsInFirmwareUpdateMode || FirmwareUpdateModeProductId == 0)
+                {
+                    return;
+                }
+                IsInFirmwareUpdateMode = true;
+                ProductId = FirmwareUpdateModeProductId;
+            }
+            Remove();
+            UsbBus.RaiseDevicesChanged();
+        }
+
+        public void Download(byte[] image)
+        {
+            lock (sync) Images.Add(image);
+        }
+
+        /// <summary>The device resets into normal mode, running the images it took, if any.</summary>
+        public void LeaveFirmwareUpdateMode()
+        {
+            lock (sync)
+            {
+                if (!IsInFirmwareUpdateMode)
+                {
+                    return;
+                }
+                foreach (var image in Images.Select(i => new FirmwareImage(i)))
+                {
+                    values[Key(image.Address ?? FirmwareAddress, GnpValue.GNP_IDENT, image.ValueId)] = Text(image.Version.ToString());
+                    if (image.Address == null)
+                    {
+                        FirmwareVersion = image.Version;
+                    }
+                }
+                Images.Clear();
+                IsInFirmwareUpdateMode = false;
+                ProductId = NormalProductId;
+            }
+            UsbBus.RaiseDevicesChanged();
+        }
 
         public SimulatedCollection AddCollection(int usagePage, params HidButton[] buttons)
         {
@@ -187,6 +247,15 @@ namespace SimulatedUsbBus
         internal void Receive(byte[] report)
         {
             var request = GnpPacket.Deserialize(report);
+            if (request.Command == GNP_DFU_REQUEST && FirmwareUpdateModeProductId != 0 && request.Type != GnpPacket.PacketType.Response)
+            {
+                if (request.Type == GnpPacket.PacketType.Write)
+                {
+                    Deliver(new GnpPacket { DestinationAddress = request.DestinationAddress, Type = GnpPacket.PacketType.Response, Command = request.Command, SequenceNumber = request.SequenceNumber });
+                }
+                Task.Delay(100).ContinueWith(t => EnterFirmwareUpdateMode());
+                return;
+            }
             if (request.Type == GnpPacket.PacketType.Event || request.Type == GnpPacket.PacketType.Response)
             {
                 return;
@@ -290,6 +359,8 @@ namespace SimulatedUsbBus
                 (string)element.Attribute("serialNumber"),
                 new Version((string)element.Attribute("firmwareVersion") ?? "1.0"),
                 (string)element.Attribute("instanceId"));
+            device.FirmwareUpdateModeProductId = element.Attribute("dfuProductId") != null ? UsbBus.Number(element.Attribute("dfuProductId")) : 0;
+            device.FirmwareAddress = element.Attribute("firmwareAddress") != null ? UsbBus.Number(element.Attribute("firmwareAddress")) : 1;
             foreach (var collection in element.Elements("collection"))
             {
                 device.AddCollection(UsbBus.Number(collection.Attribute("usagePage")), collection.Elements("button").Select(b => new HidButton(

@@ -47,20 +47,37 @@ namespace SimulatedUsbBus
         public static void Attach(SimulatedDevice device)
         {
             lock (Sync) Attached.Add(device);
-            DevicesChanged?.Invoke(null, EventArgs.Empty);
+            RaiseDevicesChanged();
         }
 
         public static void Detach(SimulatedDevice device)
         {
             lock (Sync) Attached.Remove(device);
             device.Remove();
-            DevicesChanged?.Invoke(null, EventArgs.Empty);
+            RaiseDevicesChanged();
         }
 
         /// <summary>The HID interfaces present, one per top-level collection.</summary>
         public static IList<SimulatedCollection> EnumerateHidInterfaces()
         {
-            lock (Sync) return Attached.SelectMany(d => d.Collections).ToList();
+            lock (Sync) return Attached.Where(d => !d.IsInFirmwareUpdateMode).SelectMany(d => d.Collections).ToList();
+        }
+
+        /// <summary>The USB devices present with the vendor and product id, HID or not.</summary>
+        public static IList<SimulatedDevice> FindUsbDevices(int vendorId, int productId)
+        {
+            lock (Sync) return Attached.Where(d => d.VendorId == vendorId && d.ProductId == productId).ToList();
+        }
+
+        /// <summary>The devices present in firmware update mode.</summary>
+        public static IList<SimulatedDevice> FirmwareUpdateModeDevices()
+        {
+            lock (Sync) return Attached.Where(d => d.IsInFirmwareUpdateMode).ToList();
+        }
+
+        internal static void RaiseDevicesChanged()
+        {
+            DevicesChanged?.Invoke(null, EventArgs.Empty);
         }
 
         public static HidHandle Open(string devicePath)

@@ -1,0 +1,182 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using FirmwareUpdateApi;
+using Ionic.Zip;
+using SimulatedUsbBus;
+using UsbDeviceInfo;
+using Xunit;
+
+namespace Tests.FirmwareUpdateApi
+{
+    /// <summary>
+    /// Firmware updates through the library's factory: a device from the device database, in normal
+    /// mode on the simulated bus, is put in firmware update mode, takes the image and comes back in
+    /// normal mode running it.
+    /// </summary>
+    public class FirmwareUpdaterTests : IDisposable
+    {
+        private const int VendorId = 0x0B0E;
+        private readonly List<SimulatedDevice> attached = new List<SimulatedDevice>();
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "fwu-tests-" + Guid.NewGuid().ToString("N"));
+
+        public FirmwareUpdaterTests()
+        {
+            Directory.CreateDirectory(folder);
+        }
+
+        public void Dispose()
+        {
+            attached.ForEach(UsbBus.Detach);
+            Directory.Delete(folder, true);
+        }
+
+        internal static SimulatedDevice Device(int productId, int dfuProductId, string version)
+        {
+            var device = new SimulatedDevice(VendorId, productId, "Headset", "FW" + productId.ToString("X4"), new Version(version)) { FirmwareUpdateModeProductId = dfuProductId };
+            device.AddCollection(SimulatedDevice.GnProtocolUsagePage);
+            device.SetValue(1, 2, 3, SimulatedDevice.Text(version));
+            return device;
+        }
+
+        internal static UsbHidDeviceInfo Attach(SimulatedDevice device, List<SimulatedDevice> attached)
+        {
+            attached.Add(device);
+            using (var scanner = new UsbDeviceScanner.UsbDeviceScanner())
+            {
+                UsbBus.Attach(device);
+                scanner.Start();
+                return scanner.AttachedFenlarioHidDevices.Single(d => d.SerialNumber == device.SerialNumber);
+            }
+        }
+
+        private FwuDevice Open(SimulatedDevice device)
+        {
+            return FwuDeviceFactory.CreateFwuDevice(Attach(device, attached), "FwuDevices.xml");
+        }
+
+        /// <summary>A DFU file: the simulated image (its first line is its comment) and the DFU suffix.</summary>
+        internal static string DfuFile(string folder, string name, int productId, string comment)
+        {
+            var image = Encoding.ASCII.GetBytes(comment + "\n").Concat(new byte[5000]).ToList();
+            image.AddRange(new byte[] { 0, 0, (byte)productId, (byte)(productId >> 8), VendorId & 0xFF, VendorId >> 8, 0, 1, (byte)'U', (byte)'F', (byte)'D', 16, 0, 0, 0, 0 });
+            var file = Path.Combine(folder, name);
+            File.WriteAllBytes(file, image.ToArray());
+            return file;
+        }
+
+        /// <summary>A build vector: info.xml, listing the files with their content, target and version, and the files.</summary>
+        internal static string BuildVector(string folder, string version, int productId, params Tuple<string, string, byte[]>[] files)
+        {
+            var info = new StringBuilder();
+            info.AppendFormat("<buildVector version=\"{0}\"><targetUsbPids><usbPid>0x{1:X4}</usbPid></targetUsbPids><files>", version, productId);
+            var zipFile = Path.Combine(folder, "vector.zip");
+            using (var zip = new ZipFile())
+            {
+                foreach (var file in files)
+                {
+                    info.AppendFormat("<file name=\"{0}\">{1}<version>{2}</version></file>", file.Item1, file.Item2, version);
+                    zip.AddEntry(file.Item1, file.Item3);
+                }
+                zip.AddEntry("info.xml", info.Append("</files></buildVector>").ToString());
+                zip.Save(zipFile);
+            }
+            return zipFile;
+        }
+
+        /// <summary>Starts the update and waits for its end: the progress reported, in order.</summary>
+        internal static List<Tuple<int, FirmwareUpdateProgressStatus>> Run(IFirmwareUpdater updater)
+        {
+            var progress = new List<Tuple<int, FirmwareUpdateProgressStatus>>();
+            var done = new ManualResetEventSlim();
+            updater.ProgressChanged += (percent, status, isCompleted, message) =>
+            {
+                lock (progress) progress.Add(Tuple.Create(percent, status));
+                if (isCompleted) done.Set();
+            };
+            Assert.True(updater.StartUpdate());
+            Assert.True(done.Wait(TimeSpan.FromMinutes(2)), "the update did not end");
+            lock (progress) return progress.ToList();
+        }
+
+        internal static void AssertUpdated(SimulatedDevice device, List<Tuple<int, FirmwareUpdateProgressStatus>> progress, string version)
+        {
+            Assert.Equal(Tuple.Create(100, FirmwareUpdateProgressStatus.Completed), progress.Last());
+            Assert.Contains(progress, p => p.Item1 > 0 && p.Item1 < 100);
+            Assert.False(device.IsInFirmwareUpdateMode);
+            Assert.Equal(new Version(version), device.FirmwareVersion);
+            Assert.Equal(SimulatedDevice.Text(version), device.GetValue(1, 2, 3));
+        }
+
+        [Fact]
+        public void AnStmDeviceIsUpdatedFromADfuFile()
+        {
+            var device = Device(0x2F01, 0x2F02, "1.0.0");
+            var file = DfuFile(folder, "stm.dfu", 0x2F02, "2.0.0");
+            using (var updater = FirmwareUpdaterFactory.GetFirmwareUpdater(Open(device), file))
+            {
+                Assert.IsType<StmFirmwareUpdater>(updater);
+                Assert.Equal(PreconditionStatusCode.Ok, updater.PreconditionStatus);
+                AssertUpdated(device, Run(updater), "2.0.0");
+            }
+        }
+
+        [Fact]
+        public void ACsrDeviceIsUpdatedFromADfuFile()
+        {
+            var device = Device(0x2F11, 0x2F12, "1.0.0");
+            var file = DfuFile(folder, "csr.dfu", 0x2F12, "1 2.1.0");
+            using (var updater = FirmwareUpdaterFactory.GetFirmwareUpdater(Open(device), file))
+            {
+                Assert.Equal(PreconditionStatusCode.Ok, updater.PreconditionStatus);
+                Assert.Equal(new Version(2, 1, 0), updater.FirmwareFileVersion);
+                AssertUpdated(device, Run(updater), "2.1.0");
+            }
+        }
+
+        [Fact]
+        public void ACsrDeviceIsUpdatedFromTheDfuFileOfABuildVector()
+        {
+            var device = Device(0x2F11, 0x2F12, "1.0.0");
+            var dfu = File.ReadAllBytes(DfuFile(folder, "headset.dfu", 0x2F12, "1 2.2.0"));
+            var file = BuildVector(folder, "2.2.0", 0x2F12, Tuple.Create("headset.dfu", "<content>firmware</content><target>headset</target>", dfu));
+            using (var updater = FirmwareUpdaterFactory.GetFirmwareUpdater(Open(device), file))
+            {
+                Assert.Equal(PreconditionStatusCode.Ok, updater.PreconditionStatus);
+                Assert.Equal(new Version(2, 2, 0), updater.BuildVectorInfo.MainVersion);
+                AssertUpdated(device, Run(updater), "2.2.0");
+            }
+        }
+
+        [Fact]
+        public void ADfuFileForAnotherProductIsRefusedAndTheDeviceStaysInNormalMode()
+        {
+            var device = Device(0x2F11, 0x2F12, "1.0.0");
+            var file = DfuFile(folder, "other.dfu", 0x2F02, "1 2.1.0");
+            using (var updater = FirmwareUpdaterFactory.GetFirmwareUpdater(Open(device), file))
+            {
+                Assert.Equal(PreconditionStatusCode.WrongDfuFile, updater.PreconditionStatus);
+                Assert.False(updater.StartUpdate());
+            }
+            Assert.False(device.IsInFirmwareUpdateMode);
+            Assert.Equal(new Version(1, 0, 0), device.FirmwareVersion);
+        }
+
+        [Fact]
+        public void ATridentDeviceIsUpdatedFromABuildVector()
+        {
+            var device = Device(0x2F21, 0x2F22, "1.0.0");
+            var image = Encoding.ASCII.GetBytes("3.0.0\n").Concat(new byte[10000]).ToArray();
+            var file = BuildVector(folder, "3.0.0", 0x2F22, Tuple.Create("trident.bin", "<content>firmware</content><target>headset</target>", image));
+            using (var updater = FirmwareUpdaterFactory.GetFirmwareUpdater(Open(device), file))
+            {
+                Assert.IsType<NewTridentFirmwareUpdater>(updater);
+                Assert.Equal(PreconditionStatusCode.Ok, updater.PreconditionStatus);
+                AssertUpdated(device, Run(updater), "3.0.0");
+            }
+        }
+    }
+}
