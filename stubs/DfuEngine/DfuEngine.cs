@@ -7,6 +7,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
 using System.Threading.Tasks;
 using SimulatedUsbBus;
 
@@ -61,6 +62,8 @@ namespace DfuEngineWrapper
             return Run(DfuState.manifest, DfuOperation.manifest_start_runtime, (device, report) =>
             {
                 report.OnProgress(DfuState.manifest, DfuResultCode.success, DfuOperation.manifest_start_runtime, 0, 0, 100);
+                // The device resets into its new firmware, which takes a moment.
+                Thread.Sleep(300);
                 device.LeaveFirmwareUpdateMode();
                 return DfuResultCode.success;
             });

@@ -44,6 +44,7 @@ namespace SimulatedUsbBus
         private readonly HashSet<Tuple<int, int, int>> configModeValues = new HashSet<Tuple<int, int, int>>();
         private readonly HashSet<Tuple<int, int, int>> written = new HashSet<Tuple<int, int, int>>();
         private readonly List<HidHandle> handles = new List<HidHandle>();
+        private readonly List<Tuple<int, int, byte[], Action>> requestHandlers = new List<Tuple<int, int, byte[], Action>>();
         private Task delivery = Task.FromResult(0);
 
         public SimulatedDevice(int vendorId, int productId, string name, string serialNumber, Version firmwareVersion, string instanceId = null)
@@ -308,6 +309,26 @@ namespace SimulatedUsbBus
                 SequenceNumber = request.SequenceNumber,
                 Data = answer
             });
+            foreach (var handler in Handlers(request))
+            {
+                Task.Delay(100).ContinueWith(t => handler());
+            }
+        }
+
+        /// <summary>
+        /// What the device does, after answering, on a request to the unit and command whose data
+        /// starts with the bytes: e.g. a system with several USB faces shows another one.
+        /// </summary>
+        public void OnRequest(int address, int command, byte[] data, Action action)
+        {
+            lock (sync) requestHandlers.Add(Tuple.Create(address, command, data, action));
+        }
+
+        private List<Action> Handlers(GnpPacket request)
+        {
+            lock (sync) return requestHandlers
+                .Where(h => h.Item1 == request.DestinationAddress && h.Item2 == request.Command && request.Data.Take(h.Item3.Length).SequenceEqual(h.Item3))
+                .Select(h => h.Item4).ToList();
         }
 
         private static bool IsConfigModeCommand(GnpPacket request, byte id)

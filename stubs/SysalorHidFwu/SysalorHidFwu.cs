@@ -141,14 +141,18 @@ namespace IxriFen
             Delete(open);
         }
 
+        /// <summary>The device restarts a moment later, in normal mode.</summary>
         public static void BootNormal(CDeviceLink* link)
         {
             var api = Api(link);
             if (link->Open != IntPtr.Zero)
             {
                 var device = Device((NotifyDataType*)link->Open);
-                device.LeaveFirmwareUpdateMode();
-                Task.Run(() => api.OnProgress((int)Status.REBOOTED, 100));
+                Task.Delay(500).ContinueWith(t =>
+                {
+                    device.LeaveFirmwareUpdateMode();
+                    api.OnProgress((int)Status.REBOOTED, 100);
+                });
             }
         }
 

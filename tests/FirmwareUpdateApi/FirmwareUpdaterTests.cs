@@ -72,7 +72,8 @@ namespace Tests.FirmwareUpdateApi
         internal static string BuildVector(string folder, string version, int productId, params Tuple<string, string, byte[]>[] files)
         {
             var info = new StringBuilder();
-            info.AppendFormat("<buildVector version=\"{0}\"><targetUsbPids><usbPid>0x{1:X4}</usbPid></targetUsbPids><files>", version, productId);
+            info.AppendFormat("<buildVector version=\"{0}\"><targetUsbPids><usbPid>0x{1:X4}</usbPid></targetUsbPids>", version, productId);
+            info.Append("<regions><region id=\"1\" name=\"Region 1\" /></regions><files>");
             var zipFile = Path.Combine(folder, "vector.zip");
             using (var zip = new ZipFile())
             {
@@ -163,6 +164,55 @@ namespace Tests.FirmwareUpdateApi
             }
             Assert.False(device.IsInFirmwareUpdateMode);
             Assert.Equal(new Version(1, 0, 0), device.FirmwareVersion);
+        }
+
+        /// <summary>
+        /// A base with a docked headset: the base's Bluetooth core and ARM processor (graphics,
+        /// language pack, two flash images) and the headset, each in its own firmware update mode.
+        /// The base shows the headset on USB, and its ARM processor's or Bluetooth core's update
+        /// mode, when it grants the permission to update that part.
+        /// </summary>
+        [Fact]
+        public void ABaseWithItsDockedHeadsetIsUpdatedTargetByTarget()
+        {
+            var baseDevice = Device(0x1061, 0, "1.0.0");
+            var headset = Device(0x094B, 0x094A, "1.0.0");
+            headset.FirmwareAddress = 8;
+            headset.SetValue(8, 15, 0x16, new byte[0]);
+            foreach (var value in new[] { Tuple.Create(1, 2, 9), Tuple.Create(1, 2, 6), Tuple.Create(2, 2, 3), Tuple.Create(10, 2, 3) })
+            {
+                baseDevice.SetValue(value.Item1, value.Item2, value.Item3, SimulatedDevice.Text("1.0.0"));
+            }
+            baseDevice.SetValue(1, 2, 1, new byte[] { 0, 0, 0x44 });
+            baseDevice.SetValue(1, 2, 7, new byte[] { 1 });
+            baseDevice.SetValue(10, 0x13, 8, new byte[] { 0x09, 0x04 });
+            baseDevice.SetValue(1, 15, 0x10, new byte[] { 0, 0 });
+            baseDevice.SetValue(1, 15, 0x11, new byte[0]);
+            baseDevice.OnRequest(1, 15, new byte[] { 0x10, 0x0A }, () => { UsbBus.Detach(baseDevice); UsbBus.Attach(headset); });
+            headset.OnRequest(8, 15, new byte[] { 0x16 }, () => { UsbBus.Detach(headset); UsbBus.Attach(baseDevice); });
+            baseDevice.OnRequest(1, 15, new byte[] { 0x10, 0x02 }, () => { baseDevice.FirmwareUpdateModeProductId = 0x1065; baseDevice.EnterFirmwareUpdateMode(); });
+            baseDevice.OnRequest(1, 15, new byte[] { 0x10, 0x01 }, () => { baseDevice.FirmwareUpdateModeProductId = 0x1060; baseDevice.EnterFirmwareUpdateMode(); });
+            attached.Add(headset);
+
+            Func<string, byte[]> image = text => Encoding.ASCII.GetBytes(text + "\n");
+            var file = BuildVector(folder, "2.0.0", 0x1061,
+                Tuple.Create("bc.dfu", "<content>firmware</content><target>base</target><subtarget>bluecore</subtarget>", File.ReadAllBytes(DfuFile(folder, "bc.dfu", 0x1060, "2.0.0"))),
+                Tuple.Create("hs.dfu", "<content>firmware</content><target>headset</target><language id=\"0x0409\">English</language>", File.ReadAllBytes(DfuFile(folder, "hs.dfu", 0x094A, "2.0.0"))),
+                Tuple.Create("arm.bin", "<content>firmware</content><target>base</target><subtarget>arm</subtarget>", image("2 3 2.0.0")),
+                Tuple.Create("armext.bin", "<content>firmware</content><target>base</target><subtarget>arm-ext</subtarget>", image("2 3 2.0.0")),
+                Tuple.Create("gfx.bin", "<content>graphics</content><target>base</target>", image("1 9 2.0.0")),
+                Tuple.Create("lang.bin", "<content>langpack</content><target>base</target><regionId>1</regionId>", image("1 6 2.0.0")));
+            using (var updater = FirmwareUpdaterFactory.GetFirmwareUpdater(Open(baseDevice), file))
+            {
+                Assert.IsType<CphAdvanceFirmwareUpdater>(updater);
+                Assert.Equal(PreconditionStatusCode.Ok, updater.PreconditionStatus);
+                AssertUpdated(baseDevice, Run(updater), "2.0.0");
+            }
+            Assert.Equal(new Version(2, 0, 0), headset.FirmwareVersion);
+            foreach (var value in new[] { Tuple.Create(1, 9), Tuple.Create(1, 6), Tuple.Create(2, 3) })
+            {
+                Assert.Equal(SimulatedDevice.Text("2.0.0"), baseDevice.GetValue(value.Item1, 2, value.Item2));
+            }
         }
 
         [Fact]
