@@ -12,7 +12,7 @@ using GnProtocol;
 
 using GnProtocolOverUsbHid;
 
-using Stealth.Helpers;
+using PluginHelpers;
 using Stealth.Settings;
 using Stealth.Settings.GnpSettings.AudioProtection;
 using Stealth.Settings.GnpSettings.AutoRejectMobileCall;
@@ -22,7 +22,7 @@ using Stealth.Settings.GnpSettings.SkuId;
 using Stealth.Settings.GnpSettings.SoundProfile;
 using Stealth.Settings.GnpSettings.VoiceGuidance;
 using Stealth.Settings.GnpSettings.VoiceGuidanceLanguage;
-using Stealth.Settings.SettingsProtection;
+using PluginSettingFramework;
 
 using UsbHidDevice;
 

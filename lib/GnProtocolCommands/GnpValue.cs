@@ -49,6 +49,19 @@ namespace GnProtocolCommands
 
         public const byte GNP_BT_PROD_TEST_PAIRING_LIST_RESET = 0x01;
 
+        // The headset and speakerphone families' own values.
+        public const byte GNP_CONFIG_BUSY_LIGHT = 0x20;
+        public const byte GNP_CONFIG_AUTO_REJECT_MOBILE_CALL = 0x21;
+        public const byte GNP_CONFIG_VOICE_PROMPT_LANGUAGE = 0x22;
+        public const byte GNP_CONFIG_USB_AUDIO = 0x23;
+        public const byte GNP_CONFIG_CALL_ASSIST = 0x24;
+        public const byte GNP_CONFIG_INTELLIGENT_VOLUME_CONTROL = 0x25;
+        public const byte GNP_CONFIG_POWER_NAP = 0x26;
+        public const byte GNP_CONFIG_BUTTON_CONFIGURATION = 0x27;
+        public const byte GNP_CONFIG_SPEED_DIAL_NUMBER = 0x28;
+        /// <summary>The name of the first paired mobile phone; the second follows it.</summary>
+        public const byte GNP_BT_REMOTE_NAME = 0x05;
+
         /// <summary>The value as the device answers it, after the value id.</summary>
         public static byte[] Read(IGnProtocol gnp, byte destinationAddress, byte command, byte id, params byte[] arguments)
         {

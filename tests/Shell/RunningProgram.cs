@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Data.Entity;
 using System.IO;
+using System.Xml.Linq;
 using Shell.Domain.DataTransferObjects;
 using Shell.Domain.Model.DomainService;
 using Shell.Domain.Model;
@@ -102,6 +103,32 @@ namespace Tests.Shell
         public static SimulatedUsbBus.SimulatedDevice DeviceFromFile(int productId)
         {
             return SimulatedUsbBus.UsbBus.Read(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "devices.xml")).Single(d => d.ProductId == productId);
+        }
+
+        /// <summary>
+        /// The LINK 360 of the device file with a headset of the file connected behind it in place of
+        /// its own: the headset's values at its USB address are the child's, at address 4.
+        /// </summary>
+        public static SimulatedUsbBus.SimulatedDevice DongleWith(int headsetProductId, int headsetAddress)
+        {
+            Func<XElement, int> productId = d => Convert.ToInt32((string)d.Attribute("productId"), 16);
+            var devices = XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "devices.xml")).Root.Elements("device").ToList();
+            var headset = devices.Single(d => productId(d) == headsetProductId);
+            var dongle = devices.Single(d => productId(d) == 0xA345);
+            var child = dongle.Element("child");
+            child.RemoveNodes();
+            child.Add(new XElement("value", new XAttribute("address", 1), new XAttribute("command", 2), new XAttribute("id", 4), new XAttribute("text", (string)headset.Attribute("name"))));
+            child.Add(headset.Elements("value").Where(v => (int)v.Attribute("address") == headsetAddress).Select(v =>
+            {
+                var value = new XElement(v);
+                value.SetAttributeValue("address", 4);
+                return value;
+            }));
+            var file = Path.GetTempFileName();
+            new XDocument(new XElement("usbBus", dongle)).Save(file);
+            var device = SimulatedUsbBus.UsbBus.Read(file).Single();
+            File.Delete(file);
+            return device;
         }
 
         /// <summary>Attaches a device and asks for its settings, as the UI does when it shows them; its model id.</summary>

@@ -1,0 +1,92 @@
+using System;
+using System.Linq;
+using Shell.Domain.DataTransferObjects;
+using Shell.Domain.Model.DomainService;
+using Shell.Domain.Types.DeviceSettings;
+using SimulatedUsbBus;
+using Xunit;
+
+namespace Tests.Shell
+{
+    /// <summary>
+    /// The headset families whose plug-ins rest on the shared settings framework (006 EVOLVE 65,
+    /// 028 MOTION, 031 STEALTH), through the Shell with their plug-ins loaded by MEF: each headset of
+    /// the device file on USB, then remembered offline, and behind the LINK 360 dongle.
+    /// </summary>
+    public class HeadsetFamilyTests
+    {
+        private static readonly Guid SoundProfile = new Guid("815E7634-2DB2-4E59-8469-BF1E935799AD");
+        private static readonly Guid MuteReminderTone = new Guid("8FE70A01-BF23-4F1F-A7B1-BA4E51E7B854");
+
+        public HeadsetFamilyTests()
+        {
+            RunningProgram.DeleteDatabase();
+        }
+
+        private static T Setting<T>(DeviceDataModel model, Guid id) where T : class, IBaseSetting
+        {
+            return model.SettingsGroup.SelectMany(g => g.Settings).Single(s => s.Id == id) as T;
+        }
+
+        /// <summary>
+        /// Attaches the headset, checks its identity, writes a list and a bool setting (each by its
+        /// GN protocol value id at address 1) and reads them back changed on the device, and detaches
+        /// it: its offline record is the family's again.
+        /// </summary>
+        private static void OnUsbAndOffline(int productId, string name, string[] groups, string firmware, string partNumber,
+            Guid list, int listValueId, Guid flag, int flagValueId)
+        {
+            var program = RunningProgram.Start();
+            var headset = RunningProgram.DeviceFromFile(productId);
+            var id = program.AttachAndReadSettings(headset, name);
+            var model = program.DeviceModel(id, m => Setting<ListSetting>(m, list).Enabled);
+
+            Assert.Equal(name, model.AudioName);
+            Assert.Equal(groups, model.SettingsGroup.Select(g => g.Name));
+            Assert.Equal(new[] { firmware, partNumber }, model.SettingsGroup.Last().Settings.OfType<StaticTextSetting>().Select(s => s.Text).Where(t => t != name && t != "No"));
+            Assert.Equal("Normal", Setting<ListSetting>(model, list).Value);
+            Assert.True(Setting<BoolSetting>(model, flag).Value);
+
+            var values = Setting<ListSetting>(model, list).Values;
+            program.Send(new RequestSettingChangeMessageBag { Id = id, SettingId = list, Value = new ListSetting { Values = values, Value = values[1] } });
+            program.Send(new RequestSettingChangeMessageBag { Id = id, SettingId = flag, Value = new BoolSetting { Value = false } });
+            program.Send(new RequestSettingWriteMessageBag { Id = id });
+            program.DeviceModel(id, m => !m.HasUnsavedChanges && !Setting<BoolSetting>(m, flag).Value);
+            Assert.NotEqual(new byte[] { 0 }, headset.GetValue(1, 3, listValueId));
+            Assert.Equal(new byte[] { 0 }, headset.GetValue(1, 3, flagValueId));
+
+            headset.SetValue(1, 3, listValueId, new byte[] { 0 });
+            headset.SetValue(1, 3, flagValueId, new byte[] { 1 });
+            program.Send(new RequestSettingReadMessageBag { Id = id });
+            program.DeviceModel(id, m => Setting<ListSetting>(m, list).Value == "Normal" && Setting<BoolSetting>(m, flag).Value);
+
+            // The family's plug-in makes the offline device (with its firmware update feature), not the
+            // Shell's stand-in for unknown devices.
+            UsbBus.Detach(headset);
+            program.DeviceModel(id, m => m.IsOffline && m.SupportsFirmwareUpdate);
+        }
+
+        /// <summary>The headset behind the dongle is a wireless device of its own family.</summary>
+        private static void BehindTheDongle(int productId, string name)
+        {
+            var program = RunningProgram.Start();
+            UsbBus.Attach(RunningProgram.DongleWith(productId, 1));
+            var wireless = program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => b.DeviceDataModel.Name == name && b.DeviceDataModel.IsBluetoothConnected).DeviceDataModel;
+            Assert.Equal("Fenlario LINK 360", wireless.EnablerName);
+            Assert.False(wireless.IsUsbConnected);
+        }
+
+        [Fact]
+        public void AStealthOnUsbShowsItsSettingsWritesThemAndIsRememberedOffline()
+        {
+            RunningProgram.Run(() => OnUsbAndOffline(0x0963, "Fenlario STEALTH", new[] { "Headset", "Product Information" },
+                "1.1.0", "6903-119", SoundProfile, 12, MuteReminderTone, 15));
+        }
+
+        [Fact]
+        public void AStealthBehindTheDongleIsAWirelessDevice()
+        {
+            RunningProgram.Run(() => BehindTheDongle(0x0963, "Fenlario STEALTH"));
+        }
+    }
+}
