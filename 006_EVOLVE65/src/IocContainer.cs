@@ -7,7 +7,7 @@
  * from these same registrations.
  */
 using Autofac;
-using EVOLVE65.Helpers;
+using PluginHelpers;
 
 using GnProtocol;
 using GnProtocolOverUsbHid;
@@ -28,7 +28,7 @@ using EVOLVE65.Settings.GnpSettings.ToneSetting;
 using EVOLVE65.Settings.GnpSettings.UsbAudio;
 using EVOLVE65.Settings.GnpSettings.VoiceGuidance;
 using EVOLVE65.Settings.HidSettings.LyncCompliant;
-using EVOLVE65.Settings.SettingsProtection;
+using PluginSettingFramework;
 using EVOLVE65.Settings.HidSettings.ProprietaryTelephony;
 using EVOLVE65.Settings.GnpSettings.AutoRejectMobileCall;
 
@@ -89,12 +89,12 @@ namespace EVOLVE65
                     iocBuilder.RegisterType<SettingsPersister.SettingsPersister>()
                               .As<SettingsPersister.ISettingsPersister>();
 
-                    iocBuilder.RegisterType<EVOLVE65.Helpers.WorkQueue>()
+                    iocBuilder.RegisterType<PluginHelpers.WorkQueue>()
                               .As<IWorkQueue>();
 
                     // Unlike the other registrations, every resolve of ILogger from this container
                     // returns the same LoggerWrapper.
-                    iocBuilder.RegisterType<EVOLVE65.Helpers.LoggerWrapper>()
+                    iocBuilder.RegisterType<PluginHelpers.LoggerWrapper>()
                               .As<ILogger>()
                               .SingleInstance(); // Singleton instance.
 

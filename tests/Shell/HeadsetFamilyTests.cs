@@ -17,6 +17,10 @@ namespace Tests.Shell
     {
         private static readonly Guid SoundProfile = new Guid("815E7634-2DB2-4E59-8469-BF1E935799AD");
         private static readonly Guid MuteReminderTone = new Guid("8FE70A01-BF23-4F1F-A7B1-BA4E51E7B854");
+        private static readonly Guid Tone = new Guid("F4B212A2-3051-4CC8-8897-9057DB1EE71E");
+        private static readonly Guid ButtonSounds = new Guid("50390AC8-4E2E-44B8-8A6D-5ED0B9CBE971");
+        private static readonly Guid AudioProtection = new Guid("C6C4B882-1DC6-4FAA-8D27-B6ED726548C3");
+        private static readonly Guid PowerNap = new Guid("3423D0DA-947D-4BDB-BCA8-80432B2B9500");
 
         public HeadsetFamilyTests()
         {
@@ -44,10 +48,10 @@ namespace Tests.Shell
             Assert.Equal(name, model.AudioName);
             Assert.Equal(groups, model.SettingsGroup.Select(g => g.Name));
             Assert.Equal(new[] { firmware, partNumber }, model.SettingsGroup.Last().Settings.OfType<StaticTextSetting>().Select(s => s.Text).Where(t => t != name && t != "No"));
-            Assert.Equal("Normal", Setting<ListSetting>(model, list).Value);
+            var values = Setting<ListSetting>(model, list).Values;
+            Assert.Equal(values[0], Setting<ListSetting>(model, list).Value);
             Assert.True(Setting<BoolSetting>(model, flag).Value);
 
-            var values = Setting<ListSetting>(model, list).Values;
             program.Send(new RequestSettingChangeMessageBag { Id = id, SettingId = list, Value = new ListSetting { Values = values, Value = values[1] } });
             program.Send(new RequestSettingChangeMessageBag { Id = id, SettingId = flag, Value = new BoolSetting { Value = false } });
             program.Send(new RequestSettingWriteMessageBag { Id = id });
@@ -58,7 +62,7 @@ namespace Tests.Shell
             headset.SetValue(1, 3, listValueId, new byte[] { 0 });
             headset.SetValue(1, 3, flagValueId, new byte[] { 1 });
             program.Send(new RequestSettingReadMessageBag { Id = id });
-            program.DeviceModel(id, m => Setting<ListSetting>(m, list).Value == "Normal" && Setting<BoolSetting>(m, flag).Value);
+            program.DeviceModel(id, m => Setting<ListSetting>(m, list).Value == values[0] && Setting<BoolSetting>(m, flag).Value);
 
             // The family's plug-in makes the offline device (with its firmware update feature), not the
             // Shell's stand-in for unknown devices.
@@ -74,6 +78,32 @@ namespace Tests.Shell
             var wireless = program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => b.DeviceDataModel.Name == name && b.DeviceDataModel.IsBluetoothConnected).DeviceDataModel;
             Assert.Equal("Fenlario LINK 360", wireless.EnablerName);
             Assert.False(wireless.IsUsbConnected);
+        }
+
+        [Fact]
+        public void AnEvolve65OnUsbShowsItsSettingsWritesThemAndIsRememberedOffline()
+        {
+            RunningProgram.Run(() => OnUsbAndOffline(0x030C, "Fenlario EVOLVE 65", new[] { "Headset", "Mobile phone", "Softphone (PC)", "Product Information" },
+                "2.4.0", "6599-823-309", Tone, 12, ButtonSounds, 13));
+        }
+
+        [Fact]
+        public void AnEvolve65BehindTheDongleIsAWirelessDevice()
+        {
+            RunningProgram.Run(() => BehindTheDongle(0x030C, "Fenlario EVOLVE 65"));
+        }
+
+        [Fact]
+        public void AMotionOnUsbShowsItsSettingsWritesThemAndIsRememberedOffline()
+        {
+            RunningProgram.Run(() => OnUsbAndOffline(0x094B, "Fenlario MOTION", new[] { "Headset", "Product Information" },
+                "3.0.2", "6630-900-105", AudioProtection, 14, PowerNap, 38));
+        }
+
+        [Fact]
+        public void AMotionBehindTheDongleIsAWirelessDevice()
+        {
+            RunningProgram.Run(() => BehindTheDongle(0x094B, "Fenlario MOTION"));
         }
 
         [Fact]
