@@ -1,8 +1,8 @@
 using System;
 using ConexantFwUpdate;
-using MelbeTra;
+using FwBuildVectorReader;
 
-namespace FwuInterface
+namespace FirmwareUpdateApi
 {
     /// <summary>
     /// Handles the firmware update process. 
@@ -11,7 +11,7 @@ namespace FwuInterface
     /// </summary>
     public class ConexantFirmwareUpdater : IFirmwareUpdater, IDisposable
     {
-        private IJabraHidDevice device;
+        private IDevice device;
         private string firmwareFile;
         private string unzipTempFolder;
         private PreconditionStatusCode preconditionStatus;
@@ -37,7 +37,7 @@ namespace FwuInterface
         /// </summary>
         /// <param name="device"></param>
         /// <param name="firmwareFile"></param>
-        internal ConexantFirmwareUpdater(IJabraHidDevice device, string firmwareFile) : this(device, firmwareFile, 0) { }
+        internal ConexantFirmwareUpdater(IDevice device, string firmwareFile) : this(device, firmwareFile, 0) { }
 
         /// <summary>
         /// Constructor, prepares the firmware update process for the device and firmware file given
@@ -46,7 +46,7 @@ namespace FwuInterface
         /// <param name="device"></param>
         /// <param name="firmwareFile"></param>
         /// <param name="additionalTargetPid"></param>
-        internal ConexantFirmwareUpdater(IJabraHidDevice device, string firmwareFile, int additionalTargetPid)
+        internal ConexantFirmwareUpdater(IDevice device, string firmwareFile, int additionalTargetPid)
         {
             if (device == null)
             {
@@ -70,7 +70,7 @@ namespace FwuInterface
         /// </summary>
         /// <param name="device"></param>
         /// <param name="firmwareFile"></param>
-        internal ConexantFirmwareUpdater(RecoverableDevice device, string firmwareFile)
+        internal ConexantFirmwareUpdater(IRecoverableDevice device, string firmwareFile)
         {
             if (device == null)
             {
@@ -83,7 +83,7 @@ namespace FwuInterface
             }
 
             this.firmwareFile = firmwareFile;
-            this.fwUpdateModePid = device.FirmwareUpdateModeUsbProductId;
+            this.fwUpdateModePid = device.FirmwareUpdateModeProductId;
             this.fwuUsagePage = 0x0c;
 
             Initialize();
@@ -96,7 +96,7 @@ namespace FwuInterface
         /// <param name="device"></param>
         /// <param name="firmwareFile"></param>
         /// <param name="additionalTargetPid"></param>
-        internal ConexantFirmwareUpdater(RecoverableDevice device, string firmwareFile, int additionalTargetPid) : this(device, firmwareFile)
+        internal ConexantFirmwareUpdater(IRecoverableDevice device, string firmwareFile, int additionalTargetPid) : this(device, firmwareFile)
         {
             this.additionalTargetPid = additionalTargetPid;
         }
@@ -144,10 +144,15 @@ namespace FwuInterface
         public int LanguagePackRegion { get; set; }
 
         /// <summary>
+        /// Tune pack region. Not used by the Conexant update.
+        /// </summary>
+        public int TunePackRegion { get; set; }
+
+        /// <summary>
         /// Gets the information about which subtargets can be updated in the combined
         /// firmware file. Returns <c>null</c> if this is not a combined file.
         /// </summary>
-        public BuildVectorInfo BuildVectorInfo { get { return buildVector; } }
+        public FirmwareBuildVector BuildVectorInfo { get { return buildVector == null ? null : new FirmwareBuildVector(buildVector); } }
 
         /// <summary>
         /// Gets a value indicating whether the firmware on the device is the same as the firmware file.
@@ -221,18 +226,7 @@ namespace FwuInterface
         {
             get
             {
-                if (device != null && device.IsParameterSupported(14)) // FIRMWARE_UPDATE_DURATION_SECS:
-                {
-                    try
-                    {
-                        return device.GetIntegerParameter(14);
-                    }
-                    catch (Exception e)
-                    {
-                        System.Diagnostics.Trace.WriteLine("Get FIRMWARE_UPDATE_DURATION_SECS exception: " + e.Message);
-                    }
-                }
-                return 0;
+                return device != null ? device.FirmwareUpdateDurationInSeconds : 0;
             }
         }
 
@@ -290,7 +284,7 @@ namespace FwuInterface
         /// </summary>
         /// <param name="device"></param>
         /// <returns></returns>
-        public bool OnDeviceAttachedAfterUpdate(IJabraHidDevice device)
+        public bool OnDeviceAttachedAfterUpdate(IDevice device)
         {
             return true;
         }
@@ -330,7 +324,7 @@ namespace FwuInterface
             FirmwareFileVersion = buildVector.MainVersion;
             try
             {
-                BuildVectorInfo.FirmwareInfo firmwareInfo = buildVector.FirmwareFiles[BuildVectorInfo.TargetID.ConexantFirmware];
+                BuildVectorInfo.FirmwareInfo firmwareInfo = buildVector.FirmwareFiles[FwuInterface.BuildVectorInfo.TargetID.ConexantFirmware];
                 fwFile = firmwareInfo.Filename;
             }
             catch (System.Collections.Generic.KeyNotFoundException)
@@ -346,8 +340,8 @@ namespace FwuInterface
                 DeviceFirmwareVersion = device.FirmwareVersion;
                 try
                 {
-                    fwUpdateModePid = device.GetIntegerParameter(2); // FW_UPDATE_USB_PRODUCT_ID
-                    fwuUsagePage = device.GetIntegerParameter(8); // FWU_USAGE_PAGE
+                    fwUpdateModePid = device.FirmwareUpdateModeProductId;
+                    fwuUsagePage = 0x0c; // the device's page in firmware update mode, as for a recoverable device
                 }
                 catch (Exception)
                 {

@@ -36,6 +36,11 @@ namespace FirmwareUpdateApi
         UpdateNotSupported,
         UpdaterFileNotFound,
         WrongDfuFile,
+        DeviceConnectionError,
+        FirmwareFileDataError,
+        FirmwareFileDoesNotExist,
+        FirmwareUpdateNotAllowed,
+        PidsDoNotMatch,
         OK = Ok,
         NoError = Ok,
         Match = Ok,
@@ -43,6 +48,7 @@ namespace FirmwareUpdateApi
         FirmwareIsUpdatedError = FirmwareIsUpToDate,
         FirmwareUpToDate = FirmwareIsUpToDate,
         NoMatch = FirmwareIsUpToDate,
+        SubtargetFirmwareVersionsAreUpToDate = FirmwareIsUpToDate,
     }
 
     /// <summary>The steps of an update. The names that end an update successfully share a value.</summary>
@@ -96,7 +102,10 @@ namespace FirmwareUpdateApi
         VerifyingDownload,
         WaitStart,
         WaitingForDeviceToExitDfu,
+        DspOperationFailed,
+        Updating,
         CompleteIndication = Completed,
+        DspOperationCompleted = Completed,
         FinishedOK = Completed,
     }
 }

@@ -49,12 +49,6 @@ namespace FirmwareUpdateApi
         internal SysalorBootloaderAndFirmwareUpdater(IRecoverableDevice device, string firmwareFile) { }
     }
 
-    public class ConexantFirmwareUpdater : UnsupportedFirmwareUpdater
-    {
-        internal ConexantFirmwareUpdater(IDevice device, string firmwareFile) { }
-        internal ConexantFirmwareUpdater(IRecoverableDevice device, string firmwareFile) { }
-    }
-
     public class CsrStmFirmwareUpdater : UnsupportedFirmwareUpdater
     {
         internal CsrStmFirmwareUpdater(IDevice device, string firmwareFile) { }

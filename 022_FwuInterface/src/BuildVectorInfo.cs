@@ -31,7 +31,14 @@ namespace FwuInterface
             Graphics = 10,
             // ----------------------------------------------------------------
             Bootloader = 11,
-            BootloaderLoader = 12
+            BootloaderLoader = 12,
+            // --------------------------- The names the updaters use -------
+            BaseApp = Base,
+            BaseExternalAppFlash = BaseExtFlash,
+            BaseCsrBc7 = BaseBluetooth,
+            BaseGraphicsAssets = Graphics,
+            HeadsetCsrBc5 = Headset,
+            ConexantFirmware = Headset
         }
 
         public class FirmwareInfo

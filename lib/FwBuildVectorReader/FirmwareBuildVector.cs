@@ -64,7 +64,8 @@ namespace FwBuildVectorReader
 
         private readonly BuildVectorInfo info;
 
-        internal FirmwareBuildVector(BuildVectorInfo info)
+        /// <summary>The build vector as the earlier reader read it.</summary>
+        public FirmwareBuildVector(BuildVectorInfo info)
         {
             this.info = info;
             var files = new List<FirmwareFileInfo>();

@@ -166,6 +166,20 @@ namespace Tests.FirmwareUpdateApi
             Assert.Equal(new Version(1, 0, 0), device.FirmwareVersion);
         }
 
+        [Fact]
+        public void AConexantHeadsetIsUpdatedFromABuildVector()
+        {
+            var device = Device(0x2F31, 0x2F32, "1.0.0");
+            var image = Encoding.ASCII.GetBytes("4.0.0\n").Concat(new byte[10000]).ToArray();
+            var file = BuildVector(folder, "4.0.0", 0x2F32, Tuple.Create("dsp.bin", "<content>firmware</content><target>headset</target>", image));
+            using (var updater = FirmwareUpdaterFactory.GetFirmwareUpdater(Open(device), file))
+            {
+                Assert.IsType<ConexantFirmwareUpdater>(updater);
+                Assert.Equal(PreconditionStatusCode.Ok, updater.PreconditionStatus);
+                AssertUpdated(device, Run(updater), "4.0.0");
+            }
+        }
+
         /// <summary>
         /// A base with a docked headset: the base's Bluetooth core and ARM processor (graphics,
         /// language pack, two flash images) and the headset, each in its own firmware update mode.
