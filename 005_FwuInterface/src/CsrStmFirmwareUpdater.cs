@@ -4,9 +4,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 
-using MelbeTra;
+using FwBuildVectorReader;
 
-namespace FwuInterface
+namespace FirmwareUpdateApi
 {
     public class CsrStmFirmwareUpdater : IFirmwareUpdater, IDisposable
     {
@@ -18,18 +18,19 @@ namespace FwuInterface
 
         private const int USB_VENDOR_ID = 0x0B0E;
 
-        private const int PARAM_DEVICE_PRODUCT_ID = 2;
-        private const int PARAM_FIRMWARE_UPDATE_DURATION_SECS = 14;
-        private const int PARAM_BASE_SECONDARY_FIRMWARE_VERSION = 3802;
-        private const int PARAM_HEADSET_FIRMWARE_VERSION = 3810;
-        private const int PARAM_LANGUAGE_PACK_REGION = 5024;
-        private const int PARAM_MAIN_LANGPACK_VERSION = 5025;
-        private const int PARAM_MAIN_GRAPHICS_VERSION = 5026;
-        private const int PARAM_DEVICE_EXTENDED_STATUS = 5030;
-        private const int PARAM_SYSTEM_FIRMWARE_UPDATE_COMPLETED = 5031;
-        private const int PARAM_SWITCH_TO_DFU_MODE_BASE_STM = 5032;
-        private const int PARAM_SWITCH_TO_DFU_MODE_HEADSET = 5033;
-        private const int PARAM_SWITCH_TO_DFU_MODE_BASE_BLUECORE = 5034;
+        // GN protocol units of the base: its Bluetooth core, its ARM processor, and the docked headset
+        private const int BASE_GNP_ADDRESS = 1;
+        private const int BASE_SECONDARY_GNP_ADDRESS = 2;
+        private const int HEADSET_GNP_ADDRESS = 10;
+
+        // GN protocol firmware update command: permission for the system or one part of it, system update completed
+        private const int GNP_FWU = 15;
+        private const byte GNP_FWU_PERMISSION = 0x10;
+        private const byte GNP_FWU_SYSTEM_UPDATE_COMPLETED = 0x11;
+        private const byte PERMISSION_SYSTEM = 0xFF;
+        private const byte PERMISSION_BASE_BLUECORE = 0x01;
+        private const byte PERMISSION_BASE_STM = 0x02;
+        private const byte PERMISSION_HEADSET = 0x0A;
 
         private enum CsrDfuState
         {
@@ -53,7 +54,7 @@ namespace FwuInterface
             ERROR
         };
 
-        private IJabraHidDevice device;
+        private IDevice device;
         private Action dfuModeAction;
         private string firmwareFile;
         private string unzipTempFolder;
@@ -112,11 +113,11 @@ namespace FwuInterface
 
         public event FirmwareUpdateProgressHandler ProgressChanged;
 
-        internal CsrStmFirmwareUpdater(IJabraHidDevice device, string firmwareFile) : this(device, firmwareFile, null)
+        internal CsrStmFirmwareUpdater(IDevice device, string firmwareFile) : this(device, firmwareFile, null)
         {
         }
 
-        internal CsrStmFirmwareUpdater(RecoverableDevice device, string firmwareFile)
+        internal CsrStmFirmwareUpdater(IRecoverableDevice device, string firmwareFile)
         {
             if (device == null)
             {
@@ -127,11 +128,11 @@ namespace FwuInterface
                 throw new ArgumentNullException("firmwareFile");
             }
             this.firmwareFile = firmwareFile;
-            this.fwUpdateModePid = device.FirmwareUpdateModeUsbProductId;
+            this.fwUpdateModePid = device.FirmwareUpdateModeProductId;
             this.Initialize();
         }
 
-        internal CsrStmFirmwareUpdater(IJabraHidDevice device, string firmwareFile, Action dfuModeAction)
+        internal CsrStmFirmwareUpdater(IDevice device, string firmwareFile, Action dfuModeAction)
         {
             if (device == null)
             {
@@ -167,12 +168,12 @@ namespace FwuInterface
                 {
                     if (this.preconditionStatus == PreconditionStatusCode.Ok || this.preconditionStatus == PreconditionStatusCode.HeadsetNotDocked)
                     {
-                        if (device.IsParameterSupported(PARAM_HEADSET_FIRMWARE_VERSION))
+                        if (device.HasDockableHeadset)
                         {
                             // Headset may have been docked/ un- docked so check again
                             try
                             {
-                                string ignored = device.GetStringParameter(PARAM_HEADSET_FIRMWARE_VERSION);
+                                device.GetFirmwareVersion(HEADSET_GNP_ADDRESS);
                                 if (this.preconditionStatus == PreconditionStatusCode.HeadsetNotDocked)
                                 {
                                     this.preconditionStatus = PreconditionStatusCode.Ok;
@@ -223,11 +224,16 @@ namespace FwuInterface
         public int LanguagePackRegion { get; set; }
 
         /// <summary>
+        /// Gets or sets the tune pack region. Not used by this update.
+        /// </summary>
+        public int TunePackRegion { get; set; }
+
+        /// <summary>
         /// Gets the build vector info (available firmware targets and available language packs) loaded from the firmware file.
         /// </summary>
-        public BuildVectorInfo BuildVectorInfo
+        public FirmwareBuildVector BuildVectorInfo
         {
-            get { return this.buildVector; }
+            get { return this.buildVector == null ? null : new FirmwareBuildVector(this.buildVector); }
         }
 
         /// <summary>
@@ -286,18 +292,7 @@ namespace FwuInterface
         {
             get
             {
-                if (device != null && device.IsParameterSupported(PARAM_FIRMWARE_UPDATE_DURATION_SECS))
-                {
-                    try
-                    {
-                        return device.GetIntegerParameter(PARAM_FIRMWARE_UPDATE_DURATION_SECS);
-                    }
-                    catch (Exception ex)
-                    {
-                        System.Diagnostics.Trace.WriteLine(string.Format("Get FIRMWARE_UPDATE_DURATION_SECS exception: {0}", ex.Message));
-                    }
-                }
-                return 0;
+                return device != null ? device.FirmwareUpdateDurationInSeconds : 0;
             }
         }
 
@@ -448,7 +443,7 @@ namespace FwuInterface
                 // Only try to switch the first target to DFU mode (if a headset is docked, this will be the headset)
                 try
                 {
-                    int deviceExtendedStatus = device.GetIntegerParameter(PARAM_DEVICE_EXTENDED_STATUS);
+                    int deviceExtendedStatus = GetFirmwareUpdatePermission(PERMISSION_SYSTEM);
                     if (deviceExtendedStatus != 0)
                     {
                         if (this.ProgressChanged != null)
@@ -490,14 +485,14 @@ namespace FwuInterface
             return true;
         }
 
-        public bool OnDeviceAttachedAfterUpdate(IJabraHidDevice updatedDevice)
+        public bool OnDeviceAttachedAfterUpdate(IDevice updatedDevice)
         {
             if (sendFirmwareUpdateCompletedCmd)
             {
                 // THEN CHECK IF THE NORMAL MODE DEVICE WAS ATTACHED
                 try
                 {
-                    if (this.fwUpdateModePid != updatedDevice.GetIntegerParameter(PARAM_DEVICE_PRODUCT_ID))
+                    if (this.fwUpdateModePid != updatedDevice.FirmwareUpdateModeProductId)
                     {
                         return false;
                     }
@@ -511,7 +506,7 @@ namespace FwuInterface
                 try
                 {
                     Trace.WriteLine("Calling SendCommand(\"SYSTEM_FIRMWARE_UPDATE_COMPLETED\")");
-                    updatedDevice.SendCommand(PARAM_SYSTEM_FIRMWARE_UPDATE_COMPLETED);
+                    updatedDevice.SendGnpWritePacket(BASE_GNP_ADDRESS, GNP_FWU, new[] { GNP_FWU_SYSTEM_UPDATE_COMPLETED });
                     sendFirmwareUpdateCompletedCmd = false;
 
                     if (this.ProgressChanged != null)
@@ -582,7 +577,7 @@ namespace FwuInterface
                 // Get USB product ID corresponding to the firmware update mode
                 try
                 {
-                    this.fwUpdateModePid = this.device.GetIntegerParameter(PARAM_DEVICE_PRODUCT_ID);
+                    this.fwUpdateModePid = this.device.FirmwareUpdateModeProductId;
                 }
                 catch (Exception)
                 {
@@ -605,7 +600,7 @@ namespace FwuInterface
                 {
                     this.baseProcessorFirmwareVersion = this.device.FirmwareVersion;
 
-                    BuildVectorInfo.FirmwareInfo bluecoreFirmwareInfo = this.buildVector.FirmwareFiles[(BuildVectorInfo.TargetID)BuildVectorInfo.TargetID.BaseCsrBc7];
+                    BuildVectorInfo.FirmwareInfo bluecoreFirmwareInfo = this.buildVector.FirmwareFiles[FwuInterface.BuildVectorInfo.TargetID.BaseCsrBc7];
                     if (bluecoreFirmwareInfo != null)
                     {
                         if (bluecoreFirmwareInfo.Version.CompareTo(this.baseProcessorFirmwareVersion) != 0)
@@ -630,10 +625,10 @@ namespace FwuInterface
                 // Graphics assets
                 try
                 {
-                    string csVersionStr = this.device.GetStringParameter(PARAM_MAIN_GRAPHICS_VERSION);
+                    string csVersionStr = this.device.GetGraphicsFirmwareVersion(BASE_GNP_ADDRESS).ToString();
                     this.currentGraphicsVersion = new Version(csVersionStr);
 
-                    BuildVectorInfo.FirmwareInfo fileInfo = this.buildVector.FirmwareFiles[(BuildVectorInfo.TargetID)BuildVectorInfo.TargetID.BaseGraphicsAssets];
+                    BuildVectorInfo.FirmwareInfo fileInfo = this.buildVector.FirmwareFiles[FwuInterface.BuildVectorInfo.TargetID.BaseGraphicsAssets];
                     if (fileInfo != null)
                     {
                         if (fileInfo.Version.CompareTo(this.currentGraphicsVersion) != 0)
@@ -643,9 +638,9 @@ namespace FwuInterface
                     }
 
                     // Language pack version and language pack code
-                    csVersionStr = this.device.GetStringParameter(PARAM_MAIN_LANGPACK_VERSION);
+                    csVersionStr = this.device.GetLanguagePackFirmwareVersion(BASE_GNP_ADDRESS).ToString();
                     this.currentLanguagePackVersion = new Version(csVersionStr);
-                    this.currentRegionCode = this.device.GetIntegerParameter(PARAM_LANGUAGE_PACK_REGION);
+                    this.currentRegionCode = this.device.GetLanguagePackRegion(BASE_GNP_ADDRESS);
 
                     BuildVectorInfo.LanguagePackInfo languagePackInfo;
                     if (this.buildVector.LanguagePacks.TryGetValue(LanguagePackRegion, out languagePackInfo))
@@ -679,10 +674,10 @@ namespace FwuInterface
                 // Get the firmware version of the current secondary base processor
                 try
                 {
-                    string csVersionStr = this.device.GetStringParameter(PARAM_BASE_SECONDARY_FIRMWARE_VERSION);
+                    string csVersionStr = this.device.GetFirmwareVersion(BASE_SECONDARY_GNP_ADDRESS).ToString();
                     this.secondaryBaseProcessorFirmwareVersion = new Version(csVersionStr);
 
-                    BuildVectorInfo.FirmwareInfo stmFirmwareInfo = this.buildVector.FirmwareFiles[(BuildVectorInfo.TargetID)BuildVectorInfo.TargetID.BaseApp];
+                    BuildVectorInfo.FirmwareInfo stmFirmwareInfo = this.buildVector.FirmwareFiles[FwuInterface.BuildVectorInfo.TargetID.BaseApp];
                     if (stmFirmwareInfo != null)
                     {
                         if (stmFirmwareInfo.Version.CompareTo(this.secondaryBaseProcessorFirmwareVersion) != 0)
@@ -707,10 +702,10 @@ namespace FwuInterface
                 // Get the firmware version of the headset
                 try
                 {
-                    string csVersionStr = this.device.GetStringParameter(PARAM_HEADSET_FIRMWARE_VERSION);
+                    string csVersionStr = this.device.GetFirmwareVersion(HEADSET_GNP_ADDRESS).ToString();
                     this.headsetFirmwareVersion = new Version(csVersionStr);
 
-                    BuildVectorInfo.FirmwareInfo headsetCsrBc5FirmwareInfo = this.buildVector.FirmwareFiles[(BuildVectorInfo.TargetID)BuildVectorInfo.TargetID.HeadsetCsrBc5];
+                    BuildVectorInfo.FirmwareInfo headsetCsrBc5FirmwareInfo = this.buildVector.FirmwareFiles[FwuInterface.BuildVectorInfo.TargetID.HeadsetCsrBc5];
                     if (headsetCsrBc5FirmwareInfo != null)
                     {
                         if (headsetCsrBc5FirmwareInfo.Version.CompareTo(this.headsetFirmwareVersion) != 0)
@@ -748,6 +743,15 @@ namespace FwuInterface
         }
 
 
+        /// <summary>
+        /// Asks the base for permission to update the system or one part of it: 0 when granted, and
+        /// the part goes to firmware update mode.
+        /// </summary>
+        private int GetFirmwareUpdatePermission(byte part)
+        {
+            return this.device.SendGnpReadPacket(BASE_GNP_ADDRESS, GNP_FWU, new[] { GNP_FWU_PERMISSION, part })[2];
+        }
+
         private bool SwitchNextTargetToDfuMode()
         {
             dfuDeviceDetectionRetryCount = 0;
@@ -757,7 +761,7 @@ namespace FwuInterface
             {
                 try
                 {
-                    if (device.GetIntegerParameter(PARAM_SWITCH_TO_DFU_MODE_HEADSET) != 0)
+                    if (GetFirmwareUpdatePermission(PERMISSION_HEADSET) != 0)
                     {
                         if (this.ProgressChanged != null)
                         {
@@ -782,7 +786,7 @@ namespace FwuInterface
             {
                 try
                 {
-                    if (device.GetIntegerParameter(PARAM_SWITCH_TO_DFU_MODE_BASE_STM) != 0)
+                    if (GetFirmwareUpdatePermission(PERMISSION_BASE_STM) != 0)
                     {
                         if (this.ProgressChanged != null)
                         {
@@ -807,7 +811,7 @@ namespace FwuInterface
             {
                 try
                 {
-                    if (this.device.GetIntegerParameter(PARAM_SWITCH_TO_DFU_MODE_BASE_BLUECORE) != 0)
+                    if (GetFirmwareUpdatePermission(PERMISSION_BASE_BLUECORE) != 0)
                     {
                         if (this.ProgressChanged != null)
                         {
@@ -870,7 +874,7 @@ namespace FwuInterface
                 this.EnterState(MainState.UPDATING_BASE_GRAPHICS);
                 currentTargetName = "graphics";
 
-                BuildVectorInfo.FirmwareInfo firmwareInfo = buildVector.FirmwareFiles[(BuildVectorInfo.TargetID)BuildVectorInfo.TargetID.BaseGraphicsAssets];
+                BuildVectorInfo.FirmwareInfo firmwareInfo = buildVector.FirmwareFiles[FwuInterface.BuildVectorInfo.TargetID.BaseGraphicsAssets];
                 StDfuWrapper.ReturnCode result = stDfuApi.FirmwareUpdate(USB_VENDOR_ID, APACHE_BASE_STM32_DFU_USB_PRODUCT_ID, this.baseStmDfuDevicePath, firmwareInfo.Filename);
                 if (result != StDfuWrapper.ReturnCode.Success)
                 {
@@ -922,14 +926,14 @@ namespace FwuInterface
                 if (this.mainState == MainState.UPDATING_BASE_ARM_EXTERNAL_FLASH)
                 {
                     this.currentTargetName = "base processor (part 2 of 2)";
-                    firmwareInfo = this.buildVector.FirmwareFiles[(BuildVectorInfo.TargetID)BuildVectorInfo.TargetID.BaseApp];
+                    firmwareInfo = this.buildVector.FirmwareFiles[FwuInterface.BuildVectorInfo.TargetID.BaseApp];
                     filename = firmwareInfo.Filename;
                     this.EnterState(MainState.UPDATING_BASE_ARM_INTERNAL_FLASH);
                     this.updateBaseStm = false;
                 }
                 else
                 {
-                    if (this.buildVector.FirmwareFiles.TryGetValue((BuildVectorInfo.TargetID)BuildVectorInfo.TargetID.BaseExternalAppFlash, out firmwareInfo)) // Version 2.1.x of build vector contains 2 firmware files for the base STM32 processor, Version 2.0.x only one
+                    if (this.buildVector.FirmwareFiles.TryGetValue(FwuInterface.BuildVectorInfo.TargetID.BaseExternalAppFlash, out firmwareInfo)) // Version 2.1.x of build vector contains 2 firmware files for the base STM32 processor, Version 2.0.x only one
                     {
                         this.currentTargetName = "base processor (part 1 of 2)";
                         filename = firmwareInfo.Filename;
@@ -938,7 +942,7 @@ namespace FwuInterface
                     else
                     {
                         this.currentTargetName = "base processor";
-                        firmwareInfo = this.buildVector.FirmwareFiles[(BuildVectorInfo.TargetID)BuildVectorInfo.TargetID.BaseApp];
+                        firmwareInfo = this.buildVector.FirmwareFiles[FwuInterface.BuildVectorInfo.TargetID.BaseApp];
                         filename = firmwareInfo.Filename;
                         this.EnterState(MainState.UPDATING_BASE_ARM_INTERNAL_FLASH);
                         this.updateBaseStm = false;
@@ -1306,7 +1310,7 @@ namespace FwuInterface
                                     }
                                     break;
                                 }
-                                BuildVectorInfo.FirmwareInfo bluecoreFirmwareInfo = this.buildVector.FirmwareFiles[(BuildVectorInfo.TargetID)BuildVectorInfo.TargetID.BaseCsrBc7];
+                                BuildVectorInfo.FirmwareInfo bluecoreFirmwareInfo = this.buildVector.FirmwareFiles[FwuInterface.BuildVectorInfo.TargetID.BaseCsrBc7];
                                 filename = bluecoreFirmwareInfo.Filename;
                                 if (!csrDfuApi.StartDownload(filename))
                                 {
@@ -1336,7 +1340,7 @@ namespace FwuInterface
                                     break;
                                 }
 
-                                BuildVectorInfo.FirmwareInfo headsetCsrBc5FirmwareInfo = this.buildVector.FirmwareFiles[(BuildVectorInfo.TargetID)BuildVectorInfo.TargetID.HeadsetCsrBc5];
+                                BuildVectorInfo.FirmwareInfo headsetCsrBc5FirmwareInfo = this.buildVector.FirmwareFiles[FwuInterface.BuildVectorInfo.TargetID.HeadsetCsrBc5];
                                 filename = headsetCsrBc5FirmwareInfo.Filename;
                                 if (!csrDfuApi.StartDownload(filename))
                                 {

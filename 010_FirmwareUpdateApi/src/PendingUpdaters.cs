@@ -49,13 +49,6 @@ namespace FirmwareUpdateApi
         internal SysalorBootloaderAndFirmwareUpdater(IRecoverableDevice device, string firmwareFile) { }
     }
 
-    public class CsrStmFirmwareUpdater : UnsupportedFirmwareUpdater
-    {
-        internal CsrStmFirmwareUpdater(IDevice device, string firmwareFile) { }
-        internal CsrStmFirmwareUpdater(IRecoverableDevice device, string firmwareFile) { }
-        internal CsrStmFirmwareUpdater(IDevice device, string firmwareFile, Action dfuModeAction) { }
-    }
-
     public class CsrOtaFirmwareUpdater : UnsupportedFirmwareUpdater
     {
         internal CsrOtaFirmwareUpdater(IDevice adapter, string firmwareFile, IOtaDevice target) { }

@@ -72,7 +72,13 @@ namespace StDfuWrapper
         WrappingDone = COMPLETED,
         ErrorErasingOldFirmware = ERASE_FAILED,
         ErrorUpdatingFirmware = WRITE_FAILED,
-        ErrorUnknown = UNKNOWN_ERROR
+        ErrorUnknown = UNKNOWN_ERROR,
+        Idle = ERASING,
+        ManipulatingFlash = WRITING,
+        Completed = COMPLETED,
+        ErrorErasingFlash = ERASE_FAILED,
+        ErrorWritingFlash = WRITE_FAILED,
+        ErrorApplyingLanguageFile = STDFUPRT_ERROR
     }
 
     public partial class StDfuApi : IDisposable 

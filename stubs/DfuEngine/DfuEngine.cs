@@ -102,7 +102,7 @@ namespace DfuEngineWrapper
 
         private static string DeviceName(SimulatedDevice device)
         {
-            return string.Format("CSR USB DFU VID_{0:X4}&PID_{1:X4} {2}", device.VendorId, device.ProductId, device.SerialNumber);
+            return string.Format("CSR USB DFU PORT{3} VID_{0:X4}&PID_{1:X4} {2}", device.VendorId, device.ProductId, device.SerialNumber, device.UsbPort);
         }
 
         private unsafe void dispose()

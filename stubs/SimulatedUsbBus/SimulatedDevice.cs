@@ -56,6 +56,7 @@ namespace SimulatedUsbBus
             FirmwareVersion = firmwareVersion;
             InstanceId = instanceId ?? string.Format(@"USB\VID_{0:X4}&PID_{1:X4}\{2}", vendorId, productId, serialNumber);
             FirmwareAddress = 1;
+            UsbPort = 1;
             Images = new List<byte[]>();
             Collections = new List<SimulatedCollection>();
             ChildValues = new Dictionary<Tuple<int, int, int>, byte[]>();
@@ -69,6 +70,8 @@ namespace SimulatedUsbBus
         /// <summary>The GN protocol unit whose version value (identity command, version id) the firmware sets.</summary>
         public int FirmwareAddress { get; set; }
         public bool IsInFirmwareUpdateMode { get; private set; }
+        /// <summary>The port of the hub the device is on.</summary>
+        public int UsbPort { get; set; }
         /// <summary>The images the device took in firmware update mode, until it runs them.</summary>
         public List<byte[]> Images { get; private set; }
         public string Name { get; private set; }

@@ -229,6 +229,63 @@ namespace Tests.FirmwareUpdateApi
             }
         }
 
+        /// <summary>
+        /// A base with a docked headset, of the older generation: each part goes to its firmware
+        /// update mode in turn, then each is updated, and the caller hands the base back to the
+        /// updater when it is attached again in normal mode.
+        /// </summary>
+        [Fact]
+        public void ACsrAndStmBaseIsUpdatedPartByPartAndCompletesWhenTheBaseIsBack()
+        {
+            var baseDevice = Device(0x2F41, 0x1001, "1.0.0");
+            var headset = new SimulatedDevice(VendorId, 0x1003, "Headset", "HS1003", new Version(1, 0, 0)) { FirmwareUpdateModeProductId = 0x1000, UsbPort = 3 };
+            var stm = new SimulatedDevice(VendorId, 0x1004, "Base processor", "ST1004", new Version(1, 0, 0)) { FirmwareUpdateModeProductId = 0x1002 };
+            foreach (var value in new[] { Tuple.Create(1, 9), Tuple.Create(1, 6), Tuple.Create(2, 3), Tuple.Create(10, 3) })
+            {
+                baseDevice.SetValue(value.Item1, 2, value.Item2, SimulatedDevice.Text("1.0.0"));
+            }
+            baseDevice.SetValue(1, 2, 7, new byte[] { 1 });
+            baseDevice.SetValue(1, 15, 0x10, new byte[] { 0, 0 });
+            baseDevice.SetValue(1, 15, 0x11, new byte[0]);
+            foreach (var part in new[] { Tuple.Create((byte)0x0A, headset), Tuple.Create((byte)0x02, stm) })
+            {
+                baseDevice.OnRequest(1, 15, new byte[] { 0x10, part.Item1 }, () => { part.Item2.EnterFirmwareUpdateMode(); UsbBus.Attach(part.Item2); });
+                attached.Add(part.Item2);
+            }
+            baseDevice.OnRequest(1, 15, new byte[] { 0x10, 0x01 }, baseDevice.EnterFirmwareUpdateMode);
+
+            var file = BuildVector(folder, "2.0.0", 0x1001,
+                Tuple.Create("bc.dfu", "<content>firmware</content><target>base</target><subtarget>bluecore</subtarget>", File.ReadAllBytes(DfuFile(folder, "bc.dfu", 0x1001, "2.0.0"))),
+                Tuple.Create("hs.dfu", "<content>firmware</content><target>headset</target><subtarget>bluecore</subtarget>", File.ReadAllBytes(DfuFile(folder, "hs.dfu", 0x1000, "2.0.0"))),
+                Tuple.Create("arm.dfu", "<content>firmware</content><target>base</target><subtarget>arm</subtarget>", File.ReadAllBytes(DfuFile(folder, "arm.dfu", 0x1002, "2 3 2.0.0"))),
+                Tuple.Create("gfx.dfu", "<content>graphics</content><target>base</target>", File.ReadAllBytes(DfuFile(folder, "gfx.dfu", 0x1002, "1 9 2.0.0"))),
+                Tuple.Create("lang.dfu", "<content>langpack</content><target>base</target><regionId>1</regionId>", File.ReadAllBytes(DfuFile(folder, "lang.dfu", 0x1002, "1 6 2.0.0"))));
+            using (var updater = FirmwareUpdaterFactory.GetFirmwareUpdater(Open(baseDevice), file))
+            {
+                Assert.IsType<CsrStmFirmwareUpdater>(updater);
+                Assert.Equal(PreconditionStatusCode.Ok, updater.PreconditionStatus);
+                updater.ProgressChanged += (percent, status, isCompleted, message) =>
+                {
+                    if (status == FirmwareUpdateProgressStatus.ReturningToNormalMode && percent == 100 && !isCompleted)
+                    {
+                        System.Threading.Tasks.Task.Run(() =>
+                        {
+                            while (baseDevice.IsInFirmwareUpdateMode) Thread.Sleep(100);
+                            using (var scanner = new UsbDeviceScanner.UsbDeviceScanner())
+                            {
+                                scanner.Start();
+                                var info = scanner.AttachedFenlarioHidDevices.Single(d => d.SerialNumber == baseDevice.SerialNumber);
+                                ((CsrStmFirmwareUpdater)updater).OnDeviceAttachedAfterUpdate(FwuDeviceFactory.CreateFwuDevice(info, "FwuDevices.xml"));
+                            }
+                        });
+                    }
+                };
+                AssertUpdated(baseDevice, Run(updater), "2.0.0");
+            }
+            Assert.Equal(new Version(2, 0, 0), headset.FirmwareVersion);
+            Assert.Equal(3, stm.Images.Count);
+        }
+
         [Fact]
         public void ATridentDeviceIsUpdatedFromABuildVector()
         {
