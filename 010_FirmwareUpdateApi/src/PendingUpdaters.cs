@@ -37,18 +37,6 @@ namespace FirmwareUpdateApi
         }
     }
 
-    public class SysalorFirmwareUpdater : UnsupportedFirmwareUpdater
-    {
-        internal SysalorFirmwareUpdater(IDevice device, string firmwareFile) { }
-        internal SysalorFirmwareUpdater(IRecoverableDevice device, string firmwareFile) { }
-    }
-
-    public class SysalorBootloaderAndFirmwareUpdater : UnsupportedFirmwareUpdater
-    {
-        internal SysalorBootloaderAndFirmwareUpdater(IDevice device, string firmwareFile) { }
-        internal SysalorBootloaderAndFirmwareUpdater(IRecoverableDevice device, string firmwareFile) { }
-    }
-
     public class CsrOtaFirmwareUpdater : UnsupportedFirmwareUpdater
     {
         internal CsrOtaFirmwareUpdater(IDevice adapter, string firmwareFile, IOtaDevice target) { }

@@ -130,7 +130,8 @@ namespace IxriFen
             open->Device = GCHandle.ToIntPtr(GCHandle.Alloc(device));
             link->Open = (IntPtr)open;
             var api = Api(link);
-            Task.Run(() => api.OnDeviceConnected(1));
+            // The device answers the open a moment later.
+            Task.Delay(100).ContinueWith(t => api.OnDeviceConnected(1));
             return open;
         }
 

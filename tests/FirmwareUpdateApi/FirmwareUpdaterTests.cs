@@ -71,9 +71,14 @@ namespace Tests.FirmwareUpdateApi
         /// <summary>A build vector: info.xml, listing the files with their content, target and version, and the files.</summary>
         internal static string BuildVector(string folder, string version, int productId, params Tuple<string, string, byte[]>[] files)
         {
+            return BuildVector(folder, version, productId, "", files);
+        }
+
+        internal static string BuildVector(string folder, string version, int productId, string elements, params Tuple<string, string, byte[]>[] files)
+        {
             var info = new StringBuilder();
             info.AppendFormat("<buildVector version=\"{0}\"><targetUsbPids><usbPid>0x{1:X4}</usbPid></targetUsbPids>", version, productId);
-            info.Append("<regions><region id=\"1\" name=\"Region 1\" /></regions><files>");
+            info.Append(elements).Append("<regions><region id=\"1\" name=\"Region 1\" /></regions><files>");
             var zipFile = Path.Combine(folder, "vector.zip");
             using (var zip = new ZipFile())
             {
@@ -284,6 +289,46 @@ namespace Tests.FirmwareUpdateApi
             }
             Assert.Equal(new Version(2, 0, 0), headset.FirmwareVersion);
             Assert.Equal(3, stm.Images.Count);
+        }
+
+        private static Tuple<string, string, byte[]> BootloaderImage(string name, string content, int target, int order, string firstLine)
+        {
+            var xml = string.Format("<content>{0}</content><target>base</target><subtarget>arm</subtarget><sysalorHidTargetId>{1}</sysalorHidTargetId><updateOrder>{2}</updateOrder>", content, target, order);
+            return Tuple.Create(name, xml, Encoding.ASCII.GetBytes(firstLine + "\n"));
+        }
+
+        [Fact]
+        public void AHidBootloaderDeviceTakesTheImagesOfTheBuildVectorInTheirOrder()
+        {
+            var device = Device(0x2F51, 0x2F52, "1.0.0");
+            device.SetValue(1, 2, 9, SimulatedDevice.Text("1.0.0"));
+            var file = BuildVector(folder, "2.0.0", 0x2F52,
+                BootloaderImage("fw.bin", "firmware", 17, 2, "2.0.0"),
+                BootloaderImage("gfx.bin", "graphics", 19, 1, "1 9 2.0.0"));
+            using (var updater = FirmwareUpdaterFactory.GetFirmwareUpdater(Open(device), file))
+            {
+                Assert.IsType<SysalorFirmwareUpdater>(updater);
+                Assert.Equal(PreconditionStatusCode.Match, updater.PreconditionStatus);
+                AssertUpdated(device, Run(updater), "2.0.0");
+            }
+            Assert.Equal(SimulatedDevice.Text("2.0.0"), device.GetValue(1, 2, 9));
+        }
+
+        [Fact]
+        public void AHidBootloaderDeviceBelowTheBuildVectorsThresholdAlsoTakesTheBootloader()
+        {
+            var device = Device(0x2F51, 0x2F52, "1.0.0");
+            var file = BuildVector(folder, "2.0.0", 0x2F52, "<updateBootloaderIfFwVersionIsBelow>1.5.0</updateBootloaderIfFwVersionIsBelow>",
+                BootloaderImage("fw.bin", "firmware", 17, 1, "2.0.0"),
+                BootloaderImage("ssp.bin", "bootloader", 17, 0, "1 16 2.0.0"),
+                BootloaderImage("sst.bin", "bootloaderloader", 17, 0, "1 17 2.0.0"));
+            using (var updater = FirmwareUpdaterFactory.GetFirmwareUpdater(Open(device), file))
+            {
+                Assert.IsType<SysalorBootloaderAndFirmwareUpdater>(updater);
+                AssertUpdated(device, Run(updater), "2.0.0");
+            }
+            Assert.Equal(SimulatedDevice.Text("2.0.0"), device.GetValue(1, 2, 16));
+            Assert.Equal(SimulatedDevice.Text("2.0.0"), device.GetValue(1, 2, 17));
         }
 
         [Fact]
