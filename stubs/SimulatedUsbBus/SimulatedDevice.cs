@@ -8,7 +8,8 @@
 // A device with a firmware update mode product id enters that mode on the GN protocol DFU request
 // (or when a DFU engine stand-in puts it there): it leaves the HID bus and shows as a USB device
 // with that product id, takes an image, and on leaving the mode runs the image it took (see
-// FirmwareImage) and comes back in normal mode.
+// FirmwareImage) and comes back in normal mode. A dongle with an over-the-air transport takes an
+// image for the headset behind it in GN protocol writes (connect, start, data, end) and runs it there.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -35,6 +36,11 @@ namespace SimulatedUsbBus
 
         private const byte GNP_DEVICE = 0x0D;
         private const byte GNP_DFU_REQUEST = 0x07;
+        private const byte GNP_OTA = 0x1A;
+        private const byte GNP_OTA_START = 0x01;
+        private const byte GNP_OTA_DATA = 0x02;
+        private const byte GNP_OTA_END = 0x03;
+        private const byte GNP_OTA_CONNECT = 0x04;
         private const byte DongleAddress = 1;
         private const byte ChildAddress = 4;
 
@@ -57,6 +63,7 @@ namespace SimulatedUsbBus
             InstanceId = instanceId ?? string.Format(@"USB\VID_{0:X4}&PID_{1:X4}\{2}", vendorId, productId, serialNumber);
             FirmwareAddress = 1;
             UsbPort = 1;
+            OtaAddresses = new List<int>();
             Images = new List<byte[]>();
             Collections = new List<SimulatedCollection>();
             ChildValues = new Dictionary<Tuple<int, int, int>, byte[]>();
@@ -70,6 +77,9 @@ namespace SimulatedUsbBus
         /// <summary>The GN protocol unit whose version value (identity command, version id) the firmware sets.</summary>
         public int FirmwareAddress { get; set; }
         public bool IsInFirmwareUpdateMode { get; private set; }
+        /// <summary>The units of the dongle's over-the-air transports to the headset behind it.</summary>
+        public List<int> OtaAddresses { get; private set; }
+        private readonly List<byte> otaImage = new List<byte>();
         /// <summary>The port of the hub the device is on.</summary>
         public int UsbPort { get; set; }
         /// <summary>The images the device took in firmware update mode, until it runs them.</summary>
@@ -264,6 +274,11 @@ namespace SimulatedUsbBus
             {
                 return;
             }
+            if (request.Type == GnpPacket.PacketType.Write && request.Command == GNP_OTA && OtaAddresses.Contains(request.DestinationAddress))
+            {
+                ReceiveOverTheAir(request);
+                return;
+            }
             byte id = request.Data.Length > 0 ? request.Data[0] : (byte)0;
             var key = Key(request.DestinationAddress, request.Command, id);
             byte[] answer;
@@ -316,6 +331,37 @@ namespace SimulatedUsbBus
             {
                 Task.Delay(100).ContinueWith(t => handler());
             }
+        }
+
+        /// <summary>The over-the-air transport: the image for the child, which runs it at the end.</summary>
+        private void ReceiveOverTheAir(GnpPacket request)
+        {
+            byte id = request.Data.Length > 0 ? request.Data[0] : (byte)0;
+            lock (sync)
+            {
+                if (id == GNP_OTA_START)
+                {
+                    otaImage.Clear();
+                }
+                else if (id == GNP_OTA_DATA)
+                {
+                    otaImage.AddRange(request.Data.Skip(1));
+                }
+                else if (id == GNP_OTA_END && IsChildConnected)
+                {
+                    var image = new FirmwareImage(otaImage.ToArray());
+                    values[Key(image.Address ?? ChildAddress, GnpValue.GNP_IDENT, image.ValueId)] = ChildValues[Key(image.Address ?? ChildAddress, GnpValue.GNP_IDENT, image.ValueId)] = Text(image.Version.ToString());
+                }
+                else if (id != GNP_OTA_END && id != GNP_OTA_CONNECT)
+                {
+                    return;
+                }
+            }
+            if (id == GNP_OTA_CONNECT && !IsChildConnected)
+            {
+                ConnectChild();
+            }
+            Deliver(new GnpPacket { DestinationAddress = request.DestinationAddress, Type = GnpPacket.PacketType.Response, Command = request.Command, SequenceNumber = request.SequenceNumber, Data = new[] { id } });
         }
 
         /// <summary>
@@ -385,6 +431,7 @@ namespace SimulatedUsbBus
                 (string)element.Attribute("instanceId"));
             device.FirmwareUpdateModeProductId = element.Attribute("dfuProductId") != null ? UsbBus.Number(element.Attribute("dfuProductId")) : 0;
             device.FirmwareAddress = element.Attribute("firmwareAddress") != null ? UsbBus.Number(element.Attribute("firmwareAddress")) : 1;
+            device.OtaAddresses.AddRange(element.Elements("otaTransport").Select(t => UsbBus.Number(t.Attribute("address"))));
             foreach (var collection in element.Elements("collection"))
             {
                 device.AddCollection(UsbBus.Number(collection.Attribute("usagePage")), collection.Elements("button").Select(b => new HidButton(

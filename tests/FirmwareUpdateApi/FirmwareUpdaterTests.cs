@@ -331,6 +331,76 @@ namespace Tests.FirmwareUpdateApi
             Assert.Equal(SimulatedDevice.Text("2.0.0"), device.GetValue(1, 2, 17));
         }
 
+        /// <summary>An adapter with a wireless headset behind it, reached through the transport unit.</summary>
+        private static SimulatedDevice Adapter(int productId, int dfuProductId, int transportAddress, bool headsetConnected)
+        {
+            var adapter = Device(productId, dfuProductId, "1.0.0");
+            adapter.OtaAddresses.Add(transportAddress);
+            adapter.SetValue(transportAddress, 2, 0x14, new byte[] { 0x01, 0x07 });
+            adapter.SetValue(transportAddress, 2, 0x13, new byte[] { 0x72, 0x2F });
+            adapter.ChildValues[Tuple.Create(4, 2, 3)] = SimulatedDevice.Text("1.0.0");
+            if (headsetConnected)
+            {
+                adapter.ConnectChild();
+            }
+            return adapter;
+        }
+
+        [Fact]
+        public void AWirelessHeadsetIsUpdatedOverTheAirThroughItsAdapter()
+        {
+            var adapter = Adapter(0x2F61, 0x2F62, 0x20, true);
+            var file = DfuFile(folder, "headset.dfu", 0x2F72, "1 2.0.0");
+            FirmwareUpdaterFactory.ReturnCode rc;
+            var target = FwuDeviceFactory.CreateOtaDevice(VendorId, 0x2F72, "FwuDevices.xml");
+            using (var updater = FirmwareUpdaterFactory.GetOverTheAirFirmwareUpdater(Open(adapter), file, 0x2F72, target, out rc))
+            {
+                Assert.Equal(FirmwareUpdaterFactory.ReturnCode.Success, rc);
+                Assert.Equal(PreconditionStatusCode.Ok, updater.PreconditionStatus);
+                Assert.Equal(Tuple.Create(100, FirmwareUpdateProgressStatus.Completed), Run(updater).Last());
+            }
+            Assert.Equal(SimulatedDevice.Text("2.0.0"), adapter.GetValue(4, 2, 3));
+        }
+
+        [Fact]
+        public void AnOverTheAirUpdateIsRefusedForAHeadsetOfAnotherProduct()
+        {
+            var adapter = Adapter(0x2F61, 0x2F62, 0x20, true);
+            FirmwareUpdaterFactory.ReturnCode rc;
+            var target = FwuDeviceFactory.CreateOtaDevice(VendorId, 0x2F72, "FwuDevices.xml");
+            Assert.Null(FirmwareUpdaterFactory.GetOverTheAirFirmwareUpdater(Open(adapter), DfuFile(folder, "headset.dfu", 0x2F72, "1 2.0.0"), 0x2F73, target, out rc));
+            Assert.Equal(FirmwareUpdaterFactory.ReturnCode.TargetDeviceDoesNotMatchProductId, rc);
+        }
+
+        [Fact]
+        public void AHeadsetIsUpdatedOverTheAirThroughItsUsbTransport()
+        {
+            var adapter = Adapter(0x2F61, 0x2F62, 0x21, true);
+            var file = DfuFile(folder, "headset.dfu", 0x2F72, "1 2.1.0");
+            FirmwareUpdaterFactory.ReturnCode rc;
+            using (var updater = FirmwareUpdaterFactory.GetUsbOverTheAirFirmwareUpdater(Open(adapter), file, 0x2F72, out rc))
+            {
+                Assert.IsType<CsrUsbOtaFirmwareUpdater>(updater);
+                Assert.Equal(Tuple.Create(100, FirmwareUpdateProgressStatus.Completed), Run(updater).Last());
+            }
+            Assert.Equal(SimulatedDevice.Text("2.1.0"), adapter.GetValue(4, 2, 3));
+        }
+
+        [Fact]
+        public void ABluetoothLowEnergyHeadsetIsConnectedAndUpdatedOverTheAir()
+        {
+            var adapter = Adapter(0x2F63, 0x0976, 0x20, false);
+            var file = DfuFile(folder, "headset.dfu", 0x2F72, "1 2.2.0");
+            FirmwareUpdaterFactory.ReturnCode rc;
+            using (var updater = FirmwareUpdaterFactory.GetBluetoothLeOverTheAirFirmwareUpdater(Open(adapter), file, new byte[] { 1, 2, 3, 4, 5, 6 }, 0, out rc))
+            {
+                Assert.IsType<CsrBleOtaFirmwareUpdater>(updater);
+                Assert.Equal(Tuple.Create(100, FirmwareUpdateProgressStatus.Completed), Run(updater).Last());
+            }
+            Assert.True(adapter.IsChildConnected);
+            Assert.Equal(SimulatedDevice.Text("2.2.0"), adapter.GetValue(4, 2, 3));
+        }
+
         [Fact]
         public void ATridentDeviceIsUpdatedFromABuildVector()
         {
