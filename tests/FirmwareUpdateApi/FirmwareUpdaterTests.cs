@@ -131,6 +131,22 @@ namespace Tests.FirmwareUpdateApi
         }
 
         [Fact]
+        public void ADeviceLeftInFirmwareUpdateModeIsRecognisedAndRecovered()
+        {
+            var device = Device(0x2F01, 0x2F02, "1.0.0");
+            Attach(device, attached);
+            device.EnterFirmwareUpdateMode();
+            bool normalMode, firmwareUpdateMode;
+            Assert.True(FwuDeviceFactory.IsKnownDevice(VendorId, device.ProductId, out normalMode, out firmwareUpdateMode, "FwuDevices.xml"));
+            Assert.True(firmwareUpdateMode);
+            var recoverable = FwuDeviceFactory.CreateRecoverableDevice(VendorId, device.ProductId, "FwuDevices.xml");
+            using (var updater = FirmwareUpdaterFactory.GetFirmwareUpdater(recoverable, DfuFile(folder, "stm.dfu", 0x2F02, "2.0.0")))
+            {
+                AssertUpdated(device, Run(updater), "2.0.0");
+            }
+        }
+
+        [Fact]
         public void ACsrDeviceIsUpdatedFromADfuFile()
         {
             var device = Device(0x2F11, 0x2F12, "1.0.0");
