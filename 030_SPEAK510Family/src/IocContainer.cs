@@ -12,7 +12,7 @@ using GnProtocolOverUsbHid;
 using SettingsPersister;
 using UsbHidDeviceInterface;
 using UsbHidDevice;
-using SPEAK510Family.Helpers;
+using PluginHelpers;
 using SPEAK510Family.Settings;
 using SPEAK510Family.Settings.GnpSettings.AudioName;
 using SPEAK510Family.Settings.GnpSettings.BluetoothName;
@@ -25,7 +25,7 @@ using SPEAK510Family.Settings.HidSettings.ClearPairingList;
 using SPEAK510Family.Settings.HidSettings.LyncCompliant;
 using SPEAK510Family.Settings.HidSettings.ProprietaryTelephony;
 using SPEAK510Family.Settings.AggregateSettings.PreferredSoftphone;
-using SPEAK510Family.Settings.SettingsProtection;
+using PluginSettingFramework;
 
 namespace SPEAK510Family
 {

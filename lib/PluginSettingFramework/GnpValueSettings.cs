@@ -1,6 +1,6 @@
 /*
- * The kinds of GN protocol settings: an on/off value, a choice from a list, and a read-only text.
- * The bool and list kinds keep the value last read from or written to the device, so that a new
+ * The kinds of GN protocol settings: an on/off value, a choice from a list, a text, and a
+ * read-only text. The bool, list and text kinds keep the value last read from or written to the device, so that a new
  * value counts as unwritten only when it differs from the device's; a write raises
  * SettingValueChanged. A family's setting gives the descriptor, its parameter id and the device
  * read and write.
@@ -98,6 +98,56 @@ namespace PluginSettingFramework
             lastReadOrWrittenValue = newSettingValue.Value;
             HasUnwrittenValue = false;
             OnSettingValueChanged(this, newSettingValue);
+        }
+    }
+
+    /// <summary>A text the user enters, within the bounds and pattern that TextSettingValue carries.</summary>
+    public abstract class GnpTextSetting : GnpSetting
+    {
+        private readonly int minLength;
+        private readonly int maxLength;
+        private readonly string regexPattern;
+        private readonly string regexPatternErrorMessage;
+        private string lastReadOrWrittenValue;
+
+        protected GnpTextSetting(IGnProtocol gnProtocol, byte gnpDestinationAddress, int parameterId, Guid id, string name, string helpText,
+            int minLength, int maxLength, string regexPattern, string regexPatternErrorMessage)
+            : base(gnProtocol, gnpDestinationAddress)
+        {
+            this.minLength = minLength;
+            this.maxLength = maxLength;
+            this.regexPattern = regexPattern;
+            this.regexPatternErrorMessage = regexPatternErrorMessage;
+            ParameterId = parameterId;
+            DevicePluginSetting = new Setting(id, name, helpText, true, false, false, true, TextValue("None"));
+        }
+
+        protected abstract string ReadFromDevice();
+
+        protected abstract void WriteToDevice(string value);
+
+        private TextSettingValue TextValue(string value) => new TextSettingValue(value, minLength, maxLength, regexPattern, regexPatternErrorMessage);
+
+        public override IBaseSettingValue Read()
+        {
+            lastReadOrWrittenValue = ReadFromDevice();
+            SetValue(TextValue(lastReadOrWrittenValue));
+            return DevicePluginSetting.Value;
+        }
+
+        public override void SetValue(IBaseSettingValue newSettingValue)
+        {
+            HasUnwrittenValue = lastReadOrWrittenValue != ((TextSettingValue)newSettingValue).Value;
+            base.SetValue(newSettingValue);
+        }
+
+        public override void Write()
+        {
+            var newValue = ((TextSettingValue)DevicePluginSetting.Value).Value;
+            WriteToDevice(newValue);
+            lastReadOrWrittenValue = newValue;
+            HasUnwrittenValue = false;
+            OnSettingValueChanged(this, DevicePluginSetting.Value);
         }
     }
 

@@ -9,6 +9,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Linq;
 using Autofac;
 using DevicePluginInterface;
@@ -16,6 +17,8 @@ using DevicePluginInterface.Settings;
 using GnProtocol;
 using GnProtocolCommands;
 using PluginHelpers;
+using SettingsPersister;
+using UsbHidDeviceInterface;
 
 namespace PluginSettingFramework
 {
@@ -138,6 +141,20 @@ namespace PluginSettingFramework
         protected T AddGnp<T>() where T : IPluginSetting
         {
             return Add<T>(new TypedParameter(typeof(IGnProtocol), GnProtocol), new TypedParameter(typeof(byte), GnpDestinationAddress));
+        }
+
+        /// <summary>
+        /// The preferred softphone of a device on USB, kept in the given file of the program's folder
+        /// under the user's application data, with the HID telephony setting that it alone feeds.
+        /// </summary>
+        protected IPluginSetting AddPreferredSoftphone<TPreferredSoftphone, TProprietaryTelephony>(IUsbHidDevice usbHidDevice, string settingsFileName)
+            where TPreferredSoftphone : IPluginSetting
+        {
+            var usbHidDeviceParameter = new TypedParameter(typeof(IUsbHidDevice), usbHidDevice);
+            var settingsPersister = _container.Resolve<ISettingsPersister>(new TypedParameter(typeof(string), Path.Combine(
+                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Fenlario\Direct\" + settingsFileName)));
+            return Add<TPreferredSoftphone>(new TypedParameter(typeof(ISettingsPersister), settingsPersister),
+                new TypedParameter(typeof(TProprietaryTelephony), _container.Resolve<TProprietaryTelephony>(usbHidDeviceParameter)), usbHidDeviceParameter);
         }
 
         public void ApplySettings()

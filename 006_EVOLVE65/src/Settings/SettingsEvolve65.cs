@@ -4,9 +4,7 @@
  * choice, the HID telephony and the audio name and Lync rows are there only for a headset on USB.
  * ISettingsEvolve65 serves a connected headset and ISettingsOffline a remembered one.
  */
-using System;
 using System.Collections.Generic;
-using System.IO;
 using Autofac;
 using DevicePluginInterface;
 using DevicePluginInterface.Settings;
@@ -29,7 +27,6 @@ using EVOLVE65.Settings.HidSettings.LyncCompliant;
 using EVOLVE65.Settings.HidSettings.ProprietaryTelephony;
 using GnProtocol;
 using PluginSettingFramework;
-using SettingsPersister;
 using UsbHidDeviceInterface;
 
 namespace EVOLVE65.Settings
@@ -75,15 +72,9 @@ namespace EVOLVE65.Settings
             IPluginSetting preferredSoftphone = null, audioName = null, lyncCompliant = null;
             if (UsbHidDeviceId != null)
             {
-                var usbHidDeviceParameter = new TypedParameter(typeof(IUsbHidDevice), usbHidDevice);
-                var settingsPersister = IocContainer.Container.Resolve<ISettingsPersister>(new TypedParameter(typeof(string), Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Fenlario\Direct\EVOLVE65_DeviceSettings.xml")));
-                // The telephony setting only feeds the preferred softphone setting.
-                var proprietaryTelephony = IocContainer.Container.Resolve<IProprietaryTelephonySetting>(usbHidDeviceParameter);
-                preferredSoftphone = Add<IPreferredSoftphoneSetting>(new TypedParameter(typeof(ISettingsPersister), settingsPersister),
-                    new TypedParameter(typeof(IProprietaryTelephonySetting), proprietaryTelephony), usbHidDeviceParameter);
+                preferredSoftphone = AddPreferredSoftphone<IPreferredSoftphoneSetting, IProprietaryTelephonySetting>(usbHidDevice, "EVOLVE65_DeviceSettings.xml");
                 audioName = AddGnp<IAudioNameSetting>();
-                lyncCompliant = Add<ILyncCompliantSetting>(usbHidDeviceParameter);
+                lyncCompliant = Add<ILyncCompliantSetting>(new TypedParameter(typeof(IUsbHidDevice), usbHidDevice));
             }
             softphoneSettings = new[] { preferredSoftphone, AddGnp<IEnableRingtoneInSoftphoneSetting>(), AddGnp<IUsbAudioSetting>() };
             productInfoSettings = new[] { audioName, AddGnp<IFirmwareVersionSetting>(), lyncCompliant, AddGnp<ISkuIdSetting>() };
