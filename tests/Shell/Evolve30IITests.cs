@@ -122,6 +122,28 @@ namespace Tests.Shell
         }
 
         [Fact]
+        public void SoftphoneIntegrationStaysUnwrittenWhenTheHeadsetRefusesConfigurationMode()
+        {
+            RunningProgram.Run(() =>
+            {
+                var program = RunningProgram.Start();
+                var evolve = RunningProgram.DeviceFromFile(0x0312);
+                evolve.SetValue(1, 13, 16, new byte[] { 0 });
+                var id = program.AttachAndReadSettings(evolve, Name);
+                program.DeviceModel(id, m => Setting<BoolSetting>(m, ButtonSounds).Enabled);
+
+                program.Send(Change(id, ButtonSounds, new BoolSetting { Value = false }));
+                program.Send(Change(id, SoftphoneIntegration, new BoolSetting { Value = false }));
+                program.Send(new RequestSettingWriteMessageBag { Id = id });
+                program.Next<ReportEndUserErrorMessageBag>(b => b.Id == id && b.Error.Exception.Message.Contains("not in a state"));
+
+                // The settings before it are written; it is not.
+                Assert.Equal(new byte[] { 0 }, evolve.GetValue(1, 3, 13));
+                Assert.Equal(new byte[] { 1 }, evolve.GetValue(1, 3, 17));
+            });
+        }
+
+        [Fact]
         public void FirmwareBeforeVersion2HasNoSafeTone()
         {
             RunningProgram.Run(() =>
