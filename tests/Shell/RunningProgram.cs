@@ -38,15 +38,19 @@ namespace Tests.Shell
         /// <summary>Runs the scenario in a program of its own, with the tests' configuration file or the one given.</summary>
         public static void Run(CrossAppDomainDelegate scenario, string configurationFile = null)
         {
-            try
+            for (int run = 1; ; run++)
             {
-                RunInNewDomain(scenario, configurationFile);
-            }
-            catch (Exception e) when (e.Message.StartsWith(typeof(TypeLoadException).FullName))
-            {
-                // Mono's loader now and then fails to load a type into a new application domain
-                // (seen about once in eight runs here): the scenario starts again in another one.
-                RunInNewDomain(scenario, configurationFile);
+                try
+                {
+                    RunInNewDomain(scenario, configurationFile);
+                    return;
+                }
+                catch (Exception e) when (run < 3 && (e.Message.StartsWith(typeof(TypeLoadException).FullName) || e.Message.StartsWith(typeof(System.Reflection.ReflectionTypeLoadException).FullName)))
+                {
+                    // Mono's loader now and then fails to load a type into a new application domain
+                    // ("Recursive type definition detected", more often the more domains the run has
+                    // made): the scenario starts again in another one.
+                }
             }
         }
 
