@@ -17,7 +17,7 @@ namespace MelbeTra
 	/// <summary>
 	/// Class that represents an attached Fenlario Hid Device (Usb HID device).
 	/// </summary>
-	public class FenlarioHidDevice : IFenlarioHidDevice, IUsbDevice
+	public class FenlarioHidDevice : IFenlarioHidDevice, IUsbDevice, DeviceApi.IDevice
 	{
 		/// <summary>
 		/// The wrapped device; every member reads from it or forwards to it, and it is fixed for
@@ -910,6 +910,48 @@ namespace MelbeTra
 			{
 				DeviceDetached(this, new EventArgs());
 			}
+		}
+
+		/// <summary>
+		/// The file that keeps values for the other product ids of this device (SetLocalParameter);
+		/// FenlarioHidDeviceFactory.CreateInstance hands it on.
+		/// </summary>
+		internal string LocalParametersFile { get; set; }
+
+		/// <summary>
+		/// Gets whether the product is the variant optimized for Microsoft Lync.
+		/// </summary>
+		public bool IsLyncCompliant
+		{
+			get { return pid == (int)DeviceApi.DeviceProductIds.DolphinAdvPartNum_3909A || pid == (int)DeviceApi.DeviceProductIds.DartbbAdvPartNum_3910; }
+		}
+
+		/// <summary>
+		/// Keeps a value on the PC for the device when it appears under another product id; the
+		/// factory writes it to the device then.
+		/// </summary>
+		public void SetLocalParameter(int productId, int parameterId, bool value)
+		{
+			FenlarioHidDeviceFactory.SaveLocalParameter(LocalParametersFile, productId, parameterId, value);
+		}
+
+		public void SetLocalParameter(int productId, int parameterId, int value)
+		{
+			FenlarioHidDeviceFactory.SaveLocalParameter(LocalParametersFile, productId, parameterId, value);
+		}
+
+		public void SetLocalParameter(int productId, int parameterId, string value)
+		{
+			FenlarioHidDeviceFactory.SaveLocalParameter(LocalParametersFile, productId, parameterId, value);
+		}
+
+		/// <summary>
+		/// Stops passing the device's parameter changes on.
+		/// </summary>
+		public void Dispose()
+		{
+			parameterValueChangedHandler = null;
+			device.ParameterChanged -= OnParameterChanged;
 		}
 
 		#region Private and protected methods

@@ -23,7 +23,7 @@ using BatteryStatusFeatureInterface;
 using CommunicationLinkFeatureInterface;
 using FirmwareUpdateFeatureInterface;
 using DeviceApi;
-using JabraHidDevice;
+using MelbeTra;
 using CallManagerFeatureInterface;
 using DockableHeadsetFeatureInterface;
 using System.Threading;
@@ -52,7 +52,7 @@ namespace PRO94X0Family
         /// Created only on the live-device path, so it stays null for offline and bootloader
         /// instances; Dispose releases it and sets it back to null.
         /// </summary>
-        private JabraHidDeviceFactory jabraHidDeviceFactory;
+        private FenlarioHidDeviceFactory fenlarioHidDeviceFactory;
 
         private readonly SettingsBase settings;
         /// <summary>
@@ -459,9 +459,9 @@ namespace PRO94X0Family
             {
                 // Factory errors are swallowed as well, so Dispose does not throw from this part,
                 // and a second call finds both references null.
-                if (jabraHidDeviceFactory != null)
+                if (fenlarioHidDeviceFactory != null)
                 {
-                    jabraHidDeviceFactory.Dispose();
+                    fenlarioHidDeviceFactory.Dispose();
                 }
             }
             catch (System.Exception)
@@ -469,7 +469,7 @@ namespace PRO94X0Family
             }
             finally
             {
-                jabraHidDeviceFactory = null;
+                fenlarioHidDeviceFactory = null;
             }
         }
 
@@ -604,7 +604,7 @@ namespace PRO94X0Family
 
                 settings = new SettingsOffline();
 
-                // Returning early leaves device, jabraHidDeviceFactory and BatteryStatus null;
+                // Returning early leaves device, fenlarioHidDeviceFactory and BatteryStatus null;
                 // SupportsSoftphoneIntegration and UpdateBatteryStatus handle the null device.
                 return;
             }
@@ -620,16 +620,16 @@ namespace PRO94X0Family
 
             Logger.Write("PRO 94X0: Creating HID device factory");
 
-            jabraHidDeviceFactory = new JabraHidDeviceFactory();
+            fenlarioHidDeviceFactory = new FenlarioHidDeviceFactory();
 
-            jabraHidDeviceFactory.Initialize(doc, folder, false);
+            fenlarioHidDeviceFactory.Initialize(doc, folder, false);
 
             // An injected device bypasses CreateInstance, but the factory is still created and
             // initialized, and Dispose still releases it.
             if (injectedDeviceForUnitTests == null)
             {
                 Logger.Write(string.Format("PRO 94X0: Creating device instance for {0}", id.DevicePath));
-                device = jabraHidDeviceFactory.CreateInstance(id.DevicePath);
+                device = fenlarioHidDeviceFactory.CreateInstance(id.DevicePath);
             }
             else
             {
@@ -764,7 +764,7 @@ namespace PRO94X0Family
         /// out of order and concurrently with each other. Any failure is logged and reported as
         /// non-critical through ExceptionFromWorkerThread.
         /// </summary>
-        private void OnParameterValueChanged(IParameter sender, int parameterId, string parameterName, object value)
+        private void OnParameterValueChanged(IFenlarioHidDevice sender, int parameterId, string parameterName, object value)
         {
             Task.Factory.StartNew(() =>
                 {

@@ -425,9 +425,9 @@ namespace PRO94X0Family
                     List<string> preferredSoftphoneSettingGuidValues = this.availableSoftphoneInfos.Select(preferredSoftphoneSettingGuidValue => preferredSoftphoneSettingGuidValue.Name).ToList();
 
                     //Set current - Defaults to standard if no Id
-                    SoftphoneInfo softphone = this.availableSoftphoneInfos.Where(softphoneInfo => spGuid.Equals(softphoneInfo.Id)).FirstOrDefault();
+                    SoftphoneInfo currentSoftphone = this.availableSoftphoneInfos.Where(softphoneInfo => spGuid.Equals(softphoneInfo.Id)).FirstOrDefault();
 
-                    string currentPreferedSoftphonName = softphone != null ? softphone.Name : this.availableSoftphoneInfos[0].Name;
+                    string currentPreferedSoftphonName = currentSoftphone != null ? currentSoftphone.Name : this.availableSoftphoneInfos[0].Name;
 
                     this.deviceSettings[this.preferredSoftphoneGuid] = new Setting(this.preferredSoftphoneGuid, preferredSoftphoneSettingName, preferredSoftphoneSettingHelp, true, false, false, true, new ListSettingValue(preferredSoftphoneSettingGuidValues, currentPreferedSoftphonName));                    
                 }

@@ -28,7 +28,7 @@ namespace SimulatedUsbBus
         Feature
     }
 
-    public class SimulatedDevice
+    public partial class SimulatedDevice
     {
         /// <summary>The collection that carries the GN protocol.</summary>
         public const int GnProtocolUsagePage = 0xFF00;
@@ -397,6 +397,7 @@ namespace SimulatedUsbBus
                     device.configModeValues.Add(ValueKey(value));
                 }
             }
+            device.ReadParameters(element);
             var child = element.Element("child");
             if (child != null)
             {
