@@ -29,7 +29,7 @@ namespace SimulatedUsbBus
         Feature
     }
 
-    public class SimulatedDevice
+    public partial class SimulatedDevice
     {
         /// <summary>The collection that carries the GN protocol.</summary>
         public const int GnProtocolUsagePage = 0xFF00;
@@ -447,6 +447,7 @@ namespace SimulatedUsbBus
                     device.configModeValues.Add(ValueKey(value));
                 }
             }
+            device.ReadParameters(element);
             var child = element.Element("child");
             if (child != null)
             {
