@@ -161,25 +161,33 @@ namespace Tests.Shell
         [Fact]
         public void ThePreferredSoftphoneSwitchesTheTelephonyControl()
         {
-            RunningProgram.Run(() =>
+            SoftphoneTests.InstallUcOne();
+            try
             {
-                var program = RunningProgram.Start();
-                var evolve = RunningProgram.DeviceFromFile(0x0312);
-                var id = program.AttachAndReadSettings(evolve, Name);
-                var model = program.DeviceModel(id, m => Setting<ListSetting>(m, PreferredSoftphone).Enabled && Setting<ListSetting>(m, PreferredSoftphone).Values.Contains("Test softphone"));
-                var softphones = Setting<ListSetting>(model, PreferredSoftphone).Values;
-                // A headset certified for the UC client, with no such client here, takes the standard softphone.
-                Assert.Equal("Standard softphone", Setting<ListSetting>(model, PreferredSoftphone).Value);
-                Assert.False(ProprietaryTelephony(evolve));
+                RunningProgram.Run(() =>
+                {
+                    var program = RunningProgram.Start();
+                    var evolve = RunningProgram.DeviceFromFile(0x0312);
+                    var id = program.AttachAndReadSettings(evolve, Name);
+                    var model = program.DeviceModel(id, m => Setting<ListSetting>(m, PreferredSoftphone).Enabled && Setting<ListSetting>(m, PreferredSoftphone).Values.Contains("BroadSoft UC One"));
+                    var softphones = Setting<ListSetting>(model, PreferredSoftphone).Values;
+                    // A headset certified for the UC client, with no such client here, takes the standard softphone.
+                    Assert.Equal("Standard softphone", Setting<ListSetting>(model, PreferredSoftphone).Value);
+                    Assert.False(ProprietaryTelephony(evolve));
 
-                program.Send(Change(id, PreferredSoftphone, new ListSetting { Values = softphones, Value = "Test softphone" }));
-                program.Send(new RequestSettingWriteMessageBag { Id = id });
-                RunningProgram.WaitUntil(() => ProprietaryTelephony(evolve));
+                    program.Send(Change(id, PreferredSoftphone, new ListSetting { Values = softphones, Value = "BroadSoft UC One" }));
+                    program.Send(new RequestSettingWriteMessageBag { Id = id });
+                    RunningProgram.WaitUntil(() => ProprietaryTelephony(evolve));
 
-                program.Send(Change(id, PreferredSoftphone, new ListSetting { Values = softphones, Value = "Standard softphone" }));
-                program.Send(new RequestSettingWriteMessageBag { Id = id });
-                RunningProgram.WaitUntil(() => !ProprietaryTelephony(evolve));
-            });
+                    program.Send(Change(id, PreferredSoftphone, new ListSetting { Values = softphones, Value = "Standard softphone" }));
+                    program.Send(new RequestSettingWriteMessageBag { Id = id });
+                    RunningProgram.WaitUntil(() => !ProprietaryTelephony(evolve));
+                });
+            }
+            finally
+            {
+                SoftphoneTests.RemoveUcOne();
+            }
         }
 
         [Fact]
