@@ -1920,12 +1920,13 @@ namespace FirmwareUpdateApi
 
                     sendFirmwareUpdateCompletedCmd = false;
 
+                    // Cleaned up before telling: the caller may then start another update, which unpacks into the same folder.
+                    Cleanup();
+
                     if (ProgressChanged != null)
                     {
                         ProgressChanged.Invoke(100, FirmwareUpdateProgressStatus.Completed, true, "Update completed");
                     }
-
-                    Cleanup();
                 }
                 catch (Exception ex)
                 {

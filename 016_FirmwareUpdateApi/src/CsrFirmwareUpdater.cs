@@ -541,8 +541,9 @@ namespace FirmwareUpdateApi
 
 					case CsrDfuState.StartManifest:
 						currentState = CsrDfuState.Done;
-						TriggerProgressChanged(percent: 100, status: FirmwareUpdateProgressStatus.Completed, isCompleted: true, msg: "Update completed");
+						// Cleaned up before telling: the caller may then start another update, which unpacks into the same folder.
 						Cleanup();
+						TriggerProgressChanged(percent: 100, status: FirmwareUpdateProgressStatus.Completed, isCompleted: true, msg: "Update completed");
 						break;
 				}
 

@@ -360,6 +360,9 @@ namespace FirmwareUpdateApi
             // Start firmware download
             currentState = State.Downloading;
             ReturnCode res = TridentFwUpdateApi.DownloadFirmware(vendorId, fwUpdateModePid, fwFile, progressCallback);
+            // Cleaned up before telling: the caller may then start another update, which unpacks into the same folder.
+            currentState = State.Done;
+            Cleanup();
             if (res == ReturnCode.OK)
             {
                 if (ProgressChanged != null)
@@ -371,8 +374,6 @@ namespace FirmwareUpdateApi
                 if (ProgressChanged != null)
                     ProgressChanged(0, FirmwareUpdateProgressStatus.FinishedErrorDeviceUpdateFailed, true, "Update failed");
             }
-            currentState = State.Done;
-            Cleanup();
         }
 
         private void OnProgress(int bytesTotal, int bytesDone, int percent)

@@ -356,6 +356,9 @@ namespace FirmwareUpdateApi
                 }
             }
 
+            // Cleaned up before telling: the caller may then start another update, which unpacks into the same folder.
+            currentState = State.Done;
+            Cleanup();
             if (res == ReturnCode.OK)
             {
                 if (ProgressChanged != null)
@@ -367,8 +370,6 @@ namespace FirmwareUpdateApi
                 if (ProgressChanged != null)
                     ProgressChanged(0, FirmwareUpdateProgressStatus.FinishedErrorDeviceUpdateFailed, true, "Update failed");
             }
-            currentState = State.Done;
-            Cleanup();
         }
 
         private void OnProgress(int bytesTotal, int bytesDone, int percent)
