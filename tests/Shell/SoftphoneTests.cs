@@ -131,9 +131,11 @@ namespace Tests.Shell
             RunningProgram.Run(() =>
             {
                 SimulatedUcClient.SignIn(ContactAvailability.Free);
-                var program = RunningProgram.Start();
+                // Attached before the start: one attached while the Shell starts its softphone
+                // parts can be handed to them twice, and with two headsets it sets no presence.
                 var headset = RunningProgram.DeviceFromFile(0x2544);
                 UsbBus.Attach(headset);
+                var program = RunningProgram.Start();
                 program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => Status(b, Skype)?.IntegrationState.Connected == true);
                 program.Send(new RequestConfigurationSaveMessageBag { EnablePresence = true, ShowDashboard = true, AutoCheckForUpdates = true });
                 program.Drain();
