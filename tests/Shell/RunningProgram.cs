@@ -90,12 +90,42 @@ namespace Tests.Shell
                 {
                     throw new Exception(e.ToString());
                 }
+                finally
+                {
+                    current?.Exit();
+                }
             }
         }
 
         public static RunningProgram Start()
         {
-            return new RunningProgram();
+            return current = new RunningProgram();
+        }
+
+        private static RunningProgram current;
+
+        /// <summary>
+        /// Stops the program as it stops at exit (the exit request stops its work queue on the UI's
+        /// context, here one that says when that is done). Mono loses the abort of a thread that is
+        /// busy with work when its domain is unloaded, and the unload then waits for it for ever.
+        /// </summary>
+        private void Exit()
+        {
+            var context = new ExitContext();
+            SynchronizationContext.SetSynchronizationContext(context);
+            Send(new RequestExitApplicationMessageBag());
+            SynchronizationContext.SetSynchronizationContext(null);
+            context.Done.Wait(TimeSpan.FromSeconds(20));
+        }
+
+        private class ExitContext : SynchronizationContext
+        {
+            public readonly ManualResetEventSlim Done = new ManualResetEventSlim();
+
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                ThreadPool.QueueUserWorkItem(_ => { callback(state); Done.Set(); });
+            }
         }
 
         public static void DeleteDatabase()

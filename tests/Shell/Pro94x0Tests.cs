@@ -1,0 +1,255 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Shell.Domain.DataTransferObjects;
+using Shell.Domain.Model.DomainService;
+using Shell.Domain.Types.DeviceSettings;
+using SimulatedUsbBus;
+using Xunit;
+
+namespace Tests.Shell
+{
+    /// <summary>
+    /// PRO 9450 and PRO 9470 bases, through the Shell with the PRO94X0Family plug-in loaded by MEF;
+    /// the plug-in reaches them through the device library (026) over the simulated bus.
+    /// </summary>
+    public class Pro94x0Tests
+    {
+        private const int Pro9450 = 0x1021;
+        private const int Pro9470 = 0x1041;
+        private const string Pro9450Name = "Contoso PRO 9450";
+        private const string Pro9470Name = "Contoso PRO 9470";
+        private static readonly Guid Tone = new Guid("855BABC3-C19C-4DF4-9A13-2D3293645A54");
+        private static readonly Guid WirelessRange = new Guid("946C09C1-05D7-4D54-96AB-F3735C4E017D");
+        private static readonly Guid Language = new Guid("666FBF2D-EFDC-476D-8A72-49DB229D77B7");
+
+        public Pro94x0Tests()
+        {
+            RunningProgram.DeleteDatabase();
+        }
+
+        private static ListSetting List(DeviceDataModel model, Guid id)
+        {
+            return model.SettingsGroup.SelectMany(g => g.Settings).OfType<ListSetting>().SingleOrDefault(s => s.Id == id);
+        }
+
+        private static void Change(RunningProgram program, int id, DeviceDataModel model, Guid setting, string value)
+        {
+            program.Send(new RequestSettingChangeMessageBag { Id = id, SettingId = setting, Value = new ListSetting { Values = List(model, setting).Values, Value = value } });
+        }
+
+        /// <summary>Attaches a base and waits for its settings.</summary>
+        private static int Attach(RunningProgram program, SimulatedDevice device, string name, out DeviceDataModel model)
+        {
+            var id = program.AttachAndReadSettings(device, name);
+            model = program.DeviceModel(id, m => List(m, Tone) != null);
+            return id;
+        }
+
+        [Fact]
+        public void APro9450AttachesWithItsIdentity()
+        {
+            RunningProgram.Run(() =>
+            {
+                var program = RunningProgram.Start();
+                DeviceDataModel model;
+                Attach(program, RunningProgram.DeviceFromFile(Pro9450), Pro9450Name, out model);
+
+                Assert.Equal("PRO 9450", model.AudioName);
+                Assert.Equal(new[] { "Headset", "Base", "Softphone (PC)", "Desk Phone", "Product Information" }, model.SettingsGroup.Select(g => g.Name));
+                var productInformation = model.SettingsGroup.Last().Settings.OfType<StaticTextSetting>().Select(s => s.Text).ToList();
+                Assert.Contains("3.19.2 (12 SP 4)", productInformation);
+                Assert.Contains("9450-25-11", productInformation);
+                Assert.Contains("Europe", productInformation);
+                Assert.True(model.IsHeadsetDocked);
+            });
+        }
+
+        [Fact]
+        public void BasicSettingsAreWrittenAndReadBack()
+        {
+            RunningProgram.Run(() =>
+            {
+                var program = RunningProgram.Start();
+                var device = RunningProgram.DeviceFromFile(Pro9450);
+                DeviceDataModel model;
+                var id = Attach(program, device, Pro9450Name, out model);
+                // Firmware from 3.19.2 on has the ultra low range.
+                Assert.Equal(new[] { "Normal", "Low", "Very low", "Ultra low" }, List(model, WirelessRange).Values);
+
+                Change(program, id, model, Tone, "Bass");
+                Change(program, id, model, WirelessRange, "Ultra low");
+                program.Send(new RequestSettingWriteMessageBag { Id = id });
+                RunningProgram.WaitUntil(() => (int)device.GetParameter(5035) == 4);
+                Assert.Equal(1, device.GetParameter(5009));
+                // The range is written in configuration mode, which is ended after it.
+                Assert.True(device.HasReceivedCommand(5029));
+
+                device.SetParameter(5009, 2);
+                program.Send(new RequestSettingReadMessageBag { Id = id });
+                program.DeviceModel(id, m => List(m, Tone).Value == "Treble" && List(m, WirelessRange).Value == "Ultra low");
+            });
+        }
+
+        [Fact]
+        public void AdvancedSettingsAreWrittenAndReadBack()
+        {
+            RunningProgram.Run(() =>
+            {
+                var program = RunningProgram.Start();
+                var device = RunningProgram.DeviceFromFile(Pro9470);
+                DeviceDataModel model;
+                var id = Attach(program, device, Pro9470Name, out model);
+                Assert.Equal(new[] { "Headset", "Base", "Softphone (PC)", "Desk Phone", "Mobile Phone", "Product Information" }, model.SettingsGroup.Select(g => g.Name));
+                // Firmware before 3.19.2 has no ultra low range.
+                Assert.Equal(new[] { "Normal", "Low", "Very low" }, List(model, WirelessRange).Values);
+                Assert.Equal(new[] { "English (United States)", "German (Germany)" }, List(model, Language).Values);
+                Assert.Equal("English (United States)", List(model, Language).Value);
+
+                Change(program, id, model, Language, "German (Germany)");
+                Change(program, id, model, Tone, "Treble");
+                program.Send(new RequestSettingWriteMessageBag { Id = id });
+                RunningProgram.WaitUntil(() => (int)device.GetParameter(5023) == 0x0407);
+                RunningProgram.WaitUntil(() => (int)device.GetParameter(5009) == 2);
+
+                device.SetParameter(5009, 1);
+                program.Send(new RequestSettingReadMessageBag { Id = id });
+                program.DeviceModel(id, m => List(m, Tone).Value == "Bass" && List(m, Language).Value == "German (Germany)");
+            });
+        }
+
+        [Fact]
+        public void AnUnsupportedFirmwareVersionShowsOnlyThePreferredSoftphoneAndTheProductInformation()
+        {
+            RunningProgram.Run(() =>
+            {
+                var program = RunningProgram.Start();
+                var file = XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "devices.xml"));
+                var element = file.Root.Elements("device").Single(d => (string)d.Attribute("productId") == "0x1021");
+                element.SetAttributeValue("firmwareVersion", "3.4.0");
+                var path = Path.GetTempFileName();
+                file.Save(path);
+                var device = UsbBus.Read(path).Single(d => d.ProductId == Pro9450);
+                File.Delete(path);
+                var id = program.AttachAndReadSettings(device, Pro9450Name);
+
+                var model = program.DeviceModel(id, m => m.SettingsGroup.Count > 0);
+                Assert.False(model.SupportsSettingsForCurrentFirmwareVersion);
+                Assert.Equal(new[] { "Softphone (PC)", "Product Information" }, model.SettingsGroup.Select(g => g.Name));
+            });
+        }
+
+        [Fact]
+        public void BatteryAndDockingFollowTheBase()
+        {
+            RunningProgram.Run(() =>
+            {
+                var program = RunningProgram.Start();
+                var device = RunningProgram.DeviceFromFile(Pro9450);
+                DeviceDataModel model;
+                var id = Attach(program, device, Pro9450Name, out model);
+
+                device.SetParameter(5000, 15);
+                device.SetParameter(5001, true);
+                device.SetParameter(4999, null);
+                program.DeviceModel(id, m => m.BatteryStatus.PercentageLevel == 15 && m.BatteryStatus.BatteryLow);
+
+                device.SetParameter(4001, null);
+                program.DeviceModel(id, m => !m.IsHeadsetDocked);
+                device.SetParameter(4000, null);
+                program.DeviceModel(id, m => m.IsHeadsetDocked);
+            });
+        }
+
+        [Fact]
+        public void TheCommunicationLinkIsSetAndFollowsTheLine()
+        {
+            RunningProgram.Run(() =>
+            {
+                var program = RunningProgram.Start();
+                var device = RunningProgram.DeviceFromFile(Pro9450);
+                DeviceDataModel model;
+                var id = Attach(program, device, Pro9450Name, out model);
+                model = program.DeviceModel(id, m => m.ShowCommunicationLink && m.CanSetCommunicationLink);
+                Assert.False(model.CommunicationLink);
+
+                program.Send(new RequestSetCommunicationlinkMessageBag { Id = id });
+                RunningProgram.WaitUntil(() => (bool)device.GetParameter(109));
+                device.SetParameter(209, true);
+                program.DeviceModel(id, m => m.CommunicationLink);
+
+                // A busy line lets an open link be closed, but not a closed one be opened.
+                device.SetParameter(210, true);
+                device.SetParameter(209, false);
+                program.DeviceModel(id, m => !m.CommunicationLink && !m.CanSetCommunicationLink);
+            });
+        }
+
+        [Fact]
+        public void TheDiagnosticReportHoldsTheBasesVersionsAndErrorLogs()
+        {
+            RunningProgram.Run(() =>
+            {
+                var program = RunningProgram.Start();
+                DeviceDataModel model;
+                Attach(program, RunningProgram.DeviceFromFile(Pro9470), Pro9470Name, out model);
+
+                var zip = Path.Combine("/tmp/ralmevex-tests", "Pro9470Diagnostics.zip");
+                Directory.CreateDirectory(Path.GetDirectoryName(zip));
+                program.Send(new RequestSaveDiagnosticReportMessageBag { FileName = zip });
+                program.Drain();
+                var devices = ModelCollectionTests.ZipEntry(zip, "Devices.txt");
+                File.Delete(zip);
+                Assert.Contains("Serial number: 9470000001", devices);
+                Assert.Contains("Firmware version: 3.10.0", devices);
+                Assert.Contains("Headset (GNP address 4) FW version: 1.8.0", devices);
+                Assert.Contains("Headset serial number: 9470000001H", devices);
+                Assert.Contains("Bluetooth processor (GNP address 2) FW version: 2.3.0", devices);
+                Assert.Contains("Language pack version: 1.2.0", devices);
+                Assert.Contains("1: 0x000000FF", devices);
+                Assert.Contains("2: 0x00000012", devices);
+                Assert.Contains("Total base error codes: 2", devices);
+                Assert.Contains("No headset error codes", devices);
+                Assert.Contains("No Bluetooth error codes", devices);
+            });
+        }
+
+        [Fact]
+        public void ResetToDefaultsRestoresTheBasesSettings()
+        {
+            RunningProgram.Run(() =>
+            {
+                var program = RunningProgram.Start();
+                var device = RunningProgram.DeviceFromFile(Pro9450);
+                DeviceDataModel model;
+                device.SetParameter(5009, 2);
+                var id = Attach(program, device, Pro9450Name, out model);
+                Assert.Equal("Treble", List(model, Tone).Value);
+
+                program.Send(new RequestSettingsResetMessageBag { Id = id });
+                RunningProgram.WaitUntil(() => (int)device.GetParameter(5009) == 0);
+                program.Send(new RequestSettingReadMessageBag { Id = id });
+                program.DeviceModel(id, m => List(m, Tone).Value == "Normal");
+            });
+        }
+
+        [Fact]
+        public void TheDevicePasswordIsReset()
+        {
+            RunningProgram.Run(() =>
+            {
+                var program = RunningProgram.Start();
+                var device = RunningProgram.DeviceFromFile(Pro9470);
+                device.SetParameter(5016, new byte[] { 1, 2, 3, 4 });
+                DeviceDataModel model;
+                var id = Attach(program, device, Pro9470Name, out model);
+                // A password protects the settings it names, and settings cannot be reset.
+                Assert.False(model.SupportsResetSettingsToDefaultValues);
+
+                program.Send(new RequestResetPasswordMessageBag { Id = id });
+                RunningProgram.WaitUntil(() => ((byte[])device.GetParameter(5016)).SequenceEqual(new byte[16]));
+            });
+        }
+    }
+}
