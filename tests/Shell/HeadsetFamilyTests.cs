@@ -5,6 +5,7 @@ using Shell.Domain.Model.DomainService;
 using Shell.Domain.Types.DeviceSettings;
 using SimulatedUsbBus;
 using Xunit;
+using static Tests.Shell.RunningProgram;
 
 namespace Tests.Shell
 {
@@ -25,11 +26,6 @@ namespace Tests.Shell
         public HeadsetFamilyTests()
         {
             RunningProgram.DeleteDatabase();
-        }
-
-        private static T Setting<T>(DeviceDataModel model, Guid id) where T : class, IBaseSetting
-        {
-            return model.SettingsGroup.SelectMany(g => g.Settings).Single(s => s.Id == id) as T;
         }
 
         /// <summary>

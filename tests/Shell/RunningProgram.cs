@@ -7,6 +7,7 @@ using System.IO;
 using System.Xml.Linq;
 using Shell.Domain.DataTransferObjects;
 using Shell.Domain.Model.DomainService;
+using Shell.Domain.Types.DeviceSettings;
 using Shell.Domain.Model;
 using Shell.Technical_Services.Messaging;
 using Xunit;
@@ -95,6 +96,12 @@ namespace Tests.Shell
                     current?.Exit();
                 }
             }
+        }
+
+        /// <summary>The device's setting with this id, as the kind of setting it is.</summary>
+        public static T Setting<T>(DeviceDataModel model, Guid id) where T : class, IBaseSetting
+        {
+            return model.SettingsGroup.SelectMany(g => g.Settings).Single(s => s.Id == id) as T;
         }
 
         public static RunningProgram Start()

@@ -5,6 +5,7 @@ using Shell.Domain.Model.DomainService;
 using Shell.Domain.Types.DeviceSettings;
 using SimulatedUsbBus;
 using Xunit;
+using static Tests.Shell.RunningProgram;
 
 namespace Tests.Shell
 {
@@ -21,11 +22,6 @@ namespace Tests.Shell
         public Speak510Tests()
         {
             RunningProgram.DeleteDatabase();
-        }
-
-        private static T Setting<T>(DeviceDataModel model, Guid id) where T : class, IBaseSetting
-        {
-            return model.SettingsGroup.SelectMany(g => g.Settings).Single(s => s.Id == id) as T;
         }
 
         [Fact]

@@ -6,6 +6,7 @@ using Shell.Domain.Model.DomainService;
 using Shell.Domain.Types.DeviceSettings;
 using SimulatedUsbBus;
 using Xunit;
+using static Tests.Shell.RunningProgram;
 
 namespace Tests.Shell
 {
@@ -20,11 +21,6 @@ namespace Tests.Shell
         public Speak810Tests()
         {
             RunningProgram.DeleteDatabase();
-        }
-
-        private static T Setting<T>(DeviceDataModel model, Guid id) where T : class, IBaseSetting
-        {
-            return model.SettingsGroup.SelectMany(g => g.Settings).Single(s => s.Id == id) as T;
         }
 
         [Fact]
