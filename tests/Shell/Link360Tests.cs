@@ -82,9 +82,8 @@ namespace Tests.Shell
 
                 program.Send(new RequestSettingChangeMessageBag { Id = id, SettingId = WirelessRange, Value = new ListSetting { Values = new[] { "Very low", "Low", "Normal" }.ToList(), Value = "Low" } });
                 program.Send(new RequestSettingWriteMessageBag { Id = id });
-                RunningProgram.WaitUntil(() => dongle.GetValue(1, 3, 9)[0] == 2);
-                // 1 is the normal range, 3 the lowest: power save is on below the normal range.
-                Assert.Equal(new byte[] { 1 }, dongle.GetValue(1, 3, 10));
+                // 1 is the normal range, 3 the lowest: power save is on below the normal range (written after the range).
+                RunningProgram.WaitUntil(() => dongle.GetValue(1, 3, 9)[0] == 2 && dongle.GetValue(1, 3, 10)[0] == 1);
                 RunningProgram.WaitUntil(() => !dongle.IsInConfigMode);
             });
         }

@@ -81,10 +81,9 @@ namespace Tests.Shell
                 Change(program, id, model, Tone, "Bass");
                 Change(program, id, model, WirelessRange, "Ultra low");
                 program.Send(new RequestSettingWriteMessageBag { Id = id });
-                RunningProgram.WaitUntil(() => (int)device.GetParameter(5035) == 4);
-                Assert.Equal(1, device.GetParameter(5009));
                 // The range is written in configuration mode, which is ended after it.
-                Assert.True(device.HasReceivedCommand(5029));
+                RunningProgram.WaitUntil(() => (int)device.GetParameter(5035) == 4 && device.HasReceivedCommand(5029));
+                Assert.Equal(1, device.GetParameter(5009));
 
                 device.SetParameter(5009, 2);
                 program.Send(new RequestSettingReadMessageBag { Id = id });
