@@ -94,10 +94,11 @@ namespace StDfuWrapper
                     Marshal.FreeHGlobal((IntPtr)m_pDfuContext);
                     m_pDfuContext = null;
                 }
-            }
-            if (m_progressHandler != null)
-            {
-                m_progressHandler(status, percent, 0);
+                // Reported under the lock, so that a late tick cannot report after the completion.
+                if (m_progressHandler != null)
+                {
+                    m_progressHandler(status, percent, 0);
+                }
             }
         }
 

@@ -178,10 +178,11 @@ namespace Tests.Shell
                 device.SetParameter(209, true);
                 program.DeviceModel(id, m => m.CommunicationLink);
 
-                // A busy line lets an open link be closed, but not a closed one be opened.
-                device.SetParameter(210, true);
+                // A busy line lets no closed link be opened (one change at a time: the plug-in handles each on its own task).
                 device.SetParameter(209, false);
-                program.DeviceModel(id, m => !m.CommunicationLink && !m.CanSetCommunicationLink);
+                program.DeviceModel(id, m => !m.CommunicationLink && m.CanSetCommunicationLink);
+                device.SetParameter(210, true);
+                program.DeviceModel(id, m => !m.CanSetCommunicationLink);
             });
         }
 
