@@ -393,9 +393,9 @@ namespace SimulatedUsbBus
                 var h = handle;
                 if (packet.Type == GnpPacket.PacketType.Response)
                 {
-                    // A response goes at once: it must not wait behind a host that is still
-                    // handling an event packet.
-                    Task.Run(() => h.RaiseInputReport(report));
+                    // A response goes at once, on a thread of its own: it must not wait behind a host
+                    // that is still handling an event packet, nor for a free thread-pool thread.
+                    new System.Threading.Thread(() => h.RaiseInputReport(report)) { IsBackground = true }.Start();
                 }
                 else
                 {
