@@ -8,7 +8,7 @@ namespace BroadSoftIntegration_Part
     /// <summary>
     /// Opens the telephony devices of the headsets the host hands over and gives the one attached
     /// last to the call manager: its buttons go to the call manager, and the softphone learns it as
-    /// its call control device.
+    /// its call control device. While another softphone is in focus, the headset is left alone.
     /// </summary>
     public class HeadsetProvider : IHeadsetProvider
     {
@@ -24,8 +24,22 @@ namespace BroadSoftIntegration_Part
         public ICallManager CallManager { get; private set; }
         public ITelephonyDevice CurrentDevice { get; private set; }
 
-        /// <summary>Whether the host has this softphone as the headsets' preferred one.</summary>
-        public bool IsInFocus { get; set; }
+        /// <summary>Whether the host has this softphone as the headsets' preferred one: only then are the headset's buttons and lights the call manager's.</summary>
+        public bool IsInFocus
+        {
+            get { return started; }
+            set
+            {
+                if (value)
+                {
+                    Start();
+                }
+                else
+                {
+                    Stop();
+                }
+            }
+        }
 
         public void DeviceAdded(List<string> usbDevicePaths)
         {
@@ -63,6 +77,7 @@ namespace BroadSoftIntegration_Part
                     Wire(CurrentDevice);
                 }
                 started = true;
+                CallManager.Headset = CurrentDevice;
             }
         }
 
@@ -75,6 +90,7 @@ namespace BroadSoftIntegration_Part
                     Unwire(CurrentDevice);
                 }
                 started = false;
+                CallManager.Headset = null;
             }
         }
 
@@ -116,7 +132,7 @@ namespace BroadSoftIntegration_Part
             {
                 Wire(next);
             }
-            CallManager.Headset = next;
+            CallManager.Headset = started ? next : null;
             if (CallManager.Softphone != null)
             {
                 CallManager.Softphone.CallControlDeviceChanged(next == null ? null : next.DevicePath, next == null ? null : next.Name);

@@ -2,10 +2,12 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Microsoft.Lync.Model;
 using Microsoft.Win32;
 using Shell.Domain.DataTransferObjects;
 using Shell.Domain.Types;
+using Shell.Domain.Types.DeviceSettings;
 using Shell.Domain.Types.SoftphoneSettings;
 using SimulatedUsbBus;
 using Xunit;
@@ -22,6 +24,7 @@ namespace Tests.Shell
         private const string Skype = "Microsoft Skype for Business";
         private const string SkypeInstallKey = @"SOFTWARE\Microsoft\Office\ClickToRun\Configuration";
         private static readonly string SkypeSettings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "%DATA_FOLDER%");
+        private static readonly Guid PreferredSoftphone = new Guid("876C3B74-DBEE-4EB1-886E-26BAC546624F");
 
         /// <summary>
         /// Both softphones are installed, as their parts look for them in the registry, and the UC
@@ -32,6 +35,8 @@ namespace Tests.Shell
             RunningProgram.DeleteDatabase();
             InstallUcOne();
             Registry.CurrentUser.CreateSubKey(SkypeInstallKey).Close();
+            // The SPEAK 810's plug-in keeps its preferred softphone in a file of the user's own.
+            File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Fenlario", "Direct", "SPEAK810v2_DeviceSettings.xml"));
             if (Directory.Exists(SkypeSettings))
             {
                 Directory.Delete(SkypeSettings, true);
@@ -76,6 +81,16 @@ namespace Tests.Shell
             return bag.DeviceDataModel.SoftphoneStatusCollection?.SingleOrDefault(s => s.SoftphoneName == softphone);
         }
 
+        /// <summary>Chooses the SPEAK 810's preferred softphone on its settings page and waits until the softphones show it.</summary>
+        private static void Prefer(RunningProgram program, int id, string softphone)
+        {
+            program.Send(new RequestSettingReadMessageBag { Id = id, ReportEndUserError = true });
+            var values = RunningProgram.Setting<ListSetting>(program.DeviceModel(id, m => m.SettingsGroup.SelectMany(g => g.Settings).Any(s => s.Id == PreferredSoftphone)), PreferredSoftphone).Values;
+            program.Send(new RequestSettingChangeMessageBag { Id = id, SettingId = PreferredSoftphone, Value = new ListSetting { Values = values, Value = softphone } });
+            program.Send(new RequestSettingWriteMessageBag { Id = id });
+            program.DeviceModel(id, m => m.SoftphoneStatusCollection.All(s => s.IsPreferredSoftphone == (s.SoftphoneName == softphone)));
+        }
+
         [Fact]
         public void ACallFromTheClientRingsTheHeadset_IsAnsweredAndEndedOnIt()
         {
@@ -85,7 +100,7 @@ namespace Tests.Shell
                 var program = RunningProgram.Start();
                 var headset = RunningProgram.DeviceFromFile(0x2544);
                 UsbBus.Attach(headset);
-                program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => Status(b, UcOne)?.IntegrationState.Connected == true && Status(b, UcOne).CallControlDevice == "SPEAK 810");
+                var id = program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => Status(b, UcOne)?.IntegrationState.Connected == true && Status(b, UcOne).CallControlDevice == "SPEAK 810").DeviceDataModel.Id;
 
                 SimulatedSoftphoneClient.IncomingCall(1, "+4512345678");
                 RunningProgram.WaitUntil(() => headset.IsSet(Telephony, Ringer, HidReportKind.Output));
@@ -99,6 +114,20 @@ namespace Tests.Shell
                 headset.SetButton(Telephony, HookSwitch, false);
                 RunningProgram.WaitUntil(() => SimulatedSoftphoneClient.CallState(1) == SimulatedCallState.Ended);
                 RunningProgram.WaitUntil(() => !headset.IsSet(Led, OffHook, HidReportKind.Output) && !headset.IsSet(Led, MuteLed, HidReportKind.Output));
+
+                // With another softphone preferred, the call neither rings the headset nor is answered on it; preferred again, it is.
+                Prefer(program, id, UcOne);
+                Prefer(program, id, "Standard softphone");
+                SimulatedSoftphoneClient.IncomingCall(2, "+4512345678");
+                headset.SetButton(Telephony, HookSwitch, true);
+                Thread.Sleep(1000);
+                Assert.False(headset.IsSet(Telephony, Ringer, HidReportKind.Output));
+                Assert.Equal(SimulatedCallState.Ringing, SimulatedSoftphoneClient.CallState(2));
+                headset.SetButton(Telephony, HookSwitch, false);
+                Prefer(program, id, UcOne);
+                RunningProgram.WaitUntil(() => headset.IsSet(Telephony, Ringer, HidReportKind.Output));
+                headset.SetButton(Telephony, HookSwitch, true);
+                RunningProgram.WaitUntil(() => SimulatedSoftphoneClient.CallState(2) == SimulatedCallState.Active);
 
                 UsbBus.Detach(headset);
                 program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => Status(b, UcOne)?.CallControlDevice == null);
@@ -136,7 +165,7 @@ namespace Tests.Shell
                 var headset = RunningProgram.DeviceFromFile(0x2544);
                 UsbBus.Attach(headset);
                 var program = RunningProgram.Start();
-                program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => Status(b, Skype)?.IntegrationState.Connected == true);
+                var id = program.Next<CreateOrUpdateDeviceDataModelMessageBag>(b => Status(b, Skype)?.IntegrationState.Connected == true).DeviceDataModel.Id;
                 program.Send(new RequestConfigurationSaveMessageBag { EnablePresence = true, ShowDashboard = true, AutoCheckForUpdates = true });
                 program.Drain();
 
@@ -152,6 +181,13 @@ namespace Tests.Shell
                 presence.Value = true;
                 program.Send(new UpdateSoftphoneSettingsMessageBag { SoftphoneSetting = presence });
 
+                // With another softphone preferred on the headset, its calls leave the presence alone.
+                Prefer(program, id, UcOne);
+                headset.SetButton(Telephony, HookSwitch, true);
+                Thread.Sleep(1000);
+                Assert.Equal(ContactAvailability.Free, SimulatedUcClient.Availability);
+                headset.SetButton(Telephony, HookSwitch, false);
+                Prefer(program, id, Skype);
                 headset.SetButton(Telephony, HookSwitch, true);
                 RunningProgram.WaitUntil(() => SimulatedUcClient.Availability == ContactAvailability.Busy);
                 headset.SetButton(Telephony, HookSwitch, false);

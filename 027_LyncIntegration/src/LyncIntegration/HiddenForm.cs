@@ -33,6 +33,7 @@ namespace LyncIntegration
         public void NotifyFocusChanged(bool inFocus)
         {
             this.inFocus = inFocus;
+            manager.SetDeviceEnabled(inFocus);
             ReportFocus();
         }
 
