@@ -38,6 +38,7 @@ namespace FirmwareUpdateApi
         private int dfuModeDetectionRetryCount;
         private Queue<BuildVectorInfo.FirmwareInfo> images;
         private int totalImages;
+        private int lastProgress;
         private Timer timerDfuDeviceDetection;
         private SysalorHidFwUpdateApi sysalorFwuApi;
         private State currentState;
@@ -297,10 +298,12 @@ namespace FirmwareUpdateApi
                     TriggerProgressChanged(100 * done / totalImages, FirmwareUpdateProgressStatus.DfuErasingOldFirmware, false, "Erasing old firmware");
                     break;
 
+                case Status.STATUS_CHECKING:
                 case Status.STATUS_UPDATING:
                 case Status.STATUS_VERIFYING:
-                    TriggerProgressChanged((100 * done + percent) / totalImages, FirmwareUpdateProgressStatus.DfuUpdatingFirmware, false, "Updating firmware");
-                    if (status == Status.STATUS_VERIFYING && percent == 100)
+                    lastProgress = Math.Max(lastProgress, (100 * done + percent) / totalImages);
+                    TriggerProgressChanged(lastProgress, FirmwareUpdateProgressStatus.DfuUpdatingFirmware, false, "Updating firmware");
+                    if (status != Status.STATUS_UPDATING && percent == 100)
                     {
                         images.Dequeue();
                         UpdateNextImage();
@@ -314,8 +317,12 @@ namespace FirmwareUpdateApi
                     TriggerProgressChanged(100, FirmwareUpdateProgressStatus.Completed, true, "Update completed");
                     break;
 
-                case Status.STATUS_CHECKING:
+                case Status.STATUS_NULL:
+                case Status.STATUS_INIT:
                 case Status.STATUS_IDLE:
+                case Status.STATUS_MSGLOST:
+                case Status.STATUS_FW_UPDATE_LIMITED_TO_YYYYMMDD:
+                case Status.STATUS_FW_UPDATE_LIMITED_TO_YYMMDD:
                     break;
 
                 default:

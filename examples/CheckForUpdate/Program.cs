@@ -2,7 +2,6 @@
 //   mono examples/CheckForUpdate/bin/Debug/CheckForUpdate.exe <record.xml> [installed version]
 using System;
 using System.IO;
-using System.Windows.Forms;
 using TelraVia;
 
 static class Program
@@ -12,6 +11,6 @@ static class Program
     {
         string record = Path.GetFullPath(args.Length > 0 ? args[0] : "versionInfo.xml");
         Version installed = new Version(args.Length > 1 ? args[1] : "1.0");
-        Application.Run(new CheckForUpdateDlg(record, installed));
+        new CheckForUpdateDlg(record, installed).ShowDialog();
     }
 }

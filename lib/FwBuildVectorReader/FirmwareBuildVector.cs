@@ -39,8 +39,9 @@ namespace FwBuildVectorReader
             Headset,
             Dongle,
             ManifestedPatch,
-            AFH = Headset,
-            CompleteFw = Headset
+            /// <summary>The complete firmware image of the device the vector is for, whichever target that is.</summary>
+            CompleteFw,
+            AFH = Headset
         }
 
         public enum SubtargetID
@@ -95,6 +96,15 @@ namespace FwBuildVectorReader
                 Version = pack.LanguagePackVersion,
                 Filename = pack.LanguagePackFilename
             }));
+            files.AddRange(files.Where(file => file.ContentId == ContentID.Firmware && (file.SubtargetId == SubtargetID.Bluecore || file.TargetId == TargetID.Dongle)).Select(file => new FirmwareFileInfo
+            {
+                ContentId = file.ContentId,
+                TargetId = TargetID.CompleteFw,
+                SubtargetId = file.SubtargetId,
+                LanguageId = file.LanguageId,
+                Version = file.Version,
+                Filename = file.Filename
+            }).ToList());
             FirmwareFiles = files;
         }
 

@@ -1,9 +1,10 @@
 // STAND-IN: the native half of 018 DfuApi (the DFU engine for the Bluetooth chips' USB DFU mode),
-// over the simulated USB bus. The engine lists the devices in DFU mode, and runs each operation on
+// over the simulated USB bus. The engine lists the CSR DFU devices in DFU mode, and runs each operation on
 // a thread of its own, reporting through the callback the wrapper set: reconfigure (the device is
 // in DFU mode), download (the image goes to the device, with progress), manifest (the device runs
 // the new image and returns to normal mode). A file is valid when it has the DFU suffix.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -17,12 +18,12 @@ namespace DfuEngineWrapper
     {
         public string[] GetAvailableDevices()
         {
-            return UsbBus.FirmwareUpdateModeDevices().Select(DeviceName).ToArray();
+            return CsrDfuDevices().Select(DeviceName).ToArray();
         }
 
         public unsafe bool CreateUSB(string deviceName)
         {
-            var device = UsbBus.FirmwareUpdateModeDevices().FirstOrDefault(d => DeviceName(d) == deviceName);
+            var device = CsrDfuDevices().FirstOrDefault(d => DeviceName(d) == deviceName);
             DFUEngine.Get(m_pDfuEngineWrapper).Device = device;
             return device != null;
         }
@@ -98,6 +99,11 @@ namespace DfuEngineWrapper
                 report.OnCompleted(state, result, operation);
             });
             return true;
+        }
+
+        private static IEnumerable<SimulatedDevice> CsrDfuDevices()
+        {
+            return UsbBus.FirmwareUpdateModeDevices().Where(d => d.IsCsrDfuDevice);
         }
 
         private static string DeviceName(SimulatedDevice device)

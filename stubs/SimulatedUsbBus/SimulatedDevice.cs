@@ -77,6 +77,8 @@ namespace SimulatedUsbBus
         /// <summary>The GN protocol unit whose version value (identity command, version id) the firmware sets.</summary>
         public int FirmwareAddress { get; set; }
         public bool IsInFirmwareUpdateMode { get; private set; }
+        /// <summary>Whether the device, in firmware update mode, is a CSR DFU device (one the CSR DFU engine lists).</summary>
+        public bool IsCsrDfuDevice { get; set; }
         /// <summary>The units of the dongle's over-the-air transports to the headset behind it.</summary>
         public List<int> OtaAddresses { get; private set; }
         private readonly List<byte> otaImage = new List<byte>();
@@ -333,12 +335,16 @@ namespace SimulatedUsbBus
             }
         }
 
-        /// <summary>The over-the-air transport: the image for the child, which runs it at the end.</summary>
+        /// <summary>The over-the-air transport: the image for the child, which runs it at the end; with no child connected, a transfer is refused (not answered).</summary>
         private void ReceiveOverTheAir(GnpPacket request)
         {
             byte id = request.Data.Length > 0 ? request.Data[0] : (byte)0;
             lock (sync)
             {
+                if (id != GNP_OTA_CONNECT && !IsChildConnected)
+                {
+                    return;
+                }
                 if (id == GNP_OTA_START)
                 {
                     otaImage.Clear();
@@ -347,7 +353,7 @@ namespace SimulatedUsbBus
                 {
                     otaImage.AddRange(request.Data.Skip(1));
                 }
-                else if (id == GNP_OTA_END && IsChildConnected)
+                else if (id == GNP_OTA_END)
                 {
                     var image = new FirmwareImage(otaImage.ToArray());
                     values[Key(image.Address ?? ChildAddress, GnpValue.GNP_IDENT, image.ValueId)] = ChildValues[Key(image.Address ?? ChildAddress, GnpValue.GNP_IDENT, image.ValueId)] = Text(image.Version.ToString());

@@ -147,9 +147,13 @@ namespace Tests.FirmwareUpdateApi
         }
 
         [Fact]
-        public void ACsrDeviceIsUpdatedFromADfuFile()
+        public void ACsrDeviceIsUpdatedFromADfuFile_WhileAnotherKindOfDeviceIsInItsUpdateMode()
         {
+            var stm = Device(0x2F01, 0x2F02, "1.0.0");
+            Attach(stm, attached);
+            stm.EnterFirmwareUpdateMode();
             var device = Device(0x2F11, 0x2F12, "1.0.0");
+            device.IsCsrDfuDevice = true;
             var file = DfuFile(folder, "csr.dfu", 0x2F12, "1 2.1.0");
             using (var updater = FirmwareUpdaterFactory.GetFirmwareUpdater(Open(device), file))
             {
@@ -159,12 +163,15 @@ namespace Tests.FirmwareUpdateApi
             }
         }
 
-        [Fact]
-        public void ACsrDeviceIsUpdatedFromTheDfuFileOfABuildVector()
+        [Theory]
+        [InlineData(0x2F11, 0x2F12, "headset")]
+        [InlineData(0x2F61, 0x2F62, "dongle")]
+        public void ACsrDeviceIsUpdatedFromTheDfuFileOfABuildVector(int productId, int dfuProductId, string target)
         {
-            var device = Device(0x2F11, 0x2F12, "1.0.0");
-            var dfu = File.ReadAllBytes(DfuFile(folder, "headset.dfu", 0x2F12, "1 2.2.0"));
-            var file = BuildVector(folder, "2.2.0", 0x2F12, Tuple.Create("headset.dfu", "<content>firmware</content><target>headset</target>", dfu));
+            var device = Device(productId, dfuProductId, "1.0.0");
+            device.IsCsrDfuDevice = true;
+            var dfu = File.ReadAllBytes(DfuFile(folder, "firmware.dfu", dfuProductId, "1 2.2.0"));
+            var file = BuildVector(folder, "2.2.0", dfuProductId, Tuple.Create("firmware.dfu", "<content>firmware</content><target>" + target + "</target>", dfu));
             using (var updater = FirmwareUpdaterFactory.GetFirmwareUpdater(Open(device), file))
             {
                 Assert.Equal(PreconditionStatusCode.Ok, updater.PreconditionStatus);
@@ -212,6 +219,7 @@ namespace Tests.FirmwareUpdateApi
         {
             var baseDevice = Device(0x1061, 0, "1.0.0");
             var headset = Device(0x094B, 0x094A, "1.0.0");
+            headset.IsCsrDfuDevice = true;
             headset.FirmwareAddress = 8;
             headset.SetValue(8, 15, 0x16, new byte[0]);
             foreach (var value in new[] { Tuple.Create(1, 2, 9), Tuple.Create(1, 2, 6), Tuple.Create(2, 2, 3), Tuple.Create(10, 2, 3) })
@@ -226,7 +234,7 @@ namespace Tests.FirmwareUpdateApi
             baseDevice.OnRequest(1, 15, new byte[] { 0x10, 0x0A }, () => { UsbBus.Detach(baseDevice); UsbBus.Attach(headset); });
             headset.OnRequest(8, 15, new byte[] { 0x16 }, () => { UsbBus.Detach(headset); UsbBus.Attach(baseDevice); });
             baseDevice.OnRequest(1, 15, new byte[] { 0x10, 0x02 }, () => { baseDevice.FirmwareUpdateModeProductId = 0x1065; baseDevice.EnterFirmwareUpdateMode(); });
-            baseDevice.OnRequest(1, 15, new byte[] { 0x10, 0x01 }, () => { baseDevice.FirmwareUpdateModeProductId = 0x1060; baseDevice.EnterFirmwareUpdateMode(); });
+            baseDevice.OnRequest(1, 15, new byte[] { 0x10, 0x01 }, () => { baseDevice.FirmwareUpdateModeProductId = 0x1060; baseDevice.IsCsrDfuDevice = true; baseDevice.EnterFirmwareUpdateMode(); });
             attached.Add(headset);
 
             Func<string, byte[]> image = text => Encoding.ASCII.GetBytes(text + "\n");
@@ -259,7 +267,8 @@ namespace Tests.FirmwareUpdateApi
         public void ACsrAndStmBaseIsUpdatedPartByPartAndCompletesWhenTheBaseIsBack()
         {
             var baseDevice = Device(0x2F41, 0x1001, "1.0.0");
-            var headset = new SimulatedDevice(VendorId, 0x1003, "Headset", "HS1003", new Version(1, 0, 0)) { FirmwareUpdateModeProductId = 0x1000, UsbPort = 3 };
+            baseDevice.IsCsrDfuDevice = true;
+            var headset = new SimulatedDevice(VendorId, 0x1003, "Headset", "HS1003", new Version(1, 0, 0)) { FirmwareUpdateModeProductId = 0x1000, UsbPort = 3, IsCsrDfuDevice = true };
             var stm = new SimulatedDevice(VendorId, 0x1004, "Base processor", "ST1004", new Version(1, 0, 0)) { FirmwareUpdateModeProductId = 0x1002 };
             foreach (var value in new[] { Tuple.Create(1, 9), Tuple.Create(1, 6), Tuple.Create(2, 3), Tuple.Create(10, 3) })
             {
@@ -325,7 +334,10 @@ namespace Tests.FirmwareUpdateApi
             {
                 Assert.IsType<SysalorFirmwareUpdater>(updater);
                 Assert.Equal(PreconditionStatusCode.Match, updater.PreconditionStatus);
-                AssertUpdated(device, Run(updater), "2.0.0");
+                var progress = Run(updater);
+                AssertUpdated(device, progress, "2.0.0");
+                // The progress of the images runs once to 100%.
+                Assert.Equal(progress.Select(p => p.Item1).OrderBy(p => p), progress.Select(p => p.Item1));
             }
             Assert.Equal(SimulatedDevice.Text("2.0.0"), device.GetValue(1, 2, 9));
         }
@@ -363,13 +375,20 @@ namespace Tests.FirmwareUpdateApi
         }
 
         [Fact]
-        public void AWirelessHeadsetIsUpdatedOverTheAirThroughItsAdapter()
+        public void AWirelessHeadsetIsUpdatedOverTheAirThroughItsAdapter_NotWithNoHeadsetBehindIt()
         {
-            var adapter = Adapter(0x2F61, 0x2F62, 0x20, true);
+            var adapter = Adapter(0x2F61, 0x2F62, 0x20, false);
             var file = DfuFile(folder, "headset.dfu", 0x2F72, "1 2.0.0");
             FirmwareUpdaterFactory.ReturnCode rc;
             var target = FwuDeviceFactory.CreateOtaDevice(VendorId, 0x2F72, "FwuDevices.xml");
-            using (var updater = FirmwareUpdaterFactory.GetOverTheAirFirmwareUpdater(Open(adapter), file, 0x2F72, target, out rc))
+            var device = Open(adapter);
+            using (var updater = FirmwareUpdaterFactory.GetOverTheAirFirmwareUpdater(device, file, 0x2F72, target, out rc))
+            {
+                Assert.Equal(Tuple.Create(0, FirmwareUpdateProgressStatus.CommunicationError), Run(updater).Last());
+            }
+            adapter.ConnectChild();
+            Assert.Equal(SimulatedDevice.Text("1.0.0"), adapter.GetValue(4, 2, 3));
+            using (var updater = FirmwareUpdaterFactory.GetOverTheAirFirmwareUpdater(device, file, 0x2F72, target, out rc))
             {
                 Assert.Equal(FirmwareUpdaterFactory.ReturnCode.Success, rc);
                 Assert.Equal(PreconditionStatusCode.Ok, updater.PreconditionStatus);
