@@ -3,7 +3,7 @@
  * FenlarioHidDeviceManager, takes a snapshot of its attached devices and scans it. An instance
  * (the form DeviceApi callers use) is first initialized with the device configuration and the file
  * of values kept on the PC, keeps its manager until it is disposed, and writes the kept values for
- * the device's product id to the device it creates.
+ * the device's product id to the device it creates, once.
  */
 using System;
 using System.IO;
@@ -53,7 +53,8 @@ namespace MelbeTra
             if (device != null)
             {
                 device.LocalParametersFile = localParametersFile;
-                foreach (var kept in LocalParameters(localParametersFile).Where(p => (int)p.Attribute("productId") == device.ProductId))
+                var keptValues = LocalParameters(localParametersFile).Where(p => (int)p.Attribute("productId") == device.ProductId).ToList();
+                foreach (var kept in keptValues)
                 {
                     var id = (int)kept.Attribute("id");
                     switch ((string)kept.Attribute("type"))
@@ -62,6 +63,13 @@ namespace MelbeTra
                         case "Int32": device.SetParameter(id, (int)kept); break;
                         default: device.SetParameter(id, kept.Value); break;
                     }
+                }
+                if (keptValues.Count > 0)
+                {
+                    // A kept value is for the next time the device comes up under that product id: once written, it is gone.
+                    var document = keptValues[0].Document;
+                    keptValues.ForEach(value => value.Remove());
+                    document.Save(localParametersFile);
                 }
             }
             return device;

@@ -2,71 +2,116 @@ using GnProtocol;
 
 namespace GnProtocolCommands
 {
-    /// <summary>A one-byte configuration value of the headset and speakerphone families.</summary>
-    public abstract class GnpConfigByte
-    {
-        protected static byte Read(IGnProtocol gnp, byte destinationAddress, byte id)
-        {
-            return GnpValue.Read(gnp, destinationAddress, GnpValue.GNP_CONFIG, id)[0];
-        }
-
-        protected static void Write(IGnProtocol gnp, byte destinationAddress, byte id, byte value)
-        {
-            GnpValue.Write(gnp, destinationAddress, GnpValue.GNP_CONFIG, id, value);
-        }
-    }
-
     /// <summary>Whether the headset's busy light shows that the user is on a call; not 0 is on.</summary>
-    public class GnpConfigBusyLight : GnpConfigByte
+    public static class GnpConfigBusyLight
     {
-        public static byte Read(IGnProtocol gnp, byte destinationAddress) => Read(gnp, destinationAddress, GnpValue.GNP_CONFIG_BUSY_LIGHT);
-        public static void Write(IGnProtocol gnp, byte destinationAddress, byte value) => Write(gnp, destinationAddress, GnpValue.GNP_CONFIG_BUSY_LIGHT, value);
+        public static byte Read(IGnProtocol gnp, byte destinationAddress)
+        {
+            return GnpValue.Read(gnp, destinationAddress, GnpValue.GNP_CONFIG, GnpValue.GNP_CONFIG_BUSY_LIGHT)[0];
+        }
+
+        public static void Write(IGnProtocol gnp, byte destinationAddress, byte value)
+        {
+            GnpValue.Write(gnp, destinationAddress, GnpValue.GNP_CONFIG, GnpValue.GNP_CONFIG_BUSY_LIGHT, value);
+        }
     }
 
     /// <summary>Whether a mobile call that comes in during another call is rejected; not 0 is on.</summary>
-    public class GnpConfigAutoRejectMobileCall : GnpConfigByte
+    public static class GnpConfigAutoRejectMobileCall
     {
-        public static byte Read(IGnProtocol gnp, byte destinationAddress) => Read(gnp, destinationAddress, GnpValue.GNP_CONFIG_AUTO_REJECT_MOBILE_CALL);
-        public static void Write(IGnProtocol gnp, byte destinationAddress, byte value) => Write(gnp, destinationAddress, GnpValue.GNP_CONFIG_AUTO_REJECT_MOBILE_CALL, value);
+        public static byte Read(IGnProtocol gnp, byte destinationAddress)
+        {
+            return GnpValue.Read(gnp, destinationAddress, GnpValue.GNP_CONFIG, GnpValue.GNP_CONFIG_AUTO_REJECT_MOBILE_CALL)[0];
+        }
+
+        public static void Write(IGnProtocol gnp, byte destinationAddress, byte value)
+        {
+            GnpValue.Write(gnp, destinationAddress, GnpValue.GNP_CONFIG, GnpValue.GNP_CONFIG_AUTO_REJECT_MOBILE_CALL, value);
+        }
     }
 
     /// <summary>The language of the voice prompts, by its number.</summary>
-    public class GnpConfigVoicePromptLanguage : GnpConfigByte
+    public static class GnpConfigVoicePromptLanguage
     {
-        public static byte Read(IGnProtocol gnp, byte destinationAddress) => Read(gnp, destinationAddress, GnpValue.GNP_CONFIG_VOICE_PROMPT_LANGUAGE);
-        public static void Write(IGnProtocol gnp, byte destinationAddress, byte value) => Write(gnp, destinationAddress, GnpValue.GNP_CONFIG_VOICE_PROMPT_LANGUAGE, value);
+        public static byte Read(IGnProtocol gnp, byte destinationAddress)
+        {
+            return GnpValue.Read(gnp, destinationAddress, GnpValue.GNP_CONFIG, GnpValue.GNP_CONFIG_VOICE_PROMPT_LANGUAGE)[0];
+        }
+
+        public static void Write(IGnProtocol gnp, byte destinationAddress, byte value)
+        {
+            GnpValue.Write(gnp, destinationAddress, GnpValue.GNP_CONFIG, GnpValue.GNP_CONFIG_VOICE_PROMPT_LANGUAGE, value);
+        }
     }
 
     /// <summary>Whether the headset takes audio over its USB cable; not 0 is on.</summary>
-    public class GnpConfigUsbAudio : GnpConfigByte
+    public static class GnpConfigUsbAudio
     {
-        public static byte Read(IGnProtocol gnp, byte destinationAddress) => Read(gnp, destinationAddress, GnpValue.GNP_CONFIG_USB_AUDIO);
-        public static void Write(IGnProtocol gnp, byte destinationAddress, byte value) => Write(gnp, destinationAddress, GnpValue.GNP_CONFIG_USB_AUDIO, value);
+        public static byte Read(IGnProtocol gnp, byte destinationAddress)
+        {
+            return GnpValue.Read(gnp, destinationAddress, GnpValue.GNP_CONFIG, GnpValue.GNP_CONFIG_USB_AUDIO)[0];
+        }
+
+        public static void Write(IGnProtocol gnp, byte destinationAddress, byte value)
+        {
+            GnpValue.Write(gnp, destinationAddress, GnpValue.GNP_CONFIG, GnpValue.GNP_CONFIG_USB_AUDIO, value);
+        }
     }
 
-    public class GnpConfigCallAssist : GnpConfigByte
+    /// <summary>Whether an incoming call is answered when the user puts the headset on; not 0 is on.</summary>
+    public static class GnpConfigCallAssist
     {
-        public static byte Read(IGnProtocol gnp, byte destinationAddress) => Read(gnp, destinationAddress, GnpValue.GNP_CONFIG_CALL_ASSIST);
-        public static void Write(IGnProtocol gnp, byte destinationAddress, byte value) => Write(gnp, destinationAddress, GnpValue.GNP_CONFIG_CALL_ASSIST, value);
+        public static byte Read(IGnProtocol gnp, byte destinationAddress)
+        {
+            return GnpValue.Read(gnp, destinationAddress, GnpValue.GNP_CONFIG, GnpValue.GNP_CONFIG_CALL_ASSIST)[0];
+        }
+
+        public static void Write(IGnProtocol gnp, byte destinationAddress, byte value)
+        {
+            GnpValue.Write(gnp, destinationAddress, GnpValue.GNP_CONFIG, GnpValue.GNP_CONFIG_CALL_ASSIST, value);
+        }
     }
 
-    public class GnpConfigIntelligentVolumeControl : GnpConfigByte
+    /// <summary>Whether the headset adjusts its volume to the noise around the user; not 0 is on.</summary>
+    public static class GnpConfigIntelligentVolumeControl
     {
-        public static byte Read(IGnProtocol gnp, byte destinationAddress) => Read(gnp, destinationAddress, GnpValue.GNP_CONFIG_INTELLIGENT_VOLUME_CONTROL);
-        public static void Write(IGnProtocol gnp, byte destinationAddress, byte value) => Write(gnp, destinationAddress, GnpValue.GNP_CONFIG_INTELLIGENT_VOLUME_CONTROL, value);
+        public static byte Read(IGnProtocol gnp, byte destinationAddress)
+        {
+            return GnpValue.Read(gnp, destinationAddress, GnpValue.GNP_CONFIG, GnpValue.GNP_CONFIG_INTELLIGENT_VOLUME_CONTROL)[0];
+        }
+
+        public static void Write(IGnProtocol gnp, byte destinationAddress, byte value)
+        {
+            GnpValue.Write(gnp, destinationAddress, GnpValue.GNP_CONFIG, GnpValue.GNP_CONFIG_INTELLIGENT_VOLUME_CONTROL, value);
+        }
     }
 
-    public class GnpConfigPowerNap : GnpConfigByte
+    /// <summary>Whether the headset saves power while it lies still; not 0 is on.</summary>
+    public static class GnpConfigPowerNap
     {
-        public static byte Read(IGnProtocol gnp, byte destinationAddress) => Read(gnp, destinationAddress, GnpValue.GNP_CONFIG_POWER_NAP);
-        public static void Write(IGnProtocol gnp, byte destinationAddress, byte value) => Write(gnp, destinationAddress, GnpValue.GNP_CONFIG_POWER_NAP, value);
+        public static byte Read(IGnProtocol gnp, byte destinationAddress)
+        {
+            return GnpValue.Read(gnp, destinationAddress, GnpValue.GNP_CONFIG, GnpValue.GNP_CONFIG_POWER_NAP)[0];
+        }
+
+        public static void Write(IGnProtocol gnp, byte destinationAddress, byte value)
+        {
+            GnpValue.Write(gnp, destinationAddress, GnpValue.GNP_CONFIG, GnpValue.GNP_CONFIG_POWER_NAP, value);
+        }
     }
 
     /// <summary>What the speakerphone's programmable button does, by its number.</summary>
-    public class GnpConfigButtonConfiguration : GnpConfigByte
+    public static class GnpConfigButtonConfiguration
     {
-        public static byte Read(IGnProtocol gnp, byte destinationAddress) => Read(gnp, destinationAddress, GnpValue.GNP_CONFIG_BUTTON_CONFIGURATION);
-        public static void Write(IGnProtocol gnp, byte destinationAddress, byte value) => Write(gnp, destinationAddress, GnpValue.GNP_CONFIG_BUTTON_CONFIGURATION, value);
+        public static byte Read(IGnProtocol gnp, byte destinationAddress)
+        {
+            return GnpValue.Read(gnp, destinationAddress, GnpValue.GNP_CONFIG, GnpValue.GNP_CONFIG_BUTTON_CONFIGURATION)[0];
+        }
+
+        public static void Write(IGnProtocol gnp, byte destinationAddress, byte value)
+        {
+            GnpValue.Write(gnp, destinationAddress, GnpValue.GNP_CONFIG, GnpValue.GNP_CONFIG_BUTTON_CONFIGURATION, value);
+        }
     }
 
     /// <summary>The number the speakerphone's button dials when it is set to speed dial.</summary>

@@ -73,9 +73,7 @@ namespace PluginSettingFramework
 
         public override IBaseSettingValue Read()
         {
-            // A byte the list does not know shows as the first entry.
-            var index = Array.IndexOf(deviceValues, ReadFromDevice());
-            lastReadOrWrittenValue = valueNames[Math.Max(index, 0)];
+            lastReadOrWrittenValue = valueNames[Array.IndexOf(deviceValues, ReadFromDevice())];
             SetValue(new ListSettingValue(valueNames, lastReadOrWrittenValue));
             return DevicePluginSetting.Value;
         }
@@ -89,12 +87,7 @@ namespace PluginSettingFramework
         public override void Write()
         {
             var newSettingValue = (ListSettingValue)DevicePluginSetting.Value;
-            var index = valueNames.IndexOf(newSettingValue.Value);
-            if (index < 0)
-            {
-                return;
-            }
-            WriteToDevice(deviceValues[index]);
+            WriteToDevice(deviceValues[valueNames.IndexOf(newSettingValue.Value)]);
             lastReadOrWrittenValue = newSettingValue.Value;
             HasUnwrittenValue = false;
             OnSettingValueChanged(this, newSettingValue);
@@ -151,15 +144,12 @@ namespace PluginSettingFramework
         }
     }
 
-    /// <summary>A read-only text the device tells; defaultText until the first read, and for an empty answer.</summary>
+    /// <summary>A read-only text the device tells; defaultText until the first read.</summary>
     public abstract class GnpStaticTextSetting : GnpSetting
     {
-        private readonly string defaultText;
-
         protected GnpStaticTextSetting(IGnProtocol gnProtocol, byte gnpDestinationAddress, Guid id, string name, string helpText, string defaultText)
             : base(gnProtocol, gnpDestinationAddress)
         {
-            this.defaultText = defaultText;
             IsReadOnly = true;
             DevicePluginSetting = new Setting(id, name, helpText, true, false, false, false, new StaticTextSettingValue(defaultText));
         }
@@ -168,8 +158,7 @@ namespace PluginSettingFramework
 
         public override IBaseSettingValue Read()
         {
-            var text = ReadFromDevice();
-            SetValue(new StaticTextSettingValue(string.IsNullOrEmpty(text) ? defaultText : text));
+            SetValue(new StaticTextSettingValue(ReadFromDevice()));
             return DevicePluginSetting.Value;
         }
     }

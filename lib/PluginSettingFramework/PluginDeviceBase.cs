@@ -318,12 +318,6 @@ namespace PluginSettingFramework
             return realSN.Distinct().Count() != 1 ? realSN : string.Empty;
         }
 
-        internal bool ReportExceptionFromWorkerThread(Exception exception, bool critical)
-        {
-            ExceptionFromWorkerThread?.Invoke(this, exception, critical);
-            return true;
-        }
-
         protected void NotifyPropertyChanged(string propertyName)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));

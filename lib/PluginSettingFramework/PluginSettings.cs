@@ -111,8 +111,8 @@ namespace PluginSettingFramework
         public ReadOnlyCollection<SettingsGroup> SettingsGroups =>
             new ReadOnlyCollection<SettingsGroup>(Groups().Where(g => g.Settings.Count > 0).ToList());
 
-        /// <summary>Reset is offered over USB HID only, and only when the device has no password.</summary>
-        public bool SupportsResetSettingsToDefaultValues => UsbHidDeviceId != null && !_settingsProtectionHelper.IsDevicePasswordProtected;
+        /// <summary>Reset is offered over USB HID only, for firmware the plug-in can set up, and only when the device has no password.</summary>
+        public bool SupportsResetSettingsToDefaultValues => SupportsSettingsForCurrentFirmwareVersion && UsbHidDeviceId != null && !_settingsProtectionHelper.IsDevicePasswordProtected;
 
         protected abstract IEnumerable<SettingsGroup> Groups();
 
@@ -220,7 +220,6 @@ namespace PluginSettingFramework
                 foreach (var setting in _deviceSettings.Values)
                 {
                     var deviceValue = setting.Read();
-                    OnSettingRead(setting, deviceValue);
                     if (setting is ISoftphoneChoice)
                     {
                         OnPreferredSoftphoneChanged((ISoftphoneChoice)setting, deviceValue);
@@ -239,11 +238,6 @@ namespace PluginSettingFramework
                 Logger.Write(LogName + ": UpdateSettingsFromDevice exception:" + ex.Message);
                 throw;
             }
-        }
-
-        /// <summary>Called with each value read from the device.</summary>
-        protected virtual void OnSettingRead(IPluginSetting setting, IBaseSettingValue value)
-        {
         }
 
         private void OnPreferredSoftphoneChanged(ISoftphoneChoice setting, IBaseSettingValue value)

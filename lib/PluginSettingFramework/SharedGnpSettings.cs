@@ -118,14 +118,21 @@ namespace PluginSettingFramework
         protected override string ReadFromDevice() => GnpIdentVersion.Read(GnProtocol, GnpDestinationAddress).ToString(3);
     }
 
+    /// <summary>The part number; N/A until the first read, and for an empty answer.</summary>
     public abstract class SkuIdSettingBase : GnpStaticTextSetting
     {
+        private const string DEFAULT_VALUE = "N/A";
+
         protected SkuIdSettingBase(IGnProtocol gnProtocol, byte gnpDestinationAddress)
-            : base(gnProtocol, gnpDestinationAddress, new Guid("4B207E46-6B0F-4B83-9920-1D7C20011F19"), "Part number", "Stock keeping unit number.", "N/A")
+            : base(gnProtocol, gnpDestinationAddress, new Guid("4B207E46-6B0F-4B83-9920-1D7C20011F19"), "Part number", "Stock keeping unit number.", DEFAULT_VALUE)
         {
         }
 
-        protected override string ReadFromDevice() => GnpConfigSkuId.Read(GnProtocol, GnpDestinationAddress);
+        protected override string ReadFromDevice()
+        {
+            var skuId = GnpConfigSkuId.Read(GnProtocol, GnpDestinationAddress);
+            return string.IsNullOrEmpty(skuId) ? DEFAULT_VALUE : skuId;
+        }
     }
 
     public abstract class AudioNameSettingBase : GnpStaticTextSetting

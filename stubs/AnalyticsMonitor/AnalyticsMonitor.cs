@@ -30,7 +30,7 @@ namespace EQATEC.Analytics.Monitor
 
         public static IAnalyticsMonitor CreateMonitor(string productId)
         {
-            var monitor = new AnalyticsMonitor(productId);
+            var monitor = new AnalyticsMonitor();
             lock (created)
             {
                 created.Add(monitor);
@@ -39,17 +39,10 @@ namespace EQATEC.Analytics.Monitor
         }
     }
 
-    /// <summary>A monitor for one product key that records each call, e.g. "TrackFeature(Main.Exit)".</summary>
+    /// <summary>A monitor that records each call, e.g. "TrackFeature(Main.Exit)".</summary>
     public class AnalyticsMonitor : IAnalyticsMonitor
     {
         private readonly List<string> recorded = new List<string>();
-
-        public AnalyticsMonitor(string productId)
-        {
-            ProductId = productId;
-        }
-
-        public string ProductId { get; private set; }
 
         public string[] Recorded
         {

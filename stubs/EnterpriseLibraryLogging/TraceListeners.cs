@@ -45,11 +45,6 @@ namespace Microsoft.Practices.EnterpriseLibrary.Logging
         internal string Category { get; private set; }
 
         internal DateTime TimeStamp { get; private set; }
-
-        public override string ToString()
-        {
-            return string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} [{1}] {2}", TimeStamp, Category, Message);
-        }
     }
 }
 

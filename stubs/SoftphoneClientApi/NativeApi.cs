@@ -29,8 +29,6 @@ internal unsafe struct BroadSoft_Connector
 {
     private static readonly BroadSoft_Connector* Instance = (BroadSoft_Connector*)Marshal.AllocHGlobal(sizeof(BroadSoft_Connector));
 
-    public int Devices;
-
     public static BroadSoft_Connector* getConnector()
     {
         return Instance;
@@ -74,14 +72,13 @@ internal static unsafe class NativeApi
 
     public static uint Init(BroadSoft_Connector* connector, Connector.Device* device)
     {
-        connector->Devices++;
         SimulatedSoftphoneClient.Register(Api(device->Sink));
         return (uint)Thread.CurrentThread.ManagedThreadId;
     }
 
     public static void Free(BroadSoft_Connector* connector, Connector.Device* device)
     {
-        if (SimulatedSoftphoneClient.Unregister(Api(device->Sink))) connector->Devices--;
+        SimulatedSoftphoneClient.Unregister(Api(device->Sink));
     }
 
     public static void API_Terminate(BroadSoft_Interface* iface, bool deviceHandlersInitialized)

@@ -1,7 +1,7 @@
 // STAND-IN: the desktop softphone client that 001's native API talks to (see NativeApi.cs). The tests
-// drive it as a user and the network would: start it, sign out, place and take calls, end them from
-// the far side. It keeps its calls and raises the client API's callbacks on the registered managed
-// objects, one at a time on a thread of its own, as the client's connector thread does.
+// drive it as a user and the network would: start it, sign out, place and take calls. It keeps its
+// calls and raises the client API's callbacks on the registered managed objects, one at a time on a
+// thread of its own, as the client's connector thread does.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -51,17 +51,6 @@ public static class SimulatedSoftphoneClient
         Change(callId, SimulatedCallState.Dialing, api => api.OutgoingCall(callId, number));
     }
 
-    /// <summary>The far side takes a dialled call or ends a call.</summary>
-    public static void RemoteAnswer(uint callId)
-    {
-        Change(callId, SimulatedCallState.Active, api => api.CallOngoing(callId));
-    }
-
-    public static void RemoteHangup(uint callId)
-    {
-        Change(callId, SimulatedCallState.Ended, api => api.CallEnded(callId));
-    }
-
     public static void SignOut()
     {
         lock (Sync) foreach (var id in Calls.Keys.ToList()) Calls[id] = SimulatedCallState.Ended;
@@ -74,9 +63,9 @@ public static class SimulatedSoftphoneClient
         lock (Sync) Sinks.Add(api);
     }
 
-    internal static bool Unregister(BroadSoft_InterfaceApi api)
+    internal static void Unregister(BroadSoft_InterfaceApi api)
     {
-        lock (Sync) return Sinks.Remove(api);
+        lock (Sync) Sinks.Remove(api);
     }
 
     /// <summary>Answers the call that rings.</summary>

@@ -42,13 +42,11 @@ namespace Microsoft.Lync.Model
 
     public class ClientStateChangedEventArgs : EventArgs
     {
-        internal ClientStateChangedEventArgs(ClientState oldState, ClientState newState)
+        internal ClientStateChangedEventArgs(ClientState newState)
         {
-            OldState = oldState;
             NewState = newState;
         }
 
-        public ClientState OldState { get; private set; }
         public ClientState NewState { get; private set; }
     }
 
@@ -77,9 +75,8 @@ namespace Microsoft.Lync.Model
 
         internal void ChangeState(ClientState state)
         {
-            var old = State;
             State = state;
-            StateChanged?.Invoke(this, new ClientStateChangedEventArgs(old, state));
+            StateChanged?.Invoke(this, new ClientStateChangedEventArgs(state));
         }
     }
 
@@ -132,7 +129,7 @@ namespace Microsoft.Lync.Model
         }
     }
 
-    /// <summary>The desktop UC client, as its user starts it, signs in and out and quits it.</summary>
+    /// <summary>The desktop UC client, as its user starts it and signs in and out.</summary>
     public static class SimulatedUcClient
     {
         internal static LyncClient Running { get; private set; }
@@ -155,13 +152,6 @@ namespace Microsoft.Lync.Model
         public static void SignOut()
         {
             Running?.ChangeState(ClientState.SignedOut);
-        }
-
-        public static void Quit()
-        {
-            var client = Running;
-            Running = null;
-            client?.ChangeState(ClientState.ShuttingDown);
         }
     }
 }

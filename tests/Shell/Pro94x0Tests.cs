@@ -23,10 +23,25 @@ namespace Tests.Shell
         private static readonly Guid Tone = new Guid("855BABC3-C19C-4DF4-9A13-2D3293645A54");
         private static readonly Guid WirelessRange = new Guid("946C09C1-05D7-4D54-96AB-F3735C4E017D");
         private static readonly Guid Language = new Guid("666FBF2D-EFDC-476D-8A72-49DB229D77B7");
+        private static readonly Guid PreferredSoftphone = new Guid("50AA4897-61E9-4360-A28F-4E8B87560B23");
 
         public Pro94x0Tests()
         {
             RunningProgram.DeleteDatabase();
+            // The plug-in keeps values for the base's other product id in a file of the user's own.
+            File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Contoso", "Direct", "PRO94X0Family_DeviceSettings.xml"));
+        }
+
+        /// <summary>The PRO 9450 of the device file with one of its attributes changed.</summary>
+        private static SimulatedDevice Pro9450With(string attribute, string value)
+        {
+            var element = XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "devices.xml")).Root.Elements("device").Single(d => (string)d.Attribute("productId") == "0x1021");
+            element.SetAttributeValue(attribute, value);
+            var path = Path.GetTempFileName();
+            new XDocument(new XElement("usbBus", element)).Save(path);
+            var device = UsbBus.Read(path).Single();
+            File.Delete(path);
+            return device;
         }
 
         private static ListSetting List(DeviceDataModel model, Guid id)
@@ -124,19 +139,56 @@ namespace Tests.Shell
             RunningProgram.Run(() =>
             {
                 var program = RunningProgram.Start();
-                var file = XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "devices.xml"));
-                var element = file.Root.Elements("device").Single(d => (string)d.Attribute("productId") == "0x1021");
-                element.SetAttributeValue("firmwareVersion", "3.4.0");
-                var path = Path.GetTempFileName();
-                file.Save(path);
-                var device = UsbBus.Read(path).Single(d => d.ProductId == Pro9450);
-                File.Delete(path);
-                var id = program.AttachAndReadSettings(device, Pro9450Name);
+                var id = program.AttachAndReadSettings(Pro9450With("firmwareVersion", "3.4.0"), Pro9450Name);
 
                 var model = program.DeviceModel(id, m => m.SettingsGroup.Count > 0);
                 Assert.False(model.SupportsSettingsForCurrentFirmwareVersion);
                 Assert.Equal(new[] { "Softphone (PC)", "Product Information" }, model.SettingsGroup.Select(g => g.Name));
             });
+        }
+
+        /// <summary>
+        /// The preferred softphone chosen while the base shows one of its product ids is kept for the
+        /// other, and written to the base the next time it comes up under that one; a choice made
+        /// there then stays.
+        /// </summary>
+        [Fact]
+        public void ThePreferredSoftphoneIsKeptForTheBasesOtherProductId_AndWrittenOnce()
+        {
+            const string UcOne = "BroadSoft UC One", Standard = "Standard softphone";
+            SoftphoneTests.InstallUcOne();
+            try
+            {
+                RunningProgram.Run(() =>
+                {
+                    var program = RunningProgram.Start();
+                    DeviceDataModel model;
+                    var device = RunningProgram.DeviceFromFile(Pro9450);
+                    var id = Attach(program, device, Pro9450Name, out model);
+                    model = program.DeviceModel(id, m => List(m, PreferredSoftphone).Values.Contains(UcOne));
+                    Change(program, id, model, PreferredSoftphone, UcOne);
+                    program.Send(new RequestSettingWriteMessageBag { Id = id });
+                    program.DeviceModel(id, m => !m.HasUnsavedChanges && List(m, PreferredSoftphone).Value == UcOne);
+                    UsbBus.Detach(device);
+                    program.DeviceModel(id, m => m.IsOffline);
+
+                    var other = Pro9450With("productId", "0x1022");
+                    id = Attach(program, other, Pro9450Name, out model);
+                    Assert.Equal(UcOne, List(model, PreferredSoftphone).Value);
+                    Change(program, id, model, PreferredSoftphone, Standard);
+                    program.Send(new RequestSettingWriteMessageBag { Id = id });
+                    program.DeviceModel(id, m => !m.HasUnsavedChanges && List(m, PreferredSoftphone).Value == Standard);
+                    UsbBus.Detach(other);
+                    program.DeviceModel(id, m => m.IsOffline);
+
+                    id = Attach(program, other, Pro9450Name, out model);
+                    Assert.Equal(Standard, List(model, PreferredSoftphone).Value);
+                });
+            }
+            finally
+            {
+                SoftphoneTests.RemoveUcOne();
+            }
         }
 
         [Fact]

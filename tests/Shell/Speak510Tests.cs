@@ -85,6 +85,7 @@ namespace Tests.Shell
                 var model = program.DeviceModel(id, m => m.SettingsGroup.SelectMany(g => g.Settings).OfType<StaticTextSetting>().Any(s => s.Text == "1.9.0"));
 
                 Assert.False(model.SupportsSettingsForCurrentFirmwareVersion);
+                Assert.False(model.SupportsResetSettingsToDefaultValues);
                 Assert.Single(model.SettingsGroup.SelectMany(g => g.Settings));
             });
         }
