@@ -88,7 +88,7 @@ namespace Tests.Shell
             var values = RunningProgram.Setting<ListSetting>(program.DeviceModel(id, m => m.SettingsGroup.SelectMany(g => g.Settings).Any(s => s.Id == PreferredSoftphone)), PreferredSoftphone).Values;
             program.Send(new RequestSettingChangeMessageBag { Id = id, SettingId = PreferredSoftphone, Value = new ListSetting { Values = values, Value = softphone } });
             program.Send(new RequestSettingWriteMessageBag { Id = id });
-            program.DeviceModel(id, m => m.SoftphoneStatusCollection.All(s => s.IsPreferredSoftphone == (s.SoftphoneName == softphone)));
+            program.DeviceModel(id, m => m.SoftphoneStatusCollection?.All(s => s.IsPreferredSoftphone == (s.SoftphoneName == softphone)) == true);
         }
 
         [Fact]
