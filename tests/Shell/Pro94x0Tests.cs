@@ -37,11 +37,7 @@ namespace Tests.Shell
         {
             var element = XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "devices.xml")).Root.Elements("device").Single(d => (string)d.Attribute("productId") == "0x1021");
             element.SetAttributeValue(attribute, value);
-            var path = Path.GetTempFileName();
-            new XDocument(new XElement("usbBus", element)).Save(path);
-            var device = UsbBus.Read(path).Single();
-            File.Delete(path);
-            return device;
+            return RunningProgram.DeviceFrom(element);
         }
 
         private static ListSetting List(DeviceDataModel model, Guid id)

@@ -165,11 +165,17 @@ namespace Tests.Shell
                 value.SetAttributeValue("address", 4);
                 return value;
             }));
+            return DeviceFrom(dongle);
+        }
+
+        /// <summary>The device of a device file's element, not attached.</summary>
+        public static SimulatedUsbBus.SimulatedDevice DeviceFrom(XElement device)
+        {
             var file = Path.GetTempFileName();
-            new XDocument(new XElement("usbBus", dongle)).Save(file);
-            var device = SimulatedUsbBus.UsbBus.Read(file).Single();
+            new XDocument(new XElement("usbBus", device)).Save(file);
+            var result = SimulatedUsbBus.UsbBus.Read(file).Single();
             File.Delete(file);
-            return device;
+            return result;
         }
 
         /// <summary>Attaches a device and asks for its settings, as the UI does when it shows them; its model id.</summary>
