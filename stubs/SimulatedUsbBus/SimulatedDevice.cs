@@ -436,6 +436,7 @@ namespace SimulatedUsbBus
                 new Version((string)element.Attribute("firmwareVersion") ?? "1.0"),
                 (string)element.Attribute("instanceId"));
             device.FirmwareUpdateModeProductId = element.Attribute("dfuProductId") != null ? UsbBus.Number(element.Attribute("dfuProductId")) : 0;
+            device.IsCsrDfuDevice = (bool?)element.Attribute("csrDfu") == true;
             device.FirmwareAddress = element.Attribute("firmwareAddress") != null ? UsbBus.Number(element.Attribute("firmwareAddress")) : 1;
             device.OtaAddresses.AddRange(element.Elements("otaTransport").Select(t => UsbBus.Number(t.Attribute("address"))));
             foreach (var collection in element.Elements("collection"))

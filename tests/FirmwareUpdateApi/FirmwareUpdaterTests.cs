@@ -152,8 +152,9 @@ namespace Tests.FirmwareUpdateApi
             var stm = Device(0x2F01, 0x2F02, "1.0.0");
             Attach(stm, attached);
             stm.EnterFirmwareUpdateMode();
-            var device = Device(0x2F11, 0x2F12, "1.0.0");
-            device.IsCsrDfuDevice = true;
+            var device = Shell.RunningProgram.DeviceFrom(System.Xml.Linq.XElement.Parse(
+                "<device vendorId='0x0B0E' productId='0x2F11' dfuProductId='0x2F12' csrDfu='true' serialNumber='FW2F11' firmwareVersion='1.0.0'>" +
+                "<collection usagePage='0xFF00'/><value address='1' command='2' id='3' text='1.0.0'/></device>"));
             var file = DfuFile(folder, "csr.dfu", 0x2F12, "1 2.1.0");
             using (var updater = FirmwareUpdaterFactory.GetFirmwareUpdater(Open(device), file))
             {
