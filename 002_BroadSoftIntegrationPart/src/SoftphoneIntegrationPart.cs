@@ -225,7 +225,10 @@ namespace BroadSoftIntegration_Part
                 {
                     Log.Write("This softphone is in focus");
                 }
-                _headsetProvider.IsInFocus = isSoftphoneInFocus;
+                if (_headsetProvider != null)
+                {
+                    _headsetProvider.IsInFocus = isSoftphoneInFocus;
+                }
             }
         }
 
