@@ -250,11 +250,14 @@ namespace FirmwareUpdateApi
                 {
                     ProgressChanged(0, FirmwareUpdateProgressStatus.Failed, true, "New instance required to start firmware update again");
                 }
-                Cleanup();
+                if (currentState == State.Done)
+                {
+                    Cleanup();
+                }
                 return false;
             }
 
-            if (preconditionStatus != PreconditionStatusCode.Ok)
+            if (PreconditionStatus != PreconditionStatusCode.Ok)
             {
                 if (ProgressChanged != null)
                 {
@@ -308,7 +311,7 @@ namespace FirmwareUpdateApi
 
             this.buildVector = new BuildVectorInfo();
 
-            unzipTempFolder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "FwuTempFiles");
+            unzipTempFolder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "FwuTempFiles" + Guid.NewGuid().ToString("N"));
             try
 	        {	        
                  buildVector.Load(firmwareFile, unzipTempFolder);
