@@ -316,7 +316,10 @@ namespace FirmwareUpdateApi
                 {
                     this.ProgressChanged(0, FirmwareUpdateProgressStatus.Terminated, true, "New instance required to start firmware update again");
                 }
-                this.Cleanup();
+                if (this.mainState == MainState.ERROR)
+                {
+                    this.Cleanup();
+                }
                 return false;
             }
 
@@ -330,6 +333,11 @@ namespace FirmwareUpdateApi
                     updateLanguagePack = true;
                     updateHeadsetBluecore = true;
                     this.isFirmwareUpToDate = false;
+
+                    if (this.preconditionStatus == PreconditionStatusCode.FirmwareAlreadyUpToDate)
+                    {
+                        this.preconditionStatus = PreconditionStatusCode.Ok;
+                    }
                 }
             }
 
@@ -344,7 +352,7 @@ namespace FirmwareUpdateApi
             }
 
             BuildVectorInfo.LanguagePackInfo langPack;
-            if (!buildVector.LanguagePacks.TryGetValue(LanguagePackRegion, out langPack))
+            if (buildVector != null && !buildVector.LanguagePacks.TryGetValue(LanguagePackRegion, out langPack))
             {
                 preconditionStatus = PreconditionStatusCode.MissingLanguagePackRegion;
             }
@@ -413,6 +421,12 @@ namespace FirmwareUpdateApi
             {
                 this.isFirmwareUpToDate = true;
                 this.preconditionStatus = PreconditionStatusCode.FirmwareAlreadyUpToDate;
+                if (this.ProgressChanged != null)
+                {
+                    this.ProgressChanged(0, FirmwareUpdateProgressStatus.Terminated, true, "Firmware is already up-to-date");
+                }
+                this.Cleanup();
+                return false;
             }
 
             // Prepare library APIs for callbacks
@@ -550,7 +564,7 @@ namespace FirmwareUpdateApi
 
             this.buildVector = new BuildVectorInfo();
 
-            this.unzipTempFolder = Path.Combine(Path.GetTempPath(), "UpdaterTempFiles");
+            this.unzipTempFolder = Path.Combine(Path.GetTempPath(), "UpdaterTempFiles" + Guid.NewGuid().ToString("N"));
 
             try
             {
@@ -1100,7 +1114,10 @@ namespace FirmwareUpdateApi
                             {
                                 ProgressChanged(0, FirmwareUpdateProgressStatus.ComponentInFirmwareUpdateMode, false, "Headset detected in firmware update mode");
                             }
-                            this.SwitchNextTargetToDfuMode();
+                            if (!this.SwitchNextTargetToDfuMode())
+                            {
+                                return;
+                            }
                             break;
                         }
                     }
@@ -1137,7 +1154,10 @@ namespace FirmwareUpdateApi
                     {
                         ProgressChanged(0, FirmwareUpdateProgressStatus.ComponentInFirmwareUpdateMode, false, "Graphics processor detected in firmware update mode");
                     }
-                    this.SwitchNextTargetToDfuMode();
+                    if (!this.SwitchNextTargetToDfuMode())
+                    {
+                        return;
+                    }
                 }
             }
             else if (this.updateBaseBluecore && this.baseBluecoreInDfuMode && this.baseBluecoreDfuDeviceName == null)
