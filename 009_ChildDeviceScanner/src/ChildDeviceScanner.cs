@@ -319,6 +319,10 @@ namespace ChildDeviceScanner
         {
           break;
         }
+        catch (Exception ex)
+        {
+          this.logger.Write("ChildDeviceScanner.ExecuteOutOfRangeActions exception: " + ex.Message);
+        }
       }
     }
 
