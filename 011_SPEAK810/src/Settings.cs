@@ -299,11 +299,20 @@ namespace SPEAK810
                     #region preferred SOFTPHONE
 
                     // Runs only when TARGET_SOFTPHONE_GUID is supported. If the string is
-                    // malformed, new Guid throws FormatException, which the outer catch logs and
-                    // rethrows.
+                    // malformed, the exception is logged and spGuid stays Guid.Empty, which
+                    // selects the standard softphone.
                     if (device.IsParameterSupported(ParameterId.TARGET_SOFTPHONE_GUID) == true)
                     {
-                        Guid spGuid = new Guid(device.GetStringParameter(ParameterId.TARGET_SOFTPHONE_GUID, -1));
+                        string targetSoftphoneGuid = device.GetStringParameter(ParameterId.TARGET_SOFTPHONE_GUID, -1);
+                        Guid spGuid = Guid.Empty;
+                        try
+                        {
+                            spGuid = new Guid(targetSoftphoneGuid);
+                        }
+                        catch (System.Exception ex)
+                        {
+                            Logger.Write("SPEAK810: Invalid TARGET_SOFTPHONE_GUID value - exception: " + ex);
+                        }
                         this.preferredSoftphoneSettingEnabled = true;
                         List<string> preferredSoftphoneSettingGuidValueList = availableSoftphoneInfos.Select(preferredSoftphoneSettingGuidValue => preferredSoftphoneSettingGuidValue.Name).ToList();
                         // Maps the device GUID to a display name. An id not present in
@@ -339,10 +348,10 @@ namespace SPEAK810
                     
                     isProtected = IsParameterProtected(ParameterId.DISABLE_BT);
                     // Bluetooth support is editable only when DISABLE_BT is not protected and
-                    // usbDevice is not null. The checkbox shows the DISABLE_BT value exactly as
-                    // read.
+                    // usbDevice is not null. The checkbox shows the inverse of the DISABLE_BT
+                    // value read.
                     this.bluetoothEnabled = isProtected==false && this.usbDevice != null;
-                    deviceSettings[enableBlueToothGuid] = new Setting(enableBlueToothGuid, enableBlueToothSettingName, enableBlueToothSettingHelp, this.bluetoothEnabled, isProtected, false, true, new BoolSettingValue(DISABLE_BT));
+                    deviceSettings[enableBlueToothGuid] = new Setting(enableBlueToothGuid, enableBlueToothSettingName, enableBlueToothSettingHelp, this.bluetoothEnabled, isProtected, false, true, new BoolSettingValue(!DISABLE_BT));
 
                     // This entry is rebuilt unconditionally. It is enabled unless CONNECT_COMMAND
                     // is protected, and both CanInvoke and IncludeInConfigurationFile are false.
@@ -494,7 +503,7 @@ namespace SPEAK810
                             failItems = true;
 
                             BoolSettingValue setting = deviceSettings[enableBlueToothGuid].Value as BoolSettingValue;
-                            device.SetParameter(ParameterId.DISABLE_BT, setting.Value, -1);
+                            device.SetParameter(ParameterId.DISABLE_BT, !setting.Value, -1);
 
                             unwrittenSettingIds.Remove(enableBlueToothGuid);
                         }
@@ -688,6 +697,7 @@ namespace SPEAK810
                                 }
                                 else if (softphoneInfos.Count > 0)
                                 {
+                                    spGuid = Guid.Empty;
                                     foreach (SoftphoneInfo softphoneInfo in softphoneInfos)
                                     {
                                         if (!softphoneInfo.IsLyncSoftphone)
@@ -733,6 +743,7 @@ namespace SPEAK810
                         // read.
                         String preferredSoftphoneSettingGuidValue = availableSoftphoneInfos.Where(softphoneInfo => spGuid.Equals(softphoneInfo.Id)).FirstOrDefault()?.Name ?? availableSoftphoneInfos[0].Name;
                         deviceSettings[preferredSoftphoneGuid] = new Setting(preferredSoftphoneGuid, preferredSoftphoneSettingName, preferredSoftphoneSettingHelp, preferredSoftphoneSettingEnabled, false, false, true, new ListSettingValue(preferredSoftphoneSettingGuidValueList, preferredSoftphoneSettingGuidValue));
+                        UpdateSettingsGroups();
                         // The interface control flag is sent on every call, even when the target
                         // was kept.
                         this.usbDevice.SetParameter(DeviceApi.ParameterId.SOFTPHONE_INTERFACE_CONTROL, ConvertSoftphoneGuidToProprietaryTelephonyControl(spGuid), -1);
@@ -844,13 +855,16 @@ namespace SPEAK810
 			this.softphoneGroup = new SettingsGroup(SettingsGroup.SharedGroupId1, softphoneGroupName, null, false, softphoneSettings);
 
 			List<Setting> bluetoothSettings = new List<Setting>();
-            // IDevice objects get Bluetooth support, device name and clear pairing list; other
-            // objects show only the device name.
+            // IDevice objects get Bluetooth support, device name and, when present, clear pairing
+            // list; other objects show only the device name.
             if (usbDevice != null)
             {
                 bluetoothSettings.Add(deviceSettings[enableBlueToothGuid]);
                 bluetoothSettings.Add(deviceSettings[customNameGuid]);
-                bluetoothSettings.Add(deviceSettings[clearPairingListGuid]);
+                if (deviceSettings.ContainsKey(clearPairingListGuid))
+                {
+                    bluetoothSettings.Add(deviceSettings[clearPairingListGuid]);
+                }
             }
             else
             {
@@ -896,8 +910,8 @@ namespace SPEAK810
 
         /// <summary>
         /// isPasswordProtected is reset on entry and becomes true at the first non-zero byte of the
-        /// host authentication data. It stays false when no such byte exists or when the read
-        /// throws.
+        /// host authentication data. It stays false when no such byte exists, and becomes true when
+        /// the read throws.
         /// </summary>
         private void CheckForPassword()
         {
@@ -915,7 +929,9 @@ namespace SPEAK810
                 }
             }
             catch (Exception)
-            { }
+            {
+                this.isPasswordProtected = true;
+            }
         }
 
         /// <summary>
