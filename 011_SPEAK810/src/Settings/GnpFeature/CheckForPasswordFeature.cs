@@ -26,9 +26,10 @@ namespace SPEAK810.Settings.GnpFeature
             }
             catch (Exception ex)
             {
-                // A failed read is logged and swallowed, so the caller sees false, the same as for
-                // no password.
+                // A failed read is logged and treated as a configured password, so the caller keeps
+                // protection in place.
                 logger.Write("SPEAK 810: CheckforPassword exception:" + ex.Message);
+                return true;
             }
 
             return false;
