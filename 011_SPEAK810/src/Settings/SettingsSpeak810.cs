@@ -340,13 +340,19 @@ namespace SPEAK810.Settings
                 {
                     // Config-mode settings are written only after the device grants permission. If
                     // it refuses, these settings are skipped and no error is raised.
-                    foreach (var setting in cfgmSettings)
+                    try
                     {
-                        setting.Write();
+                        foreach (var setting in cfgmSettings)
+                        {
+                            setting.Write();
+                        }
                     }
-                    // Ends the config-mode session once every config-mode write has returned
-                    // without throwing.
-                    GnpDeviceEndConfigMode.Write(this._gnProtocol, this._gnpDestinationAddress);
+                    finally
+                    {
+                        // Ends the config-mode session after the config-mode writes, whether or
+                        // not one of them threw.
+                        GnpDeviceEndConfigMode.Write(this._gnProtocol, this._gnpDestinationAddress);
+                    }
                 }
             }
             catch (Exception e)
