@@ -23,7 +23,7 @@ namespace SPEAK810
 		{
 			get
 			{
-				return true;
+				return false;
 			}
 		}
 
