@@ -65,6 +65,11 @@ namespace FirmwareUpdateApi
         }
 
         internal NewTridentFirmwareUpdater(IRecoverableDevice device, string firmwareFile)
+            : this(device, firmwareFile, 0)
+        {
+        }
+
+        internal NewTridentFirmwareUpdater(IRecoverableDevice device, string firmwareFile, int additionalTargetPid)
         {
             if (device == null)
                 throw new ArgumentNullException("device");
@@ -73,14 +78,9 @@ namespace FirmwareUpdateApi
 
             this.firmwareFile = firmwareFile;
             fwUpdateModePid = device.FirmwareUpdateModeProductId;
+            this.additionalTargetPid = additionalTargetPid;
 
             Initialize();
-        }
-
-        internal NewTridentFirmwareUpdater(IRecoverableDevice device, string firmwareFile, int additionalTargetPid)
-            : this(device, firmwareFile)
-        {
-            this.additionalTargetPid = additionalTargetPid;
         }
         #endregion
 
@@ -136,11 +136,12 @@ namespace FirmwareUpdateApi
                 preconditionStatus = PreconditionStatusCode.ExecuteMethodCanOnlyBeCalledOnce;
                 if (ProgressChanged != null)
                     ProgressChanged(0, FirmwareUpdateProgressStatus.Aborted, true, "New instance required to start firmware update again");
-                Cleanup();
+                if (currentState == State.Done)
+                    Cleanup();
                 return false;
             }
 
-            if (preconditionStatus != PreconditionStatusCode.NoError)
+            if (PreconditionStatus != PreconditionStatusCode.NoError)
             {
                 if (ProgressChanged != null)
                     ProgressChanged(0, FirmwareUpdateProgressStatus.Aborted, true,
@@ -236,7 +237,7 @@ namespace FirmwareUpdateApi
                 return;
             }
 
-            unzipTempFolder = Path.Combine(Path.GetTempPath(), "FenlarioTempFiles");
+            unzipTempFolder = Path.Combine(Path.GetTempPath(), "FenlarioTempFiles" + Guid.NewGuid().ToString("N"));
 
             // Load build vector from firmware file
             try
@@ -304,7 +305,7 @@ namespace FirmwareUpdateApi
             {
                 if (ProgressChanged != null)
                     ProgressChanged(0, FirmwareUpdateProgressStatus.StartLoadingDriver, false, "Loading firmware update driver");
-                timerDfuDeviceDetection.Change(5000, Timeout.Infinite);
+                RestartTimer(timerDfuDeviceDetection, 5000);
                 return;
             }
 
@@ -317,9 +318,11 @@ namespace FirmwareUpdateApi
             {
                 dfuModeDetectionRetryCount++;
 
-                if (dfuModeDetectionRetryCount > 2 && UsbUtilities.IsUsbHidDevicePresent(vendorId, fwUpdateModePid))
+                if (dfuModeDetectionRetryCount > 2 && dfuModeDetectionRetryCount <= 10 && UsbUtilities.IsUsbHidDevicePresent(vendorId, fwUpdateModePid))
                 {
+                    int retryCount = dfuModeDetectionRetryCount;
                     InstallFirmwareUpdateDriver();
+                    dfuModeDetectionRetryCount = retryCount;
                 }
                 else if (dfuModeDetectionRetryCount > 10)
                 {
@@ -329,12 +332,12 @@ namespace FirmwareUpdateApi
                 }
                 else
                 {
-                    timerDfuDeviceDetection.Change(5000, Timeout.Infinite);
+                    RestartTimer(timerDfuDeviceDetection, 5000);
                 }
                 return;
             }
 
-            startFirmwareUpdateTimer.Change(1000, Timeout.Infinite);
+            RestartTimer(startFirmwareUpdateTimer, 1000);
         }
 
         private void StartFirmwareUpdateTimerTick(object state)
@@ -360,7 +363,7 @@ namespace FirmwareUpdateApi
             // Start firmware download
             currentState = State.Downloading;
             ReturnCode res = TridentFwUpdateApi.DownloadFirmware(vendorId, fwUpdateModePid, fwFile, progressCallback);
-            // Cleaned up before telling: the caller may then start another update, which unpacks into the same folder.
+            // Cleaned up before telling: the caller may then start another update.
             currentState = State.Done;
             Cleanup();
             if (res == ReturnCode.OK)
@@ -403,7 +406,7 @@ namespace FirmwareUpdateApi
                 dfuModeDetectionRetryCount = 0;
                 if (ProgressChanged != null)
                     ProgressChanged(0, FirmwareUpdateProgressStatus.StartLoadingDriver, false, "Loading firmware update driver");
-                timerDfuDeviceDetection.Change(5000, Timeout.Infinite);
+                RestartTimer(timerDfuDeviceDetection, 5000);
                 currentState = State.Started;
                 return true;
             }
@@ -416,6 +419,18 @@ namespace FirmwareUpdateApi
                 Cleanup();
             }
             return false;
+        }
+
+        private static void RestartTimer(Timer timer, int dueTime)
+        {
+            if (timer == null)
+                return;
+            try
+            {
+                timer.Change(dueTime, Timeout.Infinite);
+            }
+            catch (ObjectDisposedException)
+            { }
         }
 
         private void Cleanup()
