@@ -65,6 +65,11 @@ namespace FirmwareUpdateApi
         }
 
         internal TridentFirmwareUpdater(IRecoverableDevice device, string firmwareFile)
+            : this(device, firmwareFile, 0)
+        {
+        }
+
+        internal TridentFirmwareUpdater(IRecoverableDevice device, string firmwareFile, int additionalTargetPid)
         {
             if (device == null)
                 throw new ArgumentNullException("device");
@@ -74,14 +79,9 @@ namespace FirmwareUpdateApi
             this.firmwareFile = firmwareFile;
             vendorId = device.FirmwareUpdateModeVendorId;
             fwUpdateModePid = device.FirmwareUpdateModeProductId;
+            this.additionalTargetPid = additionalTargetPid;
 
             Initialize();
-        }
-
-        internal TridentFirmwareUpdater(IRecoverableDevice device, string firmwareFile, int additionalTargetPid)
-            : this(device, firmwareFile)
-        {
-            this.additionalTargetPid = additionalTargetPid;
         }
         #endregion
 
@@ -137,11 +137,12 @@ namespace FirmwareUpdateApi
                 preconditionStatus = PreconditionStatusCode.ExecuteMethodCanOnlyBeCalledOnce;
                 if (ProgressChanged != null)
                     ProgressChanged(0, FirmwareUpdateProgressStatus.Aborted, true, "New instance required to start firmware update again");
-                Cleanup();
+                if (currentState == State.Done)
+                    Cleanup();
                 return false;
             }
 
-            if (preconditionStatus != PreconditionStatusCode.NoError)
+            if (PreconditionStatus != PreconditionStatusCode.NoError)
             {
                 if (ProgressChanged != null)
                     ProgressChanged(0, FirmwareUpdateProgressStatus.Aborted, true, 
@@ -218,7 +219,7 @@ namespace FirmwareUpdateApi
                 return;
             }
 
-            unzipTempFolder = Path.Combine(Path.GetTempPath(), "FenlarioTempFiles");
+            unzipTempFolder = Path.Combine(Path.GetTempPath(), "FenlarioTempFiles" + Guid.NewGuid().ToString("N"));
 
             // Load build vector from firmware file
             try
@@ -238,6 +239,8 @@ namespace FirmwareUpdateApi
             try
             {
                 FirmwareBuildVector.FirmwareFileInfo mainFwFileInfo = buildVector.FirmwareFiles.FirstOrDefault(f => { return f.ContentId == FirmwareBuildVector.ContentID.FirmwareUpdate && f.TargetId == FirmwareBuildVector.TargetID.AFH; });
+                if (mainFwFileInfo == null)
+                    throw new KeyNotFoundException();
                 fwFile = mainFwFileInfo.Filename;
             }
             catch (KeyNotFoundException)
@@ -283,7 +286,7 @@ namespace FirmwareUpdateApi
             {
                 if (ProgressChanged != null)
                     ProgressChanged(0, FirmwareUpdateProgressStatus.StartLoadingDriver, false, "Loading firmware update driver");
-                timerDfuDeviceDetection.Change(5000, Timeout.Infinite);
+                RestartTimer(timerDfuDeviceDetection, 5000);
                 return;
             }
 
@@ -296,9 +299,11 @@ namespace FirmwareUpdateApi
             {
                 dfuModeDetectionRetryCount++;
 
-                if (dfuModeDetectionRetryCount > 2 && UsbUtilities.IsUsbHidDevicePresent(vendorId, fwUpdateModePid))
+                if (dfuModeDetectionRetryCount > 2 && dfuModeDetectionRetryCount <= 10 && UsbUtilities.IsUsbHidDevicePresent(vendorId, fwUpdateModePid))
                 {
+                    int retryCount = dfuModeDetectionRetryCount;
                     InstallFirmwareUpdateDriver();
+                    dfuModeDetectionRetryCount = retryCount;
                 }
                 else if (dfuModeDetectionRetryCount > 10)
                 {
@@ -308,12 +313,12 @@ namespace FirmwareUpdateApi
                 }
                 else
                 {
-                    timerDfuDeviceDetection.Change(5000, Timeout.Infinite);
+                    RestartTimer(timerDfuDeviceDetection, 5000);
                 }
                 return;
             }
 
-            startFirmwareUpdateTimer.Change(1000, Timeout.Infinite);
+            RestartTimer(startFirmwareUpdateTimer, 1000);
         }
 
         private void StartFirmwareUpdateTimerTick(object state)
@@ -356,7 +361,7 @@ namespace FirmwareUpdateApi
                 }
             }
 
-            // Cleaned up before telling: the caller may then start another update, which unpacks into the same folder.
+            // Cleaned up before telling: the caller may then start another update.
             currentState = State.Done;
             Cleanup();
             if (res == ReturnCode.OK)
@@ -405,6 +410,8 @@ namespace FirmwareUpdateApi
                 dfuModeDetectionRetryCount = 0;
                 if (ProgressChanged != null)
                     ProgressChanged(0, FirmwareUpdateProgressStatus.StartLoadingDriver, false, "Loading firmware update driver");
+                if (timerDfuDeviceDetection != null)
+                    timerDfuDeviceDetection.Dispose();
                 timerDfuDeviceDetection = new Timer(TimerDfuDeviceDetectionTick);
                 timerDfuDeviceDetection.Change(5000, Timeout.Infinite);
                 return true;
@@ -419,6 +426,18 @@ namespace FirmwareUpdateApi
                 Cleanup();
             }
             return false;
+        }
+
+        private static void RestartTimer(Timer timer, int dueTime)
+        {
+            if (timer == null)
+                return;
+            try
+            {
+                timer.Change(dueTime, Timeout.Infinite);
+            }
+            catch (ObjectDisposedException)
+            { }
         }
 
         private void Cleanup()
