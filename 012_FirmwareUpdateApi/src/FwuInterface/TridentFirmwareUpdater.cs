@@ -76,7 +76,17 @@ namespace FwuInterface
         /// </summary>
         /// <param name="device">RecoverableDevice</param>
         /// <param name="firmwareFile">Full path to the firmware file</param>
-        internal NewTridentFirmwareUpdater(RecoverableDevice device, string firmwareFile)
+        internal NewTridentFirmwareUpdater(RecoverableDevice device, string firmwareFile) : this(device, firmwareFile, 0)
+        {
+        } 
+
+        /// <summary>
+        /// For Trident and Legend devices: Constructor with updated firmware Java-file.
+        /// </summary>
+        /// <param name="device">Device to update</param>
+        /// <param name="firmwareFile">Full path to the firmware file</param>
+        /// <param name="additionalTargetPid">An additional PID beyond the target PIDs in the firmware file that this device can be updated wit (supported only for legacy devices).</param>
+        internal NewTridentFirmwareUpdater(RecoverableDevice device, string firmwareFile, int additionalTargetPid)
         {
             if (device == null)
                 throw new ArgumentNullException("device");
@@ -86,18 +96,8 @@ namespace FwuInterface
 
             this.firmwareFile = firmwareFile;
             this.fwUpdateModePid = device.FirmwareUpdateModeUsbProductId;
-            Initialize();
-        } 
-
-        /// <summary>
-        /// For Trident and Legend devices: Constructor with updated firmware Java-file.
-        /// </summary>
-        /// <param name="device">Device to update</param>
-        /// <param name="firmwareFile">Full path to the firmware file</param>
-        /// <param name="additionalTargetPid">An additional PID beyond the target PIDs in the firmware file that this device can be updated wit (supported only for legacy devices).</param>
-        internal NewTridentFirmwareUpdater(RecoverableDevice device, string firmwareFile, int additionalTargetPid) : this(device, firmwareFile)
-        {
             this.additionalTargetPid = additionalTargetPid;
+            Initialize();
         }
 
         public PreconditionStatusCode PreconditionStatus
@@ -182,11 +182,12 @@ namespace FwuInterface
                 preconditionStatus = PreconditionStatusCode.OTHER;
                 if (ProgressChanged != null)
                     ProgressChanged(0, FirmwareUpdateProgressStatus.Warning, true, "New instance required to start firmware update again");
-                Cleanup();
+                if (currentState == State.Done)
+                    Cleanup();
                 return false;
             }
 
-            if (preconditionStatus != PreconditionStatusCode.OK)
+            if (PreconditionStatus != PreconditionStatusCode.OK)
             {
                 if (ProgressChanged != null)
                     ProgressChanged(0, FirmwareUpdateProgressStatus.Warning, true, preconditionStatus == PreconditionStatusCode.FIRMWARE_IS_ALREADY_UP_TO_DATE ? "Firmware is already up-to-date" : "Preconditions are not fulfilled");
@@ -288,7 +289,7 @@ namespace FwuInterface
 
             // Load build vector and get the firmware file version and the file name for the channel to use
             buildVector = new BuildVectorInfo();
-            unzipTempFolder = Path.Combine(Path.GetTempPath(), "JabraTempFiles");
+            unzipTempFolder = Path.Combine(Path.GetTempPath(), "JabraTempFiles" + Guid.NewGuid().ToString("N"));
             try
             {
                 buildVector.Load(firmwareFile, unzipTempFolder);
@@ -351,16 +352,18 @@ namespace FwuInterface
             {
                 if (ProgressChanged != null)
                     ProgressChanged(0, FirmwareUpdateProgressStatus.LoadingDfuDriver, false, "Loading firmware update driver");
-                timerDfuDeviceDetection.Change(5000, Timeout.Infinite);
+                RestartTimer(timerDfuDeviceDetection, 5000);
                 return;
             }
 
             if (TridentFwUpdateApi.GetNumberOfTridentDevicesInFirmwareUpdateMode(vendorId, fwUpdateModePid) == 0)
             {
                 dfuModeDetectionRetryCount++;
-                if (dfuModeDetectionRetryCount > 2 && UsbUtilities.IsUsbHidDevicePresent(vendorId, fwUpdateModePid))
+                if (dfuModeDetectionRetryCount > 2 && dfuModeDetectionRetryCount <= 10 && UsbUtilities.IsUsbHidDevicePresent(vendorId, fwUpdateModePid))
                 {
+                    int retryCount = dfuModeDetectionRetryCount;
                     InstallFirmwareUpdateDriver();
+                    dfuModeDetectionRetryCount = retryCount;
                     return;
                 }
 
@@ -372,11 +375,11 @@ namespace FwuInterface
                     return;
                 }
 
-                timerDfuDeviceDetection.Change(5000, Timeout.Infinite);
+                RestartTimer(timerDfuDeviceDetection, 5000);
             }
             else
             {
-                startFirmwareUpdateTimer.Change(1000, Timeout.Infinite);
+                RestartTimer(startFirmwareUpdateTimer, 1000);
             }
         }
 
@@ -444,7 +447,7 @@ namespace FwuInterface
                 dfuModeDetectionRetryCount = 0;
                 if (ProgressChanged != null)
                     ProgressChanged(0, FirmwareUpdateProgressStatus.LoadingDfuDriver, false, "Loading firmware update driver");
-                timerDfuDeviceDetection.Change(5000, Timeout.Infinite);
+                RestartTimer(timerDfuDeviceDetection, 5000);
 
                 currentState = State.Started;
 
@@ -456,6 +459,18 @@ namespace FwuInterface
                 ProgressChanged(0, FirmwareUpdateProgressStatus.Warning, true, "Failed to load firmware update driver");
             Cleanup();
             return false;
+        }
+
+        static void RestartTimer(Timer timer, int dueTime)
+        {
+            if (timer == null)
+                return;
+            try
+            {
+                timer.Change(dueTime, Timeout.Infinite);
+            }
+            catch (ObjectDisposedException)
+            { }
         }
 
         void Cleanup()
@@ -562,7 +577,17 @@ namespace FwuInterface
         /// </summary>
         /// <param name="device">RecoverableDevice</param>
         /// <param name="firmwareFile">Full path to the firmware file</param>
-        internal TridentFirmwareUpdater(RecoverableDevice device, string firmwareFile)
+        internal TridentFirmwareUpdater(RecoverableDevice device, string firmwareFile) : this(device, firmwareFile, 0)
+        {
+        } 
+
+        /// <summary>
+        /// For Trident and Legend devices: Constructor with updated firmware Java-file.
+        /// </summary>
+        /// <param name="device">Device to update</param>
+        /// <param name="firmwareFile">Full path to the firmware file</param>
+        /// <param name="additionalTargetPid">An additional PID beyond the target PIDs in the firmware file that this device can be updated wit (supported only for legacy devices).</param>
+        internal TridentFirmwareUpdater(RecoverableDevice device, string firmwareFile, int additionalTargetPid)
         {
             if (device == null)
                 throw new ArgumentNullException("device");
@@ -573,18 +598,8 @@ namespace FwuInterface
             this.firmwareFile = firmwareFile;
             this.vendorId = device.UsbVendorId;
             this.fwUpdateModePid = device.FirmwareUpdateModeUsbProductId;
-            Initialize();
-        } 
-
-        /// <summary>
-        /// For Trident and Legend devices: Constructor with updated firmware Java-file.
-        /// </summary>
-        /// <param name="device">Device to update</param>
-        /// <param name="firmwareFile">Full path to the firmware file</param>
-        /// <param name="additionalTargetPid">An additional PID beyond the target PIDs in the firmware file that this device can be updated wit (supported only for legacy devices).</param>
-        internal TridentFirmwareUpdater(RecoverableDevice device, string firmwareFile, int additionalTargetPid) : this(device, firmwareFile)
-        {
             this.additionalTargetPid = additionalTargetPid;
+            Initialize();
         }
 
         public PreconditionStatusCode PreconditionStatus
@@ -669,11 +684,12 @@ namespace FwuInterface
                 preconditionStatus = PreconditionStatusCode.OTHER;
                 if (ProgressChanged != null)
                     ProgressChanged(0, FirmwareUpdateProgressStatus.Warning, true, "New instance required to start firmware update again");
-                Cleanup();
+                if (currentState == State.Done)
+                    Cleanup();
                 return false;
             }
             
-            if (preconditionStatus != PreconditionStatusCode.OK)
+            if (PreconditionStatus != PreconditionStatusCode.OK)
             {
                 if (ProgressChanged != null)
                     ProgressChanged(0, FirmwareUpdateProgressStatus.Warning, true, preconditionStatus == PreconditionStatusCode.FIRMWARE_IS_ALREADY_UP_TO_DATE ? "Firmware is already up-to-date" : "Preconditions are not fulfilled");
@@ -751,7 +767,7 @@ namespace FwuInterface
 
             // Load build vector and get the firmware file version and the file name for the channel to use
             buildVector = new BuildVectorInfo();
-            unzipTempFolder = Path.Combine(Path.GetTempPath(), "JabraTempFiles");
+            unzipTempFolder = Path.Combine(Path.GetTempPath(), "JabraTempFiles" + Guid.NewGuid().ToString("N"));
             try
             {
                 buildVector.Load(firmwareFile, unzipTempFolder);
@@ -811,16 +827,18 @@ namespace FwuInterface
             {
                 if (ProgressChanged != null)
                     ProgressChanged(0, FirmwareUpdateProgressStatus.LoadingDfuDriver, false, "Loading firmware update driver");
-                timerDfuDeviceDetection.Change(5000, Timeout.Infinite);
+                RestartTimer(timerDfuDeviceDetection, 5000);
                 return;
             }
 
             if(TridentFwUpdateApi.GetNumberOfTridentDevicesInFirmwareUpdateMode(vendorId, fwUpdateModePid) == 0)
             {
                 dfuModeDetectionRetryCount++;
-                if (dfuModeDetectionRetryCount > 2 && UsbUtilities.IsUsbHidDevicePresent(vendorId, fwUpdateModePid))
+                if (dfuModeDetectionRetryCount > 2 && dfuModeDetectionRetryCount <= 10 && UsbUtilities.IsUsbHidDevicePresent(vendorId, fwUpdateModePid))
                 {
+                    int retryCount = dfuModeDetectionRetryCount;
                     InstallFirmwareUpdateDriver();
+                    dfuModeDetectionRetryCount = retryCount;
                     return;
                 }
 
@@ -832,11 +850,11 @@ namespace FwuInterface
                     return;
                 }
 
-                timerDfuDeviceDetection.Change(5000, Timeout.Infinite);
+                RestartTimer(timerDfuDeviceDetection, 5000);
             }
             else
             {
-                startFirmwareUpdateTimer.Change(1000, Timeout.Infinite);
+                RestartTimer(startFirmwareUpdateTimer, 1000);
             }
         }
 
@@ -928,6 +946,8 @@ namespace FwuInterface
                 if (ProgressChanged != null)
                     ProgressChanged(0, FirmwareUpdateProgressStatus.LoadingDfuDriver, false, "Loading firmware update driver");
 
+                if (timerDfuDeviceDetection != null)
+                    timerDfuDeviceDetection.Dispose();
                 timerDfuDeviceDetection = new Timer(new TimerCallback(TimerDfuDeviceDetectionTick));
                 timerDfuDeviceDetection.Change(5000, Timeout.Infinite);
 
@@ -940,6 +960,18 @@ namespace FwuInterface
                 ProgressChanged(0, FirmwareUpdateProgressStatus.Warning, true, "Failed to load firmware update driver");
             Cleanup();
             return false;
+        }
+
+        static void RestartTimer(Timer timer, int dueTime)
+        {
+            if (timer == null)
+                return;
+            try
+            {
+                timer.Change(dueTime, Timeout.Infinite);
+            }
+            catch (ObjectDisposedException)
+            { }
         }
 
         void Cleanup()
