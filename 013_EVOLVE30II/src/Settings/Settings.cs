@@ -46,9 +46,9 @@ namespace EVOLVE30_II.Settings
         /// </summary>
         private List<SoftphoneInfo> availableSoftphoneInfos;
         /// <summary>
-        /// Set by CheckForPassword when the device reports any nonzero password byte. While it is
-        /// true, IsParameterProtected treats every parameter as protected and reset to defaults is
-        /// not offered.
+        /// Set by CheckForPassword when the device reports any nonzero password byte or the read
+        /// fails. While it is true, IsParameterProtected treats every parameter as protected and
+        /// reset to defaults is not offered.
         /// </summary>
         private bool isPasswordProtected;
 
@@ -530,10 +530,10 @@ namespace EVOLVE30_II.Settings
                                         }
                                     }
                                     
-                                    // Only when spGuid is still Guid.Empty after the loop does
-                                    // this fall back to the IsLyncSoftphone entry, and failing
-                                    // that to the standard softphone.
-                                    if (spGuid.Equals(Guid.Empty))
+                                    // Only when spGuid still names no listed entry after the loop
+                                    // does this fall back to the IsLyncSoftphone entry, and
+                                    // failing that to the standard softphone.
+                                    if (!availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Id == spGuid).Any())
                                     {
                                         if (lyncSoftphone != null)
                                         {
@@ -917,9 +917,9 @@ namespace EVOLVE30_II.Settings
                             }
                             while (!factoryDefaultStatus && retryCount < 20);
 
-                            // Reaching 20 attempts raises an exception, which the nested catches
-                            // log and rethrow.
-                            if (retryCount == 20)
+                            // No confirmation within 20 attempts raises an exception, which the
+                            // nested catches log and rethrow.
+                            if (!factoryDefaultStatus)
                             {
                                 throw new Exception("It was not possible to verify that settings were set to default values.");
                             }
@@ -1013,8 +1013,8 @@ namespace EVOLVE30_II.Settings
 
         public void CheckForPassword()
         {
-            // The flag is reset first, so a failed read leaves the device treated as not password
-            // protected; the exception is logged and not rethrown.
+            // The flag is reset first; a failed read sets it back to true, so the device is treated
+            // as password protected. The exception is logged and not rethrown.
             isPasswordProtected = false;
             try
             {
@@ -1032,6 +1032,7 @@ namespace EVOLVE30_II.Settings
             catch (Exception e)
             {
                 logger.Write("EVOVLE 30 II: CheckforPassword exception:" + e.Message);
+                isPasswordProtected = true;
             }
 
         }
