@@ -85,9 +85,8 @@ namespace FirmwareUpdateApi
         private Version currentLanguagePackVersion;
         private Version currentGraphicsVersion;
 
-        //Locking objects to prevent UsbHidDeviceAdded/UsbHidDeviceRemoved from happening simoultanously
+        //Locking object to prevent UsbHidDeviceAdded/UsbHidDeviceRemoved from happening simoultanously
         private readonly object deviceAttachedLock = new object();
-        private readonly object deviceDetachedLock = new object(); 
 
         private int currentRegionCode;
         private int currentHeadsetLanguageCode;
@@ -306,7 +305,10 @@ namespace FirmwareUpdateApi
                     ProgressChanged.Invoke(0, FirmwareUpdateProgressStatus.Cancelled, true, "New instance required to start firmware update again");
                 }
 
-                Cleanup();
+                if (mainState == MainState.ERROR)
+                {
+                    Cleanup();
+                }
                 return false;
             }
 
@@ -319,6 +321,11 @@ namespace FirmwareUpdateApi
                 updateLanguagePack = true;
                 updateHeadsetBluecore = true;
                 isFirmwareUpToDate = false;
+
+                if (preconditionStatus == PreconditionStatusCode.FirmwareUpToDate)
+                {
+                    preconditionStatus = PreconditionStatusCode.Ok;
+                }
             }
 
             if (currentRegionCode != -1 && // Indicates an issue with GnpGetLanguagePackRegion
@@ -338,13 +345,13 @@ namespace FirmwareUpdateApi
                 updateBaseBluecore = true;
             }
 
-            if (!buildVector.FirmwareFiles.Any(file => file.ContentId == FirmwareBuildVector.ContentID.LanguagePack
+            if (buildVector != null && !buildVector.FirmwareFiles.Any(file => file.ContentId == FirmwareBuildVector.ContentID.LanguagePack
                 && file.RegionId.GetValueOrDefault() == LanguagePackRegion))
             {
                 preconditionStatus = PreconditionStatusCode.InvalidRegion;
             }
 
-            if (!buildVector.FirmwareFiles.Any(file => file.ContentId == FirmwareBuildVector.ContentID.Firmware
+            if (buildVector != null && !buildVector.FirmwareFiles.Any(file => file.ContentId == FirmwareBuildVector.ContentID.Firmware
                 && file.LanguageId.GetValueOrDefault() == LanguageCode))
             {
                 preconditionStatus = PreconditionStatusCode.InvalidLanguage;
@@ -493,7 +500,7 @@ namespace FirmwareUpdateApi
                 return;
             }
 
-            unzipTempFolder = Path.Combine(Path.GetTempPath(), "FenlarioTempFiles");
+            unzipTempFolder = Path.Combine(Path.GetTempPath(), "FenlarioTempFiles" + Guid.NewGuid().ToString("N"));
 
             try
             {
@@ -1307,8 +1314,8 @@ namespace FirmwareUpdateApi
                         if (ProgressChanged != null)
                         {
                             ProgressChanged.Invoke(0, FirmwareUpdateProgressStatus.Timeout, true, "Max. device open retries reached");
-                            Cleanup();
                         }
+                        Cleanup();
                     }
                 }
                 else
@@ -1329,8 +1336,8 @@ namespace FirmwareUpdateApi
             if (ProgressChanged != null)
             {
                 ProgressChanged.Invoke(0, FirmwareUpdateProgressStatus.Timeout, true, "Device detection timeout");
-                Cleanup();
             }
+            Cleanup();
         }
 
         private void EnterMainStateDelayed(MainState newState, int delayInMillisecs)
@@ -1920,7 +1927,7 @@ namespace FirmwareUpdateApi
 
                     sendFirmwareUpdateCompletedCmd = false;
 
-                    // Cleaned up before telling: the caller may then start another update, which unpacks into the same folder.
+                    // Cleaned up before telling: the caller may then start another update.
                     Cleanup();
 
                     if (ProgressChanged != null)
@@ -2021,7 +2028,7 @@ namespace FirmwareUpdateApi
 
         void OnFenlarioUsbHidDeviceRemoved(UsbHidDeviceInfo deviceInfo)
         {
-            lock (deviceDetachedLock)
+            lock (deviceAttachedLock)
             { 
                 Trace.WriteLine(string.Format("{0} OnFenlarioUsbHidDeviceRemoved: {1}, PID: 0x{2:X04}", DateTime.Now.ToString("HH:mm:ss.fff"), deviceInfo.Name, deviceInfo.ProductId));
 
