@@ -236,7 +236,7 @@ namespace LINK360.Settings.AggregateSettings.PreferredSoftphone
                                     break;
                                 }
                             }
-                            if (spGuid.Equals(Guid.Empty))
+                            if (!availableSoftphoneInfos.Any(softphoneInfo => softphoneInfo.Id == spGuid))
                             {
                                 if (lyncInfo != null)
                                 {
@@ -265,7 +265,6 @@ namespace LINK360.Settings.AggregateSettings.PreferredSoftphone
                 // Write reads the name from DevicePluginSetting, so SetValue must store it first.
                 SetValue(listSettingValue);
                 Write();
-                OnSettingValueChanged(this, DevicePluginSetting.Value);
             }
             catch (Exception ex)
             {
