@@ -27,7 +27,7 @@ namespace LINK360.Settings.GnpFeature
                                 res = GnpConfigSetdefault.Read(gnProtocol, gnpDestinationAddress);
 
                             } while (res == false && retryCounter < 20);
-                            if (retryCounter == 20)
+                            if (res == false)
                             {
                                 throw new Exception(
                                     "LINK 360: It was not possible to verify that settings were set to default values.");
