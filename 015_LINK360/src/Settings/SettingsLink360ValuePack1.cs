@@ -236,13 +236,18 @@ namespace LINK360.Settings
                     // Enter Device Config Mode if device permits
                     if (GnpDeviceGetConfigModePermission.Read(gnProtocol, gnpDestinationAddress))
                     {
-                        foreach (var deviceSetting in settingsThatRequireConfigMode)
+                        try
                         {
-                            deviceSetting.Write();
+                            foreach (var deviceSetting in settingsThatRequireConfigMode)
+                            {
+                                deviceSetting.Write();
+                            }
                         }
-
-                        // End Device Config Mode
-                        GnpDeviceEndConfigMode.Write(gnProtocol, gnpDestinationAddress);
+                        finally
+                        {
+                            // End Device Config Mode
+                            GnpDeviceEndConfigMode.Write(gnProtocol, gnpDestinationAddress);
+                        }
                     }
                     else
                     {
