@@ -83,6 +83,7 @@ namespace LINK360.Settings.SettingsProtection
             catch (Exception ex)
             {
                 logger.Write("LINK 360: CheckForPassword exception:" + ex.Message);
+                IsDevicePasswordProtected = true;
             }
         }
         #endregion
