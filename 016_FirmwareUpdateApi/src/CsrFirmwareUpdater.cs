@@ -166,7 +166,10 @@ namespace FirmwareUpdateApi
 			{
 				preconditionStatus = PreconditionStatusCode.FirmwareUpdaterInstanceMustBeRecreated;
 				TriggerProgressChanged(0, FirmwareUpdateProgressStatus.WaitStart, isCompleted: true, msg: "New instance required to start firmware update again");
-				Cleanup();
+				if (currentState == CsrDfuState.Done)
+				{
+					Cleanup();
+				}
 				return false;
 			}
 
@@ -226,12 +229,14 @@ namespace FirmwareUpdateApi
 			}
 
 			string[] availableDevices = csrDfuApi.GetAvailableDevices();
+			string fenlarioDevice = null;
 
 			foreach (string availableDevice in availableDevices)
 			{
 				if (availableDevice.StartsWith("CSR"))
 				{
 					fenlarioCount++;
+					fenlarioDevice = availableDevice;
 				}
 			}
 
@@ -239,7 +244,7 @@ namespace FirmwareUpdateApi
 			{
 				if (UsbUtilities.IsUsbDevicePresent(FENLARIO_USB_VENDOR_ID, fwUpdateModePid))
 				{
-					if (!csrDfuApi.CreateUSB(availableDevices[0]))
+					if (!csrDfuApi.CreateUSB(fenlarioDevice))
 					{
 						TriggerProgressChanged(0, FirmwareUpdateProgressStatus.Failed, isCompleted: true, msg: "CreateUSB() failed");
 						Cleanup();
@@ -337,7 +342,7 @@ namespace FirmwareUpdateApi
 
 			if (firmwareFile.EndsWith(".zip", StringComparison.InvariantCultureIgnoreCase))
 			{
-				unzipTempFolder = Path.Combine(Path.GetTempPath(), "FenlarioTempFiles");
+				unzipTempFolder = Path.Combine(Path.GetTempPath(), "FenlarioTempFiles" + Guid.NewGuid().ToString("N"));
 
 				try
 				{
@@ -541,7 +546,7 @@ namespace FirmwareUpdateApi
 
 					case CsrDfuState.StartManifest:
 						currentState = CsrDfuState.Done;
-						// Cleaned up before telling: the caller may then start another update, which unpacks into the same folder.
+						// Cleaned up before telling: the caller may then start another update.
 						Cleanup();
 						TriggerProgressChanged(percent: 100, status: FirmwareUpdateProgressStatus.Completed, isCompleted: true, msg: "Update completed");
 						break;
@@ -567,7 +572,12 @@ namespace FirmwareUpdateApi
 			{
 				if (UsbUtilities.IsUsbDevicePresent(FENLARIO_USB_VENDOR_ID, fwUpdateModePid))
 				{
-					string[] availableDevices = csrDfuApi.GetAvailableDevices();
+					DfuApi dfuApi = csrDfuApi;
+					if (dfuApi == null)
+					{
+						return;
+					}
+					string[] availableDevices = dfuApi.GetAvailableDevices();
 
 					if (availableDevices != null && availableDevices.Length > 0)
 					{
@@ -586,7 +596,7 @@ namespace FirmwareUpdateApi
 							}
 						}
 
-						if (!csrDfuApi.CreateUSB(availableDevices[0]))
+						if (!dfuApi.CreateUSB(availableDevices.FirstOrDefault(availableDevice => availableDevice.StartsWith("CSR")) ?? availableDevices[0]))
 						{
 							TriggerProgressChanged(percent: 0, status: FirmwareUpdateProgressStatus.Failed, isCompleted: true, msg: "CreateUSB() failed");
 							Cleanup();
@@ -595,7 +605,7 @@ namespace FirmwareUpdateApi
 						
 						currentState = CsrDfuState.StartReconfigure;
 
-						if (!csrDfuApi.StartReconfigure())
+						if (!dfuApi.StartReconfigure())
 						{
 							TriggerProgressChanged(percent: 0, status: FirmwareUpdateProgressStatus.Failed, isCompleted: true, msg: "StartReconfigure() failed");
 							Cleanup();
@@ -618,7 +628,18 @@ namespace FirmwareUpdateApi
 				}
 			}
 
-			timerDfuDeviceDetection.Change(5000, Timeout.Infinite);
+			Timer timer = timerDfuDeviceDetection;
+			if (timer != null)
+			{
+				try
+				{
+					timer.Change(5000, Timeout.Infinite);
+				}
+				catch (ObjectDisposedException)
+				{
+					// timer was released concurrently
+				}
+			}
 		}
 
 		void TriggerProgressChanged(int percent, FirmwareUpdateProgressStatus status, bool isCompleted, string msg)
