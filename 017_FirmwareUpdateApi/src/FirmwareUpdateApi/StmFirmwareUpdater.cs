@@ -204,7 +204,10 @@ namespace FirmwareUpdateApi
                 {
                     ProgressChanged(0, FirmwareUpdateProgressStatus.ErrorInvalidState, true, "New instance required to start firmware update again");
                 }
-                Cleanup();
+                if (currentState != StmDfuState.Started && currentState != StmDfuState.Downloading)
+                {
+                    Cleanup();
+                }
                 return false;
             }
             
@@ -467,12 +470,18 @@ namespace FirmwareUpdateApi
             }
             else
             {
+                StDfuApi dfuApi = stDfuApi;
+                string dfuFile = firmwareFile;
+                if (dfuApi == null || dfuFile == null)
+                {
+                    return;
+                }
                 if (UsbUtilities.IsUsbDevicePresent(2830, fwUpdateModePid))
                 {
-                    string devicePath = stDfuApi.GetUsbDevicePath(2830, fwUpdateModePid);
+                    string devicePath = dfuApi.GetUsbDevicePath(2830, fwUpdateModePid);
                     if (devicePath != null)
                     {
-                        ReturnCode result = stDfuApi.FirmwareUpdate(2830, fwUpdateModePid, devicePath, firmwareFile);
+                        ReturnCode result = dfuApi.FirmwareUpdate(2830, fwUpdateModePid, devicePath, dfuFile);
                         if (result == ReturnCode.Success)
                         {
                             currentState = StmDfuState.Downloading;
@@ -512,7 +521,18 @@ namespace FirmwareUpdateApi
                 }
             }
 
-            timerDfuDeviceDetection.Change(5000, Timeout.Infinite);
+            Timer timer = timerDfuDeviceDetection;
+            if (timer != null)
+            {
+                try
+                {
+                    timer.Change(5000, Timeout.Infinite);
+                }
+                catch (ObjectDisposedException)
+                {
+                    // timer was released concurrently
+                }
+            }
         }
 
         /// <summary>
