@@ -154,7 +154,10 @@ namespace FwuInterface
                 {
                     ProgressChanged(0, FirmwareUpdateProgressStatus.None, true, "New instance required to start firmware update again");
                 }
-                Cleanup();
+                if (currentState != StmDfuState.Started && currentState != StmDfuState.Downloading)
+                {
+                    Cleanup();
+                }
                 return false;
             }
 
@@ -260,7 +263,7 @@ namespace FwuInterface
             // 2. Extract firmware if needed
             if (firmwareFile.EndsWith(".zip", StringComparison.InvariantCultureIgnoreCase))
             {
-                unzipTempFolder = Path.Combine(Path.GetTempPath(), "FenlarioTempFiles");
+                unzipTempFolder = Path.Combine(Path.GetTempPath(), "FenlarioTempFiles" + Guid.NewGuid().ToString("N"));
                 try
                 {
                     if (Directory.Exists(unzipTempFolder))
@@ -463,6 +466,12 @@ namespace FwuInterface
         {
             Trace.WriteLine("TimerDfuDeviceDetectionTick called");
 
+            StDfuApi api = stDfuApi;
+            if (api == null)
+            {
+                return;
+            }
+
             if (UsbUtilities.IsDriverInstallationInProgress())
             {
                 if (ProgressChanged != null)
@@ -474,11 +483,11 @@ namespace FwuInterface
             {
                 if (UsbUtilities.IsUsbDevicePresent(UsbVendorId, fwUpdateModePid))
                 {
-                    string usbDevicePath = stDfuApi.GetUsbDevicePath(UsbVendorId, fwUpdateModePid);
+                    string usbDevicePath = api.GetUsbDevicePath(UsbVendorId, fwUpdateModePid);
 
                     if (usbDevicePath != null)
                     {
-                        ReturnCode ret = stDfuApi.FirmwareUpdate(UsbVendorId, fwUpdateModePid, usbDevicePath, firmwareFile);
+                        ReturnCode ret = api.FirmwareUpdate(UsbVendorId, fwUpdateModePid, usbDevicePath, firmwareFile);
                         if (ret == ReturnCode.StDfuOk)
                         {
                             currentState = StmDfuState.Downloading;
@@ -522,7 +531,15 @@ namespace FwuInterface
                 }
             }
 
-            timerDfuDeviceDetection.Change(5000, Timeout.Infinite);
+            Timer timer = timerDfuDeviceDetection;
+            if (timer != null)
+            {
+                try
+                {
+                    timer.Change(5000, Timeout.Infinite);
+                }
+                catch (ObjectDisposedException) { }
+            }
         }
 
         private void Cleanup()
