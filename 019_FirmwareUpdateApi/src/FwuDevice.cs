@@ -149,9 +149,17 @@ namespace FirmwareUpdateApi
 
             if (HasGnProtocolSupport)
             {
-                GnProtocolHandler = new GnProtocolOverUsbHid.GnProtocolOverUsbHid(HidDevice);
-                GnProtocolHandler.GnProtocolEventPacketReceived += OnGnProtocolEventPacketReceived;
-                FirmwareVersion = GetFirmwareVersion(PrimaryGnpAddress);
+                try
+                {
+                    GnProtocolHandler = new GnProtocolOverUsbHid.GnProtocolOverUsbHid(HidDevice);
+                    GnProtocolHandler.GnProtocolEventPacketReceived += OnGnProtocolEventPacketReceived;
+                    FirmwareVersion = GetFirmwareVersion(PrimaryGnpAddress);
+                }
+                catch
+                {
+                    Dispose();
+                    throw;
+                }
             }
         }
 
@@ -429,6 +437,11 @@ namespace FirmwareUpdateApi
         /// <returns>The Value and Service pack or string.empty</returns>
         public string GetValueAndServicePackString(int targetGnpAddress)
         {
+            if (!HasGnProtocolSupport)
+            {
+                throw new InvalidOperationException("GN protocol not supported");
+            }
+
             GnpPacket deviceVersionRequest = new GnpPacket
             {
                 Command = 0x02,
@@ -443,7 +456,7 @@ namespace FirmwareUpdateApi
                 var conditionalString = new System.Text.StringBuilder();
                 var valuePack = deviceVersionResponse.Data[1];
                 var servicePack = deviceVersionResponse.Data[2];
-                var quickFix = deviceVersionResponse.Data[3];
+                var quickFix = deviceVersionResponse.Data.Length > 3 ? deviceVersionResponse.Data[3] : (byte)0;
 
                 if (valuePack != 0)
                 {
