@@ -138,6 +138,8 @@ namespace FwuInterface
         {
             MainVersion = null;
             MinFirmwareUpdaterVersion = null;
+            BootloaderUpdateThresholdVersion = null;
+            BootloaderLoaderPid = 0;
             ExtendedVersionInfo = String.Empty;
             TargetUsbProductIds.Clear();
             FirmwareFiles.Clear();
@@ -239,7 +241,7 @@ namespace FwuInterface
 					{
 						BootloaderUpdateThresholdVersion = new Version(nl[0].InnerText);
 						BootloaderUpdateThresholdVersion = new Version(BootloaderUpdateThresholdVersion.Major,
-							BootloaderUpdateThresholdVersion.Minor, BootloaderUpdateThresholdVersion.Build);
+							BootloaderUpdateThresholdVersion.Minor, Math.Max(BootloaderUpdateThresholdVersion.Build, 0));
 					}
 
 					// Grab the bootloader's bootloader loader USB PID if present.
