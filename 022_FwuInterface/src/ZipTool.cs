@@ -18,6 +18,7 @@ namespace FwuInterface
             catch (Exception e)
             {
                 Trace.WriteLine("Unzip exception: " + e.Message);
+                throw;
             }
         }
     }
