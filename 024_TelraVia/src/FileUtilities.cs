@@ -82,7 +82,7 @@ namespace TelraVia
             //Check valid certificate for BralaTor
             if (result)
             {
-                result = x509.SubjectName.Name.Contains("BralaTor");
+                result = string.Equals(x509.GetNameInfo(X509NameType.SimpleName, false), "BralaTor", StringComparison.Ordinal);
             }
 
             return result;
