@@ -76,7 +76,7 @@ namespace TelraVia {
                 else
                     foreach (var c in ComponentVersions){
                         if (target.ComponentVersions.TryGetValue(c.Key, out o))
-                            if ((compResult = c.Value.CompareTo(o)) < 0)
+                            if ((compResult = c.Value.CompareTo(o)) != 0)
                                 return compResult;
                     }
                 return 0;
