@@ -237,7 +237,7 @@ namespace TelraVia {
                     foreach (XmlNode node in subpar) {
                         string nodeName = node.Name;
                         string subtarget = null;
-                        XmlAttribute attr = node.Attributes["subtarget"];
+                        XmlAttribute attr = node.Attributes == null ? null : node.Attributes["subtarget"];
                         if (attr != null){
                             subtarget = attr.Value;
                         }
