@@ -42,7 +42,7 @@ namespace Shell
                 var xpressPath = XpressInstallationPath();
                 var shellPath = AppDomain.CurrentDomain.BaseDirectory;
                 //Exit if Fenlario Xpress is installed in a different folder
-                if (!xpressPath.Equals(shellPath, StringComparison.InvariantCultureIgnoreCase))
+                if (!string.Equals(xpressPath, shellPath, StringComparison.InvariantCultureIgnoreCase))
                 {
                     AppEnvironment.Exit(0);
                 }
