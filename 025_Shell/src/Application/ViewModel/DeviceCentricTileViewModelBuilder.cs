@@ -168,8 +168,8 @@ namespace Shell.Application.ViewModel
                             }
                             else
                             {
-                                if(!device.Name.Contains(status.AudioInputDevice) && 
-                                    !status.AudioInputDevice.Contains(device.Name))
+                                if(device.Name == null || (!device.Name.Contains(status.AudioInputDevice) && 
+                                    !status.AudioInputDevice.Contains(device.Name)))
                                 {
                                     statusViewModel.Connected = false;
                                     statusViewModel.ShowInformation = true;
@@ -279,7 +279,8 @@ namespace Shell.Application.ViewModel
 
             if (!headerList.SequenceEqual(viewModel.SettingsGroups))
             {
-                if (viewModel.SettingsGroups.Count != headerList.Count)
+                if (viewModel.SettingsGroups.Count != headerList.Count ||
+                    headerList.Any(h => viewModel.SettingsGroups.All(g => g.Name != h.Name)))
                 {
                     viewModel.SettingsGroups.Clear();
 
