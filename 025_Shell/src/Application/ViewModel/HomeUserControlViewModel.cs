@@ -186,6 +186,8 @@ namespace Shell.Application.ViewModel {
 
                 if (DeviceCentricElements.Any()) {
                     SelectedDevice = DeviceCentricElements.Last();
+                } else {
+                    SelectedDevice = null;
                 }
 
                 ShowAttachedFenlarioDevices = viewModelsDictionary.Count > 0;
