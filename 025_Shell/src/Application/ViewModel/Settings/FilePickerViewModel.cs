@@ -108,7 +108,7 @@ namespace Shell.Application.ViewModel.Settings
                 Filter = Filter,
                 Title = DialogTitle,
                 FileName = FileName,
-                CheckFileExists = FileExists,
+                CheckFileExists = CheckFileExist,
                 InitialDirectory = InitialDirectory
             };
 
