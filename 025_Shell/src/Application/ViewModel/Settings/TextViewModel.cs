@@ -320,6 +320,11 @@ namespace Shell.Application.ViewModel.Settings
         /// </summary>
         private void LostFocusCmdClick()
         {
+            dispatcherTimer.Stop();
+            if (this["InternalText"] != null)
+            {
+                return;
+            }
             Text = InternalText;
             var setting = new TextSetting
             {
