@@ -436,7 +436,19 @@ namespace Shell.Domain.Model.CheckForUpdateService
             if (!NetworkInterface.GetIsNetworkAvailable())
             {
                 Logger.Write(string.Format("CheckForUpdateService: No network connection is available. Will retry in {0} hours.", NO_NETWORK_RETRY_DELAY.Hours));
-                this.pollTimer.Change(NO_NETWORK_RETRY_DELAY, this.configuration.UpdateCheckInterval);
+                Timer timer = this.pollTimer;
+                if (timer != null)
+                {
+                    try
+                    {
+                        timer.Change(NO_NETWORK_RETRY_DELAY, this.configuration.UpdateCheckInterval);
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                        // Timer was stopped meanwhile; nothing to reschedule
+                    }
+                }
+
                 return;
             }
 
