@@ -133,12 +133,12 @@ namespace Shell.Domain.Model.CheckForUpdateService
         }
 
         /// <summary>
-        /// Always returns base class behavior (reference equality)
+        /// Returns a hash code based on the base version number
         /// </summary>
-        /// <returns>Base class behavior (reference equality)</returns>
+        /// <returns>Hash code of the base version number</returns>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return this.LatestVersion == null ? 0 : this.LatestVersion.GetHashCode();
         }
 
         /// <summary>
@@ -180,7 +180,7 @@ namespace Shell.Domain.Model.CheckForUpdateService
                     if (that.ComponentVersions.TryGetValue(item.Key, out otherVersion))
                     {
                         int tempCompareStatus = item.Value.CompareTo(otherVersion);
-                        if (tempCompareStatus < 0)
+                        if (tempCompareStatus != 0)
                         {
                             return tempCompareStatus;
                         }
