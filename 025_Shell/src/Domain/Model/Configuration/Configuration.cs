@@ -118,24 +118,33 @@ namespace Shell.Domain.Model.Configuration
                     defaultEnablePresence = Convert.ToBoolean(enablePresence);
                 }
                 
+                this.LoadApplicationUpdateInfo();
+
                 // Is new installation need to save in storage
                 DirectUpdateInfoDto defaultDirectUpdateInfoSetup = new DirectUpdateInfoDto()
                 {
-                    DownloadUrl = null,
-                    LatestVersion = null,
-                    IsUpdateAvailable = false,
-                    ReleaseNoteUrl = null,
-                    LastCheckUtc = null
+                    DownloadUrl = this.DirectUpdateInfo.DownloadUrl,
+                    LatestVersion = this.DirectUpdateInfo.LatestVersion,
+                    IsUpdateAvailable = this.DirectUpdateInfo.IsUpdateAvailable,
+                    ReleaseNoteUrl = this.DirectUpdateInfo.ReleaseNoteUrl,
+                    LastCheckUtc = this.DirectUpdateInfo.LastCheckUtc
                 };
                 this.SaveDirectUpdateInfo(defaultDirectUpdateInfoSetup, true);
 
 
+                var storedIntro = this.generalSettings.GetGeneralSetting(INTRO_SHOWN_FOR_VERSION_SETTING_NAME);
+                Version storedIntroVersion;
+                if (storedIntro == null || !Version.TryParse(storedIntro.Value, out storedIntroVersion))
+                {
+                    storedIntroVersion = new Version(0, 0, 0, 1);
+                }
+
                 GeneralSettingsDto defaultSettings = new GeneralSettingsDto()
                 {
-                    ShowDashboard = defaultShowDashboard,
-                    AutoCheckForUpdates = true,
-                    EnablePresence = defaultEnablePresence,
-                    IntroShownForVersion = new Version(0, 0, 0, 1)
+                    ShowDashboard = this.GetStoredBool(SHOW_DASHBOARD_SETTING_NAME, defaultShowDashboard),
+                    AutoCheckForUpdates = this.GetStoredBool(AUTO_CHECK_FOR_UPDATES_SETTING_NAME, true),
+                    EnablePresence = this.GetStoredBool(PRESENCE_SETTING_NAME, defaultEnablePresence),
+                    IntroShownForVersion = storedIntroVersion
                 };
                 this.SaveGeneralSettings(defaultSettings, true);
             }
@@ -353,6 +362,12 @@ namespace Shell.Domain.Model.Configuration
         public void SaveGeneralSettings(GeneralSettingsDto gsDto)
         {
             this.SaveGeneralSettings(gsDto, false);
+        }
+
+        private bool GetStoredBool(string name, bool defaultValue)
+        {
+            var setting = this.generalSettings.GetGeneralSetting(name);
+            return setting == null ? defaultValue : setting.Value == VALUE_TRUE;
         }
 
 
@@ -648,7 +663,7 @@ namespace Shell.Domain.Model.Configuration
 
                 if (updatesAreCached)
                 {
-                    this.SaveDirectUpdateInfo(this.DirectUpdateInfo);
+                    this.SaveDirectUpdateInfo(this.DirectUpdateInfo, true);
                 }
             }
 
@@ -738,8 +753,7 @@ namespace Shell.Domain.Model.Configuration
                     this.DirectUpdateInfo.ReleaseNoteUrl = updateInfoDto.ReleaseNoteUrl;
                 }
 
-                if ((updateInfoDto.LatestVersion != null && this.DirectUpdateInfo.LatestVersion != null) ||
-                    (updateInfoDto.LatestVersion != null && !updateInfoDto.LatestVersion.Equals(this.DirectUpdateInfo.LatestVersion)) ||
+                if (!object.Equals(updateInfoDto.LatestVersion, this.DirectUpdateInfo.LatestVersion) ||
                     forceWrite)
                 {
                     GeneralSetting latestVersionSetting = this.generalSettings.GetGeneralSetting(DIRECT_LATEST_VERSION_SETTING_NAME);
