@@ -127,8 +127,10 @@ namespace Shell.Domain.Model.SoftphoneIntegrationService {
                 }
             }
 
-            foreach (var softphoneIntegrationModel in softphoneIntegrationModels) {
-                softphoneIntegrationModel.SoftphoneInFocus = id;
+            lock (softphoneIntegrationModels) {
+                foreach (var softphoneIntegrationModel in softphoneIntegrationModels) {
+                    softphoneIntegrationModel.SoftphoneInFocus = id;
+                }
             }
             NotifyListenersAboutChange();
         }
@@ -434,7 +436,7 @@ namespace Shell.Domain.Model.SoftphoneIntegrationService {
             Logger.Write("Starting " + softphoneIntegrationPart.SoftphoneName + " softphone integration");
 
             softphoneIntegrationPart.Start();
-            softphoneIntegrationPart.SetPresenceEnabled = configuration.EnablePresence;
+            softphoneIntegrationPart.SetPresenceEnabled = (telephonyDeviceCount < 2) && (configuration.EnablePresence);
         }
 
         private void DeviceAdded(UsbHidDeviceInfo deviceinfo) {
