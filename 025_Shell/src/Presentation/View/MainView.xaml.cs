@@ -192,6 +192,7 @@ namespace Shell.Presentation.View
                             {
                                 Owner = this
                             };
+                        errorView.Closed += (sender, args) => errorView = null;
 
                         errorView.Show();
                     }
