@@ -58,18 +58,22 @@ namespace MelbeTra
 			// wired to OnParameterChanged, which forwards to them.
 			add
 			{
+				bool wasEmpty = parameterValueChangedHandler == null;
 				parameterValueChangedHandler += value;
 				// This hook is what makes device-side changes reach the subscribers at all;
 				// without it, the private delegate would never be called.
-				device.ParameterChanged += OnParameterChanged;
+				if (wasEmpty && parameterValueChangedHandler != null)
+					device.ParameterChanged += OnParameterChanged;
 			}
 
-			// Undoes both steps of add: it drops the subscriber and unhooks one OnParameterChanged
-			// subscription from the device.
+			// Undoes both steps of add: it drops the subscriber and unhooks OnParameterChanged
+			// from the device once no subscriber is left.
 			remove
 			{
+				bool hadHandlers = parameterValueChangedHandler != null;
 				parameterValueChangedHandler -= value;
-				device.ParameterChanged -= OnParameterChanged;
+				if (hadHandlers && parameterValueChangedHandler == null)
+					device.ParameterChanged -= OnParameterChanged;
 			}
 		}
 
