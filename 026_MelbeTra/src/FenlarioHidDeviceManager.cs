@@ -97,7 +97,7 @@ namespace MelbeTra
 				{
 					// Invoke delegate with all pre-cached devices
 					foreach(FenlarioHidDevice dev in internalDeviceList) {
-				        deviceAttachedDelegate(dev);
+				        value(dev);
 					}
 				}
 			}
