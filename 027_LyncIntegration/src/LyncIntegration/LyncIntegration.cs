@@ -427,10 +427,12 @@ namespace LyncIntegration
                 );
 
                 // Waits at most 10000 ms; the result is not checked, so IsStarted becomes true
-                // after either the signal or the timeout.
+                // after either the signal or the timeout, unless the task has already faulted.
                 backgroundThreadWasStartedOk.WaitOne(10000);
                 Logger.Write("Start() out of Task");
                 SetIsStarted(true);
+                if (task.IsFaulted)
+                    SetIsStarted(false);
         
         }
 
@@ -457,7 +459,9 @@ namespace LyncIntegration
             Logger.Write("Stop()  Stop intergration");
             // Invoke runs ExitWindow on the form's own thread and waits for it, so ExitThread ends
             // that thread's loop before Stop goes on.
-            _window.Invoke(new Action(ExitWindow));
+            var window = _window;
+            if (window != null && window.IsHandleCreated)
+                window.Invoke(new Action(ExitWindow));
 
             Logger.Write("Stop() ExitWindow returned from task");
             SetIsStarted(false);
