@@ -25,7 +25,7 @@ namespace PRO94X0Family
         private readonly Dictionary<Guid, Setting> deviceSettings;
         private readonly List<Guid> unwrittenSettingIds;
 
-        private readonly List<int> supportedSoftphoneIds;
+        private readonly List<int> supportedSoftphoneIds = new List<int>();
 
         private readonly bool supportsAutoEhookDetection;
         private const int GNP_EHOOK_TYPE_AUTO = 0x08;
@@ -621,7 +621,13 @@ namespace PRO94X0Family
                     }
 
                     string spGuidStr = device.GetStringParameter(IDParameters.TARGET_SOFTPHONE_GUID);
-                    var spGuid = new Guid(spGuidStr);
+                    var spGuid = Guid.Empty;
+                    try {
+                        spGuid = new Guid(spGuidStr);
+                    }
+                    catch (Exception e) {
+                        Logger.Write("PRO 94X0: Invalid TARGET_SOFTPHONE_GUID value - exception: " + e);
+                    }
 
                     bool protectedSoftphoneId = false;
 
@@ -933,10 +939,13 @@ namespace PRO94X0Family
                     {
                         BoolSettingValue boolValue = this.deviceSettings[this.enableCommunicationLinkControlGuid].Value as BoolSettingValue;
                         this.device.SetParameter(IDParameters.FORCED_SOFTPHONE_AUDIO_AVAILABEL, boolValue.Value);
-                        if (unwrittenSettingIds.Contains(preferredSoftphoneGuid))
+                        if (device.ProductId == DOLPHIN_BASIC_UC_PID)
+                        {
+                            device.SetLocalParameter(DOLPHIN_BASIC_MS_PID, IDParameters.FORCED_SOFTPHONE_AUDIO_AVAILABEL, boolValue.Value);
+                        }
+                        else if (device.ProductId == DOLPHIN_BASIC_MS_PID)
                         {
                             device.SetLocalParameter(DOLPHIN_BASIC_UC_PID, IDParameters.FORCED_SOFTPHONE_AUDIO_AVAILABEL, boolValue.Value);
-                            device.SetLocalParameter(DOLPHIN_BASIC_MS_PID, IDParameters.FORCED_SOFTPHONE_AUDIO_AVAILABEL, boolValue.Value);
                         }
 
                         unwrittenSettingIds.Remove(enableCommunicationLinkControlGuid);
@@ -1238,17 +1247,17 @@ namespace PRO94X0Family
 
         public override List<SoftphoneInfo> AvailableSoftphones { set
         {
-            var receivedSoftphones = value;
-            this.availableSoftphoneInfos.Clear();
-            this.availableSoftphoneInfos.Add(new SoftphoneInfo { Id = standardSoftphoneGuid, Name = standardSoftphoneName });
-            foreach (SoftphoneInfo softphone in receivedSoftphones)
-            {
-                this.availableSoftphoneInfos.Add(softphone);
-            }
-            this.availableSoftphoneInfos.Add(new SoftphoneInfo { Id = noneSoftphoneGuid, Name = noneSoftphoneName });
-
             lock (this.pluginWrapper.deviceAccessLock)
             {
+                var receivedSoftphones = value;
+                this.availableSoftphoneInfos.Clear();
+                this.availableSoftphoneInfos.Add(new SoftphoneInfo { Id = standardSoftphoneGuid, Name = standardSoftphoneName });
+                foreach (SoftphoneInfo softphone in receivedSoftphones)
+                {
+                    this.availableSoftphoneInfos.Add(softphone);
+                }
+                this.availableSoftphoneInfos.Add(new SoftphoneInfo { Id = noneSoftphoneGuid, Name = noneSoftphoneName });
+
                 try
                 {
                     string spGuidStr = device.GetStringParameter(IDParameters.TARGET_SOFTPHONE_GUID);
@@ -1280,6 +1289,7 @@ namespace PRO94X0Family
                             else if (sdkSoftphone != null && value.Count == 1) {
                                 spGuid = sdkSoftphone.Id;
                             } else if (value.Count > 0) {
+                                spGuid = Guid.Empty;
                                 foreach (var nextSoftphoneInfo in value) {
                                     if (!nextSoftphoneInfo.IsLyncSoftphone) {
                                         spGuid = nextSoftphoneInfo.Id;
@@ -1453,6 +1463,7 @@ namespace PRO94X0Family
             }
             catch (Exception)
             {
+                this.isPasswordProtected = true;
             }
         }
         
