@@ -294,8 +294,8 @@ namespace PRO94X0Family
 
         // Language guids
         private readonly Guid languageGuid = new Guid("666FBF2D-EFDC-476D-8A72-49DB229D77B7");
-        private string[] languageSettingValueNames;
-        private int[] languageSettingValues;
+        private string[] languageSettingValueNames = new string[0];
+        private int[] languageSettingValues = new int[0];
 
         // Wireless range guids
         private readonly Guid wirelessRangeGuid = new Guid("946C09C1-05D7-4D54-96AB-F3735C4E017D");
@@ -403,7 +403,7 @@ namespace PRO94X0Family
 
         private readonly List<Guid> unwrittenSettingIds;
         private readonly Dictionary<Guid, Setting> deviceSettings;
-        private readonly List<int> supportedSoftphoneIds;
+        private readonly List<int> supportedSoftphoneIds = new List<int>();
 
         private int servicePackLevel;
         private Guid standardSoftphoneGuid = new Guid("2496C9C6-E2DC-4585-9916-B30C9AC9505A");
@@ -605,7 +605,7 @@ namespace PRO94X0Family
             deviceSettings[backlightLevelGuid] = new Setting(backlightLevelGuid, backlightLevelSettingName, backlightLevelSettingHelp, backlightLevelSettingEnabled, false, false, true, new ListSettingValue(new List<string>(backlightLevelSettingValueNames), backlightLevelSettingValueNames[0]));
             deviceSettings[dimDelayGuid] = new Setting(dimDelayGuid, dimDelaySettingName, dimDelaySettingHelp, dimDelaySettingEnabled, false, false, true, new ListSettingValue(new List<string>(dimDelaySettingValueNames), dimDelaySettingValueNames[0]));
             deviceSettings[langPackGuid] = new Setting(langPackGuid, langPackName, langPackHelp, true, false, false, false, new StaticTextSettingValue(langPackVersion));
-            deviceSettings[languageGuid] = new Setting(languageGuid, languageSettingName, languageSettingHelp, languageSettingEnabled, false, false, true, new ListSettingValue(new List<string>(languageSettingValueNames), languageSettingValueNames[0]));
+            deviceSettings[languageGuid] = new Setting(languageGuid, languageSettingName, languageSettingHelp, languageSettingEnabled, false, false, true, new ListSettingValue(new List<string>(languageSettingValueNames), languageSettingValueNames.Length > 0 ? languageSettingValueNames[0] : string.Empty));
 
             var wirelessRangeHelp = wirelessRangeSettingHelp;
             var wirelessValues = wirelessRangeSettingValueNames;
@@ -795,7 +795,7 @@ namespace PRO94X0Family
                     {
                         languageIndex = 0;
                     }
-                    deviceSettings[languageGuid] = new Setting(languageGuid, languageSettingName, languageSettingHelp, languageSettingEnabled, isProtected, false, true, new ListSettingValue(new List<string>(languageSettingValueNames.ToArray()), languageSettingValueNames[languageIndex]));
+                    deviceSettings[languageGuid] = new Setting(languageGuid, languageSettingName, languageSettingHelp, languageSettingEnabled, isProtected, false, true, new ListSettingValue(new List<string>(languageSettingValueNames.ToArray()), languageSettingValueNames.Length > 0 ? languageSettingValueNames[languageIndex] : string.Empty));
 
                     var wirelessRange = device.GetIntegerParameter(ParameterIds.WIRELESS_RANGE);
                     isProtected = IsParameterProtected(ParameterIds.WIRELESS_RANGE);
@@ -873,7 +873,15 @@ namespace PRO94X0Family
                     // Preferred Softphone
                     // Sends the SoftphoneGuid through the preferred softphone parameter and available softphone list.
                     var targetSoftphoneGuidString = device.GetStringParameter(ParameterIds.TARGET_SOFTPHONE_GUID);
-                    var targetSoftphoneGuid = new Guid(targetSoftphoneGuidString);
+                    var targetSoftphoneGuid = Guid.Empty;
+                    try
+                    {
+                        targetSoftphoneGuid = new Guid(targetSoftphoneGuidString);
+                    }
+                    catch (Exception exc)
+                    {
+                        Logger.Write("PRO 94X0: Invalid TARGET_SOFTPHONE_GUID value - exception: " + exc);
+                    }
 
                     isProtected = false;
                     preferredSoftphoneSettingEnabled = enableSoftphone && !isProtected;
@@ -1257,12 +1265,21 @@ namespace PRO94X0Family
                     {
                         var setting = deviceSettings[enableCommunicationLinkControlGuid].Value as BoolSettingValue;
                         device.SetParameter(ParameterIds.COMMUNICATION_LINK_ENABLED, setting.Value);
-                        // If preferred softphone has also changed tell GNP to use correct settings for target.
-                        if (unwrittenSettingIds.Contains(preferredSoftphoneGuid))
+                        // Copy the value to the other product ids so GNP uses the correct settings for any target.
+                        if (device.ProductId == ADVANCED_PERFORMANCE_UC_PID)
+                        {
+                            device.SetLocalParameter(ADVANCED_PERFORMANCE_MS_PID, ParameterIds.COMMUNICATION_LINK_ENABLED, setting.Value);
+                            device.SetLocalParameter(ADVANCED_PERFORMANCE_NO_AUDIO_PID, ParameterIds.COMMUNICATION_LINK_ENABLED, setting.Value);
+                        }
+                        else if (device.ProductId == ADVANCED_PERFORMANCE_MS_PID)
+                        {
+                            device.SetLocalParameter(ADVANCED_PERFORMANCE_UC_PID, ParameterIds.COMMUNICATION_LINK_ENABLED, setting.Value);
+                            device.SetLocalParameter(ADVANCED_PERFORMANCE_NO_AUDIO_PID, ParameterIds.COMMUNICATION_LINK_ENABLED, setting.Value);
+                        }
+                        else if (device.ProductId == ADVANCED_PERFORMANCE_NO_AUDIO_PID)
                         {
                             device.SetLocalParameter(ADVANCED_PERFORMANCE_UC_PID, ParameterIds.COMMUNICATION_LINK_ENABLED, setting.Value);
                             device.SetLocalParameter(ADVANCED_PERFORMANCE_MS_PID, ParameterIds.COMMUNICATION_LINK_ENABLED, setting.Value);
-                            device.SetLocalParameter(ADVANCED_PERFORMANCE_NO_AUDIO_PID, ParameterIds.COMMUNICATION_LINK_ENABLED, setting.Value);
                         }
                         unwrittenSettingIds.Remove(enableCommunicationLinkControlGuid);
                         pluginWrapper.ShowCommunicationLinkControl = setting.Value;
@@ -1760,13 +1777,16 @@ namespace PRO94X0Family
             set
             {
                 var info = value;
-                availableSoftphoneInfos.Clear();
-                availableSoftphoneInfos.Add(new SoftphoneInfo() { Id = standardSoftphoneGuid, Name = standardSoftphoneName });
-                foreach (var item in info)
+                lock (pluginWrapper.deviceAccessLock)
                 {
-                    availableSoftphoneInfos.Add(item);
+                    availableSoftphoneInfos.Clear();
+                    availableSoftphoneInfos.Add(new SoftphoneInfo() { Id = standardSoftphoneGuid, Name = standardSoftphoneName });
+                    foreach (var item in info)
+                    {
+                        availableSoftphoneInfos.Add(item);
+                    }
+                    availableSoftphoneInfos.Add(new SoftphoneInfo() { Id = noneSoftphoneGuid, Name = noneSoftphoneName });
                 }
-                availableSoftphoneInfos.Add(new SoftphoneInfo() { Id = noneSoftphoneGuid, Name = noneSoftphoneName });
 
 
                 try
@@ -1812,6 +1832,7 @@ namespace PRO94X0Family
                             // Select first non Lync softphone ('first' is somewhat arbitrary as this might be any softphone available to the user)
                             else if (info.Count > 0) 
                             {
+                                targetSoftphoneGuid = Guid.Empty;
                                 foreach (var curInfo in info)
                                 {
                                     if (!curInfo.IsLyncSoftphone)
@@ -2044,6 +2065,7 @@ namespace PRO94X0Family
             }
             catch (Exception)
             {
+                isPasswordProtected = true;
             }
         }
 
