@@ -286,7 +286,16 @@ namespace PRO94X0Family
             {
 
                 string spIdString = this.device.GetStringParameter(10005);
-                Guid spGuid = new Guid(spIdString);
+                Guid spGuid = Guid.Empty;
+
+                try
+                {
+                    spGuid = new Guid(spIdString);
+                }
+                catch (Exception ex)
+                {
+                    Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write("PRO 94X0: Invalid TARGET_SOFTPHONE_GUID value - exception: " + ex);
+                }
 
                 List<string> preferredSoftphoneSettingGuidValues = this.availableSoftphoneInfos.Select(preferredSoftphoneSettingGuidValue => preferredSoftphoneSettingGuidValue.Name).ToList();
                 
@@ -388,6 +397,7 @@ namespace PRO94X0Family
                             else if (softphones.Count > 0)
                             {
                                 //take the first that is not Lync softphone
+                                spGuid = Guid.Empty;
                                 foreach (SoftphoneInfo softphone in softphones)
                                 {
                                     if (!softphone.IsLyncSoftphone)
@@ -430,6 +440,7 @@ namespace PRO94X0Family
                     string currentPreferedSoftphonName = currentSoftphone != null ? currentSoftphone.Name : this.availableSoftphoneInfos[0].Name;
 
                     this.deviceSettings[this.preferredSoftphoneGuid] = new Setting(this.preferredSoftphoneGuid, preferredSoftphoneSettingName, preferredSoftphoneSettingHelp, true, false, false, true, new ListSettingValue(preferredSoftphoneSettingGuidValues, currentPreferedSoftphonName));                    
+                    this.UpdateSettingsGroups();
                 }
                 catch (Exception ex)
                 {
