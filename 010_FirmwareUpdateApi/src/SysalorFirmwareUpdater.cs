@@ -106,7 +106,10 @@ namespace FirmwareUpdateApi
             {
                 preconditionStatus = PreconditionStatusCode.ExecuteMethodCanOnlyBeCalledOnce;
                 TriggerProgressChanged(0, FirmwareUpdateProgressStatus.Aborted, true, "New instance required to start firmware update again");
-                Cleanup();
+                if (currentState == State.Done)
+                {
+                    Cleanup();
+                }
                 return false;
             }
 
@@ -199,7 +202,7 @@ namespace FirmwareUpdateApi
                 return;
             }
 
-            unzipTempFolder = Path.Combine(Path.GetTempPath(), "FenlarioTempFiles");
+            unzipTempFolder = Path.Combine(Path.GetTempPath(), "FenlarioTempFiles" + Guid.NewGuid().ToString("N"));
             try
             {
                 buildVector = new BuildVectorInfo();
@@ -250,7 +253,18 @@ namespace FirmwareUpdateApi
             }
 
             TriggerProgressChanged(0, FirmwareUpdateProgressStatus.SearchingFirmwareUpdateMode, false, "Detecting device in firmware update mode");
-            timerDfuDeviceDetection.Change(5000, Timeout.Infinite);
+            Timer timer = timerDfuDeviceDetection;
+            if (timer != null)
+            {
+                try
+                {
+                    timer.Change(5000, Timeout.Infinite);
+                }
+                catch (ObjectDisposedException)
+                {
+                    // timer was released concurrently
+                }
+            }
         }
 
         private bool OpenDevice()
@@ -311,7 +325,7 @@ namespace FirmwareUpdateApi
                     break;
 
                 case Status.STATUS_MCU_REBOOTED:
-                    // Cleaned up first: once told, the caller may start another update, which unpacks into the same folder.
+                    // Cleaned up first: once told, the caller may start another update.
                     currentState = State.Done;
                     Cleanup();
                     TriggerProgressChanged(100, FirmwareUpdateProgressStatus.Completed, true, "Update completed");
