@@ -77,13 +77,14 @@ namespace SPEAK810.Settings.SettingsProtection
             try
             {
                 var configModePassword = GnpConfigLoginPassword.Read(this._gnProtocol, this._gnpDestinationAddress).ToList();
-                // True when any returned byte is nonzero. On a read failure the flag keeps its
-                // previous value, which is false before the first successful read.
+                // True when any returned byte is nonzero. On a read failure the flag is set to
+                // true, so settings stay protected.
                 IsDevicePasswordProtected = configModePassword.Any(b => b != 0x00);
             }
             catch (Exception ex)
             {
                 _logger.Write("SPEAK 810: CheckForPassword exception:" + ex.Message);
+                IsDevicePasswordProtected = true;
             }
         }
     }
