@@ -59,12 +59,13 @@ namespace PluginSettingFramework
         {
             try
             {
-                // True when any returned byte is nonzero; on a read failure the flag keeps its value.
+                // True when any returned byte is nonzero; on a read failure the flag is set to true.
                 IsDevicePasswordProtected = GnpConfigLoginPassword.Read(_gnProtocol, _gnpDestinationAddress).Any(b => b != 0x00);
             }
             catch (Exception ex)
             {
                 _logger.Write("CheckForPassword exception:" + ex.Message);
+                IsDevicePasswordProtected = true;
             }
         }
     }
