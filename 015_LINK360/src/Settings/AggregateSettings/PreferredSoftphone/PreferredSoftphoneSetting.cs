@@ -290,7 +290,7 @@ namespace LINK360.Settings.AggregateSettings.PreferredSoftphone
                                     break;
                                 }
                             }
-                            if (spGuid.Equals(Guid.Empty))
+                            if (!availableSoftphoneInfos.Any(softphoneInfo => softphoneInfo.Id == spGuid))
                             {
                                 if (lyncInfo != null)
                                 {
@@ -321,7 +321,6 @@ namespace LINK360.Settings.AggregateSettings.PreferredSoftphone
                 // this order also sets HasUnwrittenValue against the old baseline.
                 SetValue(listSettingValue);
                 Write();
-                OnSettingValueChanged(this, DevicePluginSetting.Value);
             }
             catch (Exception ex)
             {
