@@ -21,6 +21,7 @@ namespace LINK360.Settings.GnpFeature
             catch (Exception ex)
             {
                 logger.Write("LINK 360: CheckforPassword exception:" + ex.Message);
+                return true;
             }
             return false;
         }
