@@ -21,7 +21,7 @@ namespace PRO94X0Family
         {
             get
             {
-                return true;
+                return false;
             }
         }
 
