@@ -450,5 +450,33 @@ namespace Tests.FirmwareUpdateApi
                 AssertUpdated(device, Run(updater), "3.0.0");
             }
         }
+
+        [Fact]
+        public void ATridentDeviceOnTheFilesVersionIsUpdatedAgain_AsUpToDateTargetsAreNotSkipped()
+        {
+            var device = Device(0x2F21, 0x2F22, "3.0.0");
+            var image = Encoding.ASCII.GetBytes("3.0.0\n").Concat(new byte[10000]).ToArray();
+            var file = BuildVector(folder, "3.0.0", 0x2F22, Tuple.Create("trident.bin", "<content>firmware</content><target>headset</target>", image));
+            using (var updater = FirmwareUpdaterFactory.GetFirmwareUpdater(Open(device), file))
+            {
+                Assert.True(updater.IsFirmwareUpToDate);
+                AssertUpdated(device, Run(updater), "3.0.0");
+            }
+        }
+
+        [Fact]
+        public void AnUpdateFromAMissingFileIsRefused()
+        {
+            var baseDevice = Device(0x1061, 0, "1.0.0");
+            baseDevice.SetValue(1, 2, 1, new byte[] { 0, 0, 0x44 });
+            var oldBase = Device(0x2F41, 0x1001, "1.0.0");
+            foreach (var device in new[] { baseDevice, oldBase })
+            {
+                using (var updater = FirmwareUpdaterFactory.GetFirmwareUpdater(Open(device), Path.Combine(folder, "missing.zip")))
+                {
+                    Assert.False(updater.StartUpdate());
+                }
+            }
+        }
     }
 }

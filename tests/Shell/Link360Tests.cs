@@ -89,6 +89,24 @@ namespace Tests.Shell
         }
 
         [Fact]
+        public void TheDongleLeavesConfigurationModeWhenAWriteThereFails()
+        {
+            RunningProgram.Run(() =>
+            {
+                var program = RunningProgram.Start();
+                var element = System.Xml.Linq.XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "devices.xml")).Root.Elements("device").Single(d => (string)d.Attribute("productId") == "0xA345");
+                // Power save, written in configuration mode after the range, is not answered.
+                element.Elements("value").Single(v => (int)v.Attribute("command") == 3 && (int)v.Attribute("id") == 10).Remove();
+                var dongle = RunningProgram.DeviceFrom(element);
+                var id = AttachDongle(program, dongle);
+                program.DeviceModel(id, m => m.SettingsGroup.SelectMany(g => g.Settings).Any(s => s.Id == WirelessRange && s.Enabled));
+                program.Send(new RequestSettingChangeMessageBag { Id = id, SettingId = WirelessRange, Value = new ListSetting { Values = new[] { "Very low", "Low", "Normal" }.ToList(), Value = "Low" } });
+                program.Send(new RequestSettingWriteMessageBag { Id = id });
+                RunningProgram.WaitUntil(() => dongle.HasWritten(1, 13, 17) && !dongle.IsInConfigMode);
+            });
+        }
+
+        [Fact]
         public void ThePreferredSoftphoneIsOneOfTheSoftphonesTheShellRuns()
         {
             RunningProgram.Run(() =>

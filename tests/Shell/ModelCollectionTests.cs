@@ -113,6 +113,17 @@ namespace Tests.Shell
                 Assert.True(saved.EnablePresence);
                 Assert.Equal(new Version(2, 1, 0, 3), saved.IntroShownForVersion);
             });
+            RunningProgram.Run(() =>
+            {
+                // A database with a setting fewer, as another version of the program left it.
+                var stored = new global::Shell.Domain.Model.Configuration.Repository.GeneralSettingsAccess();
+                stored.Delete(stored.GetGeneralSetting("DirectReleaseNoteUrl"));
+                var program = RunningProgram.Start();
+                program.Send(new RequestConfigurationMessageBag());
+                var saved = program.Next<UpdateConfigurationMessageBag>();
+                Assert.False(saved.ShowDashboard);
+                Assert.True(saved.EnablePresence);
+            });
         }
 
         [Fact]

@@ -130,6 +130,20 @@ namespace Tests.Shell
         }
 
         [Fact]
+        public void ABaseWithoutALanguageListShowsItsSettings()
+        {
+            RunningProgram.Run(() =>
+            {
+                var program = RunningProgram.Start();
+                var element = XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "devices.xml")).Root.Elements("device").Single(d => (string)d.Attribute("productId") == "0x1041");
+                element.Elements("parameter").Single(p => (string)p.Attribute("id") == "5027").Remove();
+                DeviceDataModel model;
+                Attach(program, RunningProgram.DeviceFrom(element), Pro9470Name, out model);
+                Assert.Empty(List(model, Language).Values);
+            });
+        }
+
+        [Fact]
         public void AnUnsupportedFirmwareVersionShowsOnlyThePreferredSoftphoneAndTheProductInformation()
         {
             RunningProgram.Run(() =>
