@@ -51,7 +51,7 @@ namespace ChildDeviceScanner
             }
           }
         }
-        return new ReadOnlyCollection<ChildDeviceInfo>((IList<ChildDeviceInfo>) childDeviceInfoList);
+        return new ReadOnlyCollection<ChildDeviceInfo>(childDeviceInfoList);
       }
     }
 
@@ -59,7 +59,7 @@ namespace ChildDeviceScanner
     {
       this.logger = logger;
       this.usbDeviceScanner = usbDeviceScanner;
-      this.acceptedParentDeviceUsbProductIds = new List<int>((IEnumerable<int>) acceptedParentDeviceUsbProductIds);
+      this.acceptedParentDeviceUsbProductIds = new List<int>(acceptedParentDeviceUsbProductIds);
       this.eventLockObject = new object();
       this.attachedDongles = new List<DongleInfo>();
       this.cts = new CancellationTokenSource();
@@ -69,7 +69,7 @@ namespace ChildDeviceScanner
     public void Start()
     {
       this.logger.Write("ChildDeviceScanner.Start. Starting child scanner");
-      Task.Factory.StartNew((Action) (() =>
+      Task.Factory.StartNew(() =>
       {
         try
         {
@@ -77,13 +77,13 @@ namespace ChildDeviceScanner
         }
         catch (Exception ex)
         {
-          this.logger.Write(string.Format("ChildDeviceScanner.Start. Got an exception: {0}", (object) ex.Message));
+          this.logger.Write(string.Format("ChildDeviceScanner.Start. Got an exception: {0}", ex.Message));
         }
-      }), TaskCreationOptions.LongRunning);
-      foreach (UsbDeviceInfo.UsbHidDeviceInfo attachedFenlarioHidDevice in (IEnumerable<UsbDeviceInfo.UsbHidDeviceInfo>) this.usbDeviceScanner.AttachedFenlarioHidDevices)
+      }, TaskCreationOptions.LongRunning);
+      foreach (UsbDeviceInfo.UsbHidDeviceInfo attachedFenlarioHidDevice in this.usbDeviceScanner.AttachedFenlarioHidDevices)
         this.AddDongleDeviceIfSupported(attachedFenlarioHidDevice);
-      this.usbDeviceScanner.FenlarioUsbHidDeviceAdded += new UsbHidDeviceAddRemoveHandler(this.OnFenlarioHidDeviceAdded);
-      this.usbDeviceScanner.FenlarioUsbHidDeviceRemoved += new UsbHidDeviceAddRemoveHandler(this.OnFenlarioHidDeviceRemoved);
+      this.usbDeviceScanner.FenlarioUsbHidDeviceAdded += this.OnFenlarioHidDeviceAdded;
+      this.usbDeviceScanner.FenlarioUsbHidDeviceRemoved += this.OnFenlarioHidDeviceRemoved;
       this.logger.Write("ChildDeviceScanner.Start. Child scanner started");
     }
 
@@ -93,13 +93,13 @@ namespace ChildDeviceScanner
         return;
       if (!this.acceptedParentDeviceUsbProductIds.Contains(deviceinfo.ProductId))
       {
-        this.logger.Write(string.Format("ChildDeviceScanner.AddDongleDeviceIfSupported. PID '0x{0:X04}' is not a supported dongle PID", (object) deviceinfo.ProductId));
+        this.logger.Write(string.Format("ChildDeviceScanner.AddDongleDeviceIfSupported. PID '0x{0:X04}' is not a supported dongle PID", deviceinfo.ProductId));
         return;
       }
       if (!deviceinfo.IsGnProtocolSupported)
         return;
-      this.logger.Write(string.Format("ChildDeviceScanner.AddDongleDeviceIfSupported. Dongle '{0}' attached", (object) deviceinfo.Name));
-      Task.Factory.StartNew((Action) (() =>
+      this.logger.Write(string.Format("ChildDeviceScanner.AddDongleDeviceIfSupported. Dongle '{0}' attached", deviceinfo.Name));
+      Task.Factory.StartNew(() =>
       {
         try
         {
@@ -107,9 +107,9 @@ namespace ChildDeviceScanner
         }
         catch (Exception ex)
         {
-          this.logger.Write(string.Format("ChildDeviceScanner.AddDongleDeviceIfSupported. Got an exception: {0}", (object) ex.Message));
+          this.logger.Write(string.Format("ChildDeviceScanner.AddDongleDeviceIfSupported. Got an exception: {0}", ex.Message));
         }
-      }));
+      });
     }
 
     private void OnFenlarioHidDeviceAdded(UsbDeviceInfo.UsbHidDeviceInfo deviceinfo)
@@ -120,7 +120,7 @@ namespace ChildDeviceScanner
       }
       catch (Exception ex)
       {
-        this.logger.Write(string.Format("ChildDeviceScanner.OnFenlarioHidDeviceAdded exception: {0}", (object) ex.Message));
+        this.logger.Write(string.Format("ChildDeviceScanner.OnFenlarioHidDeviceAdded exception: {0}", ex.Message));
       }
     }
 
@@ -128,31 +128,31 @@ namespace ChildDeviceScanner
     {
       try
       {
-        this.logger.Write(string.Format("ChildDeviceScanner.OnFenlarioHidDeviceRemoved. Dongle '{0}' removed", (object) deviceinfo.Name));
-        ChildDeviceInfo e = (ChildDeviceInfo) null;
+        this.logger.Write(string.Format("ChildDeviceScanner.OnFenlarioHidDeviceRemoved. Dongle '{0}' removed", deviceinfo.Name));
+        ChildDeviceInfo removedChild = null;
         lock (this.attachedDongles)
         {
-          DongleInfo dongleInfo = this.attachedDongles.Find((Predicate<DongleInfo>) (x => deviceinfo.Equals((object) x.DeviceInfo)));
+          DongleInfo dongleInfo = this.attachedDongles.Find(x => deviceinfo.Equals(x.DeviceInfo));
           if (dongleInfo != null)
           {
             if (dongleInfo.ChildInfo != null)
-              e = new ChildDeviceInfo(dongleInfo.ChildInfo.Name, dongleInfo.ChildInfo.SupportsGnProtocol, dongleInfo.ChildInfo.MajorType, dongleInfo.ChildInfo.SubType, dongleInfo.ChildInfo.SerialNumber, dongleInfo.DeviceInfo);
+              removedChild = new ChildDeviceInfo(dongleInfo.ChildInfo.Name, dongleInfo.ChildInfo.SupportsGnProtocol, dongleInfo.ChildInfo.MajorType, dongleInfo.ChildInfo.SubType, dongleInfo.ChildInfo.SerialNumber, dongleInfo.DeviceInfo);
             this.attachedDongles.Remove(dongleInfo);
-            dongleInfo.ChildInfo = (InternalChildInfo) null;
+            dongleInfo.ChildInfo = null;
             this.DisposeDongleInfo(dongleInfo);
           }
         }
-        if (e != null)
+        if (removedChild != null)
         {
           ChildDeviceEventHandler childDeviceDisconnected = this.ChildDeviceDisconnected;
           if (childDeviceDisconnected == null)
             return;
-          childDeviceDisconnected(e);
+          childDeviceDisconnected(removedChild);
         }
       }
       catch (Exception ex)
       {
-        this.logger.Write(string.Format("ChildDeviceScanner.OnFenlarioHidDeviceRemoved exception: {0}", (object) ex.Message));
+        this.logger.Write(string.Format("ChildDeviceScanner.OnFenlarioHidDeviceRemoved exception: {0}", ex.Message));
       }
     }
 
@@ -160,14 +160,14 @@ namespace ChildDeviceScanner
     {
       try
       {
-        IUsbHidDevice hidInterface = (IUsbHidDevice) new UsbHidDevice.UsbHidDevice(deviceInfo);
-        ITopLevelCollection topLevelCollection = hidInterface.TopLevelCollections.FirstOrDefault<ITopLevelCollection>((Func<ITopLevelCollection, bool>) (x => (int) x.MainUsagePage == 65280));
+        IUsbHidDevice hidInterface = new UsbHidDevice.UsbHidDevice(deviceInfo);
+        ITopLevelCollection topLevelCollection = hidInterface.TopLevelCollections.FirstOrDefault(x => x.MainUsagePage == UsbDeviceInfo.UsbHidDeviceInfo.GnProtocolUsagePage);
         if (topLevelCollection == null)
           return;
-        topLevelCollection.ButtonInputReceived += new EventHandler<HidButtonInputEventArgs>(this.OnHidButtonInputReceived);
+        topLevelCollection.ButtonInputReceived += this.OnHidButtonInputReceived;
         topLevelCollection.Open();
-        IGnProtocol gnpHandler = (IGnProtocol) new GnProtocolOverUsbHid.GnProtocolOverUsbHid(hidInterface);
-        gnpHandler.GnProtocolEventPacketReceived += new EventHandler<GnProtocolPacketInputEventArgs>(this.OnGnProtocolEventPacketReceived);
+        IGnProtocol gnpHandler = new GnProtocolOverUsbHid.GnProtocolOverUsbHid(hidInterface);
+        gnpHandler.GnProtocolEventPacketReceived += this.OnGnProtocolEventPacketReceived;
         lock (this.attachedDongles)
           this.attachedDongles.Add(new DongleInfo(deviceInfo, hidInterface, gnpHandler));
         this.logger.Write("ChildDeviceScanner.CreateDongleDevice: Sending GNP_DEVICE_ATTACH_EVENT to the dongle");
@@ -180,12 +180,12 @@ namespace ChildDeviceScanner
           OutOfRangeItem outOfRangeItem = new OutOfRangeItem()
           {
             ActionType = OutOfRangeItem.ActionTypeEnum.Connect,
-            Action = (Action) (() => this.QueryChildDeviceInfo(gnpHandler)),
+            Action = () => this.QueryChildDeviceInfo(gnpHandler),
             ParentDeviceInstanceId = deviceInfo.DeviceInstanceId
           };
           this.outOfRangeActionCollection.Add(outOfRangeItem, this.cts.Token);
         }
-        catch (Exception ex)
+        catch (Exception)
         {
         }
       }
@@ -199,18 +199,18 @@ namespace ChildDeviceScanner
     {
       lock (this.eventLockObject)
       {
-        if ((int) e.MainUsagePage != 65280 || e.UsageInfo.UsagePage != (ushort) 65328 || (int) e.UsageInfo.Usage != 65532)
+        if (e.MainUsagePage != UsbDeviceInfo.UsbHidDeviceInfo.GnProtocolUsagePage || e.UsageInfo.UsagePage != (ushort) 65328 || (int) e.UsageInfo.Usage != 65532)
           return;
         try
         {
           ITopLevelCollection sentTlc = (ITopLevelCollection) sender;
-          this.logger.Write(string.Format("ChildDeviceScanner.OnHidButtonInputReceived: '{0}': TEL_OUT_OF_RANGE = {1}", (object) sentTlc.ParentDevice.Name, (object) e.Value));
+          this.logger.Write(string.Format("ChildDeviceScanner.OnHidButtonInputReceived: '{0}': TEL_OUT_OF_RANGE = {1}", sentTlc.ParentDevice.Name, e.Value));
           if (e.Value)
           {
             OutOfRangeItem outOfRangeItem = new OutOfRangeItem()
             {
               ActionType = OutOfRangeItem.ActionTypeEnum.Disconnect,
-              Action = (Action) (() => this.RemoveChildDeviceFromParent(sentTlc.ParentDevice.DeviceInstanceId)),
+              Action = () => this.RemoveChildDeviceFromParent(sentTlc.ParentDevice.DeviceInstanceId),
               ParentDeviceInstanceId = sentTlc.ParentDevice.DeviceInstanceId
             };
             this.outOfRangeActionCollection.Add(outOfRangeItem, this.cts.Token);
@@ -219,13 +219,13 @@ namespace ChildDeviceScanner
           {
             lock (this.attachedDongles)
             {
-              DongleInfo dongleInfo = this.attachedDongles.Find((Predicate<DongleInfo>) (x => x.HidDevice.Equals((object) sentTlc.ParentDevice)));
+              DongleInfo dongleInfo = this.attachedDongles.Find(x => x.HidDevice.Equals(sentTlc.ParentDevice));
               if (dongleInfo != null)
               {
                 OutOfRangeItem outOfRangeItem = new OutOfRangeItem()
                 {
                   ActionType = OutOfRangeItem.ActionTypeEnum.Connect,
-                  Action = (Action) (() => this.QueryChildDeviceInfo(dongleInfo.GnProtocol)),
+                  Action = () => this.QueryChildDeviceInfo(dongleInfo.GnProtocol),
                   ParentDeviceInstanceId = sentTlc.ParentDevice.DeviceInstanceId
                 };
                 this.outOfRangeActionCollection.Add(outOfRangeItem, this.cts.Token);
@@ -233,7 +233,7 @@ namespace ChildDeviceScanner
             }
           }
         }
-        catch (Exception ex)
+        catch (Exception)
         {
         }
       }
@@ -247,24 +247,24 @@ namespace ChildDeviceScanner
         {
           GnpPacket packet = e.Packet;
           IGnProtocol gnpInterface = (IGnProtocol) sender;
-          if (packet.Command == (byte) 13 && packet.Data.Length > 2 && ((int) packet.Data[1] == 1 && (int) packet.Data[2] == 4))
+          if (packet.Command == GnpCommands.GNP_DEVICE && packet.Data.Length > 2 && (packet.Data[1] == 1 && packet.Data[2] == 4))
           {
-            bool flag1 = (int) packet.Data[0] == 1;
-            bool flag2 = (int) packet.Data[0] == 2;
-            if (flag1 || flag2)
+            bool isAttachEvent = packet.Data[0] == GNP_DEVICE_ATTACH_EVENT;
+            bool isDetachEvent = packet.Data[0] == GNP_DEVICE_DETACH_EVENT;
+            if (isAttachEvent || isDetachEvent)
             {
               lock (this.attachedDongles)
               {
-                DongleInfo dongleInfo = this.attachedDongles.Find((Predicate<DongleInfo>) (x => x.GnProtocol.Equals((object) gnpInterface)));
+                DongleInfo dongleInfo = this.attachedDongles.Find(x => x.GnProtocol.Equals(gnpInterface));
                 if (dongleInfo != null)
                 {
-                  if (flag1)
+                  if (isAttachEvent)
                   {
                     this.logger.Write("ChildDeviceScanner.OnGnProtocolEventPacketReceived: GNP_DEVICE_ATTACH_EVENT from address 4");
                     OutOfRangeItem outOfRangeItem = new OutOfRangeItem()
                     {
                       ActionType = OutOfRangeItem.ActionTypeEnum.Connect,
-                      Action = (Action) (() => this.QueryChildDeviceInfo(gnpInterface)),
+                      Action = () => this.QueryChildDeviceInfo(gnpInterface),
                       ParentDeviceInstanceId = dongleInfo.HidDevice.DeviceInstanceId
                     };
                     this.outOfRangeActionCollection.Add(outOfRangeItem, this.cts.Token);
@@ -275,7 +275,7 @@ namespace ChildDeviceScanner
                     OutOfRangeItem outOfRangeItem = new OutOfRangeItem()
                     {
                       ActionType = OutOfRangeItem.ActionTypeEnum.Disconnect,
-                      Action = (Action) (() => this.RemoveChildDeviceFromParent(dongleInfo.HidDevice.DeviceInstanceId)),
+                      Action = () => this.RemoveChildDeviceFromParent(dongleInfo.HidDevice.DeviceInstanceId),
                       ParentDeviceInstanceId = dongleInfo.HidDevice.DeviceInstanceId
                     };
                     this.outOfRangeActionCollection.Add(outOfRangeItem, this.cts.Token);
@@ -285,7 +285,7 @@ namespace ChildDeviceScanner
             }
           }
         }
-        catch (Exception ex)
+        catch (Exception)
         {
         }
       }
@@ -297,25 +297,25 @@ namespace ChildDeviceScanner
       {
         try
         {
-          OutOfRangeItem outOfRangeItem1 = this.outOfRangeActionCollection.Take(ct);
-          if (outOfRangeItem1.ActionType == OutOfRangeItem.ActionTypeEnum.Connect)
+          OutOfRangeItem item = this.outOfRangeActionCollection.Take(ct);
+          if (item.ActionType == OutOfRangeItem.ActionTypeEnum.Connect)
           {
-            OutOfRangeItem outOfRangeItem2 = (OutOfRangeItem) null;
-            if (this.outOfRangeActionCollection.TryTake(out outOfRangeItem2, 1000, ct))
+            OutOfRangeItem nextItem = null;
+            if (this.outOfRangeActionCollection.TryTake(out nextItem, NOTIFY_HYSTERESIS_LEVEL, ct))
             {
-              if (outOfRangeItem2.ActionType != OutOfRangeItem.ActionTypeEnum.Disconnect || !(outOfRangeItem1.ParentDeviceInstanceId == outOfRangeItem2.ParentDeviceInstanceId))
+              if (nextItem.ActionType != OutOfRangeItem.ActionTypeEnum.Disconnect || !(item.ParentDeviceInstanceId == nextItem.ParentDeviceInstanceId))
               {
-                outOfRangeItem1.Action();
-                outOfRangeItem2.Action();
+                item.Action();
+                nextItem.Action();
               }
             }
             else
-              outOfRangeItem1.Action();
+              item.Action();
           }
           else
-            outOfRangeItem1.Action();
+            item.Action();
         }
-        catch (OperationCanceledException ex)
+        catch (OperationCanceledException)
         {
           break;
         }
@@ -328,14 +328,14 @@ namespace ChildDeviceScanner
 
     private void QueryChildDeviceInfo(IGnProtocol parentDeviceGnpInterface)
     {
-      int num1 = 3;
-      string s1 = (string) null;
-      string childSerialNo = (string) null;
+      int headsetNameAttempts = 3;
+      string headsetName = null;
+      string childSerialNo = null;
       bool supportsGnProtocol = false;
       lock (this.attachedDongles)
       {
         this.logger.Write("ChildDeviceScanner.QueryChildDeviceInfo");
-        DongleInfo dongleInfo = this.attachedDongles.Find((Predicate<DongleInfo>) (x => x.GnProtocol.Equals((object) parentDeviceGnpInterface)));
+        DongleInfo dongleInfo = this.attachedDongles.Find(x => x.GnProtocol.Equals(parentDeviceGnpInterface));
         if (dongleInfo != null)
         {
           if (dongleInfo.ChildInfo != null)
@@ -350,24 +350,24 @@ namespace ChildDeviceScanner
           return;
         }
       }
-      while (num1 > 0)
+      while (headsetNameAttempts > 0)
       {
-        --num1;
+        --headsetNameAttempts;
         Thread.Sleep(500);
         try
         {
-          s1 = this.ReadConnectedHeadsetName(parentDeviceGnpInterface);
+          headsetName = this.ReadConnectedHeadsetName(parentDeviceGnpInterface);
           break;
         }
         catch (Exception ex)
         {
           this.logger.Write("ChildDeviceScanner.QueryChildDeviceInfo exception reading connected headset name: " + ex.Message);
-          s1 = (string) null;
+          headsetName = null;
         }
         this.logger.Write("ChildDeviceScanner.QueryChildDeviceInfo: Retry reading connected headset name");
         Thread.Sleep(1000);
       }
-      if (s1 == null)
+      if (headsetName == null)
       {
         this.logger.Write("ChildDeviceScanner.QueryChildDeviceInfo: Could not get headset name - ignoring child device");
       }
@@ -375,10 +375,10 @@ namespace ChildDeviceScanner
       {
         int majorType = 0;
         int identifier = 0;
-        int num2 = 3;
-        while (num2 > 0)
+        int deviceTypeAttempts = 3;
+        while (deviceTypeAttempts > 0)
         {
-          --num2;
+          --deviceTypeAttempts;
           try
           {
             this.GetDeviceType(parentDeviceGnpInterface, (byte) 4, out majorType, out identifier);
@@ -386,7 +386,7 @@ namespace ChildDeviceScanner
             supportsGnProtocol = true;
             break;
           }
-          catch (DeviceRemovedException ex)
+          catch (DeviceRemovedException)
           {
             this.logger.Write("ChildDeviceScanner.QueryChildDeviceInfo DeviceRemovedException reading type/serialNo");
             return;
@@ -400,7 +400,7 @@ namespace ChildDeviceScanner
         }
         InternalChildInfo childInfo = new InternalChildInfo()
         {
-          Name = s1,
+          Name = headsetName,
           SupportsGnProtocol = supportsGnProtocol
         };
         if (supportsGnProtocol)
@@ -421,17 +421,17 @@ namespace ChildDeviceScanner
 
     private ChildDeviceInfo AddChildDeviceToParentAndReturnInfo(IGnProtocol parentDeviceGnpInterface, InternalChildInfo childInfo)
     {
-      ChildDeviceInfo childDeviceInfo = (ChildDeviceInfo) null;
+      ChildDeviceInfo childDeviceInfo = null;
       this.logger.Write("ChildDeviceScanner.AddChildDeviceToParentAndReturnInfo");
       lock (this.attachedDongles)
       {
-        DongleInfo dongleInfo = this.attachedDongles.Find((Predicate<DongleInfo>) (x => x.GnProtocol.Equals((object) parentDeviceGnpInterface)));
+        DongleInfo dongleInfo = this.attachedDongles.Find(x => x.GnProtocol.Equals(parentDeviceGnpInterface));
         if (dongleInfo != null)
         {
           if (dongleInfo.ChildInfo != null)
           {
             this.logger.Write("ChildDeviceScanner.AddChildDeviceToParentAndReturnInfo: dongle already has child info.");
-            return (ChildDeviceInfo) null;
+            return null;
           }
           dongleInfo.ChildInfo = childInfo;
           childDeviceInfo = new ChildDeviceInfo(childInfo.Name, childInfo.SupportsGnProtocol, childInfo.MajorType, childInfo.SubType, childInfo.SerialNumber, dongleInfo.DeviceInfo);
@@ -442,10 +442,10 @@ namespace ChildDeviceScanner
 
     private void RemoveChildDeviceFromParent(string parentDeviceInstanceId)
     {
-      ChildDeviceInfo deviceInfo = (ChildDeviceInfo) null;
+      ChildDeviceInfo deviceInfo = null;
       lock (this.attachedDongles)
       {
-        DongleInfo dongleInfo = this.attachedDongles.Find((Predicate<DongleInfo>) (x => x.HidDevice.DeviceInstanceId.Equals(parentDeviceInstanceId)));
+        DongleInfo dongleInfo = this.attachedDongles.Find(x => x.HidDevice.DeviceInstanceId.Equals(parentDeviceInstanceId));
         if (dongleInfo != null)
         {
           if (dongleInfo.ChildInfo == null)
@@ -461,7 +461,7 @@ namespace ChildDeviceScanner
         }
         this.logger.Write("ChildDeviceScanner.RemoveChildDeviceFromParent");
         deviceInfo = new ChildDeviceInfo(dongleInfo.ChildInfo.Name, dongleInfo.ChildInfo.SupportsGnProtocol, dongleInfo.ChildInfo.MajorType, dongleInfo.ChildInfo.SubType, dongleInfo.ChildInfo.SerialNumber, dongleInfo.DeviceInfo);
-        dongleInfo.ChildInfo = (InternalChildInfo) null;
+        dongleInfo.ChildInfo = null;
       }
       ChildDeviceEventHandler childDeviceDisconnected = this.ChildDeviceDisconnected;
       if (childDeviceDisconnected == null)
@@ -477,7 +477,7 @@ namespace ChildDeviceScanner
         gnpDeviceAttachEvent.DestinationAddress = (byte) 1;
         gnp.SendGnProtocolPacket(gnpDeviceAttachEvent);
       }
-      catch (Exception ex)
+      catch (Exception)
       {
       }
     }
@@ -487,9 +487,9 @@ namespace ChildDeviceScanner
       GnpPacket packet = new GnpPacket()
       {
         DestinationAddress = (byte) 1,
-        Command = (byte) 2,
+        Command = GnpCommands.GNP_IDENT,
         Type = GnpPacket.PacketType.Read,
-        Data = new byte[1]{ (byte) 4 }
+        Data = new byte[1]{ GNP_IDENT_CON_HEADSET_NAME }
       };
       return GnpDataSerializer.DeserializeUtf8String(gnp.SendGnProtocolPacketAndWaitForResponse(packet).Data, 1, true);
     }
@@ -509,19 +509,19 @@ namespace ChildDeviceScanner
       gnpIdentType.DestinationAddress = gnpAddress;
       gnpIdentType.SequenceNumber = (byte) 0;
       GnpPacket gnpPacket = gnp.SendGnProtocolPacketAndWaitForResponse(gnpIdentType);
-      majorType = (int) gnpPacket.Data[2];
-      identifier = (int) gnpPacket.Data[3];
+      majorType = gnpPacket.Data[2];
+      identifier = gnpPacket.Data[3];
     }
 
     private void DisposeDongleInfo(DongleInfo di)
     {
       try
       {
-        di.GnProtocol.GnProtocolEventPacketReceived -= new EventHandler<GnProtocolPacketInputEventArgs>(this.OnGnProtocolEventPacketReceived);
-        ((IDisposable) di.GnProtocol).Dispose();
-        ((IDisposable) di.HidDevice).Dispose();
+        di.GnProtocol.GnProtocolEventPacketReceived -= this.OnGnProtocolEventPacketReceived;
+        di.GnProtocol.Dispose();
+        di.HidDevice.Dispose();
       }
-      catch (Exception ex)
+      catch (Exception)
       {
       }
     }
@@ -532,8 +532,8 @@ namespace ChildDeviceScanner
         this.cts.Cancel();
       if (this.usbDeviceScanner != null)
       {
-        this.usbDeviceScanner.FenlarioUsbHidDeviceAdded -= new UsbHidDeviceAddRemoveHandler(this.OnFenlarioHidDeviceAdded);
-        this.usbDeviceScanner.FenlarioUsbHidDeviceRemoved -= new UsbHidDeviceAddRemoveHandler(this.OnFenlarioHidDeviceRemoved);
+        this.usbDeviceScanner.FenlarioUsbHidDeviceAdded -= this.OnFenlarioHidDeviceAdded;
+        this.usbDeviceScanner.FenlarioUsbHidDeviceRemoved -= this.OnFenlarioHidDeviceRemoved;
       }
       lock (this.attachedDongles)
       {
