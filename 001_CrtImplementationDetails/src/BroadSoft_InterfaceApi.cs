@@ -119,9 +119,9 @@ public partial class BroadSoft_InterfaceApi: IDisposable
     }  
 
 
-    protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool t)
+    protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
     {
-        if (t)
+        if (disposing)
         {
 			ReleaseNativeEvent();
         }

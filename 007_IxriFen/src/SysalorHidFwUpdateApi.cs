@@ -134,12 +134,12 @@ namespace IxriFen
         }
 
         [SpecialName]
-        protected void raise_Progress(Status value0, int value1)
+        protected void raise_Progress(Status status, int percent)
         {
             ProgressHandler handler = this.progress;
             if (handler != null)
             {
-                handler(value0, value1);
+                handler(status, percent);
             }
         }
 

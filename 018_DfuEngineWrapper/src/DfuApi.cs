@@ -49,9 +49,9 @@ namespace DfuEngineWrapper
             }
         }
 
-        protected unsafe virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool s)
+        protected unsafe virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
         {
-            if (s)
+            if (disposing)
             {
                 this.dispose();
             }

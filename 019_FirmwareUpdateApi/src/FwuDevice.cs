@@ -175,11 +175,11 @@ namespace FirmwareUpdateApi
             }
 
             // Request GNP_IDENT_VERSION
-            GnpPacket finalRequest = GnpCommands.GnpIdentVersion;
-            finalRequest.DestinationAddress = (byte)targetGnpAddress;
-            finalRequest.SequenceNumber = 0;
+            GnpPacket versionRequest = GnpCommands.GnpIdentVersion;
+            versionRequest.DestinationAddress = (byte)targetGnpAddress;
+            versionRequest.SequenceNumber = 0;
 
-            GnpPacket responsePacket = GnProtocolHandler.SendGnProtocolPacketAndWaitForResponse(finalRequest);
+            GnpPacket responsePacket = GnProtocolHandler.SendGnProtocolPacketAndWaitForResponse(versionRequest);
             return new Version(GnpDataSerializer.DeserializeAsciiString(responsePacket.Data, 1, true));
         }
 
@@ -219,7 +219,7 @@ namespace FirmwareUpdateApi
                 throw new InvalidOperationException("GN protocol not supported");
             }
 
-            GnpPacket getCurrentGraphicsVersion = new GnpPacket
+            GnpPacket getCurrentLanguagePackVersion = new GnpPacket
             {
                 Command = 0x02,
                 Type = GnpPacket.PacketType.GnpRead,
@@ -227,7 +227,7 @@ namespace FirmwareUpdateApi
                 Data = new byte[] { 0x06 },
             };
 
-            GnpPacket responsePacket = GnProtocolHandler.SendGnProtocolPacketAndWaitForResponse(getCurrentGraphicsVersion);
+            GnpPacket responsePacket = GnProtocolHandler.SendGnProtocolPacketAndWaitForResponse(getCurrentLanguagePackVersion);
             return new Version(GnpDataSerializer.DeserializeAsciiString(responsePacket.Data, 1, true));
         }
 
@@ -243,7 +243,7 @@ namespace FirmwareUpdateApi
                 throw new InvalidOperationException("GN protocol not supported");
             }
 
-            GnpPacket getCurrentGraphicsVersion = new GnpPacket
+            GnpPacket getCurrentTunePackVersion = new GnpPacket
             {
                 Command = 0x02,
                 Type = GnpPacket.PacketType.GnpRead,
@@ -251,7 +251,7 @@ namespace FirmwareUpdateApi
                 Data = new byte[] { 0x21 },
             };
 
-            GnpPacket responsePacket = GnProtocolHandler.SendGnProtocolPacketAndWaitForResponse(getCurrentGraphicsVersion);
+            GnpPacket responsePacket = GnProtocolHandler.SendGnProtocolPacketAndWaitForResponse(getCurrentTunePackVersion);
             return new Version(GnpDataSerializer.DeserializeAsciiString(responsePacket.Data, 1, true));
         }
 
@@ -269,11 +269,11 @@ namespace FirmwareUpdateApi
             }
 
             // Request GNP_IDENT_TYPE
-            GnpPacket finalRequest1 = GnpCommands.GnpIdentType;
-            finalRequest1.DestinationAddress = (byte) targetGnpAddress;
-            finalRequest1.SequenceNumber = 0;
+            GnpPacket deviceTypeRequest = GnpCommands.GnpIdentType;
+            deviceTypeRequest.DestinationAddress = (byte) targetGnpAddress;
+            deviceTypeRequest.SequenceNumber = 0;
 
-            GnpPacket responsePacket = GnProtocolHandler.SendGnProtocolPacketAndWaitForResponse(finalRequest1);
+            GnpPacket responsePacket = GnProtocolHandler.SendGnProtocolPacketAndWaitForResponse(deviceTypeRequest);
             majorType = responsePacket.Data[2];
             identifier = responsePacket.Data[3];
         }
@@ -418,7 +418,7 @@ namespace FirmwareUpdateApi
                 throw new InvalidOperationException("GN protocol not supported");
             }
 
-            GnpPacket getLanguageCodePackRegionRequest = new GnpPacket
+            GnpPacket getLanguageCodeRequest = new GnpPacket
             {
                 Command = 0x13,
                 Type = GnpPacket.PacketType.GnpRead,
@@ -426,7 +426,7 @@ namespace FirmwareUpdateApi
                 Data = new byte[] { 0x08 },
             };
 
-            GnpPacket responsePacket = GnProtocolHandler.SendGnProtocolPacketAndWaitForResponse(getLanguageCodePackRegionRequest);
+            GnpPacket responsePacket = GnProtocolHandler.SendGnProtocolPacketAndWaitForResponse(getLanguageCodeRequest);
             return responsePacket.Data[1] + (responsePacket.Data[2] << 8);
         }
 

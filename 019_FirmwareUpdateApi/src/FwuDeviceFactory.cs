@@ -257,8 +257,8 @@ namespace FirmwareUpdateApi
                         {
                             int major, minor;
                             fwuDevice.GetDeviceType(out major, out minor, fwuDevice.PrimaryGnpAddress);
-                            var xx = major*256 + minor;
-                            if (xx == 68)
+                            var productTypeId = major*256 + minor;
+                            if (productTypeId == 68)
                             {
                                 // IMPORTANT: We are here because we found the device in XML, but
                                 // we cannot use this instance since the product type doesn't match.

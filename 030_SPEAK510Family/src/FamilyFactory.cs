@@ -27,12 +27,12 @@ namespace SPEAK510Family
         /// </summary>
         public bool CanCreateInstance(DevicePluginInterface.DeviceIdentifier deviceId)
         {
-            var tmp = deviceId as DevicePluginInterface.UsbDeviceIdentifier;
-            if (tmp != null)
+            var usbDeviceId = deviceId as DevicePluginInterface.UsbDeviceIdentifier;
+            if (usbDeviceId != null)
             {
-                if (tmp.VendorId == 0x0B0E)
+                if (usbDeviceId.VendorId == 0x0B0E)
                 {
-                    switch (tmp.ProductId)
+                    switch (usbDeviceId.ProductId)
                     {
                         case 0x0420:
                         case 0x0421:
@@ -42,18 +42,18 @@ namespace SPEAK510Family
                 }
             }
 
-            var tmp2 = deviceId as DevicePluginInterface.OfflineDeviceIdentifier;
-            if (tmp2 != null)
+            var offlineId = deviceId as DevicePluginInterface.OfflineDeviceIdentifier;
+            if (offlineId != null)
             {
                 // Vendor and product take priority: when both are present only they decide. For
                 // example, VendorId 0x0B0E with ProductId 0x0423 returns false without the type
                 // being consulted. When either one is null, the major/sub type pairs are tried
                 // instead.
-                if (tmp2.VendorId != null && tmp2.ProductId != null)
+                if (offlineId.VendorId != null && offlineId.ProductId != null)
                 {
-                    if (tmp2.VendorId == 0x0B0E)
+                    if (offlineId.VendorId == 0x0B0E)
                     {
-                        switch (tmp2.ProductId)
+                        switch (offlineId.ProductId)
                         {
                             case 0x0420:
                             case 0x0421:
@@ -66,22 +66,22 @@ namespace SPEAK510Family
                 {
                     // Two type pairs are accepted, major 8 with sub 1 or major 1 with sub 3. A
                     // null major or sub type never matches.
-                    if (tmp2.MajorType != null)
+                    if (offlineId.MajorType != null)
                     {
-                        if (tmp2.MajorType == 8 && tmp2.SubType != null)
+                        if (offlineId.MajorType == 8 && offlineId.SubType != null)
                         {
-                            if (tmp2.SubType == 1)
+                            if (offlineId.SubType == 1)
                             {
                                 return true;
                             }
                         }
                     }
 
-                    if (tmp2.MajorType != null)
+                    if (offlineId.MajorType != null)
                     {
-                        if (tmp2.MajorType == 1 && tmp2.SubType != null)
+                        if (offlineId.MajorType == 1 && offlineId.SubType != null)
                         {
-                            if (tmp2.SubType == 3)
+                            if (offlineId.SubType == 3)
                             {
                                 return true;
                             }
@@ -93,25 +93,25 @@ namespace SPEAK510Family
             // Child identifiers are judged only by the same two type pairs. For example,
             // ChildDeviceMajorType 1 with ChildDeviceSubType 3 returns true, and any other
             // combination falls through to false.
-            var tmp3 = deviceId as DevicePluginInterface.ChildDeviceIdentifier;
-            if (tmp3 != null)
+            var childDeviceId = deviceId as DevicePluginInterface.ChildDeviceIdentifier;
+            if (childDeviceId != null)
             {
-                if (tmp3.ChildDeviceMajorType != null)
+                if (childDeviceId.ChildDeviceMajorType != null)
                 {
-                    if (tmp3.ChildDeviceMajorType == 8 && tmp3.ChildDeviceSubType != null)
+                    if (childDeviceId.ChildDeviceMajorType == 8 && childDeviceId.ChildDeviceSubType != null)
                     {
-                        if (tmp3.ChildDeviceSubType == 1)
+                        if (childDeviceId.ChildDeviceSubType == 1)
                         {
                             return true;
                         }
                     }
                 }
 
-                if (tmp3.ChildDeviceMajorType != null)
+                if (childDeviceId.ChildDeviceMajorType != null)
                 {
-                    if (tmp3.ChildDeviceMajorType == 1 && tmp3.ChildDeviceSubType != null)
+                    if (childDeviceId.ChildDeviceMajorType == 1 && childDeviceId.ChildDeviceSubType != null)
                     {
-                        if (tmp3.ChildDeviceSubType == 3)
+                        if (childDeviceId.ChildDeviceSubType == 3)
                         {
                             return true;
                         }

@@ -1149,8 +1149,8 @@ namespace Shell.Application.ViewModel
 
 			operation.Post(post =>
 			{
-				var messageBagx = post as ReportEndUserErrorMessageBag;
-				if (messageBagx == null)
+				var postedBag = post as ReportEndUserErrorMessageBag;
+				if (postedBag == null)
 					return;
 
 				Messenger.Default.Send(new HomeUserControlViewModel.ErrorMessageRequest(messageBag.Error.Title,

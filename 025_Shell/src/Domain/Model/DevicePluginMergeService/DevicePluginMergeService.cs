@@ -126,10 +126,10 @@ namespace Shell.Domain.Model.DevicePluginMergeService
             }
             else if ( devicePlugin.SupportsSerialNumber )
             {
-                IEnumerable<DevicePluginAdapter> missiggSerianNumbersMatching = DevicePlugins.Where( d => d.SerialNumber == devicePlugin.SerialNumber )
+                IEnumerable<DevicePluginAdapter> devicesWithSameSerialNumber = DevicePlugins.Where( d => d.SerialNumber == devicePlugin.SerialNumber )
                     .Select( d => d as DevicePluginAdapter );
 
-                if ( missiggSerianNumbersMatching.Any( d => (d.ContainsContext( DevicePluginAdapter.ContextType.UsbContext ) && (devicePlugin.Id is UsbDeviceIdentifier))
+                if ( devicesWithSameSerialNumber.Any( d => (d.ContainsContext( DevicePluginAdapter.ContextType.UsbContext ) && (devicePlugin.Id is UsbDeviceIdentifier))
                                                      || (d.ContainsContext( DevicePluginAdapter.ContextType.WirelessContext ) && (devicePlugin.Id is ChildDeviceIdentifier) ) ) )
                 {
                     serialNumber = GetFreeDeviceSerialNumber( devicePlugin.ProductName );
