@@ -135,7 +135,7 @@ namespace FirmwareUpdateApi
         {
             if (gnpHandler != null)
             {
-                ((IDisposable)gnpHandler).Dispose();
+                gnpHandler.Dispose();
             }
         }
     }    

@@ -34,7 +34,6 @@ namespace SimulatedUsbBus
         /// <summary>The collection that carries the GN protocol.</summary>
         public const int GnProtocolUsagePage = 0xFF00;
 
-        private const byte GNP_DEVICE = 0x0D;
         private const byte GNP_DFU_REQUEST = 0x07;
         private const byte GNP_OTA = 0x1A;
         private const byte GNP_OTA_START = 0x01;
@@ -183,7 +182,7 @@ namespace SimulatedUsbBus
                 foreach (var value in ChildValues) values[value.Key] = value.Value;
                 IsChildConnected = true;
             }
-            SendEvent(DongleAddress, GNP_DEVICE, new byte[] { 1, DongleAddress, ChildAddress });
+            SendEvent(DongleAddress, GnpValue.GNP_DEVICE, new byte[] { 1, DongleAddress, ChildAddress });
         }
 
         public void DisconnectChild()
@@ -193,7 +192,7 @@ namespace SimulatedUsbBus
                 foreach (var key in ChildValues.Keys) values.Remove(key);
                 IsChildConnected = false;
             }
-            SendEvent(DongleAddress, GNP_DEVICE, new byte[] { 2, DongleAddress, ChildAddress });
+            SendEvent(DongleAddress, GnpValue.GNP_DEVICE, new byte[] { 2, DongleAddress, ChildAddress });
         }
 
         public void SendEvent(byte address, byte command, byte[] data)

@@ -45,9 +45,7 @@ namespace SPEAK810.Settings.GnpSettings.BluetoothName
         {
             lastReadOrWrittenValue = GnpConfigBluetoothName.Read(GnProtocol, GnpDestinationAddress);
 
-            // The value is rebuilt with the same length bounds, 1 to 30, that the constructor
-            // uses.
-            SetValue(new TextSettingValue(lastReadOrWrittenValue, 1, 30, "", "Error"));
+            SetValue(new TextSettingValue(lastReadOrWrittenValue, MIN_LENGTH, MAX_LENGTH, REG_EX, ERROR_MESSAGE));
             HasUnwrittenValue = false;
             return DevicePluginSetting.Value;
         }

@@ -347,8 +347,7 @@ namespace Shell.Domain.Model.CheckForUpdateService
         /// </summary>
         public static string AppendDateHourParameterToUrl(string url)
         {
-            var datehourUrl = string.Format("{0}?datehour={1}", url, DateTime.UtcNow.ToString("yyyyMMddHH"));
-            return datehourUrl;
+            return string.Format("{0}?datehour={1}", url, DateTime.UtcNow.ToString("yyyyMMddHH"));
         }
     }
 }
