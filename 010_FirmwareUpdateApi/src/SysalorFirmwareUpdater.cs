@@ -253,18 +253,7 @@ namespace FirmwareUpdateApi
             }
 
             TriggerProgressChanged(0, FirmwareUpdateProgressStatus.SearchingFirmwareUpdateMode, false, "Detecting device in firmware update mode");
-            Timer timer = timerDfuDeviceDetection;
-            if (timer != null)
-            {
-                try
-                {
-                    timer.Change(5000, Timeout.Infinite);
-                }
-                catch (ObjectDisposedException)
-                {
-                    // timer was released concurrently
-                }
-            }
+            OneShotTimer.Restart(timerDfuDeviceDetection, 5000);
         }
 
         private bool OpenDevice()

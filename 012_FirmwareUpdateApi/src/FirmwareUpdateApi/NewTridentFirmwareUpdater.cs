@@ -305,7 +305,7 @@ namespace FirmwareUpdateApi
             {
                 if (ProgressChanged != null)
                     ProgressChanged(0, FirmwareUpdateProgressStatus.StartLoadingDriver, false, "Loading firmware update driver");
-                RestartTimer(timerDfuDeviceDetection, 5000);
+                OneShotTimer.Restart(timerDfuDeviceDetection, 5000);
                 return;
             }
 
@@ -332,12 +332,12 @@ namespace FirmwareUpdateApi
                 }
                 else
                 {
-                    RestartTimer(timerDfuDeviceDetection, 5000);
+                    OneShotTimer.Restart(timerDfuDeviceDetection, 5000);
                 }
                 return;
             }
 
-            RestartTimer(startFirmwareUpdateTimer, 1000);
+            OneShotTimer.Restart(startFirmwareUpdateTimer, 1000);
         }
 
         private void StartFirmwareUpdateTimerTick(object state)
@@ -406,7 +406,7 @@ namespace FirmwareUpdateApi
                 dfuModeDetectionRetryCount = 0;
                 if (ProgressChanged != null)
                     ProgressChanged(0, FirmwareUpdateProgressStatus.StartLoadingDriver, false, "Loading firmware update driver");
-                RestartTimer(timerDfuDeviceDetection, 5000);
+                OneShotTimer.Restart(timerDfuDeviceDetection, 5000);
                 currentState = State.Started;
                 return true;
             }
@@ -419,18 +419,6 @@ namespace FirmwareUpdateApi
                 Cleanup();
             }
             return false;
-        }
-
-        private static void RestartTimer(Timer timer, int dueTime)
-        {
-            if (timer == null)
-                return;
-            try
-            {
-                timer.Change(dueTime, Timeout.Infinite);
-            }
-            catch (ObjectDisposedException)
-            { }
         }
 
         private void Cleanup()

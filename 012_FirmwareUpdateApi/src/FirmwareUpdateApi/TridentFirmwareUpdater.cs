@@ -286,7 +286,7 @@ namespace FirmwareUpdateApi
             {
                 if (ProgressChanged != null)
                     ProgressChanged(0, FirmwareUpdateProgressStatus.StartLoadingDriver, false, "Loading firmware update driver");
-                RestartTimer(timerDfuDeviceDetection, 5000);
+                OneShotTimer.Restart(timerDfuDeviceDetection, 5000);
                 return;
             }
 
@@ -313,12 +313,12 @@ namespace FirmwareUpdateApi
                 }
                 else
                 {
-                    RestartTimer(timerDfuDeviceDetection, 5000);
+                    OneShotTimer.Restart(timerDfuDeviceDetection, 5000);
                 }
                 return;
             }
 
-            RestartTimer(startFirmwareUpdateTimer, 1000);
+            OneShotTimer.Restart(startFirmwareUpdateTimer, 1000);
         }
 
         private void StartFirmwareUpdateTimerTick(object state)
@@ -426,18 +426,6 @@ namespace FirmwareUpdateApi
                 Cleanup();
             }
             return false;
-        }
-
-        private static void RestartTimer(Timer timer, int dueTime)
-        {
-            if (timer == null)
-                return;
-            try
-            {
-                timer.Change(dueTime, Timeout.Infinite);
-            }
-            catch (ObjectDisposedException)
-            { }
         }
 
         private void Cleanup()

@@ -521,18 +521,7 @@ namespace FirmwareUpdateApi
                 }
             }
 
-            Timer timer = timerDfuDeviceDetection;
-            if (timer != null)
-            {
-                try
-                {
-                    timer.Change(5000, Timeout.Infinite);
-                }
-                catch (ObjectDisposedException)
-                {
-                    // timer was released concurrently
-                }
-            }
+            OneShotTimer.Restart(timerDfuDeviceDetection, 5000);
         }
 
         /// <summary>
