@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 
 namespace TelraVia 
@@ -66,10 +67,14 @@ namespace TelraVia
             {
                 caCert = X509Certificate.CreateFromSignedFile(filepathname);
                 x509 = new X509Certificate2(caCert);
+                if (!IsSignatureOverContentsValid(filepathname))
+                {
+                    return false;
+                }
             }
             catch (Exception)
             {
-                // Couldn't get cert info. File probably not found or the file is not signed.
+                // Couldn't get cert info or check the signature. File probably not found or the file is not signed.
                 return false;
             }
 
@@ -87,5 +92,69 @@ namespace TelraVia
 
             return result;
         }
+
+        /// <summary>
+        /// Verifies the file's signature over its contents (Authenticode), so that a file altered after signing is refused.
+        /// </summary>
+        /// <param name="filepathname">Full path to the file</param>
+        /// <returns>True if the signature matches the file's contents</returns>
+        private static bool IsSignatureOverContentsValid(string filepathname)
+        {
+            WinTrustFileInfo fileInfo = new WinTrustFileInfo { StructSize = (uint)Marshal.SizeOf(typeof(WinTrustFileInfo)), FilePath = filepathname };
+            IntPtr fileInfoPointer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WinTrustFileInfo)));
+            try
+            {
+                Marshal.StructureToPtr(fileInfo, fileInfoPointer, false);
+                WinTrustData trustData = new WinTrustData
+                {
+                    StructSize = (uint)Marshal.SizeOf(typeof(WinTrustData)),
+                    UIChoice = WTD_UI_NONE,
+                    RevocationChecks = WTD_REVOKE_NONE, // the chain built afterwards checks revocation
+                    UnionChoice = WTD_CHOICE_FILE,
+                    FileInfo = fileInfoPointer
+                };
+                Guid action = WINTRUST_ACTION_GENERIC_VERIFY_V2;
+                return WinVerifyTrust(IntPtr.Zero, ref action, ref trustData) == 0;
+            }
+            finally
+            {
+                Marshal.DestroyStructure(fileInfoPointer, typeof(WinTrustFileInfo));
+                Marshal.FreeHGlobal(fileInfoPointer);
+            }
+        }
+
+        private const uint WTD_UI_NONE = 2;
+        private const uint WTD_REVOKE_NONE = 0;
+        private const uint WTD_CHOICE_FILE = 1;
+        private static readonly Guid WINTRUST_ACTION_GENERIC_VERIFY_V2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WinTrustFileInfo
+        {
+            public uint StructSize;
+            public string FilePath;
+            public IntPtr FileHandle;
+            public IntPtr KnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WinTrustData
+        {
+            public uint StructSize;
+            public IntPtr PolicyCallbackData;
+            public IntPtr SIPClientData;
+            public uint UIChoice;
+            public uint RevocationChecks;
+            public uint UnionChoice;
+            public IntPtr FileInfo;
+            public uint StateAction;
+            public IntPtr StateData;
+            public string URLReference;
+            public uint ProvFlags;
+            public uint UIContext;
+        }
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, ref Guid actionId, ref WinTrustData trustData);
     }
 }
