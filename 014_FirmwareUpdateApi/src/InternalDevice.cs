@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using GnProtocol;
 using GnProtocolOverUsbHid;
 using UsbHidDevice;
@@ -9,6 +10,7 @@ namespace FirmwareUpdateApi
     internal class InternalDevice : IDevice, IDisposable
     {
         private readonly IGnProtocol gnpHandler;
+        private readonly ITopLevelCollection gnpCollection;
 
         public int VendorId { get; private set; }
 
@@ -46,7 +48,26 @@ namespace FirmwareUpdateApi
             Name = hidDevice.Name;
             FirmwareVersion = hidDevice.FirmwareVersion;
             PrimaryGnpAddress = 1;
-            gnpHandler = new GnProtocolOverUsbHid.GnProtocolOverUsbHid(hidDevice);            
+            gnpHandler = new GnProtocolOverUsbHid.GnProtocolOverUsbHid(hidDevice);
+            gnpHandler.GnProtocolEventPacketReceived += OnGnProtocolEventPacketReceived;
+            gnpCollection = hidDevice.TopLevelCollections.First(c => c.MainUsagePage == GnProtocolOverUsbHid.GnProtocolOverUsbHid.GnProtocolUsagePage);
+            gnpCollection.DeviceRemoved += OnDeviceRemoved;
+        }
+
+        private void OnGnProtocolEventPacketReceived(object sender, GnProtocolPacketInputEventArgs e)
+        {
+            if (GnpEventDataReceived != null)
+            {
+                GnpEventDataReceived(this, new GnpInputEventArgs { Command = e.Packet.Command, Data = e.Packet.Data });
+            }
+        }
+
+        private void OnDeviceRemoved(object sender, EventArgs e)
+        {
+            if (DeviceRemoved != null)
+            {
+                DeviceRemoved(this, EventArgs.Empty);
+            }
         }
 
         public void GetDeviceType(out int majorType, out int identifier, int targetGnpAddress)
@@ -135,6 +156,8 @@ namespace FirmwareUpdateApi
         {
             if (gnpHandler != null)
             {
+                gnpHandler.GnProtocolEventPacketReceived -= OnGnProtocolEventPacketReceived;
+                gnpCollection.DeviceRemoved -= OnDeviceRemoved;
                 gnpHandler.Dispose();
             }
         }

@@ -19,6 +19,8 @@ namespace FirmwareUpdateApi
         /// </summary>
         public IGnProtocol GnProtocolHandler { get; private set; }
 
+        private ITopLevelCollection gnpCollection;
+
         /// <summary>
         /// The HID Device
         /// </summary>
@@ -153,6 +155,8 @@ namespace FirmwareUpdateApi
                 {
                     GnProtocolHandler = new GnProtocolOverUsbHid.GnProtocolOverUsbHid(HidDevice);
                     GnProtocolHandler.GnProtocolEventPacketReceived += OnGnProtocolEventPacketReceived;
+                    gnpCollection = HidDevice.TopLevelCollections.First(c => c.MainUsagePage == GnProtocolOverUsbHid.GnProtocolOverUsbHid.GnProtocolUsagePage);
+                    gnpCollection.DeviceRemoved += OnDeviceRemoved;
                     FirmwareVersion = GetFirmwareVersion(PrimaryGnpAddress);
                 }
                 catch
@@ -597,6 +601,17 @@ namespace FirmwareUpdateApi
         }
 
         /// <summary>
+        /// When the device has been removed
+        /// </summary>
+        private void OnDeviceRemoved(object sender, EventArgs e)
+        {
+            if (DeviceRemoved != null)
+            {
+                DeviceRemoved(this, EventArgs.Empty);
+            }
+        }
+
+        /// <summary>
         /// Returns a string that represents the current object.
         /// </summary>
         /// <returns>
@@ -640,6 +655,10 @@ namespace FirmwareUpdateApi
             if (GnProtocolHandler!=null)
             {
                 GnProtocolHandler.GnProtocolEventPacketReceived -= OnGnProtocolEventPacketReceived;
+                if (gnpCollection != null)
+                {
+                    gnpCollection.DeviceRemoved -= OnDeviceRemoved;
+                }
                 GnProtocolHandler.Dispose();
                 GnProtocolHandler = null;
             }
