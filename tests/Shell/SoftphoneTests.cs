@@ -172,6 +172,7 @@ namespace Tests.Shell
                 program.Send(new RequestSoftphoneSettingsMessageBag());
                 var settings = program.Next<ReportSoftphoneSettingsMessageBag>();
                 Assert.Null(settings.SoftphoneIntegrationModels.Single(m => m.SoftphoneName == UcOne).SoftphoneSettingGroups);
+                Assert.Equal(Skype, settings.SoftphoneIntegrationModels.Single(m => m.SoftphoneName == Skype).SoftphoneSettingGroups.Single().Name);
                 var presence = PresenceSetting(settings);
                 Assert.True(presence.Value);
                 presence.Value = false;

@@ -549,7 +549,7 @@ namespace Shell.Application.ViewModel.Menu
                     {
                         foreach (var group in softphoneIntegrationModel.SoftphoneSettingGroups)
                         {
-                            var groupItem = new SoftphoneSettingsGroupItemViewModel();
+                            var groupItem = new SoftphoneSettingsGroupItemViewModel { GroupName = group.Name };
                             var settingsItems = new List<BaseSoftphoneSettingsItemViewModel>();
                             if (group.Settings != null)
                             {

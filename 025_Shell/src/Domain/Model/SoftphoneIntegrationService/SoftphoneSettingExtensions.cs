@@ -18,7 +18,7 @@ namespace Shell.Domain.Model.SoftphoneIntegrationService {
             List<SoftphoneSettingsGroup> settingGroups = new List<SoftphoneSettingsGroup>();
             
             foreach (SettingsGroup settingGroup in softphonePluginSetting.Settings) {
-                SoftphoneSettingsGroup group = new SoftphoneSettingsGroup();
+                SoftphoneSettingsGroup group = new SoftphoneSettingsGroup { Name = settingGroup.Name };
                 List<ISoftphoneSetting> settingList = new List<ISoftphoneSetting>();
 
                 foreach (Setting setting in settingGroup.Settings) {

@@ -10,6 +10,7 @@ namespace Shell.Domain.Types.SoftphoneSettings
 	[KnownType(typeof(BoolSoftphoneSetting))]
 	public class SoftphoneSettingsGroup : ISoftphoneSettingsGroup
 	{
+		public string Name { get; set; }
 		public ISoftphoneSetting[] Settings { get; set; }
 	}
 

@@ -62,7 +62,7 @@ namespace Shell.Application.ViewModel.Menu.SoftphoneSettings
 
                         foreach (var softphoneSettingsGroup in softphoneIntegrationDataModel.SoftphoneSettingGroups)
                         {
-                            var softphoneSettingGroupsItemViewModel = new SoftphoneSettingsGroupItemViewModel();
+                            var softphoneSettingGroupsItemViewModel = new SoftphoneSettingsGroupItemViewModel { GroupName = softphoneSettingsGroup.Name };
                             var baseSoftphoneSettingsItemViewModels = new List<BaseSoftphoneSettingsItemViewModel>();
                             foreach (var setting in softphoneSettingsGroup.Settings)
                             {
