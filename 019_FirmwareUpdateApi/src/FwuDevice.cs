@@ -655,10 +655,7 @@ namespace FirmwareUpdateApi
             if (GnProtocolHandler!=null)
             {
                 GnProtocolHandler.GnProtocolEventPacketReceived -= OnGnProtocolEventPacketReceived;
-                if (gnpCollection != null)
-                {
-                    gnpCollection.DeviceRemoved -= OnDeviceRemoved;
-                }
+                gnpCollection.DeviceRemoved -= OnDeviceRemoved;
                 GnProtocolHandler.Dispose();
                 GnProtocolHandler = null;
             }

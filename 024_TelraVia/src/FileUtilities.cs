@@ -101,7 +101,7 @@ namespace TelraVia
         private static bool IsSignatureOverContentsValid(string filepathname)
         {
             WinTrustFileInfo fileInfo = new WinTrustFileInfo { StructSize = (uint)Marshal.SizeOf(typeof(WinTrustFileInfo)), FilePath = filepathname };
-            IntPtr fileInfoPointer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WinTrustFileInfo)));
+            IntPtr fileInfoPointer = Marshal.AllocHGlobal((int)fileInfo.StructSize);
             try
             {
                 Marshal.StructureToPtr(fileInfo, fileInfoPointer, false);
